@@ -1,0 +1,5 @@
+namespace CalneRel.Views;
+
+public partial class DevicesSettingsPage : SettingsSection
+{
+}
