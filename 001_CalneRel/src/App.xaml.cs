@@ -223,7 +223,7 @@ namespace CalneRel
             for (int pass = 0; pass < 20; pass++)
             {
                 var step = await chain.ArchiveAsync(sink, cutoff, 500);
-                if (step.Outcome != AuditArchiveOutcome.Moved) break;
+                if (step.Outcome != AuditArchiveOutcome.Archived) break;
             }
         }
         

@@ -19,7 +19,9 @@ namespace CalneRel
         private readonly CalneRel.Core.Navigation.HeavyPageActivation _heavyPages = new();
         private bool _hasNavigatedOnce = false;
         private bool _isUserMenuOpen;
+#if WINDOWS
         private Microsoft.UI.Xaml.UIElement? _userMenuNativeElement;
+#endif
         public AppShell(
             IAuthenticationService authService,
             IAlertService alertService,
@@ -621,6 +623,7 @@ namespace CalneRel
 
         private void OnUserMenuPanelHandlerChanged(object? sender, EventArgs e)
         {
+#if WINDOWS
             // The old native element is unhooked before the new one is taken, so a recreated
             // handler never leaves duplicate or stale key handlers.
             if (_userMenuNativeElement is not null)
@@ -629,8 +632,10 @@ namespace CalneRel
             _userMenuNativeElement = UserMenuPanel.Handler?.PlatformView as Microsoft.UI.Xaml.UIElement;
             if (_userMenuNativeElement is not null)
                 _userMenuNativeElement.KeyDown += OnUserMenuNativeKeyDown;
+#endif
         }
 
+#if WINDOWS
         private void OnUserMenuNativeKeyDown(object? sender, Microsoft.UI.Xaml.Input.KeyRoutedEventArgs e)
         {
             if (!IsUserMenuOpen || e.Key != Windows.System.VirtualKey.Escape)
@@ -641,6 +646,7 @@ namespace CalneRel
             e.Handled = true;
             CloseUserMenu(restoreFocus: true);
         }
+#endif
 
         private async void OnAccountSecurityMenuClicked(object? sender, EventArgs e)
         {

@@ -46,6 +46,7 @@ public static class MauiProgram
 
 		var builder = MauiApp.CreateBuilder();
 
+#if WINDOWS
 		// Single global checkbox style: tighten the native CheckBox minimum width and
 		// padding so the checkmark sits close to its label.
 		Microsoft.Maui.PropertyMapperExtensions.AppendToMapping<Microsoft.Maui.ICheckBox, Microsoft.Maui.Handlers.ICheckBoxHandler>(
@@ -55,6 +56,7 @@ public static class MauiProgram
 				handler.PlatformView.MinWidth = 0;
 				handler.PlatformView.Padding = new Microsoft.UI.Xaml.Thickness(0);
 			});
+#endif
 
 		builder
 			.UseMauiApp<App>()
@@ -497,6 +499,7 @@ public static class MauiProgram
 				() => DateTime.UtcNow));
 		builder.Services.AddSingleton<Services.Catalog.ProductImportService>();
 
+#if WINDOWS
 		// Borderless text inputs with a shared zero Thickness.
 		var noBorder = new Microsoft.UI.Xaml.Thickness(0);
 		Microsoft.Maui.PropertyMapperExtensions.AppendToMapping<Microsoft.Maui.IEntry, Microsoft.Maui.Handlers.IEntryHandler>(
@@ -540,6 +543,7 @@ public static class MauiProgram
 				dp.VerticalContentAlignment = Microsoft.UI.Xaml.VerticalAlignment.Center;
 				dp.MinHeight = 0;
 			});
+#endif
 
 		var app = builder.Build();
 		StressSeedEntryPoint.MaybeRun(app.Services);

@@ -15,7 +15,7 @@ public partial class SetupReadinessPanel : ContentView
     /// </summary>
     private void InitializeComponent()
     {
-        var stepTemplate = new DataTemplate(LoadReadinessStepTemplate);
+        var stepTemplate = CreateStepTemplate();
         Resources.Add("ReadinessStepTemplate", stepTemplate);
 
         var card = new Border
@@ -198,15 +198,4 @@ public partial class SetupReadinessPanel : ContentView
         card.Content = root;
         Content = card;
     }
-
-    /// <summary>
-    /// Looks in this view's own resources first, then the application's; returns null when neither
-    /// has the key or it isn't a Style.
-    /// </summary>
-    private Style? FindStyle(string key) =>
-        Resources.TryGetValue(key, out var local)
-            ? local as Style
-            : Application.Current?.Resources.TryGetValue(key, out var global) == true
-                ? global as Style
-                : null;
 }

@@ -100,7 +100,7 @@ public sealed class AtkConnectivityDiagnostics : IAtkConnectivityDiagnostics
             // also fail inside the HTTP connect.
             var status = sock.SocketErrorCode == SocketError.HostNotFound
                 ? AtkConnectivityStatus.DnsFailure
-                : AtkConnectivityStatus.UnreachableEndpoint;
+                : AtkConnectivityStatus.ConnectFailure;
             return new AtkConnectivityResult(status, env, baseUrl, $"Socket: {sock.SocketErrorCode}");
         }
         catch (Exception ex)

@@ -107,7 +107,7 @@ public sealed class AtkInspectorGate : IAtkInspectorGate
     public async Task<bool> BeginSessionAsync(AtkInspectorPurpose purpose)
     {
         // A session needs an open door and a valid purpose; the door's age is not checked here.
-        if (_unlockedAtUtc is null || !purpose.Validate().Valid) return false;
+        if (_unlockedAtUtc is null || !purpose.Validate().Ok) return false;
 
         // Durable audit writes go through IAuditAccessGate; AuditAccessGate is
         // the database-backed implementation.

@@ -107,7 +107,7 @@ public sealed class AuditChainStartupRecovery
             // Only a settleable candidate can have been the interrupted
             // recovery-closure work — a resumable pending proof means a
             // normal boot is still mid-flight.
-            || candidate.Kind != AuditChainAnchorKind.Activation
+            || candidate.Kind != AuditChainKind.AuditLog
             || candidate.ChainVersion != 3)
             return null;
         // The candidate must be exactly the current head; any row appended after it rules out a

@@ -291,7 +291,7 @@ public static class AuditPdfRenderer
                 : new AuditReportScope(
                     recordsShown,
                     chain.Verdict.RecordsChecked,
-                    chain.Verdict.Outcome is AuditIntegrityOutcome.Intact or AuditIntegrityOutcome.Broken));
+                    chain.Verdict.Outcome is AuditIntegrityOutcome.Verified or AuditIntegrityOutcome.Failed));
         if (scope is null)
         {
             return;

@@ -1,5 +1,4 @@
 using CalneRel.Core.Audit;
-using CalneRel.Core.SecureStorage;
 using CalneRel.Models.Database;
 using CalneRel.Services.Interfaces;
 using SQLite;

@@ -7,7 +7,7 @@ namespace CalneRel.Services;
 public interface IAuditChainWriter
 {
     Task<AuditChainWriteResult> TryAppendAsync(FiscalAuditLog log);
-    Task<AuditChainAppendRefusal?> CheckAppendableAsync();
+    Task<AuditChainAppendRefusal> CheckAppendableAsync();
     /// <summary>
     /// domainWork is a synchronous Func on the connection, so nothing inside the unit of work can
     /// be awaited.

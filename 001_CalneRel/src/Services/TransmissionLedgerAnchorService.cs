@@ -116,7 +116,7 @@ public sealed class TransmissionLedgerAnchorService
                 return Recovery(db);
             }
             return new TransmissionLedgerAnchorResult(
-                pending is null ? TransmissionLedgerAnchorOutcome.Verified : TransmissionLedgerAnchorOutcome.Promoted,
+                pending is null ? TransmissionLedgerAnchorOutcome.Healthy : TransmissionLedgerAnchorOutcome.PendingPromoted,
                 datSeq, datHash);
         }
         finally

@@ -50,7 +50,7 @@ public static class AuditChainAppendGuard
             // Kind and version are checked on the pending anchor too, so a pending anchor from
             // another chain kind or version refuses the append before any pending-specific rule
             // runs.
-            if (anchor.Kind != AuditChainKind.AuditChain)
+            if (anchor.Kind != AuditChainKind.AuditLog)
                 return AuditChainAppendRefusal.WrongChainKind;
             // Only chain version 3 is accepted; any other value, including the default 0 of an
             // unset anchor, is refused.

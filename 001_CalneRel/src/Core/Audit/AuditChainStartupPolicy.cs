@@ -60,7 +60,7 @@ public static class AuditChainStartupPolicy
                 return Recovery(AuditChainRecoveryCause.ForeignDatabase);
 
             // A correctly shaped anchor of the wrong kind is not usable.
-            if (anchor.Kind != AuditChainKind.Audit)
+            if (anchor.Kind != AuditChainKind.AuditLog)
                 return Recovery(AuditChainRecoveryCause.WrongChainKind);
 
             // Only chain version 3 is accepted; any other value recovers.

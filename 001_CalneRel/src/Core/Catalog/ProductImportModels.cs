@@ -132,7 +132,7 @@ public static class ProductImportDetect
         if (cells.Count == 0) return false;
         int hits = 0;
         foreach (string c in cells)
-            if (ProductImportMap.GuessField(c) != ProductField.None) hits++;
+            if (ProductImportMap.GuessField(c) != ProductImportField.None) hits++;
         // At least two recognised column names are needed, so a data row holding a single word
         // that matches a field name is not taken as a header.
         return hits >= 2;

@@ -323,8 +323,8 @@ namespace CalneRel.Core.Catalog
             return new ProductImportValidatedRow
             {
                 SourceRow = sourceRow,
-                Status = (nameSanitized || defaultWarning.Length > 0) ? ProductImportRowStatus.Warn : ProductImportRowStatus.Ok,
-                Action = existing == null ? ProductImportAction.Add : ProductImportAction.Update,
+                Status = (nameSanitized || defaultWarning.Length > 0) ? ProductImportRowStatus.Warning : ProductImportRowStatus.Ok,
+                Action = existing == null ? ProductImportAction.Insert : ProductImportAction.Update,
                 IdentityKey = identityKey,
                 Code = normalizedCode,
                 Name = normalizedName,

@@ -37,7 +37,7 @@ public static class ConnectorLegacyForwarder
         // Both files are read fully into memory, so very large payloads cost twice their size
         // here.
         var outcome = incoming.AsSpan().SequenceEqual(existing)
-            ? ConnectorForwardOutcome.AlreadyHandled
+            ? ConnectorForwardOutcome.DuplicateReplay
             : ConnectorForwardOutcome.Conflict;
         return new ConnectorForwardResult(outcome, destination);
     }

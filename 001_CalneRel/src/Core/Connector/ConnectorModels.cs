@@ -11,6 +11,7 @@ public sealed record ValidationResult
     /// </summary>
     public static ValidationResult Ok() => new();
     public static ValidationResult Fail(IReadOnlyList<ValidationError> errors) => new() { Errors = errors };
+    public static ValidationResult Fail(ValidationError error) => Fail(new[] { error });
     public IReadOnlyList<ValidationError> Errors { get; init; } = Array.Empty<ValidationError>();
     /// <summary>
     /// Validity is derived only from the error list; there is no separate flag to keep in step.

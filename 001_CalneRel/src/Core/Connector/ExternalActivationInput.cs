@@ -12,7 +12,7 @@ public sealed record ExternalActivationInput
     /// Defaults to INTERNAL, so an input built without setting the current mode passes both the
     /// emergency and the cloud-authority checks rather than being refused for an unknown mode.
     /// </summary>
-    public string? CurrentMode { get; init; } = OperatingModes.Internal;
+    public string? CurrentMode { get; init; } = SalesChannelMode.Internal;
     public bool ActorIsAdmin { get; init; }
     public bool FiscalIdentityConfigured { get; init; }
     public bool LicenseValid { get; init; }

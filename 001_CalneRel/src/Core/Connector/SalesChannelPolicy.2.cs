@@ -23,15 +23,15 @@ public static class SalesChannelPolicy
     /// <summary>The decided first-run mode offered to the owner choice (installation/settings).
     /// Code reading a possibly-missing stored value treats a missing or unknown value as
     /// LEGACY_UNDECIDED via <see cref="Decide"/>, never as INTERNAL.</summary>
-    public static string InitialMode() => OperatingModes.Internal;
+    public static string InitialMode() => SalesChannelMode.Internal;
 
     /// <summary>True when the mode is none of the defined modes, so an administrator must select
     /// one.</summary>
     public static bool RequiresOwnerSelection(string? mode)
-        => !string.Equals(mode, OperatingModes.Internal, StringComparison.Ordinal)
-           && !string.Equals(mode, OperatingModes.External, StringComparison.Ordinal)
-           && !string.Equals(mode, OperatingModes.Emergency, StringComparison.Ordinal)
-           && !string.Equals(mode, OperatingModes.PlanetCloud, StringComparison.Ordinal);
+        => !string.Equals(mode, SalesChannelMode.Internal, StringComparison.Ordinal)
+           && !string.Equals(mode, SalesChannelMode.ExternalManaged, StringComparison.Ordinal)
+           && !string.Equals(mode, SalesChannelMode.InternalEmergency, StringComparison.Ordinal)
+           && !string.Equals(mode, SalesChannelMode.PlanetCloudManaged, StringComparison.Ordinal);
 
     /// <summary>
     /// Whether the cloud authority runtime is available on this build. Always false, so
@@ -79,7 +79,7 @@ public static class SalesChannelPolicy
 
         // EXTERNAL_MANAGED under REVALIDATE_REQUIRED: the connector handshake must be re-proven
         // before new commands are accepted.
-        if (string.Equals(mode, OperatingModes.External, StringComparison.Ordinal)
+        if (string.Equals(mode, SalesChannelMode.ExternalManaged, StringComparison.Ordinal)
             && string.Equals(transitionState, ActivationTransitionStates.RevalidateRequired, StringComparison.Ordinal)
             && origin == SalesChannelOrigin.ConnectorCommand)
         {
@@ -94,17 +94,17 @@ public static class SalesChannelPolicy
         // treated as LEGACY_UNDECIDED, not as INTERNAL.
         return mode switch
         {
-            OperatingModes.Internal => origin == SalesChannelOrigin.ConnectorCommand
+            SalesChannelMode.Internal => origin == SalesChannelOrigin.ConnectorCommand
                 ? SalesChannelDecision.Block(
                     "OPERATING_MODE_INTERNAL",
                     "This MimeNia is in internal-POS mode; external fiscal commands are not accepted. An administrator must activate the external system in Settings first.")
                 : SalesChannelDecision.Allow,
-            OperatingModes.External or OperatingModes.PlanetCloud => origin is SalesChannelOrigin.InternalPosSale or SalesChannelOrigin.InternalPosReversal
+            SalesChannelMode.ExternalManaged or SalesChannelMode.PlanetCloudManaged => origin is SalesChannelOrigin.InternalPosSale or SalesChannelOrigin.InternalPosReversal
                 ? SalesChannelDecision.Block(
                     "CONNECTOR_INTERNAL_POS_BLOCKED",
                     "Sales, returns and cancellations are managed by the connected external system. The internal POS is blocked so no sale can bypass its inventory and reports.")
                 : SalesChannelDecision.Allow,
-            OperatingModes.Emergency => origin == SalesChannelOrigin.ConnectorCommand
+            SalesChannelMode.InternalEmergency => origin == SalesChannelOrigin.ConnectorCommand
                 ? SalesChannelDecision.Block(
                     "OPERATING_MODE_EMERGENCY",
                     "MimeNia is in emergency internal mode; external command intake is paused until the emergency is resolved by an administrator.")
@@ -128,7 +128,7 @@ public static class SalesChannelPolicy
     {
         // The result-mode check applies only in EXTERNAL_MANAGED; every other mode, including
         // null, accepts any value.
-        if (!string.Equals(mode, OperatingModes.External, StringComparison.Ordinal))
+        if (!string.Equals(mode, SalesChannelMode.ExternalManaged, StringComparison.Ordinal))
         {
             return true;
         }
@@ -137,7 +137,7 @@ public static class SalesChannelPolicy
         // NONE after trimming, in any case, is refused.
         return !string.Equals(
             (resultMode ?? "").Trim(),
-            ConnectorResultModes.None,
+            ConnectorResultDelivery.None,
             StringComparison.OrdinalIgnoreCase);
     }
 
@@ -156,7 +156,7 @@ public static class SalesChannelPolicy
     {
         // Outside EXTERNAL_MANAGED any source, including one with no identity at all, counts as
         // authorized.
-        if (!string.Equals(mode, OperatingModes.External, StringComparison.Ordinal))
+        if (!string.Equals(mode, SalesChannelMode.ExternalManaged, StringComparison.Ordinal))
         {
             return true;
         }
@@ -194,7 +194,7 @@ public static class SalesChannelPolicy
         }
 
         // No return follows, so an emergency-mode input still collects every later error as well.
-        if (string.Equals(input.CurrentMode, OperatingModes.Emergency, StringComparison.Ordinal))
+        if (string.Equals(input.CurrentMode, SalesChannelMode.InternalEmergency, StringComparison.Ordinal))
         {
             errors.Add(new ValidationError(
                 "ACTIVATION_MODE_INVALID",
@@ -203,7 +203,7 @@ public static class SalesChannelPolicy
         }
         // Activation from PLANET_CLOUD_MANAGED is refused through the shared cloud gate, so this
         // path gives the same error code as every other entry path.
-        if (string.Equals(input.CurrentMode, OperatingModes.PlanetCloud, StringComparison.Ordinal))
+        if (string.Equals(input.CurrentMode, SalesChannelMode.PlanetCloudManaged, StringComparison.Ordinal))
         {
             var cloudGate = ValidateCloudAuthorityActivation();
             if (cloudGate is not null)
@@ -342,7 +342,7 @@ public static class SalesChannelPolicy
                 "An explicit reason is required to enter emergency mode.", "reason"));
         }
 
-        if (!string.Equals(currentMode, OperatingModes.External, StringComparison.Ordinal))
+        if (!string.Equals(currentMode, SalesChannelMode.ExternalManaged, StringComparison.Ordinal))
         {
             errors.Add(new ValidationError("EMERGENCY_MODE_INVALID",
                 "Emergency internal mode exists only while an external system manages sales.", "currentMode"));
@@ -396,7 +396,7 @@ public static class SalesChannelPolicy
     {
         // A missing stored mode is read here as INTERNAL, not LEGACY_UNDECIDED as Decide would
         // treat it.
-        var stored = storedMode ?? OperatingModes.Internal;
+        var stored = storedMode ?? SalesChannelMode.Internal;
         var lastKnown = (storedFingerprint ?? "").Trim();
         var current = (currentFingerprint ?? "").Trim();
 
@@ -405,32 +405,32 @@ public static class SalesChannelPolicy
         if (lastKnown.Length == 0)
         {
             // Pre-device-binding installation: remember the current device, change nothing.
-            return new SalesChannelDeviceVerdict(stored, ForcedInternal: false,
-                CaptureFingerprint: current.Length > 0, ReasonCode: null);
+            return new SalesChannelDeviceVerdict(stored, Changed: false,
+                AdoptFingerprint: current.Length > 0, ReasonCode: null);
         }
 
         // Fingerprints compare trimmed and case-insensitively, so "AB12" and " ab12" count as the
         // same device.
         if (string.Equals(lastKnown, current, StringComparison.OrdinalIgnoreCase))
         {
-            return new SalesChannelDeviceVerdict(stored, ForcedInternal: false,
-                CaptureFingerprint: false, ReasonCode: null);
+            return new SalesChannelDeviceVerdict(stored, Changed: false,
+                AdoptFingerprint: false, ReasonCode: null);
         }
 
         // The fingerprint changed. Only the external-facing modes must fall back.
-        var needsFallback = string.Equals(stored, OperatingModes.External, StringComparison.Ordinal)
-                            || string.Equals(stored, OperatingModes.Emergency, StringComparison.Ordinal);
+        var needsFallback = string.Equals(stored, SalesChannelMode.ExternalManaged, StringComparison.Ordinal)
+                            || string.Equals(stored, SalesChannelMode.InternalEmergency, StringComparison.Ordinal);
         // INTERNAL, PLANET_CLOUD_MANAGED and undecided modes keep their stored value on a device
         // change; only the new fingerprint is recorded.
         if (!needsFallback)
         {
-            return new SalesChannelDeviceVerdict(stored, ForcedInternal: false,
-                CaptureFingerprint: true, ReasonCode: null);
+            return new SalesChannelDeviceVerdict(stored, Changed: false,
+                AdoptFingerprint: true, ReasonCode: null);
         }
 
         // The fingerprint is recaptured, so the next start on the same device matches and does not
         // report the change again.
-        return new SalesChannelDeviceVerdict(OperatingModes.Internal, ForcedInternal: true,
-            CaptureFingerprint: true, ReasonCode: "CHANNEL_DEVICE_CHANGED");
+        return new SalesChannelDeviceVerdict(SalesChannelMode.Internal, Changed: true,
+            AdoptFingerprint: true, ReasonCode: "CHANNEL_DEVICE_CHANGED");
     }
 }

@@ -75,7 +75,7 @@ public static class SalesAgentResultQuery
         ArgumentNullException.ThrowIfNull(readResultJson);
         // Refusal is decided before the reader is called, so an unauthorized caller never causes a
         // read.
-        if (authorization != SalesAgentAuthorizationResult.Authorized || messageId == null)
+        if (authorization != SalesAgentAuthorizationResult.Allowed || messageId == null)
             return new(SalesAgentResultLookup.Refused, null);
 
         var raw = readResultJson(messageId);

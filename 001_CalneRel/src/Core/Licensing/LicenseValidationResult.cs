@@ -19,5 +19,5 @@ public sealed record LicenseValidationResult
     /// A warning arises either from a non-valid state or from a scope mismatch, even when State is
     /// Valid.
     /// </summary>
-    public bool IsWarning => State != LicenseState.Valid || !BusinessScopeMatches;
+    public bool IsWarning => State != LicenseState.Active || !BusinessScopeMatches;
 }

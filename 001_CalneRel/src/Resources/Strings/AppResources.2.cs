@@ -15,6 +15,15 @@ namespace CalneRel.Resources.Strings
         /// resolves by default at the moment of the call.
         /// </summary>
         private static string G(string key) => _rm.GetString(key) ?? key;
+
+        private static ResourceManager? resourceMan;
+        /// <summary>
+        /// Left null, so every lookup follows the current UI culture that LocalizationService sets.
+        /// </summary>
+        private static global::System.Globalization.CultureInfo? resourceCulture;
+        public static ResourceManager ResourceManager =>
+            resourceMan ??= new ResourceManager("CalneRel.Resources.Strings.AppResources", typeof(AppResources).Assembly);
+        private static ResourceManager _rm => ResourceManager;
         /// <summary>
         /// Public lookup for keys chosen at run time. A null or empty key returns an empty string
         /// before _rm is consulted, so callers with optional keys need no guard of their own. Any

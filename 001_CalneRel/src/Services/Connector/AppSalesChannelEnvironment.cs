@@ -46,7 +46,7 @@ public sealed class AppSalesChannelEnvironment : ISalesChannelEnvironment
 
     /// <summary>Décision d'émission de la licence et couverture du module « connector », lue depuis
     /// le statut de licence.</summary>
-    public async Task<(bool IssuanceBlocked, bool LicenseCoversConnector)> GetLicenseFactsAsync(CancellationToken ct = default)
+    public async Task<(bool Valid, bool HasConnectorModule)> GetLicenseFactsAsync(CancellationToken ct = default)
     {
         ct.ThrowIfCancellationRequested();
         // The block decision and module coverage come from two separate calls. A licence change
@@ -56,12 +56,12 @@ public sealed class AppSalesChannelEnvironment : ISalesChannelEnvironment
         // A null or blank module entry is read as empty and never matches. The match ignores case
         // and surrounding spaces, so " Connector " counts.
         var covers = status.Payload?.Modules is { } m && m.Any(x => string.Equals((x ?? "").Trim(), "connector", StringComparison.OrdinalIgnoreCase));
-        return (IssuanceBlocked: decision.Block, LicenseCoversConnector: covers);
+        return (Valid: !decision.Block, HasConnectorModule: covers);
     }
 
     /// <summary>Certificat prêt = IsOnboardedAsync ; utilisable = l'identité configurée
     /// (fiscal_business_id, fiscal_pos_id, fiscal_branch_id) correspond au certificat.</summary>
-    public async Task<(bool CertificateReady, bool CertificateUsable)> GetCertificateFactsAsync(CancellationToken ct = default)
+    public async Task<(bool Valid, bool Identified)> GetCertificateFactsAsync(CancellationToken ct = default)
     {
         ct.ThrowIfCancellationRequested();
         if (!await _certificate.IsOnboardedAsync())
@@ -79,7 +79,7 @@ public sealed class AppSalesChannelEnvironment : ISalesChannelEnvironment
         return (CertificateReady: true, CertificateUsable: board.IsMatch);
     }
 
-    public async Task<(string Nui, string Branch, string PointId, string Channel)> GetLocalScopeAsync(CancellationToken ct = default)
+    public async Task<(string Nui, string BranchId, string PosId, string Environment)> GetLocalScopeAsync(CancellationToken ct = default)
     {
         ct.ThrowIfCancellationRequested();
         // Missing keys yield empty strings rather than defaults, so callers can detect an

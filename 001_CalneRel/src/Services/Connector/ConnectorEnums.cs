@@ -20,7 +20,8 @@ public enum ConnectorProcessStatus
     Rejected,
     Busy,
     NotFound,
-    Failed
+    Failed,
+    ValidationRejected
 }
 
 public enum CorrectionResolutionStatus

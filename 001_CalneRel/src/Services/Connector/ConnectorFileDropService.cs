@@ -577,7 +577,7 @@ public sealed class ConnectorFileDropService : IConnectorFileDropService, IDispo
         try
         {
             bool publishFile = WritesResultFileFor(inbox);
-            IntegrationResult? recorded = await _results.RecordProcessedAsync(
+            ConnectorResultRecorded? recorded = await _results.RecordProcessedAsync(
                 messageId, inbox, result, "FILE_DROP", publishFile, ct);
             if (recorded is not null && publishFile)
                 await _results.PublishFileAsync(RootPath, messageId, ct);

@@ -2,16 +2,6 @@ using CalneRel.Services.Interfaces;
 
 namespace CalneRel.Services.Connector;
 
-/// <summary>One problem bucket. <see cref="Category"/> picks the signal
-/// colour and <see cref="Guidance"/> is the operator-facing one-liner.</summary>
-public sealed record ConnectorProblemItem(
-    ConnectorProblemCategory Category,
-    ConnectorHealthState State,
-    int Count,
-    ConnectorProblemGuidance Guidance,
-    string AccentColor,
-    bool IsActionable);
-
 /// <summary>Loaded-state read model. <see cref="GroupsFailed"/> and
 /// <see cref="QuarantineFailed"/> are independent truths: a quarantine-read
 /// failure must never be rendered as an empty quarantine.</summary>

@@ -346,7 +346,7 @@ public sealed class ConnectorResultService : IConnectorResultService
         var prior = SafeDeserialize(row.ResultJson);
         var now = System.DateTime.UtcNow;
         var result = ConnectorResultFactory.Processed(
-            row.MessageId, inboxRow, transaction, processResult: null, prior, now);
+            row.MessageId, inboxRow, transaction, live: null, prior, now);
 
         var upsert = await outbox.UpsertAsync(
             result,
@@ -374,7 +374,7 @@ public sealed class ConnectorResultService : IConnectorResultService
         var prior = await LoadPriorAsync(messageId, inboxRow.Operation, inboxRow.SourceKey, ct);
         var now = System.DateTime.UtcNow;
         var result = ConnectorResultFactory.Processed(
-            messageId, inboxRow, transaction, processResult: null, prior, now);
+            messageId, inboxRow, transaction, live: null, prior, now);
         // The transport and publish flag are derived from how the inbox row was originally
         // delivered.
         var delivery = ConnectorDelivery.FromStored(inboxRow.Transport, inboxRow.ResultMode);

@@ -1,18 +1,5 @@
 namespace CalneRel.Services.Connector;
 
-/// <summary>Framing outcome of reading a request.</summary>
-public enum HttpFraming
-{
-    Ok,
-    HeaderTooLarge,
-    MalformedRequestLine,
-    DuplicateContentLength,
-    InvalidContentLength,
-    BodyTooLarge,
-    UnsupportedTransferEncoding,
-    IncompleteBody,
-}
-
 public sealed class RequestHead
 {
     public string Method { get; set; } = "";

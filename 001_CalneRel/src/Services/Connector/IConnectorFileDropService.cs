@@ -1,4 +1,3 @@
-using CalneRel.Core.Connector.FileDrop;
 using System.Threading;
 
 namespace CalneRel.Services.Connector;

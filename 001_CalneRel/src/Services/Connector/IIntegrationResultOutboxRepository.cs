@@ -1,6 +1,5 @@
 #nullable enable
 using CalneRel.Core.Connector;
-using CalneRel.Data;
 using CalneRel.Models.Database;
 
 namespace CalneRel.Services.Connector;

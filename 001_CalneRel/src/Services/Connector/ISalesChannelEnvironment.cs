@@ -8,12 +8,12 @@ public interface ISalesChannelEnvironment
     /// certificate apart from one that is present but not ready.
     /// </summary>
     Task<string> GetDeviceFingerprintAsync(CancellationToken ct = default);
-    Task<(bool KeyConstantPresent, bool LicenseReady)> GetLicenseFactsAsync(CancellationToken ct = default);
-    Task<(bool SigningCertificatePresent, bool CertificateReady)> GetCertificateFactsAsync(CancellationToken ct = default);
+    Task<(bool Valid, bool HasConnectorModule)> GetLicenseFactsAsync(CancellationToken ct = default);
+    Task<(bool Valid, bool Identified)> GetCertificateFactsAsync(CancellationToken ct = default);
     /// <summary>
     /// Only ProfileRoot is non-nullable. Callers must handle the other three being null.
     /// </summary>
-    Task<(string ProfileRoot, string? DriveMarker, string? MarkerState, string? StateLocation)> GetLocalScopeAsync(CancellationToken ct = default);
+    Task<(string Nui, string BranchId, string PosId, string Environment)> GetLocalScopeAsync(CancellationToken ct = default);
     Task<string> GetBindingFingerprintAsync(string transport, CancellationToken ct = default);
     /// <summary>
     /// Unlike the other members, this takes no cancellation token.

@@ -1,5 +1,4 @@
 #nullable enable
-using CalneRel.Models.Audit;
 
 namespace CalneRel.Services.Export;
 

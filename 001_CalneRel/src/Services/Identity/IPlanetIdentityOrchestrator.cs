@@ -1,7 +1,6 @@
 #nullable enable
 using CalneRel.Core.Connector;
 using CalneRel.Core.Identity;
-using CalneRel.Data;
 using CalneRel.Models.Database;
 
 namespace CalneRel.Services.Identity;

@@ -30,7 +30,7 @@ public sealed class LocalSessionService : ILocalSessionService
         // Ids below 1 are refused before anything is written.
         if (userId <= 0) throw new ArgumentOutOfRangeException(nameof(userId));
         // When policy says sessions do not persist across restarts, nothing is stored or revoked.
-        if (!LocalSessionPolicy.ShouldPersistAcrossRestarts(rememberMe: true)) return;
+        if (!LocalSessionPolicy.ShouldPersistAcrossRestarts(rememberMeSelected: true)) return;
 
         var conn = _sqlite.GetConnection();
         // The session is stamped with the current epoch; a later epoch increment makes it

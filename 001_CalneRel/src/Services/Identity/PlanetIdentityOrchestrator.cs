@@ -70,7 +70,7 @@ public sealed class PlanetIdentityOrchestrator : IPlanetIdentityOrchestrator
 
     public bool CloudIdentityEnabled => IdentityFeatureGate.CloudFlowsAllowed(Decision);
 
-    public async Task<(bool Ok, string? ErrorCode, string? EnrollmentId)> StartAdminEnrollmentAsync(string email, CancellationToken ct = default)
+    public async Task<(bool Success, string? FailureReason, string? EnrollmentId)> StartAdminEnrollmentAsync(string email, CancellationToken ct = default)
     {
         // Each public flow checks the feature gate first and makes no installation or network call
         // when cloud flows are off.
@@ -148,7 +148,7 @@ public sealed class PlanetIdentityOrchestrator : IPlanetIdentityOrchestrator
         return (true, null, r.Value.EnrollmentId);
     }
 
-    public async Task<(bool Ok, string? ErrorCode)> ResendEnrollmentOtpAsync(CancellationToken ct = default)
+    public async Task<(bool Success, string? FailureReason)> ResendEnrollmentOtpAsync(CancellationToken ct = default)
     {
         if (!CloudIdentityEnabled) return (false, "identity.feature_disabled");
         // Resend needs both the id and the challenge from a successful start. Otherwise it fails
@@ -173,7 +173,7 @@ public sealed class PlanetIdentityOrchestrator : IPlanetIdentityOrchestrator
         return (true, null);
     }
 
-    public async Task<(bool Ok, string? ErrorCode)> ResendPasswordResetOtpAsync(CancellationToken ct = default)
+    public async Task<(bool Success, string? FailureReason)> ResendPasswordResetOtpAsync(CancellationToken ct = default)
     {
         if (!CloudIdentityEnabled) return (false, "identity.feature_disabled");
         if (string.IsNullOrWhiteSpace(_pendingResetId) || string.IsNullOrWhiteSpace(_pendingResetChallenge))
@@ -215,7 +215,7 @@ public sealed class PlanetIdentityOrchestrator : IPlanetIdentityOrchestrator
         };
     }
 
-    public async Task<(bool Ok, string? ErrorCode, IdentityGrantClaims? Grant)> VerifyEnrollmentOtpAsync(string otp, CancellationToken ct = default)
+    public async Task<(bool Success, string? FailureReason, IdentityGrantClaims? Grant)> VerifyEnrollmentOtpAsync(string otp, CancellationToken ct = default)
     {
         if (!CloudIdentityEnabled) return (false, "identity.feature_disabled", null);
         if (string.IsNullOrWhiteSpace(_pendingEnrollmentId) || string.IsNullOrWhiteSpace(_pendingEnrollmentChallenge))
@@ -271,7 +271,7 @@ public sealed class PlanetIdentityOrchestrator : IPlanetIdentityOrchestrator
         return (validation.Ok, validation.ErrorCode, validation.Claims);
     }
 
-    public async Task<(bool Ok, string? ErrorCode)> StartPasswordResetAsync(string email, string localUsername, CancellationToken ct = default)
+    public async Task<(bool Success, string? FailureReason)> StartPasswordResetAsync(string email, string localUsername, CancellationToken ct = default)
     {
         if (!CloudIdentityEnabled) return (false, "identity.feature_disabled");
         var normalized = EmailNormalization.Normalize(email);
@@ -380,7 +380,7 @@ public sealed class PlanetIdentityOrchestrator : IPlanetIdentityOrchestrator
         return (true, "identity.recovery_accepted");
     }
 
-    public async Task<(bool Ok, string? ErrorCode, IdentityGrantClaims? Grant)> VerifyPasswordResetOtpAsync(string otp, CancellationToken ct = default)
+    public async Task<(bool Success, string? FailureReason, IdentityGrantClaims? Grant)> VerifyPasswordResetOtpAsync(string otp, CancellationToken ct = default)
     {
         if (!CloudIdentityEnabled) return (false, "identity.feature_disabled", null);
         // Verify is refused until StartPasswordResetAsync has stored both a reset id and a

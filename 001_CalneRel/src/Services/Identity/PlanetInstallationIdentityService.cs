@@ -122,8 +122,8 @@ public sealed class PlanetInstallationIdentityService : IPlanetInstallationIdent
         var bootstrap = (await _keyStore.GetAsync("planet.cloud.installation.bootstrap.v1"))?.Trim();
 
         var state = InstallationIdentityPolicy.Evaluate(
-            registrationInstallationId: row?.PlanetInstallationId,
-            registrationStatus: row?.Status,
+            planetInstallationId: row?.PlanetInstallationId,
+            status: row?.Status,
             privateKeyPresent: !string.IsNullOrWhiteSpace(pem),
             bootstrapInstallationId: bootstrap);
 

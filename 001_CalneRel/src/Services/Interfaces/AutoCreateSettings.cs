@@ -2,15 +2,6 @@ using System.Collections.Generic;
 
 namespace CalneRel.Services.Interfaces
 {
-    // Strategy for matching receipt items to products
-    public enum ProductMatchingStrategy
-    {
-        ByCodeOnly,      // Match by product code only
-        ByNameOnly,      // Match by product name only
-        ByCodeThenName,  // Match by code first, then by name
-        ByNameThenCode   // Match by name first, then by code
-    }
-
     /// <summary>
     /// Settings for creating products from receipt items. IsEnabled and CreateInactiveProducts both
     /// default on and off respectively, so auto-created products are active unless changed.

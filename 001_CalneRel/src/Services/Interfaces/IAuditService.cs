@@ -1,5 +1,4 @@
 using CalneRel.Core.Audit;
-using CalneRel.Models.Audit;
 using CalneRel.Models.Database;
 
 namespace CalneRel.Services.Interfaces;

@@ -43,9 +43,9 @@ namespace CalneRel.Services.Interfaces
 
         /// <summary>
         /// Walk the rows and verify the hash chain.
-        /// Returns (ok, rowsChecked, breakAt).
+        /// Returns (Intact, BrokenAtSeq, RowsChecked).
         /// </summary>
-        Task<(bool ok, long rowsChecked, int breakAt)> VerifyChainAsync();
+        Task<(bool Intact, long BrokenAtSeq, int RowsChecked)> VerifyChainAsync();
 
         /// <summary>Export rows in time range as JSON bytes.</summary>
         Task<byte[]> ExportJsonAsync(DateTime fromUtc, DateTime toUtc);

@@ -48,7 +48,7 @@ public sealed class LicenseUiStatus
     /// Warns on any non-valid state, a business mismatch or a scope block, even while Payload is
     /// present.
     /// </summary>
-    public bool IsWarning => State != LicenseState.Valid || !BusinessScopeMatches || ScopeBlocksIssuance;
+    public bool IsWarning => State != LicenseState.Active || !BusinessScopeMatches || ScopeBlocksIssuance;
 }
 
 public sealed class LicenseImportResult

@@ -1,4 +1,3 @@
-using CalneRel.Core.Entities;
 using SQLite;
 
 namespace CalneRel.Services.Notifications;

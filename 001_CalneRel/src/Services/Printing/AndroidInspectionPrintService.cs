@@ -105,7 +105,7 @@ public sealed class AndroidInspectionPrintService : IAndroidInspectionPrintServi
         // Each band is a separate send unit. The count reported to the user is the number of
         // entries in this list.
         IReadOnlyList<byte[]> bands = ReceiptSheetEscPos.CommandSequence(
-            sheet, forceBandGap: true, 24);
+            sheet, cut: true, 24);
 
         PrintAttempt attempt = await _bluetooth.SendAsync(mac, bands, ct);
 

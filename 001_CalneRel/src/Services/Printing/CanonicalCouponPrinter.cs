@@ -151,8 +151,8 @@ public sealed class CanonicalCouponPrinter : ICanonicalCouponPrinter
         try
         {
             // The raster is returned as a list of byte chunks, one command block per band.
-            return (ReceiptSheetEscPos.CommandSequence(sheet, doubleWidth: true,
-                lineSpacingDots: 24),
+            return (ReceiptSheetEscPos.CommandSequence(sheet, cut: true,
+                bandRows: 24),
                 CanonicalPrintOutcome.Ok());
         }
         catch (Exception ex)
@@ -178,7 +178,7 @@ public sealed class CanonicalCouponPrinter : ICanonicalCouponPrinter
         // A printer that is off, paused or offline would still accept the job, so its state is
         // confirmed first.
         if (!await WindowsPrinterProbe.WithTimeoutAsync(
-                WindowsPrinterProbe.IsPrinterOnlineAsync(printerName), TimeSpan.FromSeconds(6), defaultValue: false))
+                WindowsPrinterProbe.IsPrinterOnlineAsync(printerName), TimeSpan.FromSeconds(6), fallback: false))
         {
             // NotAttempted rather than Fail: nothing was sent to the spooler.
             return CanonicalPrintOutcome.NotAttempted(

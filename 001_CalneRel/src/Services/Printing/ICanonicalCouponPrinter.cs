@@ -18,19 +18,19 @@ public interface ICanonicalCouponPrinter
     Task<CanonicalPrintOutcome> PrintWindowsAsync(Transaction transaction, bool isReprintCopy);
 
     /// <summary>Serviced-print artifact, carrying the accounted side renderer's findings.</summary>
-    Task<(CouponArtifact artifact, CanonicalPrintOutcome outcome)> RenderDigitalArtifactAsync(
+    Task<(CouponArtifact? Artifact, CanonicalPrintOutcome Outcome)> RenderDigitalArtifactAsync(
         Transaction transaction, bool isReprintCopy);
 
     /// <summary>
     /// Each byte array is one raster stripe to send in order; check the outcome before sending
     /// them.
     /// </summary>
-    Task<(IReadOnlyList<byte[]> stripes, CanonicalPrintOutcome outcome)> BuildEscPosAsync(
+    Task<(IReadOnlyList<byte[]>? Band, CanonicalPrintOutcome Outcome)> BuildEscPosAsync(
         Transaction transaction, bool isReprintCopy);
 
     /// <summary>
     /// Pdf is null whenever the outcome is a failure.
     /// </summary>
-    Task<(byte[]? pdf, CanonicalPrintOutcome outcome)> RenderPdfAsync(
+    Task<(byte[]? PdfBytes, CanonicalPrintOutcome Outcome)> RenderPdfAsync(
         Transaction transaction, bool isReprintCopy);
 }

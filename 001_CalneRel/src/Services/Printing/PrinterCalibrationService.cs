@@ -38,7 +38,7 @@ public sealed class PrinterCalibrationService : IPrinterCalibrationService
         }
 
         // --- 1. Preflight.
-        var preflight = await new WindowsPrinterPreflight().InspectAsync(printerName);
+        var preflight = await WindowsPrinterPreflight.InspectAsync(printerName, nominalWidthMm);
         // The driver check comes before the capability check so that a text-only driver gets the
         // specific advice to install a graphics driver rather than the generic reachability
         // message.
@@ -156,9 +156,9 @@ public sealed class PrinterCalibrationService : IPrinterCalibrationService
         }
 
         return new CalibrationPrintReport(
-            Sent: true,
-            Printer: printerName,
-            Driver: preflight.DriverName,
+            Printed: true,
+            PrinterName: printerName,
+            DriverName: preflight.DriverName,
             ReportedWidthMm: preflight.PrintableWidthMm,
             NominalWidthMm: nominalWidthMm,
             Dpi: dpi,

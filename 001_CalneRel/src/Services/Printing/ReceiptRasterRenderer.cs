@@ -87,7 +87,7 @@ public static class ReceiptRasterRenderer
             TitleLineHeight: titleSize * 1.32f,
             GrandLineHeight: grandSize * 1.14f,
             DailyFiscalNumberLineHeight: bodySize * 1.05f,
-            RuleBand: ReceiptTypography.PixelsForMillimetres(0.8f, dpi),
+            GrandTotalSpaceBelow: ReceiptTypography.PixelsForMillimetres(0.8f, dpi),
             TitleSpaceAbove: ReceiptTypography.PixelsForMillimetres(3.2f, dpi),
             TitleSpaceBelow: ReceiptTypography.PixelsForMillimetres(1.4f, dpi),
             Dpi: dpi);
@@ -782,7 +782,7 @@ public static class ReceiptRasterRenderer
         var first = table.Stacked ? y + nameLines.Count * lineHeight : y;
         // In the name-then-qty-then-amount mode, the amount and tax code drop one line below the
         // quantity.
-        var amountLine = table.Mode == ItemRowMode.NameThenQtyThenAmount ? first + lineHeight : first;
+        var amountLine = table.Mode == ItemRowMode.StackedOperatorBelow ? first + lineHeight : first;
 
         canvas?.DrawText(middle, table.QtyPriceRight, Baseline(first, middleFont ?? font),
             SKTextAlign.Right, middleFont ?? font, ink);
@@ -813,7 +813,7 @@ public static class ReceiptRasterRenderer
             + (table.Mode switch
             {
                 ItemRowMode.SingleLine => 0,
-                ItemRowMode.NameThenFigures => 1,
+                ItemRowMode.Stacked => 1,
                 _ => 2,
             });
     }

@@ -163,7 +163,7 @@ public static class StressTransactionBenchmark
             null,
             null,
             PageSize,
-            useFts: ftsAvailable);
+            ftsAvailable: ftsAvailable);
 
         string explainSearchBroad = await ExplainAsync(conn, searchSql, searchArgs).ConfigureAwait(false);
 

@@ -75,10 +75,10 @@ public sealed class UpdateCheckService : IUpdateCheckService
             new UpdateTarget { AppId = _options.AppId, Platform = installed.Platform, Channel = _options.Channel });
         // The signing key ID travels with the decision so the handoff can record which key vouched
         // for it.
-        decision.KeyId = verified.KeyId;
+        decision = decision with { KeyId = verified.KeyId };
         // The envelope on disk becomes the next step's manifestBytes; without these
         // bytes an update that is offered can never be applied.
-        decision.VerifiedEnvelopeUtf8 = fetched.Bytes;
+        decision = decision with { VerifiedEnvelopeUtf8 = fetched.Bytes };
         return decision;
     }
 

@@ -72,7 +72,7 @@ public static class CorrectionSourcePolicy
 
         // The checks from here onward accumulate, so the operator sees every problem at once and
         // not just the first.
-        if (original.DocumentKind != FiscalDocumentKind.Sale)
+        if (original.DocumentKind != (int)FiscalDocumentKind.Sale)
             problems.Add(new SnapshotProblem("OriginalKind", "The coupon being corrected is itself a correction, not a sale. It needs manual review."));
 
         // A blank expected number skips the cross-check entirely. Only a non-blank number has to

@@ -147,12 +147,12 @@ public static class ReceiptLayout
 
         // ID and VAT are emphasised: a number transcribed one digit off returns
         // nothing from the verification lookup.
-        blocks.Add(new ReceiptBlock.LabelledCentered(T("Nui"), (document.Party.Nui ?? "").Trim(), emphasis: true));
+        blocks.Add(new ReceiptBlock.LabelledCentered(T("Nui"), (document.Party.Nui ?? "").Trim(), Emphasis: true));
 
         // The VAT line is optional. One pure rule decides: a blank value is no line.
         if (VatNumberPolicy.ShouldRender(document.Party.VatNumber))
         {
-            blocks.Add(new ReceiptBlock.LabelledCentered(T("VatNumber"), document.Party.VatNumber.Trim(), emphasis: true));
+            blocks.Add(new ReceiptBlock.LabelledCentered(T("VatNumber"), document.Party.VatNumber.Trim(), Emphasis: true));
         }
 
         // The band drawn across the full width after the taxpayer block.
@@ -208,7 +208,7 @@ public static class ReceiptLayout
                 blocks.Add(new ReceiptBlock.DiscountRow(
                     DiscountLabel(T("DiscountLine"), discount.Percent),
                     Negative(discount.AmountText),
-                    highlighted: true));
+                    Indented: true));
             }
         }
 
@@ -224,7 +224,7 @@ public static class ReceiptLayout
 
         if (document.Subtotal is { } subtotal)
         {
-            blocks.Add(new ReceiptBlock.TwoColumn(T("Subtotal"), subtotal.Text, ReceiptAmountKind.Bare, ReceiptRowWeight.Emphasis, highlighted: true));
+            blocks.Add(new ReceiptBlock.TwoColumn(T("Subtotal"), subtotal.Text, ReceiptAmountKind.Bare, ReceiptRowWeight.Emphasis, AlignToAmountColumn: true));
         }
 
         if (document.TotalDiscount is { } receiptDiscount)
@@ -232,7 +232,7 @@ public static class ReceiptLayout
             blocks.Add(new ReceiptBlock.DiscountRow(
                 DiscountLabel(T("DiscountTotal"), receiptDiscount.Percent),
                 Negative(receiptDiscount.AmountText),
-                highlighted: false));
+                Indented: false));
         }
 
         // The heavy rule closes the discount block; when the block is absent a
@@ -330,7 +330,7 @@ public static class ReceiptLayout
         {
             // The return section's header stands between two bands.
             blocks.Add(new ReceiptBlock.Rule(ReceiptRuleStyle.Band, ReceiptRuleRole.ReturnSectionOpen));
-            blocks.Add(new ReceiptBlock.Centered(T("ReturnedItemsHeader"), emphasis: true, embolden: true));
+            blocks.Add(new ReceiptBlock.Centered(T("ReturnedItemsHeader"), Emphasis: true, Section: true));
             blocks.Add(new ReceiptBlock.Rule(ReceiptRuleStyle.Band, ReceiptRuleRole.ReturnSectionClose));
 
             // Returned items repeat the sale item layout: name, quantity and price, amount and tax
@@ -344,7 +344,7 @@ public static class ReceiptLayout
                     blocks.Add(new ReceiptBlock.DiscountRow(
                         DiscountLabel(T("DiscountLine"), returnedDiscount.Percent),
                         returnedDiscount.AmountText,
-                        highlighted: true));
+                        Indented: true));
                 }
             }
 
@@ -377,7 +377,7 @@ public static class ReceiptLayout
         // can still lay out.
         blocks.Add(new ReceiptBlock.FooterIdentifier(T("TelradorIdentifier"), document.TelradorId.Value ?? ""));
 
-        blocks.Add(new ReceiptBlock.LabelledLeft(T("Nuikf") + ":", document.Nuikf, emphasis: true));
+        blocks.Add(new ReceiptBlock.LabelledLeft(T("Nuikf") + ":", document.Nuikf, LabelEmphasis: true));
         blocks.Add(new ReceiptBlock.Spacer(1.2f));
 
         // The 1.2 spacer above keeps the daily fiscal number apart from the NUIKF line.
@@ -388,7 +388,7 @@ public static class ReceiptLayout
         // The emblem is passed through without the empty check the business logo gets.
         blocks.Add(new ReceiptBlock.FiscalEmblem(document.FiscalEmblemPng));
 
-        blocks.Add(new ReceiptBlock.Centered(T("ECoupon"), embolden: false));
+        blocks.Add(new ReceiptBlock.Centered(T("ECoupon"), Section: false));
 
         foreach (string line in document.FreeTextLines)
         {

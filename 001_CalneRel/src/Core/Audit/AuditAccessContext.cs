@@ -1,0 +1,10 @@
+namespace CalneRel.Core.Audit;
+
+/// <summary>Who is using the audit surface.</summary>
+public enum AuditAccessContext
+{
+    LocalAdmin,
+    LocalAuditor,
+    BusinessAdmin,
+    AtkInspector
+}

@@ -1,0 +1,13 @@
+namespace CalneRel.Core.Fiscal;
+
+/// <summary>
+/// What one transport attempt proves about a submission; see <see cref="FiscalTransportClassifier"/>.
+/// </summary>
+public enum FiscalTransportOutcome
+{
+    NotAttempted,
+    DefinitelyNotSent,
+    PossiblySent,
+    Confirmed,
+    Rejected,
+}

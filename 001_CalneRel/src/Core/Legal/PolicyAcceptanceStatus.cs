@@ -1,0 +1,9 @@
+namespace CalneRel.Core.Legal;
+
+/// <summary>Whether the current legal policy bundle has a recorded acceptance.</summary>
+public enum PolicyAcceptanceStatus
+{
+    NotAccepted,
+    OutdatedBundle,
+    Current,
+}

@@ -1,0 +1,10 @@
+namespace CalneRel.Services;
+
+/// <summary>Result of <see cref="IAtkInspectorGate.UnlockAsync"/>.</summary>
+public enum AtkInspectorUnlockOutcome
+{
+    Opened,
+    NotConfigured,
+    TooManyAttempts,
+    WrongPassword,
+}

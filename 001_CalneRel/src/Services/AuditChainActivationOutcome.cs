@@ -1,0 +1,9 @@
+namespace CalneRel.Services;
+
+/// <summary>Outcome of <see cref="AuditChainActivation.ActivateAsync"/>.</summary>
+public enum AuditChainActivationOutcome
+{
+    Activated,
+    AlreadyActive,
+    RecoveryRequired
+}
