@@ -92,10 +92,12 @@ public sealed class AuditChainService : IAuditChainWriter
         // acquired in that order.
         var recovery = await new AuditChainStartupRecovery(_anchors).RunAsync(db);
         AuditChainActivationOutcome? activation = null;
-        // Activation is proposed only after a clean or promoted boot; every refusing outcome
-        // returns with a null activation.
+        // Activation is proposed after a clean, promoted, unactivated or interrupted boot; every
+        // refusing outcome returns with a null activation.
         if (recovery.Outcome is AuditChainStartupOutcome.PendingPromoted
-            or AuditChainStartupOutcome.Healthy)
+            or AuditChainStartupOutcome.Healthy
+            or AuditChainStartupOutcome.NotActivated
+            or AuditChainStartupOutcome.ActivationPending)
         {
             var proposal = await new AuditChainActivation(_anchors).ActivateAsync(db);
             activation = proposal.Outcome;
