@@ -537,7 +537,7 @@ namespace CalneRel
                 // A signed-in user still needs the role check before the warning and navigation.
                 if (!CalneRel.Services.RolePolicy.CanAccessAuditorDashboard(user))
                 {
-                    await _alertService.ShowErrorAsync(AppResources.AccessDeniedTitle, AppResources.AuditorAccessDeniedMsg);
+                    await _alertService.ShowErrorAsync(AppResources.AuditorAccessDeniedMsg, AppResources.AccessDeniedTitle);
                     return;
                 }
 

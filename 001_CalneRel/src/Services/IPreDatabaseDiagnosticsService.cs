@@ -3,8 +3,8 @@ namespace CalneRel.Services;
 public interface IPreDatabaseDiagnosticsService
 {
     /// <summary>
-    /// Builds diagnostics before the database is open and returns an unnamed tuple of bytes and a
-    /// string.
+    /// Builds diagnostics before the database is open and returns the package's bytes and its
+    /// suggested file name.
     /// </summary>
-    Task<(byte[], string)> BuildAsync(CancellationToken cancellationToken = default);
+    Task<(byte[] Content, string SuggestedFileName)> BuildAsync(CancellationToken cancellationToken = default);
 }

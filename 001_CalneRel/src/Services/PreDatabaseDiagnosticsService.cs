@@ -18,7 +18,7 @@ public sealed class PreDatabaseDiagnosticsService(IDataProfilePaths profilePaths
     private const string DatabaseMasterKeyName = "telrador.db.master_key.v1";
     private const long HashLimitBytes = 4L * 1024L * 1024L;
 
-    public async Task<(byte[] Contents, string SuggestedFileName)> BuildAsync(CancellationToken cancellationToken = default)
+    public async Task<(byte[] Content, string SuggestedFileName)> BuildAsync(CancellationToken cancellationToken = default)
     {
         // Cancellation is checked once up front. After that, only the hashing observes the token.
         cancellationToken.ThrowIfCancellationRequested();
@@ -180,7 +180,11 @@ public sealed class PreDatabaseDiagnosticsService(IDataProfilePaths profilePaths
                 byte[]? raw = null;
                 try
                 {
+#if WINDOWS
                     raw = ProtectedData.Unprotect(protectedBytes, null, DataProtectionScope.CurrentUser);
+#else
+                    throw new CryptographicException("DPAPI is available only on Windows.");
+#endif
                     // An entry that unprotects to zero bytes is reported as "empty" rather than
                     // "available".
                     return new SecretStoreProbe("valid", true, raw.Length > 0 ? "available" : "empty", values.Count);

@@ -465,7 +465,7 @@ namespace CalneRel.ViewModels
             }
             catch (Exception ex)
             {
-                await _alertService.ShowErrorAsync(AppResources.ErrorWord, string.Format(AppResources.LoadDashboardFailedFormat, ex.Message));
+                await _alertService.ShowErrorAsync(string.Format(AppResources.LoadDashboardFailedFormat, ex.Message), AppResources.ErrorWord);
             }
             finally
             {
@@ -560,7 +560,7 @@ namespace CalneRel.ViewModels
         {
             if (IsSyncInProgress)
             {
-                await _alertService.ShowInfoAsync(AppResources.SyncInProgressTitle, AppResources.SyncInProgressMsg);
+                await _alertService.ShowInfoAsync(AppResources.SyncInProgressMsg, AppResources.SyncInProgressTitle);
                 return;
             }
 
@@ -590,8 +590,8 @@ namespace CalneRel.ViewModels
                 if (result.IsSuccess)
                 {
                     await _alertService.ShowSuccessAsync(
-                        AppResources.SyncSuccessfulTitle,
-                        string.Format(AppResources.SyncSuccessfulMsgFormat, result.SyncedCount, result.Duration.TotalSeconds));
+                        string.Format(AppResources.SyncSuccessfulMsgFormat, result.SyncedCount, result.Duration.TotalSeconds),
+                        AppResources.SyncSuccessfulTitle);
                 }
                 else
                 {
@@ -617,7 +617,7 @@ namespace CalneRel.ViewModels
                         message += string.Format(AppResources.SyncFirstErrorsFormat, string.Join("\n", result.Errors.Take(3)));
                     }
 
-                    await _alertService.ShowWarningAsync(AppResources.SyncCompletedIssuesTitle, message);
+                    await _alertService.ShowWarningAsync(message, AppResources.SyncCompletedIssuesTitle);
                 }
 
                 // Refresh data (this also refreshes the pending count + sync button)
@@ -626,7 +626,7 @@ namespace CalneRel.ViewModels
             }
             catch (Exception ex)
             {
-                await _alertService.ShowErrorAsync(AppResources.SyncErrorTitle, string.Format(AppResources.SyncOperationFailedFormat, ex.Message));
+                await _alertService.ShowErrorAsync(string.Format(AppResources.SyncOperationFailedFormat, ex.Message), AppResources.SyncErrorTitle);
             }
             finally
             {
@@ -641,7 +641,7 @@ namespace CalneRel.ViewModels
         {
             if (IsSyncInProgress)
             {
-                await _alertService.ShowInfoAsync(AppResources.SyncInProgressTitle, AppResources.SyncInProgressMsg);
+                await _alertService.ShowInfoAsync(AppResources.SyncInProgressMsg, AppResources.SyncInProgressTitle);
                 return;
             }
 
@@ -655,19 +655,19 @@ namespace CalneRel.ViewModels
                 // success check so an empty retry does not read as success.
                 if (result.TotalTransactions == 0)
                 {
-                    await _alertService.ShowInfoAsync(AppResources.NoFailedSyncsTitle, AppResources.NoFailedSyncsMsg);
+                    await _alertService.ShowInfoAsync(AppResources.NoFailedSyncsMsg, AppResources.NoFailedSyncsTitle);
                 }
                 else if (result.IsSuccess)
                 {
                     await _alertService.ShowSuccessAsync(
-                        AppResources.RetrySuccessfulTitle,
-                        string.Format(AppResources.RetrySuccessfulMsgFormat, result.SyncedCount));
+                        string.Format(AppResources.RetrySuccessfulMsgFormat, result.SyncedCount),
+                        AppResources.RetrySuccessfulTitle);
                 }
                 else
                 {
                     await _alertService.ShowWarningAsync(
-                        AppResources.RetryCompletedTitle,
-                        string.Format(AppResources.RetryCompletedMsgFormat, result.SyncedCount, result.FailedCount));
+                        string.Format(AppResources.RetryCompletedMsgFormat, result.SyncedCount, result.FailedCount),
+                        AppResources.RetryCompletedTitle);
                 }
 
                 await LoadDashboardDataAsync();
@@ -675,7 +675,7 @@ namespace CalneRel.ViewModels
             }
             catch (Exception ex)
             {
-                await _alertService.ShowErrorAsync(AppResources.RetryErrorTitle, string.Format(AppResources.RetryOperationFailedFormat, ex.Message));
+                await _alertService.ShowErrorAsync(string.Format(AppResources.RetryOperationFailedFormat, ex.Message), AppResources.RetryErrorTitle);
             }
             finally
             {
@@ -702,11 +702,11 @@ namespace CalneRel.ViewModels
                     lastSync.IsLastSyncSuccessful ? AppResources.StatusSuccessShort : AppResources.StatusIssuesShort,
                     lastSync.LastSyncMessage ?? AppResources.NoMessageWord);
 
-                await _alertService.ShowInfoAsync(AppResources.SyncDetailsTitle, message);
+                await _alertService.ShowInfoAsync(message, AppResources.SyncDetailsTitle);
             }
             catch (Exception ex)
             {
-                await _alertService.ShowErrorAsync(AppResources.ErrorWord, string.Format(AppResources.LoadSyncDetailsFailedFormat, ex.Message));
+                await _alertService.ShowErrorAsync(string.Format(AppResources.LoadSyncDetailsFailedFormat, ex.Message), AppResources.ErrorWord);
             }
         }
 
@@ -1245,7 +1245,7 @@ namespace CalneRel.ViewModels
             }
             catch (Exception ex)
             {
-                await _alertService.ShowErrorAsync(AppResources.ErrorWord, string.Format(AppResources.ViewTxnDetailsFailedFormat, ex.Message));
+                await _alertService.ShowErrorAsync(string.Format(AppResources.ViewTxnDetailsFailedFormat, ex.Message), AppResources.ErrorWord);
             }
         }
 
@@ -1277,8 +1277,8 @@ namespace CalneRel.ViewModels
                 if (success)
                 {
                     await _alertService.ShowSuccessAsync(
-                        AppResources.SyncSuccessfulTitle,
-                        String.Format(AppResources.SyncSingleSuccessMsgFormat, transaction.TransactionNumber));
+                        String.Format(AppResources.SyncSingleSuccessMsgFormat, transaction.TransactionNumber),
+                        AppResources.SyncSuccessfulTitle);
                     await LoadUnsyncedTransactionsAsync();
                     await LoadSyncStatusAsync();
                 }
@@ -1292,8 +1292,8 @@ namespace CalneRel.ViewModels
                         : AppResources.UnknownErrorOccurred;
 
                     await _alertService.ShowErrorAsync(
-                        AppResources.SyncFailedTitle,
-                        string.Format(AppResources.SyncSingleFailedMsgFormat, transaction.TransactionNumber, errorMessage));
+                        string.Format(AppResources.SyncSingleFailedMsgFormat, transaction.TransactionNumber, errorMessage),
+                        AppResources.SyncFailedTitle);
 
                     await LoadUnsyncedTransactionsAsync();
                 }
@@ -1307,7 +1307,7 @@ namespace CalneRel.ViewModels
 
                 try
                 {
-                    await _alertService.ShowErrorAsync(AppResources.SyncErrorTitle, string.Format(AppResources.SyncTransactionErrorFormat, ex.Message));
+                    await _alertService.ShowErrorAsync(string.Format(AppResources.SyncTransactionErrorFormat, ex.Message), AppResources.SyncErrorTitle);
                 }
                 catch { }
             }
@@ -1317,7 +1317,7 @@ namespace CalneRel.ViewModels
         {
             if (!UnsyncedTransactions.Any())
             {
-                await _alertService.ShowInfoAsync(AppResources.NoTransactionsTitle, AppResources.NoTransactionsToSyncMsg);
+                await _alertService.ShowInfoAsync(AppResources.NoTransactionsToSyncMsg, AppResources.NoTransactionsTitle);
                 return;
             }
 
@@ -1366,13 +1366,13 @@ namespace CalneRel.ViewModels
 
                 if (failedCount == 0)
                 {
-                    await _alertService.ShowSuccessAsync(AppResources.SyncCompleteTitle, string.Format(AppResources.SyncAllSuccessMsgFormat, syncedCount));
+                    await _alertService.ShowSuccessAsync(string.Format(AppResources.SyncAllSuccessMsgFormat, syncedCount), AppResources.SyncCompleteTitle);
                 }
                 else
                 {
                     await _alertService.ShowWarningAsync(
-                        AppResources.SyncCompleteTitle,
-                        string.Format(AppResources.SyncAllPartialMsgFormat, syncedCount, failedCount));
+                        string.Format(AppResources.SyncAllPartialMsgFormat, syncedCount, failedCount),
+                        AppResources.SyncCompleteTitle);
                 }
 
                 await LoadUnsyncedTransactionsAsync();
@@ -1380,7 +1380,7 @@ namespace CalneRel.ViewModels
             }
             catch (Exception ex)
             {
-                await _alertService.ShowErrorAsync(AppResources.SyncErrorTitle, string.Format(AppResources.BulkSyncErrorFormat, ex.Message));
+                await _alertService.ShowErrorAsync(string.Format(AppResources.BulkSyncErrorFormat, ex.Message), AppResources.SyncErrorTitle);
             }
             finally
             {

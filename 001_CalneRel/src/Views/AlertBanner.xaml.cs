@@ -1,4 +1,3 @@
-using CalneRel.Components;
 
 namespace CalneRel.Views;
 

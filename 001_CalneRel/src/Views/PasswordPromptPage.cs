@@ -25,7 +25,7 @@ internal sealed class PasswordPromptPage : ContentPage
             IsPassword = true,
             ReturnType = ReturnType.Done,
             BackgroundColor = GetColor("SurfaceContainer", Color.FromArgb("#171F33")),
-            Placeholder = Resources.Strings.AppResources.PasswordPlaceholderWord,
+            Placeholder = CalneRel.Resources.Strings.AppResources.PasswordPlaceholderWord,
             TextColor = GetColor("OnSurface", Colors.White),
             PlaceholderColor = GetColor("OnSurfaceVariant", Colors.Gray),
             HeightRequest = 46

@@ -1,6 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
 using CalneRel.Resources.Strings;
-using CalneRel.Views.Settings;
 
 namespace CalneRel.Views;
 

@@ -99,7 +99,7 @@ public sealed class DatabaseServiceTests : IDisposable
         await db.GetDatabaseConnection().CloseAsync();
     }
 
-    private sealed class MemoryKeyStore : ISecureKeyStore
+    internal sealed class MemoryKeyStore : ISecureKeyStore
     {
         public Dictionary<string, string> Values { get; } = new();
         public Task<string?> GetAsync(string key) => Task.FromResult(Values.TryGetValue(key, out var v) ? v : null);

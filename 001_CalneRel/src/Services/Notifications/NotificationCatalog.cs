@@ -1,5 +1,3 @@
-using CalneRel.Core.Settings;
-
 namespace CalneRel.Services.Notifications;
 
 /// <summary>How a notification's recipients are chosen at read time, from live state — never stored.</summary>
