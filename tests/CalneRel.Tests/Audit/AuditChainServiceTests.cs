@@ -8,12 +8,12 @@ namespace CalneRel.Tests.Audit;
 
 /// <summary>
 /// The audit chain and the integrity sweep over a DatabaseService on a throw-away profile
-/// (AuditChainProfile).
+/// (TestProfile).
 /// </summary>
 [Collection("ProfileEnvironment")]
 public sealed class AuditChainServiceTests : IDisposable
 {
-    private readonly AuditChainProfile _profile = new();
+    private readonly TestProfile _profile = new();
 
     public void Dispose() => _profile.Dispose();
 

@@ -6,12 +6,12 @@ namespace CalneRel.Tests.Audit;
 
 /// <summary>
 /// The IAuditService MauiProgram registers (EnhancedAuditService) over the DatabaseService whose
-/// audit chain is joined through UseAuditChain, on a throw-away profile (AuditChainProfile).
+/// audit chain is joined through UseAuditChain, on a throw-away profile (TestProfile).
 /// </summary>
 [Collection("ProfileEnvironment")]
 public sealed class EnhancedAuditServiceTests : IDisposable
 {
-    private readonly AuditChainProfile _profile = new();
+    private readonly TestProfile _profile = new();
 
     public void Dispose() => _profile.Dispose();
 

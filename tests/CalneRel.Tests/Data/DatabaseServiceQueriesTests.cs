@@ -1,6 +1,5 @@
 using CalneRel.Models.Database;
 using CalneRel.Services;
-using CalneRel.Services.Stress;
 
 namespace CalneRel.Tests.Data;
 
@@ -11,25 +10,14 @@ namespace CalneRel.Tests.Data;
 [Collection("ProfileEnvironment")]
 public sealed class DatabaseServiceQueriesTests : IDisposable
 {
-    private readonly string _root = Path.Combine(Path.GetTempPath(), "TELRADOR-Stress-queries-" + Guid.NewGuid().ToString("N"));
-    private readonly string? _previousOverride = Environment.GetEnvironmentVariable(StressProfile.DataDirEnvVar);
+    private readonly TestProfile _profile = new();
 
-    public DatabaseServiceQueriesTests()
-    {
-        Directory.CreateDirectory(_root);
-        Environment.SetEnvironmentVariable(StressProfile.DataDirEnvVar, _root);
-    }
-
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable(StressProfile.DataDirEnvVar, _previousOverride);
-        try { Directory.Delete(_root, true); } catch { }
-    }
+    public void Dispose() => _profile.Dispose();
 
     [Fact]
     public async Task Product_IsFoundThroughThePageQueryAndItsFullTextSearch()
     {
-        var db = new DatabaseService(new MemoryKeyStore(), new DataProfilePaths());
+        var db = _profile.Database();
         var coffee = await db.CreateProductAsync(new Product
         {
             ProductCode = "KAF-01", Name = "Kafe Espresso", Category = "Pije", Price = 1m, TaxRate = 0.18m, CreatedDate = DateTime.Now,
@@ -56,7 +44,7 @@ public sealed class DatabaseServiceQueriesTests : IDisposable
     [Fact]
     public async Task TransactionWithItems_IsReadBackThroughPageCountAndDashboard()
     {
-        var db = new DatabaseService(new MemoryKeyStore(), new DataProfilePaths());
+        var db = _profile.Database();
         var now = DateTime.Now;
         var sale = new Transaction
         {
@@ -89,11 +77,4 @@ public sealed class DatabaseServiceQueriesTests : IDisposable
         await db.GetDatabaseConnection().CloseAsync();
     }
 
-    private sealed class MemoryKeyStore : ISecureKeyStore
-    {
-        private readonly Dictionary<string, string> _values = new();
-        public Task<string?> GetAsync(string key) => Task.FromResult(_values.TryGetValue(key, out var v) ? v : null);
-        public Task SetAsync(string key, string value) { _values[key] = value; return Task.CompletedTask; }
-        public Task RemoveAsync(string key) { _values.Remove(key); return Task.CompletedTask; }
-    }
 }

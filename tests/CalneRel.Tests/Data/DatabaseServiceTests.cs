@@ -2,7 +2,6 @@ using System.Reflection;
 using System.Text.Json;
 using CalneRel.Models.Database;
 using CalneRel.Services;
-using CalneRel.Services.Stress;
 using SQLite;
 
 namespace CalneRel.Tests.Data;
@@ -16,28 +15,17 @@ namespace CalneRel.Tests.Data;
 public sealed class DatabaseServiceTests : IDisposable
 {
     private const string KeyName = "telrador.db.master_key.v1";
-    private readonly string _root = Path.Combine(Path.GetTempPath(), "TELRADOR-Stress-data-" + Guid.NewGuid().ToString("N"));
-    private readonly string? _previousOverride = Environment.GetEnvironmentVariable(StressProfile.DataDirEnvVar);
+    private readonly TestProfile _profile = new();
 
-    public DatabaseServiceTests()
-    {
-        Directory.CreateDirectory(_root);
-        Environment.SetEnvironmentVariable(StressProfile.DataDirEnvVar, _root);
-    }
+    public void Dispose() => _profile.Dispose();
 
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable(StressProfile.DataDirEnvVar, _previousOverride);
-        try { Directory.Delete(_root, true); } catch { }
-    }
-
-    private string DatabasePath => Path.Combine(_root, "sefmanager.db");
+    private string DatabasePath => Path.Combine(_profile.Root, "sefmanager.db");
 
     [Fact]
     public async Task FirstOpen_CreatesEncryptedDatabaseWithEveryRegisteredTable()
     {
-        var keys = new MemoryKeyStore();
-        var db = new DatabaseService(keys, new DataProfilePaths());
+        var keys = _profile.Keys;
+        var db = _profile.Database();
 
         await db.InitializeDatabaseAsync();
 
@@ -60,18 +48,18 @@ public sealed class DatabaseServiceTests : IDisposable
     [Fact]
     public async Task SecondOpen_WithAnotherKey_IsRecordedAsAnUnreadableDatabase()
     {
-        var first = new DatabaseService(new MemoryKeyStore(), new DataProfilePaths());
+        var first = _profile.Database();
         await first.InitializeDatabaseAsync();
         await first.GetDatabaseConnection().CloseAsync();
 
-        var otherKeys = new MemoryKeyStore();
+        var otherKeys = new TestProfile.MemorySecretStore();
         otherKeys.Values[KeyName] = new string('B', 64);
-        var second = new DatabaseService(otherKeys, new DataProfilePaths());
+        var second = _profile.Database(otherKeys);
 
         await Assert.ThrowsAnyAsync<Exception>(second.InitializeDatabaseAsync);
         Assert.False(await second.IsDatabaseInitializedAsync());
 
-        using var incident = JsonDocument.Parse(File.ReadAllText(Path.Combine(_root, "startup-db-incident.json")));
+        using var incident = JsonDocument.Parse(File.ReadAllText(Path.Combine(_profile.Root, "startup-db-incident.json")));
         Assert.Equal("database-open", incident.RootElement.GetProperty("Stage").GetString());
         Assert.Equal("startup.database_unreadable", incident.RootElement.GetProperty("ReasonCode").GetString());
         Assert.True(incident.RootElement.GetProperty("OffersRestore").GetBoolean());
@@ -80,7 +68,7 @@ public sealed class DatabaseServiceTests : IDisposable
     [Fact]
     public async Task SettingsAndCompany_RoundTrip()
     {
-        var db = new DatabaseService(new MemoryKeyStore(), new DataProfilePaths());
+        var db = _profile.Database();
 
         Assert.True(await db.SetSettingAsync("printer.paper_width", "58", "Paper width in mm"));
         Assert.True(await db.SetSettingAsync("printer.paper_width", "80"));
@@ -99,11 +87,4 @@ public sealed class DatabaseServiceTests : IDisposable
         await db.GetDatabaseConnection().CloseAsync();
     }
 
-    internal sealed class MemoryKeyStore : ISecureKeyStore
-    {
-        public Dictionary<string, string> Values { get; } = new();
-        public Task<string?> GetAsync(string key) => Task.FromResult(Values.TryGetValue(key, out var v) ? v : null);
-        public Task SetAsync(string key, string value) { Values[key] = value; return Task.CompletedTask; }
-        public Task RemoveAsync(string key) { Values.Remove(key); return Task.CompletedTask; }
-    }
 }

@@ -1,8 +1,6 @@
 using CalneRel.Models.Database;
 using CalneRel.Services;
 using CalneRel.Services.Notifications;
-using CalneRel.Services.Stress;
-using CalneRel.Tests.Data;
 
 namespace CalneRel.Tests.Notifications;
 
@@ -13,25 +11,14 @@ namespace CalneRel.Tests.Notifications;
 [Collection("ProfileEnvironment")]
 public sealed class NotificationBadgeTests : IDisposable
 {
-    private readonly string _root = Path.Combine(Path.GetTempPath(), "TELRADOR-Stress-badge-" + Guid.NewGuid().ToString("N"));
-    private readonly string? _previousOverride = Environment.GetEnvironmentVariable(StressProfile.DataDirEnvVar);
+    private readonly TestProfile _profile = new();
 
-    public NotificationBadgeTests()
-    {
-        Directory.CreateDirectory(_root);
-        Environment.SetEnvironmentVariable(StressProfile.DataDirEnvVar, _root);
-    }
-
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable(StressProfile.DataDirEnvVar, _previousOverride);
-        try { Directory.Delete(_root, true); } catch { }
-    }
+    public void Dispose() => _profile.Dispose();
 
     [Fact]
     public async Task RaisedEvent_CountsOnTheBadge_AndLeavesItWhenRead()
     {
-        var db = new DatabaseService(new DatabaseServiceTests.MemoryKeyStore(), new DataProfilePaths());
+        var db = _profile.Database();
         await db.InitializeDatabaseAsync();
         var admin = new User { Id = 1, Username = "admin", Role = "Admin" };
         var centre = new NotificationCenter(db.GetConnection, () => DateTime.UtcNow);
