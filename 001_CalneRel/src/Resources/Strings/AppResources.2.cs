@@ -120,6 +120,9 @@ namespace CalneRel.Resources.Strings
         public static string ForgotOtpLabel => G("ForgotOtpLabel");
         public static string ForgotNeutralSent => G("ForgotNeutralSent");
         public static string ForgotCloudSuccess => G("ForgotCloudSuccess");
+        public static string ForgotEnterCodeIntro => G("ForgotEnterCodeIntro");
+        public static string ForgotVerifyCode => G("ForgotVerifyCode");
+        public static string ForgotSetPasswordIntro => G("ForgotSetPasswordIntro");
         public static string AdminResetTitle => G("AdminResetTitle");
         /// <summary>
         /// The ...Format entries are meant to receive arguments. When an entry is absent, the

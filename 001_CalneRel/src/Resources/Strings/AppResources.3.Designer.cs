@@ -144,19 +144,19 @@ public static string BackupRestoreDisabledNote {
    get { return G("BackupRestoreDisabledNote");
 } }
 public static string BackupPassphraseTitle {
-   get { return G("");
+   get { return G("BackupPassphraseTitle");
 } }
 public static string BackupPassphrasePrompt {
-   get { return G("");
+   get { return G("BackupPassphrasePrompt");
 } }
 public static string BackupPassphraseConfirmPrompt {
-   get { return G("");
+   get { return G("BackupPassphraseConfirmPrompt");
 } }
 public static string BackupPassphraseTooShort {
-   get { return G("");
+   get { return G("BackupPassphraseTooShort");
 } }
 public static string BackupPassphraseMismatch {
-   get { return G("");
+   get { return G("BackupPassphraseMismatch");
 } }
 public static string BackupCreatedTitle {
    get { return G("BackupCreatedTitle");
@@ -165,7 +165,7 @@ public static string BackupCreatedMsgFormat {
    get { return G("BackupCreatedMsgFormat");
 } }
 public static string BackupInspectPassphrasePrompt {
-   get { return G("");
+   get { return G("BackupInspectPassphrasePrompt");
 } }
 public static string BackupNotAFile {
    get { return G("BackupNotAFile");
@@ -270,7 +270,7 @@ public static string DbUnavailableTitle {
    get { return G("DbUnavailableTitle");
 } }
 public static string DbUnavailableMsg {
-   get { return G("");
+   get { return G("DbUnavailableMsg");
 } }
 public static string CouponEmailSubjectFormat {
    get { return G("CouponEmailSubjectFormat");
@@ -453,7 +453,7 @@ public static string DbBusyTitle {
    get { return G("DbBusyTitle");
 } }
 public static string DbBusyMsg {
-   get { return G("");
+   get { return G("DbBusyMsg");
 } }
 public static string DbBusyDuringInitializationMsg {
    get { return G("DbBusyDuringInitializationMsg");

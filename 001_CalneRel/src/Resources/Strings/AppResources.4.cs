@@ -134,6 +134,13 @@ public static partial class AppResources
     public static string UsersNewPasswordForFormat => G("UsersNewPasswordForFormat");
     public static string UsersPasswordNotResetMsg => G("UsersPasswordNotResetMsg");
     public static string UsersNeverSignedIn => G("UsersNeverSignedIn");
+    public static string UsersDeleteConfirmTitle => G("UsersDeleteConfirmTitle");
+    public static string UsersDeleteConfirmBody => G("UsersDeleteConfirmBody");
+    public static string UsersResetBtn => G("UsersResetBtn");
+    public static string UsersResetConfirmTitle => G("UsersResetConfirmTitle");
+    public static string UsersResetConfirmBody => G("UsersResetConfirmBody");
+    public static string UsersResetSentTitle => G("UsersResetSentTitle");
+    public static string UsersResetSentBody => G("UsersResetSentBody");
 
     public static string AccountNeverLabel => G("AccountNeverLabel");
     public static string AccountUsernameRequired => G("AccountUsernameRequired");
@@ -153,6 +160,11 @@ public static partial class AppResources
     public static string FiscalBindingBoundDeviceFormat => G("FiscalBindingBoundDeviceFormat");
     public static string FiscalBindingNoneYet => G("FiscalBindingNoneYet");
     public static string FiscalBindingEstablishedFormat => G("FiscalBindingEstablishedFormat");
+    public static string FiscalBindingPillActive => G("FiscalBindingPillActive");
+    public static string FiscalBindingPillUnbound => G("FiscalBindingPillUnbound");
+    public static string FiscalBindingSourceMatchMsg => G("FiscalBindingSourceMatchMsg");
+    public static string FiscalBindingSourceMismatchMsg => G("FiscalBindingSourceMismatchMsg");
+    public static string FiscalBindingUnboundMsg => G("FiscalBindingUnboundMsg");
     public static string FiscalBusinessIdInvalidMsg => G("FiscalBusinessIdInvalidMsg");
     public static string FiscalIdentityMismatchTitle => G("FiscalIdentityMismatchTitle");
     public static string FiscalIdentityMismatchIntro => G("FiscalIdentityMismatchIntro");
@@ -327,6 +339,39 @@ public static partial class AppResources
     public static string RdyGroupOperate => G("RdyGroupOperate");
     public static string RdyGroupSpecimen => G("RdyGroupSpecimen");
 
+    public static string ImpActionInsert => G("ImpActionInsert");
+    public static string ImpActionReject => G("ImpActionReject");
+    public static string ImpActionUpdate => G("ImpActionUpdate");
+    public static string ImpAllUpToDate => G("ImpAllUpToDate");
+    public static string ImpAppliedFormat => G("ImpAppliedFormat");
+    public static string ImpChipNew => G("ImpChipNew");
+    public static string ImpChipReject => G("ImpChipReject");
+    public static string ImpChipUpdate => G("ImpChipUpdate");
+    public static string ImpConfirmApply => G("ImpConfirmApply");
+    public static string ImpConfirmUndo => G("ImpConfirmUndo");
+    public static string ImpExportCatalog => G("ImpExportCatalog");
+    public static string ImpExportRejected => G("ImpExportRejected");
+    public static string ImpMapUnmapped => G("ImpMapUnmapped");
+    public static string ImpMappingSummaryFormat => G("ImpMappingSummaryFormat");
+    public static string ImpNameSanitized => G("ImpNameSanitized");
+    public static string ImpNoFile => G("ImpNoFile");
+    public static string ImpPageFormat => G("ImpPageFormat");
+    public static string ImpPickTitle => G("ImpPickTitle");
+    public static string ImpPreviewEmpty => G("ImpPreviewEmpty");
+    public static string ImpPriceColGross => G("ImpPriceColGross");
+    public static string ImpPriceColNet => G("ImpPriceColNet");
+    public static string ImpPriceWordGross => G("ImpPriceWordGross");
+    public static string ImpPriceWordNet => G("ImpPriceWordNet");
+    public static string ImpProfileName => G("ImpProfileName");
+    public static string ImpProfileNone => G("ImpProfileNone");
+    public static string ImpProfilePrompt => G("ImpProfilePrompt");
+    public static string ImpProfileSaved => G("ImpProfileSaved");
+    public static string ImpRejectedSaved => G("ImpRejectedSaved");
+    public static string ImpSaveProfile => G("ImpSaveProfile");
+    public static string ImpSaved => G("ImpSaved");
+    public static string ImpSheet => G("ImpSheet");
+    public static string ImpSummaryFormat => G("ImpSummaryFormat");
+    public static string ImpUndoDone => G("ImpUndoDone");
     /// <summary>
     /// This is the last property in this part of the partial class; other parts may declare further
     /// members of AppResources.

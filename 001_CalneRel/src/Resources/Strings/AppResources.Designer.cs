@@ -308,7 +308,7 @@ namespace CalneRel.Resources.Strings
         public static string LastUpdatedFormat => G("LastUpdatedFormat");
         public static string ChangePasswordRequiredTitle => G("ChangePasswordRequiredTitle");
         public static string DefaultPasswordMsg => G("DefaultPasswordMsg");
-        public static string OkBtn => G("");
+        public static string OkBtn => G("OkBtn");
         public static string InitializingApp => G("InitializingApp");
         public static string FirstRunWelcomeMsg => G("FirstRunWelcomeMsg");
         public static string ContinueBtn => G("ContinueBtn");
