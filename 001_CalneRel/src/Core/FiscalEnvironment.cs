@@ -44,13 +44,18 @@ public static class AtkEndpointOverride
     public const string PreferenceKey = "atk.base_url_override";
 
     /// <summary>
-    /// Always false here, so Decide never applies an override when given this flag.
+    /// False unless the build defines ATK_ENDPOINT_OVERRIDE, so Decide never applies an override in
+    /// a build without it.
     /// </summary>
     public static bool CompiledIn
     {
         get
         {
+#if ATK_ENDPOINT_OVERRIDE
+            return true;
+#else
             return false;
+#endif
         }
     }
 }

@@ -135,6 +135,7 @@ public partial class DatabaseService : IDatabaseService, CalneRel.Services.Conne
         try
         {
             if (_database != null) return;
+            await Backup.RestoreApplier.ApplyPendingAsync(_paths.DataDirectory, _secureKeyStore).ConfigureAwait(false);
             _database = File.Exists(DatabasePath)
                 ? await OpenExistingAsync().ConfigureAwait(false)
                 : await CreateAsync().ConfigureAwait(false);

@@ -848,7 +848,7 @@ namespace CalneRel.Services
                         await _notifications.RaiseAsync(
                             kind,
                             CouponNotificationKeys.ErpRejection(filePath, errorMessage),
-                            new { fileName, errorMessage },
+                            new { file = fileName, reason = errorMessage },
                             fileName);
                     }
                     catch (Exception)

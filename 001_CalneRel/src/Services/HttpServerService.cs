@@ -331,7 +331,7 @@ namespace CalneRel.Services
                         return;
                     // Any framing problem is answered before routing, so handlers only ever see a
                     // well-formed head.
-                    if (head.Framing != HttpFraming.None)
+                    if (head.Framing != HttpFraming.Ok)
                     {
                         await WriteFramingErrorAsync(stream, head.Framing);
                         return;
@@ -408,7 +408,7 @@ namespace CalneRel.Services
             // The body is read only after preflight passes. A body shorter or longer than
             // announced is reported as a framing error, not passed on.
             var (body, framing) = await reader.ReadBodyAsync(ct);
-            if (framing != HttpFraming.None)
+            if (framing != HttpFraming.Ok)
             {
                 await WriteFramingErrorAsync(stream, framing);
                 return;
@@ -469,7 +469,7 @@ namespace CalneRel.Services
             }
 
             var (body, framing) = await reader.ReadBodyAsync(ct);
-            if (framing != HttpFraming.None)
+            if (framing != HttpFraming.Ok)
             {
                 await WriteFramingErrorAsync(stream, framing);
                 return;
@@ -582,7 +582,7 @@ namespace CalneRel.Services
             }
 
             var (body, framing) = await reader.ReadBodyAsync(ct);
-            if (framing != HttpFraming.None)
+            if (framing != HttpFraming.Ok)
             {
                 await WriteFramingErrorAsync(stream, framing);
                 return;
@@ -784,14 +784,14 @@ namespace CalneRel.Services
         {
             try
             {
-                var pdfBytes = await printer.RenderCouponPdfAsync(txn, cartItems, showPaperWidthLines: false);
+                var pdfBytes = await printer.RenderCouponPdfAsync(txn, cartItems, isReprint: false);
                 if (pdfBytes != null && pdfBytes.Length > 0)
                     await ExportShareService.SaveAsync(
                         pdfBytes,
                         txn.TransactionNumber + ".pdf",
                         CalneRel.Core.Export.ExportCategory.Coupons,
                         txn.TransactionNumber,
-                        populateDownloadsOnAndroid: false);
+                        offerShare: false);
             }
             catch (Exception ex)
             {

@@ -5,5 +5,5 @@ public interface ISupportBundleService
     /// <summary>
     /// Same unnamed byte-array and string tuple as IPreDatabaseDiagnosticsService.
     /// </summary>
-    Task<(byte[], string)> BuildAsync(CancellationToken ct = default);
+    Task<(byte[] Zip, string SuggestedFileName)> BuildAsync(CancellationToken ct = default);
 }

@@ -322,7 +322,7 @@ public sealed class SetupReadinessService : ISetupReadinessService
             var clockTripped = decision.Code is "LICENSE_CLOCK_ROLLBACK"
                 or "LICENSE_CLOCK_DRIFT";
             var clock = clockTripped
-                ? new LicenseClockResult(Tripped: true, Code: decision.Code, Reason: decision.Reason)
+                ? new LicenseClockResult(Block: true, Code: decision.Code, Reason: decision.Reason)
                 : LicenseClockResult.Ok;
 
             // A stored value of 0 or below, or a failed read (fallback 0), is replaced with 14. So

@@ -863,7 +863,7 @@ public sealed class SupportBundleService : ISupportBundleService
         {
             return JsonSerializer.Serialize(
                 CrashIncidentStore.ReadForBundle(
-                    CalneRel.WinUI.App.CrashLogPath,
+                    Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CalneRel_crash.log"),
                     AppVersionDisplay.Current(),
                     InstalledBuildNumberSafe()),
                 jsonOpts);

@@ -82,8 +82,8 @@ namespace CalneRel.Services
             // The capture instant is the transaction date taken as local wall clock.
             var local = DateTime.SpecifyKind(transaction.TransactionDate, DateTimeKind.Local);
             return CalneRel.Core.Fiscal.Document.SnapshotRequirementPolicy.Decide(
-                storedSnapshotPresent: !string.IsNullOrWhiteSpace(transaction.ReceiptSnapshotJson),
-                captureInstantUtc: DateTime.SpecifyKind(local, DateTimeKind.Local).ToUniversalTime(),
+                hasSealedSnapshot: !string.IsNullOrWhiteSpace(transaction.ReceiptSnapshotJson),
+                createdUtc: DateTime.SpecifyKind(local, DateTimeKind.Local).ToUniversalTime(),
                 boundary: boundary,
                 isReprint: isReprint);
         }
@@ -126,9 +126,9 @@ namespace CalneRel.Services
                 if (attempt.Printed)
                 {
                     // A print just succeeded: stop the recurring offline alert.
-                    await _notifications.CloseConditionAsync(CalneRel.Services.Notifications.NotificationType.PrinterOffline);
+                    await _notifications.CloseConditionAsync(CalneRel.Services.Notifications.NotificationType.PrinterOffline, "");
                     // The label fits again — clear the cannot-print-now problem.
-                    await _notifications.CloseConditionAsync(CalneRel.Services.Notifications.NotificationType.PaperFormTooShort);
+                    await _notifications.CloseConditionAsync(CalneRel.Services.Notifications.NotificationType.PaperFormTooShort, "");
                     return;
                 }
                 await _notifications.RaiseAsync(
@@ -226,7 +226,7 @@ namespace CalneRel.Services
     {
         try
         {
-            if (ok) { await _notifications.CloseConditionAsync(CalneRel.Services.Notifications.NotificationType.PrinterOffline); await _notifications.CloseConditionAsync(CalneRel.Services.Notifications.NotificationType.PaperFormTooShort); }
+            if (ok) { await _notifications.CloseConditionAsync(CalneRel.Services.Notifications.NotificationType.PrinterOffline, ""); await _notifications.CloseConditionAsync(CalneRel.Services.Notifications.NotificationType.PaperFormTooShort, ""); }
             else if (attempt.Cause == CalneRel.Core.Printing.PrintBlockCause.PaperTooShort) await _notifications.OpenOrUpdateConditionAsync(CalneRel.Services.Notifications.NotificationType.PaperFormTooShort, "", new CalneRel.Services.Notifications.ConditionObservation(1, DateTime.UtcNow));
         }
         catch (Exception) { }
@@ -280,7 +280,7 @@ namespace CalneRel.Services
         {
             try
             {
-                var payload = (await _documents.LoadAsync(transaction, isReprint: false)).Document?.Qr.Payload;
+                var payload = (await _documents.LoadAsync(transaction, isReprintCopy: false)).Document?.Qr.Payload;
                 if (string.IsNullOrWhiteSpace(payload)) return System.Array.Empty<byte>();
                 var matrix = new QRCoder.QRCodeGenerator().CreateQrCode(payload, QRCoder.QRCodeGenerator.ECCLevel.M);
                 return new QRCoder.PngByteQRCode(matrix).GetGraphic(20, new byte[] { 0, 0, 0 }, new byte[] { 255, 255, 255 });
@@ -302,7 +302,7 @@ namespace CalneRel.Services
             try
             {
                 var t = CalneRel.Core.Support.DiagnosticTelemetry.PrinterAttempt(
-                    DateTime.UtcNow.ToString("O"), success, printerName, jobId: null, error: rawError);
+                    DateTime.UtcNow.ToString("O"), success, printerName, errorCategory: null, rawError: rawError);
                 await _databaseService.SetSettingAsync(
                     PrinterTelemetryKey,
                     System.Text.Json.JsonSerializer.Serialize(t),

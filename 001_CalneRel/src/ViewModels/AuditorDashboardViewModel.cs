@@ -1029,7 +1029,7 @@ namespace CalneRel.ViewModels
 
                 // Any outcome other than Closed is reported as refused, with the outcome name in
                 // the message.
-                if (result.Outcome == AuditClosureOutcome.Closed)
+                if (result.Outcome == AuditChainClosureOutcome.Closed)
                 {
                     await _alertService.ShowAlertAsync(
                         AppResources.AuditChainCloseTitle,

@@ -34,6 +34,7 @@ public sealed class ProductImportViewModel : INotifyPropertyChanged
     private bool _suppressProfileApply;
     private bool _showSheet;
     private bool _busy;
+    private ProductImportDetection? _detected;
     private int _mapCode, _mapName, _mapPrice, _mapUnit, _mapTaxCode, _mapTaxRate, _mapCategory, _mapGoodsCategory;
 
     public ProductImportViewModel(ProductImportService import, IAlertService alerts, IAuthenticationService auth)
@@ -412,7 +413,8 @@ public sealed class ProductImportViewModel : INotifyPropertyChanged
             try
             {
                 using var headerStream = OpenBytes();
-                var sourceHeader = _import.Detect(headerStream, _fileName).Header;
+                _detected = _import.Detect(headerStream, _fileName);
+                var sourceHeader = _detected.Header;
                 RebuildColumns(sourceHeader);
                 if (!MappingFitsHeader(CurrentMapping(), sourceHeader.Count))
                     ApplyMapping(ProductImportMap.AutoMap(sourceHeader));
@@ -435,7 +437,8 @@ public sealed class ProductImportViewModel : INotifyPropertyChanged
                     string.IsNullOrWhiteSpace(SelectedSheet) ? null : SelectedSheet,
                     CurrentMapping(),
                     PricesAreGross,
-                    HasHeader
+                    HasHeader,
+                    _detected.DecimalSeparator
                     );
                 var applied = CurrentMapping();
                 RebuildColumns(preview.Detection.Header);
@@ -605,7 +608,7 @@ public sealed class ProductImportViewModel : INotifyPropertyChanged
         if (name.Length == 0 || IsNoneProfile(name))
             return;
 
-        var profile = ProductImportProfile.From(name, CurrentMapping(), PricesAreGross, HasHeader);
+        var profile = ProductImportProfile.From(name, CurrentMapping(), PricesAreGross, HasHeader, _detected?.DecimalSeparator ?? '.', _detected?.Delimiter ?? ',');
         await _import.SaveProfileAsync(profile);
         await ReloadProfilesAsync(name);
         await _alerts.ShowSuccessAsync(AppResources.ImpProfileSaved);

@@ -179,15 +179,15 @@ public partial class AccountSecuritySettingsPage : SettingsSection
         // then difference from the current password. An empty new password shows nothing.
         PasswordValidationLabel.Text = string.IsNullOrEmpty(next)
             ? ""
-            : !validation.Valid
-                ? validation.Message
+            : !validation.Ok
+                ? validation.Error
                 : next != confirm
                     ? Strings.AppResources.UsersPasswordsDoNotMatch
                     : next == current
                         ? Strings.AppResources.AccountPasswordMustDiffer
                         : Strings.AppResources.AccountPasswordReadyMsg;
 
-        PasswordValidationLabel.TextColor = validation.Valid && next == confirm && next != current
+        PasswordValidationLabel.TextColor = validation.Ok && next == confirm && next != current
             ? Colors.Green
             : Colors.Red;
 
@@ -196,7 +196,7 @@ public partial class AccountSecuritySettingsPage : SettingsSection
         ChangePasswordButton.IsEnabled =
             !IsPageBusy &&
             !string.IsNullOrEmpty(current) &&
-            validation.Valid &&
+            validation.Ok &&
             next == confirm &&
             next != current;
     }

@@ -18,7 +18,7 @@ public partial class BusinessReceiptSettingsPage : SettingsSection
     private static readonly SmtpProvider[] _mailProviders =
     {
         SmtpProvider.Gmail,
-        SmtpProvider.Microsoft,
+        SmtpProvider.Outlook,
         SmtpProvider.Other
     };
 }

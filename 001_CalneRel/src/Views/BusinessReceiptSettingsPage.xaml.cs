@@ -188,7 +188,7 @@ public partial class BusinessReceiptSettingsPage : SettingsSection
             (MailHostEntry.Text ?? "").Trim(),
             port <= 0 ? 587 : port,
             MailAllowUnencryptedSwitch.IsToggled ? Core.Email.SmtpSecurity.None
-                : Core.Email.SmtpSecurity.Starttls,
+                : Core.Email.SmtpSecurity.StartTls,
             (MailUsernameEntry.Text ?? "").Trim(),
             (MailFromEntry.Text ?? "").Trim(),
             (MailFromNameEntry.Text ?? "").Trim(),

@@ -5,8 +5,6 @@ using CalneRel.Core.Connector;
 using CalneRel.Models.Database;
 using CalneRel.Resources.Strings;
 using CalneRel.Services.Connector;
-using CalneRel.Services.Fiscal;
-using CalneRel.Services.Local;
 using System.Security.Cryptography;
 using MauiColors = Microsoft.Maui.Graphics.Colors;
 using MauiStorage = Microsoft.Maui.Storage;
@@ -424,7 +422,7 @@ public partial class ConnectorSettingsPage : SettingsSection
 
     private async void OnSaveClicked(object sender, EventArgs e)
     {
-        var user = await RequireCurrentUserAsync(showMessage: true);
+        var user = await RequireCurrentUserAsync(adminOnly: true);
         if (user is null) return;
         await RunBusyAsync(async () =>
         {
@@ -492,7 +490,7 @@ public partial class ConnectorSettingsPage : SettingsSection
             return;
         }
 
-        var user = await RequireCurrentUserAsync(showMessage: true);
+        var user = await RequireCurrentUserAsync(adminOnly: true);
         if (user is null) return;
 
         var picked = await _folderPicker.PickFolderAsync();
@@ -563,7 +561,7 @@ public partial class ConnectorSettingsPage : SettingsSection
 
     private async void OnTestConnectionClicked(object sender, EventArgs e)
     {
-        if (await RequireCurrentUserAsync(showMessage: true) is null) return;
+        if (await RequireCurrentUserAsync(adminOnly: true) is null) return;
 
         SelectTab(1);
         await RunBusyAsync(async () =>

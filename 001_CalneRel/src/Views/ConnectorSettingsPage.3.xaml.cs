@@ -169,7 +169,7 @@ public partial class ConnectorSettingsPage : SettingsSection
         }
 
         // Only an active user may change consent; the user id is recorded on every audit entry.
-        var user = await RequireCurrentUserAsync(activeOnly: true);
+        var user = await RequireCurrentUserAsync(adminOnly: true);
         if (user == null)
         {
             return;

@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using System.Text;
 using CalneRel.Models.Database;
-using CalneRel.Models.Repositories;
 using CalneRel.Resources.Strings;
 using CalneRel.Services.Connector;
 using Microsoft.Maui.ApplicationModel.DataTransfer;
@@ -36,7 +35,7 @@ public partial class ConnectorSettingsPage
         if (HostPage is null || (sender as Button)?.CommandParameter is not InboxHealthRow row)
             return;
         // A null result means no current user with a bearer token, so nothing is offered.
-        if (await RequireCurrentUserAsync(enforceBearerToken: true) is null)
+        if (await RequireCurrentUserAsync(adminOnly: true) is null)
             return;
 
         var action = await AppActionSheetPage.ShowAsync(
@@ -64,7 +63,7 @@ public partial class ConnectorSettingsPage
 
     private async void OnExportDiagnosticsClicked(object? sender, EventArgs e)
     {
-        if (await RequireCurrentUserAsync(enforceBearerToken: true) is null)
+        if (await RequireCurrentUserAsync(adminOnly: true) is null)
             return;
 
         try

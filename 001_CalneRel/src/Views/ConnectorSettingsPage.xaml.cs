@@ -130,7 +130,7 @@ public partial class ConnectorSettingsPage : SettingsSection
 
   public override async Task OnActivatedAsync()
   {
-    if (await RequireCurrentUserAsync(includeBuiltInSe: true) == null)
+    if (await RequireCurrentUserAsync(adminOnly: true) == null)
     {
       return;
     }
@@ -265,7 +265,7 @@ public partial class ConnectorSettingsPage : SettingsSection
 
   private async Task<SalesChannelActor> ActorAsync()
   {
-    var user = await RequireCurrentUserAsync(includeBuiltInSe: true);
+    var user = await RequireCurrentUserAsync(adminOnly: true);
     // The user is required again here, and a missing user still yields an actor rather than an
     // exception.
     return new SalesChannelActor(user?.Id ?? 0, user != null);
@@ -394,13 +394,13 @@ public partial class ConnectorSettingsPage : SettingsSection
         SourceSystem: system.Trim(),
         SourceInstanceId: instance.Trim(),
         Transport: transport,
-        ProtocolVersion: "1.0",
-        ScopeNui: parts.Nui,
-        ScopeBranchId: parts.Branch,
-        ScopePosId: parts.Pos,
-        ScopeEnvironment: parts.Environment,
+        ResultCapability: "1.0",
+        DeclaredNui: parts.Nui,
+        DeclaredBranchId: parts.Branch,
+        DeclaredPosId: parts.PosId,
+        DeclaredEnvironment: parts.Channel,
         ConsentVersion: "2026-07-P2-1",
-        ConsentText: "Consent accepted for " + system.Trim()));
+        Reason: "Consent accepted for " + system.Trim()));
       // Validation failures come back in result.Errors and are shown as a bullet list. Exceptions
       // are caught below and show only their message.
       if (!result.Success)

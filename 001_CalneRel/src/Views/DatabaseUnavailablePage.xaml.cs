@@ -78,7 +78,7 @@ public partial class DatabaseUnavailablePage : ContentPage
             var result = await ExportShareService.SaveAsync(
                 report.Content, report.SuggestedFileName,
                 Core.Export.ExportCategory.Support, AppResources.DbUnavailableDiagnostic,
-                openDoneDialog: true);
+                offerShare: true);
             var message = result.Saved
                 ? string.Format(AppResources.DbUnavailableDiagnosticSavedFormat, result.Location)
                 : string.Format(AppResources.DbUnavailableDiagnosticFailedFormat, result.Error ?? AppResources.UnknownErrorOccurred);

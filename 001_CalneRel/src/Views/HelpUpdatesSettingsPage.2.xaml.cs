@@ -9,7 +9,7 @@ namespace CalneRel.Views;
 
 public partial class HelpUpdatesSettingsPage : SettingsSection
 {
-    private async Task LoadUpdateUiAsync()
+    private async Task PopulateUpdateAsync()
     {
         try
         {
@@ -81,6 +81,7 @@ public partial class HelpUpdatesSettingsPage : SettingsSection
         }
     }
 
+#if false // An older check-and-install flow on names the page no longer has (_pending, UpdateState, StatusKey...); nothing calls it. Its prepare -> record -> handoff -> quit core is OnInstallUpdateClicked below.
     private async Task CheckAndInstallAsync()
     {
         UpdateCheckButton.IsEnabled = false;
@@ -206,6 +207,90 @@ public partial class HelpUpdatesSettingsPage : SettingsSection
             UpdateBackupNowButton.IsEnabled = true;
             UpdateProgress.IsRunning = false;
             UpdateProgress.IsVisible = false;
+        }
+    }
+#endif
+
+    /// <summary>
+    /// Install and restart, for the decision whose artifact was downloaded and verified: readiness is
+    /// evaluated again, the till prepared, the handoff evidence recorded, the verified installer
+    /// handed to the update helper, and the app quits.
+    /// </summary>
+    private async void OnInstallUpdateClicked(object? sender, EventArgs e)
+    {
+        var decision = _decision;
+        if (IsPageBusy || decision?.Manifest is null || !decision.IsInstallable) return;
+        UpdateInstallButton.IsEnabled = false;
+        UpdateBackupNowButton.IsEnabled = false;
+        try
+        {
+            var readiness = await _readiness.EvaluateAsync(decision.Manifest);
+            if (!readiness.IsReady)
+            {
+                await RecordUpdateTelemetryBestEffortAsync("readiness", readiness.Outcome.ToString(), readiness.Code, decision);
+                UpdateMessageLabel.Text = DescribeReadiness(readiness);
+                UpdateInstallButton.IsVisible = true;
+                UpdateBackupNowButton.IsVisible = readiness.Outcome == UpdateReadinessOutcome.BackupRequired;
+                return;
+            }
+
+            var progress = new Progress<UpdatePreparationStage>(stage =>
+                UpdateMessageLabel.Text = DescribePreparation(stage));
+            using var updateStep = _supportEvents?.Step("update", "prepare", decision.Manifest.VersionDisplay.ToString());
+            var preparation = await _preparation.PrepareAsync(progress);
+            if (!preparation.Ok)
+            {
+                updateStep?.Fail(preparation.Code);
+                await RecordUpdateTelemetryBestEffortAsync("preparation", "failed", preparation.Code, decision);
+                UpdateMessageLabel.Text = preparation.Code == "update.till_busy"
+                    ? AppResources.HuUpdateBlockedBusy
+                    : AppResources.HuUpdatePreparationFailed;
+                UpdateInstallButton.IsVisible = true;
+                return;
+            }
+            updateStep?.Ok();
+
+            using var handoffStep = _supportEvents?.Step("update", "handoff", decision.Manifest.VersionDisplay.ToString());
+            if (!await _updateAudit.RecordHandoffAsync(decision.Manifest, decision.KeyId ?? ""))
+            {
+                handoffStep?.Fail("evidence_not_stored");
+                await RecordUpdateTelemetryBestEffortAsync("handoff-evidence", "failed", "update.handoff_evidence_not_stored", decision);
+                await RollbackAndReportAsync(preparation, AppResources.HuUpdatePreparationFailed);
+                return;
+            }
+
+            var approval = new UpdateInstallApproval
+            {
+                ManifestSignatureVerified = decision.KeyId != null,
+                IsNewerThanInstalled = decision.NewerVersionExists,
+                UserConfirmed = true,
+                SignedEnvelopeUtf8 = decision.VerifiedEnvelopeUtf8
+            };
+            var result = await _installer.HandOffAsync(decision.Manifest, approval, ReleaseUpdateResourcesAsync);
+            if (!result.Started)
+            {
+                handoffStep?.Fail(result.Code);
+                await RecordUpdateTelemetryBestEffortAsync("handoff", "failed", result.Code, decision);
+                await _updateAudit.ClearHandoffAsync();
+                await RollbackAndReportAsync(preparation,
+                    result.Code == "update.installer_unsigned"
+                    ? AppResources.HuUpdateInstallerUnsigned
+                    : string.Format(AppResources.HuUpdateHandoffFailedFormat, result.Code));
+                return;
+            }
+            handoffStep?.Ok("started");
+            UpdateInstallButton.IsVisible = false;
+            await RecordUpdateTelemetryBestEffortAsync("handoff", "started", result.Code, decision);
+            Application.Current?.Quit();
+        }
+        catch (Exception ex)
+        {
+            UpdateMessageLabel.Text = string.Format(AppResources.HuUpdateCheckFailedFormat, ex.Message);
+        }
+        finally
+        {
+            UpdateInstallButton.IsEnabled = true;
+            UpdateBackupNowButton.IsEnabled = true;
         }
     }
 }

@@ -247,7 +247,7 @@ namespace CalneRel.Views
             {
                 EmptyView = AppResources.NoItemsYet,
                 HeightRequest = 200d,
-                ItemTemplate = new DataTemplate(LoadDataTemplate)
+                ItemTemplate = CreateLineItemTemplate()
             };
             itemsView.SetBinding(ItemsView.ItemsSourceProperty, new Binding("TransactionItems"));
 

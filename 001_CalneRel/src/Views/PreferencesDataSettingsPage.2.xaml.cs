@@ -21,7 +21,7 @@ public partial class PreferencesDataSettingsPage : SettingsSection
         // overlap.
         if (IsPageBusy) return;
 
-        var user = await RequireCurrentUserAsync(requireAdmin: true);
+        var user = await RequireCurrentUserAsync(adminOnly: true);
         if (user == null) return;
 
         FileResult? file;
@@ -59,14 +59,14 @@ public partial class PreferencesDataSettingsPage : SettingsSection
         // stale.
         if (!inspectOk || pre == null) return;
 
-        if (pre.Outcome == RestoreOutcome.WrongPassword)
+        if (pre.Outcome == RestoreOutcome.IncompatibleTamperedOrCorrupt)
         {
             await DisplayAlertAsync(AppResources.BackupInspectTitle,
                 AppResources.BackupInspectWrongPass, AppResources.OkBtn);
             return;
         }
         // A readable backup whose integrity check fails is reported like an incompatible one.
-        if (pre.Outcome == RestoreOutcome.Incompatible || !pre.IntegrityOk)
+        if (!RestorePreflightPolicy.IsRestorable(pre.Outcome) || !pre.IntegrityOk)
         {
             await DisplayAlertAsync(AppResources.BackupInspectTitle,
                 AppResources.BackupRestoreIncompatible, AppResources.OkBtn);

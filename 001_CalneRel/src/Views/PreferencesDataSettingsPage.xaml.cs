@@ -236,7 +236,7 @@ public partial class PreferencesDataSettingsPage : SettingsSection
             return;
         // The role is checked again at toggle time, since it may have changed since the page was
         // activated.
-        var user = await RequireCurrentUserAsync(requireAdmin: true);
+        var user = await RequireCurrentUserAsync(adminOnly: true);
         if (user is null)
         {
             // Puts the switch back to the real status after a failed admin check, since the user's
@@ -438,7 +438,7 @@ public partial class PreferencesDataSettingsPage : SettingsSection
                 fileName,
                 ExportCategory.Support,
                 AppResources.DataExportShareTitle,
-                preferSaveAs: true);
+                offerShare: true);
             if (!saved.Saved)
             {
                 await DisplayAlertAsync(AppResources.ErrorWord,
@@ -481,7 +481,7 @@ public partial class PreferencesDataSettingsPage : SettingsSection
     {
         if (IsPageBusy)
             return;
-        var user = await RequireCurrentUserAsync(requireAdmin: true);
+        var user = await RequireCurrentUserAsync(adminOnly: true);
         if (user is null)
             return;
 
@@ -528,7 +528,7 @@ public partial class PreferencesDataSettingsPage : SettingsSection
     {
         if (IsPageBusy)
             return;
-        if (await RequireCurrentUserAsync(requireAdmin: true) is null)
+        if (await RequireCurrentUserAsync(adminOnly: true) is null)
             return;
 
         FileResult? file;

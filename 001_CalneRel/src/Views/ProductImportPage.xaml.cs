@@ -4,9 +4,11 @@ namespace CalneRel.Views;
 
 public partial class ProductImportPage : ContentPage
 {
-	public ProductImportPage()
+	public ProductImportPage(ProductImportViewModel viewModel)
 	{
 		InitializeComponent();
+		BindingContext = viewModel;
+		viewModel.ClosePageAsync = () => Shell.Current.GoToAsync("..");
 		// The preview is appended to whatever the XAML built; if the root is a layout it goes at
 		// the end, otherwise it replaces the page content entirely.
 		var preview = BuildPreviewSection();
@@ -14,6 +16,13 @@ public partial class ProductImportPage : ContentPage
 			layout.Add(preview);
 		else
 			Content = preview;
+	}
+
+	protected override async void OnAppearing()
+	{
+		base.OnAppearing();
+		if (BindingContext is ProductImportViewModel vm)
+			await vm.OnAppearingAsync();
 	}
 
 	/// <summary>
@@ -86,6 +95,7 @@ public partial class ProductImportPage : ContentPage
 		// Only the current page of rows is bound, so paging and the accepted/rejected switch are
 		// driven by the view model replacing PageRows.
 		rows.SetBinding(ItemsView.ItemsSourceProperty, nameof(ProductImportViewModel.PageRows));
+		rows.ItemTemplate = CreateImportRowTemplate();
 
 		var prevButton = new Button { Text = "‹" };
 		prevButton.SetBinding(Button.CommandProperty, nameof(ProductImportViewModel.PrevPageCommand));

@@ -10,6 +10,8 @@ public partial class ProductsPage : ContentPage
 {
     private sealed partial class tm
     {
+        internal ProductsPage root = null!;
+
         /// <summary>
         /// Builds one product row in code: a two-row grid whose first row holds eight columns and
         /// whose second row holds a one-pixel separator. Each row's binding context is the Product,

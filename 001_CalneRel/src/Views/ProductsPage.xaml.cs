@@ -43,6 +43,8 @@ public partial class ProductsPage : ContentPage
         // Platform-aware layout: on phones each product is a card, on other
         // idioms a compact row. DataTemplates are assigned in code because
         // CollectionView.ItemTemplate doesn't accept a dynamic resource.
+        Resources["ProductCardPhone"] = new DataTemplate(LoadProductTemplate);
+        Resources["ProductRowDesktop"] = new DataTemplate(() => new tm { root = this }.LoadDataTemplate());
         string templateKey = DeviceInfo.Idiom == DeviceIdiom.Phone
             ? "ProductCardPhone"
             : "ProductRowDesktop";

@@ -41,8 +41,8 @@ public partial class SettingsLandingSection : SettingsSection
         ProfileName.Text = displayName;
         Initials.Text = MakeInitials(displayName);
         var isAdmin = RolePolicy.IsAdmin(user);
-        RoleBadge.Text = isAdmin ? Resources.Strings.AppResources.LandingRoleSuperAdmin
-            : string.IsNullOrWhiteSpace(user?.Role) ? Resources.Strings.AppResources.LandingRoleUser : user!.Role;
+        RoleBadge.Text = isAdmin ? global::CalneRel.Resources.Strings.AppResources.LandingRoleSuperAdmin
+            : string.IsNullOrWhiteSpace(user?.Role) ? global::CalneRel.Resources.Strings.AppResources.LandingRoleUser : user!.Role;
         UserHandle.Text = string.IsNullOrWhiteSpace(user?.Username) ? "" : "@" + user!.Username;
 
         var st = await _cert.GetCertificateStatusAsync();
@@ -50,24 +50,24 @@ public partial class SettingsLandingSection : SettingsSection
         ApplyCert(st, onboarded);
 
         SetStatus(FiscalDot, FiscalStatus, onboarded ? "Tertiary" : "Outline",
-            onboarded ? Resources.Strings.AppResources.LandingStatusFiscalActive : Resources.Strings.AppResources.LandingStatusNotConfigured);
+            onboarded ? global::CalneRel.Resources.Strings.AppResources.LandingStatusFiscalActive : global::CalneRel.Resources.Strings.AppResources.LandingStatusNotConfigured);
 
         var printer = await _prefs.GetAsync("selected_printer", "");
         var hasPrinter = !string.IsNullOrWhiteSpace(printer);
         SetStatus(PrinterDot, PrinterStatus, hasPrinter ? "Tertiary" : "Outline",
-            hasPrinter ? Resources.Strings.AppResources.LandingStatusConfigured : Resources.Strings.AppResources.LandingStatusNotConfigured);
+            hasPrinter ? global::CalneRel.Resources.Strings.AppResources.LandingStatusConfigured : global::CalneRel.Resources.Strings.AppResources.LandingStatusNotConfigured);
 
         var pos = await _prefs.GetAsync("fiscal_unit_name", "");
         var hasPos = !string.IsNullOrWhiteSpace(pos);
         // With no unit name saved, the default main-unit label is shown in the neutral Outline
         // colour.
-        SetStatus(PosDot, PosStatus, hasPos ? "Tertiary" : "Outline", hasPos ? pos : Resources.Strings.AppResources.LandingMainUnit);
+        SetStatus(PosDot, PosStatus, hasPos ? "Tertiary" : "Outline", hasPos ? pos : global::CalneRel.Resources.Strings.AppResources.LandingMainUnit);
 
         // This reflects only the device's network access at load time and is not refreshed while
         // the page stays open.
         var online = Connectivity.Current.NetworkAccess == NetworkAccess.Internet;
         SetStatus(SyncDot, SyncStatus, online ? "Tertiary" : "Outline",
-            online ? Resources.Strings.AppResources.LandingStatusOnline : Resources.Strings.AppResources.LandingStatusOffline);
+            online ? global::CalneRel.Resources.Strings.AppResources.LandingStatusOnline : global::CalneRel.Resources.Strings.AppResources.LandingStatusOffline);
 
         var (licenseColor, licenseText) = LicenseDisplay(await _license.GetStatusAsync());
         SetStatus(LicenseDot, LicenseStatusLbl, licenseColor, licenseText);
@@ -81,19 +81,19 @@ public partial class SettingsLandingSection : SettingsSection
                 // A scope mismatch keeps the Active text but switches to the warning colour, so
                 // only the colour tells the two cases apart.
                 return s.BusinessScopeMatches
-                    ? ("Tertiary", Resources.Strings.AppResources.LicStatusActive)
-                    : ("WarningColor", Resources.Strings.AppResources.LicStatusActive);
-            case LicenseState.ExpiringSoon:   return ("WarningColor", Resources.Strings.AppResources.LicStatusExpiringSoon);
-            case LicenseState.NotYetValid:    return ("WarningColor", Resources.Strings.AppResources.LicStatusNotYetValid);
+                    ? ("Tertiary", global::CalneRel.Resources.Strings.AppResources.LicStatusActive)
+                    : ("WarningColor", global::CalneRel.Resources.Strings.AppResources.LicStatusActive);
+            case LicenseState.ExpiringSoon:   return ("WarningColor", global::CalneRel.Resources.Strings.AppResources.LicStatusExpiringSoon);
+            case LicenseState.NotYetValid:    return ("WarningColor", global::CalneRel.Resources.Strings.AppResources.LicStatusNotYetValid);
             case LicenseState.Expired:
                 // Grace is shown only while the license scope still allows issuing; otherwise an
                 // expired license shows as a hard error even inside the grace period.
                 return (s.ExpiredInGrace && !s.ScopeBlocksIssuance)
-                    ? ("WarningColor", Resources.Strings.AppResources.LicStatusGrace)
-                    : ("Error", Resources.Strings.AppResources.LicStatusExpired);
-            case LicenseState.Missing:        return ("Outline", Resources.Strings.AppResources.LicStatusMissing);
+                    ? ("WarningColor", global::CalneRel.Resources.Strings.AppResources.LicStatusGrace)
+                    : ("Error", global::CalneRel.Resources.Strings.AppResources.LicStatusExpired);
+            case LicenseState.Missing:        return ("Outline", global::CalneRel.Resources.Strings.AppResources.LicStatusMissing);
             // Any state not listed above, including values added later, shows as invalid.
-            default:                          return ("Error", Resources.Strings.AppResources.LicStatusInvalid);
+            default:                          return ("Error", global::CalneRel.Resources.Strings.AppResources.LicStatusInvalid);
         }
     }
 
@@ -105,36 +105,36 @@ public partial class SettingsLandingSection : SettingsSection
         // reports activation even when it has also expired.
         if (!st.HasCertificate)
         {
-            text = Resources.Strings.AppResources.CertStatusNone; tone = "Outline"; blocking = true;
-            WarningTitle.Text = Resources.Strings.AppResources.CertWarnNoneTitle;
-            WarningBody.Text = Resources.Strings.AppResources.CertWarnNoneBody;
+            text = global::CalneRel.Resources.Strings.AppResources.CertStatusNone; tone = "Outline"; blocking = true;
+            WarningTitle.Text = global::CalneRel.Resources.Strings.AppResources.CertWarnNoneTitle;
+            WarningBody.Text = global::CalneRel.Resources.Strings.AppResources.CertWarnNoneBody;
         }
         else if (!onboarded)
         {
-            text = Resources.Strings.AppResources.CertStatusActivationRequired; tone = "Error"; blocking = true;
-            WarningTitle.Text = Resources.Strings.AppResources.CertWarnActivationTitle;
-            WarningBody.Text = Resources.Strings.AppResources.CertWarnActivationBody;
+            text = global::CalneRel.Resources.Strings.AppResources.CertStatusActivationRequired; tone = "Error"; blocking = true;
+            WarningTitle.Text = global::CalneRel.Resources.Strings.AppResources.CertWarnActivationTitle;
+            WarningBody.Text = global::CalneRel.Resources.Strings.AppResources.CertWarnActivationBody;
         }
         else if (st.IsExpired)
         {
-            text = Resources.Strings.AppResources.CertStatusExpiredShort; tone = "Error"; blocking = true;
-            WarningTitle.Text = Resources.Strings.AppResources.CertWarnExpiredTitle;
-            WarningBody.Text = Resources.Strings.AppResources.CertWarnExpiredBody;
+            text = global::CalneRel.Resources.Strings.AppResources.CertStatusExpiredShort; tone = "Error"; blocking = true;
+            WarningTitle.Text = global::CalneRel.Resources.Strings.AppResources.CertWarnExpiredTitle;
+            WarningBody.Text = global::CalneRel.Resources.Strings.AppResources.CertWarnExpiredBody;
         }
         else if (st.ExpiresWithin30Days)
         {
             // A null day count shows as 0 days rather than leaving a blank in the formatted text.
             var d = st.DaysUntilExpiry ?? 0;
-            text = string.Format(Resources.Strings.AppResources.CertStatusExpiresInDaysFormat, d);
+            text = string.Format(global::CalneRel.Resources.Strings.AppResources.CertStatusExpiresInDaysFormat, d);
             // Expiring soon counts as blocking, so the banner and red card stroke appear before
             // expiry, not only after it.
             tone = "Error"; blocking = true;
-            WarningTitle.Text = Resources.Strings.AppResources.CertWarnExpiringTitle;
-            WarningBody.Text = string.Format(Resources.Strings.AppResources.CertWarnExpiringBodyFormat, d);
+            WarningTitle.Text = global::CalneRel.Resources.Strings.AppResources.CertWarnExpiringTitle;
+            WarningBody.Text = string.Format(global::CalneRel.Resources.Strings.AppResources.CertWarnExpiringBodyFormat, d);
         }
         else
         {
-            text = Resources.Strings.AppResources.CertStatusValid; tone = "Tertiary"; blocking = false;
+            text = global::CalneRel.Resources.Strings.AppResources.CertStatusValid; tone = "Tertiary"; blocking = false;
         }
 
         SetStatus(CertDot, CertStatus, tone, text);

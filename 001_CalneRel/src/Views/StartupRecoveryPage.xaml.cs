@@ -95,7 +95,7 @@ public partial class StartupRecoveryPage : ContentPage
             // user confirms below, so a wrong passphrase or an incompatible backup leaves the
             // current state untouched.
             BackupRestorePreflight preflight = await _backupService.PreflightRestoreAsync(_bundle, passphrase);
-            if (preflight.Outcome == BackupRestoreOutcome.InvalidCredentialOrCorrupted)
+            if (preflight.Outcome == RestoreOutcome.IncompatibleTamperedOrCorrupt)
             {
                 await ShowDialogAsync(AppResources.BackupInspectTitle, AppResources.BackupInspectWrongPass,
                     AppResources.OkBtn, null, AppDialogTone.Error);

@@ -151,7 +151,7 @@ public partial class UsersSettingsPage
         status.VerticalOptions = LayoutOptions.Center;
         // Index 1 is the status text label, which CreateStatus adds after the dot; reordering
         // CreateStatus would centre the wrong child.
-        status.Children[1].VerticalOptions = LayoutOptions.Center;
+        ((View)status.Children[1]).VerticalOptions = LayoutOptions.Center;
         details.Children.Add(status);
 
         var lastLogin = CreateLastLogin();

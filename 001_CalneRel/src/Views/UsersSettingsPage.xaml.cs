@@ -175,7 +175,7 @@ public partial class UsersSettingsPage : SettingsSection
         string error = "";
         if (string.IsNullOrWhiteSpace(username) || string.IsNullOrWhiteSpace(fullName))
             error = CalneRel.Resources.Strings.AppResources.UsersRequiredFieldsMsg;
-        else if (!pwCheck.IsValid)
+        else if (!pwCheck.Ok)
             error = pwCheck.Error;
         else if (!string.Equals(password, confirm, StringComparison.Ordinal))
             error = CalneRel.Resources.Strings.AppResources.UsersPasswordsDoNotMatch;

@@ -239,7 +239,7 @@ namespace CalneRel.Core.Catalog
 
             // Test for an EMPTY **source** value, not only a "" result: a name that sanitizes to "" but
             // was not empty in the file is not refused here.
-            if (string.IsNullOrWhiteSpace(displayName) && string.IsNullOrWhiteSpace(displayed))
+            if (string.IsNullOrWhiteSpace(displayName))
             {
                 return RejectRow(ErrorBlankName);
             }

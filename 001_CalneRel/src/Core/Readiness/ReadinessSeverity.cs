@@ -6,4 +6,7 @@ namespace CalneRel.Core.Readiness;
 /// </summary>
 public enum ReadinessSeverity
 {
+    None,
+    Advisory,
+    Blocking,
 }

@@ -24,7 +24,7 @@ public sealed class ConnectorPrintGateway(IThermalPrinterService printer) : ICon
         _ = stopwatch.ElapsedMilliseconds;
         if (printResult.Printed) return new ConnectorPrintResult(true, null);
         stopwatch.Restart();
-        var pdf = await printer.RenderCouponPdfAsync(transaction, cart, copy: false);
+        var pdf = await printer.RenderCouponPdfAsync(transaction, cart, isReprint: false);
         return new ConnectorPrintResult(false, pdf);
     }
 

@@ -20,7 +20,7 @@ public sealed class DurableDownloadsArtifactSink : IConnectorArtifactSink
         try
         {
             var r = await ExportShareService.SaveAsync(
-                pdf, name, ExportCategory.Coupons, suggestedName: name, nativeContext: false);
+                pdf, name, ExportCategory.Coupons, shareTitle: name, offerShare: false);
             return r.Saved;
         }
         catch (Exception)

@@ -18,5 +18,5 @@ public interface ISalesChannelEnvironment
     /// <summary>
     /// Unlike the other members, this takes no cancellation token.
     /// </summary>
-    Task AuditAsync(string action, string recordId, object? oldValues, object? newValues, int userId);
+    Task AuditAsync(string action, string recordId, object? oldValues, object? newValues, int userId = 0);
 }

@@ -19,4 +19,8 @@ public interface IFiscalCertificateService
     Task<FiscalIdentityCheck> EvaluateConfiguredIdentityAsync(FiscalConfigIdentity configured);
 
     Task<OnboardingResult> OnboardBusinessAsync(OnboardingRequest request);
+
+    /// <summary>Signs a coupon body with the onboarded key; null when there is no certificate and key.</summary>
+    Task<(string CertificateBase64, string SignatureBase64)?> SignAsync(byte[] payload) =>
+        Task.FromResult<(string CertificateBase64, string SignatureBase64)?>(null);
 }

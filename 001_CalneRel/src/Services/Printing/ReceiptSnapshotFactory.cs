@@ -117,12 +117,12 @@ public sealed class ReceiptSnapshotFactory : IReceiptSnapshotFactory
             // Verify the original's sealed snapshot before building the
             // correction from it.
             var verified = CorrectionSourcePolicy.Verify(
-                plainOriginalDocumentId: original.Id.ToString("D10"),
-                source: original.ReceiptSnapshotJson,
-                version: original.ReceiptSnapshotVersion ?? 0,
-                expectedHash: original.ReceiptSnapshotHash,
+                expectedCouponNumber: original.Id.ToString("D10"),
+                snapshotJson: original.ReceiptSnapshotJson,
+                snapshotVersion: original.ReceiptSnapshotVersion ?? 0,
+                snapshotHash: original.ReceiptSnapshotHash,
                 kind: kind,
-                selectedSourceItemIds: returnCapture?.SourceTransactionItemIds);
+                returnedSourceItemIds: returnCapture?.SourceTransactionItemIds);
 
             if (!verified.IsVerified)
             {
@@ -222,14 +222,14 @@ public sealed class ReceiptSnapshotFactory : IReceiptSnapshotFactory
         var branchId = (await _preferences.GetAsync("fiscal_branch_id", "")).Trim();
 
         return new ReceiptParty(
-            BusinessName: businessName,
-            BusinessId: businessId,
+            TaxpayerName: businessName,
+            Nui: businessId,
             UnitName: unitName,
-            Address: (company?.Address ?? string.Empty).Trim(),
+            UnitAddress: (company?.Address ?? string.Empty).Trim(),
             City: (company?.City ?? string.Empty).Trim(),
-            PhoneNumber: (company?.Phone ?? string.Empty).Trim(),
-            BranchId: branchId,
-            PibNumber: (company?.TaxId ?? string.Empty).Trim());
+            Phone: (company?.Phone ?? string.Empty).Trim(),
+            UnitNumber: branchId,
+            VatNumber: (company?.TaxId ?? string.Empty).Trim());
     }
 
     private async Task<FiscalIdentityConfiguration> ReadIdentityConfigurationAsync()
@@ -237,9 +237,9 @@ public sealed class ReceiptSnapshotFactory : IReceiptSnapshotFactory
         var company = await _database.GetCompanyAsync();
 
         return new FiscalIdentityConfiguration(
-            BusinessId: Pick(await _preferences.GetAsync("fiscal_business_id", ""), company?.BusinessId?.ToString()),
-            BranchId: (await _preferences.GetAsync("fiscal_branch_id", "")).Trim(),
-            PosId: (await _preferences.GetAsync("fiscal_pos_id", "")).Trim());
+            Nui: Pick(await _preferences.GetAsync("fiscal_business_id", ""), company?.BusinessId?.ToString()),
+            UnitNumber: (await _preferences.GetAsync("fiscal_branch_id", "")).Trim(),
+            Pastil: (await _preferences.GetAsync("fiscal_pos_id", "")).Trim());
     }
 
     /// <summary>
@@ -252,7 +252,7 @@ public sealed class ReceiptSnapshotFactory : IReceiptSnapshotFactory
         var checkedIds = FiscalIssuanceConfigurationPolicy.ResolveTelradorIdentifier(await ReadIdentityConfigurationAsync());
         // An unresolved identifier yields an empty string so the snapshot is still assembled; the
         // assembler decides whether that is a problem.
-        return checkedIds.Value ?? string.Empty;
+        return checkedIds.Identifier ?? string.Empty;
     }
 
     private async Task<string> ResolveOperatorNameAsync(Transaction transaction)

@@ -3,7 +3,7 @@ using System.Reflection;
 using CalneRel.Resources.Strings;
 using CalneRel.Services;
 
-namespace CalneRel.Tests.Core;
+namespace CalneRel.Tests.CoreRules;
 
 public class AppResourcesTests
 {

@@ -1,7 +1,7 @@
 using System.Text;
 using CalneRel.Core.Catalog;
 
-namespace CalneRel.Tests.Core;
+namespace CalneRel.Tests.CoreRules;
 
 public class ProductImportReaderTests
 {

@@ -1,6 +1,6 @@
 using CalneRel.Core;
 
-namespace CalneRel.Tests.Core;
+namespace CalneRel.Tests.CoreRules;
 
 public class FiscalMathTests
 {

@@ -1,0 +1,53 @@
+using CalneRel.Models.Database;
+using CalneRel.Services;
+using CalneRel.Services.Notifications;
+using CalneRel.Tests.Ui;
+
+namespace CalneRel.Tests.Connector;
+
+/// <summary>
+/// The legacy receipt folder watched by FileWatcherService: a receipt it cannot read is moved to
+/// "Error Prints" with its error note, and the bell tells the cashier which file and why.
+/// </summary>
+[Collection("Headless")]
+public sealed class LegacyReceiptImportTests : IDisposable
+{
+    private readonly TestProfile _profile = new();
+    private FileWatcherService? _watcher;
+
+    public LegacyReceiptImportTests(HeadlessAppFixture app) { }
+
+    public void Dispose()
+    {
+        _watcher?.StopWatchingAsync().GetAwaiter().GetResult();
+        _profile.Dispose();
+    }
+
+    [Fact]
+    public async Task UnreadableReceipt_GoesToErrorPrints_AndTheBellNamesTheFileAndReason()
+    {
+        var till = await ConnectorTill.BuildAsync(_profile);
+        var folder = Path.Combine(_profile.Root, "receipts");
+        Directory.CreateDirectory(folder);
+        File.WriteAllText(Path.Combine(folder, "bad_receipt.json"), "{ this is not json");
+        var bell = new NotificationCenter(() => till.Db.GetConnection(), () => DateTime.UtcNow);
+        // Product creation, the receipt transaction, fiscalization and printing are not reached for
+        // a receipt that does not parse.
+        _watcher = new FileWatcherService(till.Prefs, null!, new JsonReceiptParser(), null!, null!, null!,
+            till.Db, null!, till.FileDrop, null, bell);
+
+        Assert.True(await _watcher.StartWatchingAsync(folder));
+
+        var errorFolder = Path.Combine(folder, "Error Prints");
+        Assert.True(File.Exists(Path.Combine(errorFolder, "bad_receipt.json")));
+        var note = await File.ReadAllTextAsync(Path.Combine(errorFolder, "bad_receipt.txt"));
+        Assert.Contains("bad_receipt.json", note);
+        var row = await till.Db.GetConnection().Table<AppNotification>().FirstAsync();
+        Assert.Equal(nameof(NotificationType.ErpFileRejected), row.Type);
+        var text = NotificationTextRenderer.Render(row);
+        Assert.Contains("bad_receipt.json", text.Body);
+        var reason = note.Split("Error: ")[1].Trim();
+        Assert.False(string.IsNullOrEmpty(reason));
+        Assert.Contains(reason, text.Body);
+    }
+}
