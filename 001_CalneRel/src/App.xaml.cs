@@ -350,7 +350,7 @@ namespace CalneRel
                     // The sweep runs once, before the first drain. An exception from the sweep or
                     // the lookup ends this task silently, and then no coupon email is drained for
                     // the rest of the process.
-                    var email = Handler.MauiContext?.Services.GetService<CouponEmailService>();
+                    var email = Handler?.MauiContext?.Services.GetService<CouponEmailService>();
                     if (email == null) return;
                     await email.SweepAbandonedAsync();
                     while (true)

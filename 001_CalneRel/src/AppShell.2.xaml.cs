@@ -248,7 +248,7 @@ namespace CalneRel
 
             FlyoutHeader = flyoutHeader;
 
-            ItemTemplate = new DataTemplate(LoadFlyoutItemTemplate);
+            ItemTemplate = CreateFlyoutItemTemplate();
 
             // ── Flyout footer ────────────────────────────────────────────────
             var flyoutFooter = new Grid

@@ -34,7 +34,7 @@ public static class MauiProgram
 				ReadInstallerLanguageMarker());
 			if (initialLanguage.AdoptedFromInstaller)
 			{
-				_ = CalneRel.Services.ProfilePreferences.Set("app_language", initialLanguage.Language);
+				CalneRel.Services.ProfilePreferences.Set("app_language", initialLanguage.Language);
 			}
 
 			LocalizationService.Apply(initialLanguage.Language);
@@ -214,7 +214,11 @@ public static class MauiProgram
 		builder.Services.AddSingleton<IBluetoothPrinterService, NullBluetoothPrinterService>();
 		builder.Services.AddSingleton<Services.Interfaces.ISalesAgentConsentService, DefaultSalesAgentConsentService>();
 		builder.Services.AddSingleton<Services.Interfaces.IFiscalDrainSignal, DefaultFiscalDrainSignal>();
+#if WINDOWS
 		builder.Services.AddSingleton<IAutoStartService, WindowsAutoStartService>();
+#else
+		builder.Services.AddSingleton<IAutoStartService, NullAutoStartService>();
+#endif
 		builder.Services.AddSingleton<IPreferencesService, PreferencesService>();
 		builder.Services.AddSingleton<IDatabaseService>(sp =>
 		{
@@ -384,8 +388,12 @@ public static class MauiProgram
 		builder.Services.AddTransient<CalneRel.Views.FiscalYearArchivesPage>();
 		builder.Services.AddSingleton<IFiscalDeviceBindingService, FiscalDeviceBindingService>();
 		builder.Services.AddSingleton<CalneRel.Services.IAtkConnectivityDiagnostics, CalneRel.Services.AtkConnectivityDiagnostics>();
+#if WINDOWS
 		builder.Services.AddSingleton<CalneRel.Services.Interfaces.ISigningInfoService,
 			CalneRel.Platforms.Windows.WindowsSigningInfoService>();
+#else
+		builder.Services.AddSingleton<CalneRel.Services.Interfaces.ISigningInfoService, DefaultSigningInfoService>();
+#endif
 		builder.Services.AddSingleton<CalneRel.Services.Support.ISupportEventLog>(_ =>
 		{
 			string? dir = null;

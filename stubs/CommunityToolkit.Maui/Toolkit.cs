@@ -12,7 +12,7 @@ namespace CommunityToolkit.Maui
 }
 
 // A namespace with no type is not emitted, so a `using` of it fails: a marker type keeps it.
-namespace CommunityToolkit.Maui.Core.Extensions { }
+namespace CommunityToolkit.Maui.Core.Extensions { internal static class NamespaceMarker { } }
 namespace CommunityToolkit.Maui.Extensions { internal static class NamespaceMarker { } }
 namespace CommunityToolkit.Maui.Views { internal static class NamespaceMarker { } }
 

@@ -126,7 +126,7 @@ public partial class FiscalSettingsPage : SettingsSection
 
             BusinessIdentityLabel.Text = await FiscalIdentityText.GetCompactAsync();
             await RefreshCertificateStatusAsync();
-            await RefreshDeviceBindingStatusAsync();
+            await RefreshDeviceBindingAsync();
             await RefreshIssuanceConfigurationStatusAsync();
             _initializing = false;
             _loaded = true;
@@ -255,6 +255,7 @@ public partial class FiscalSettingsPage : SettingsSection
         text.TextColor = color;
     }
 
+#if false // An older device-binding card on a status model that no longer exists (IsBound, HasSetting, Matches, DescribeBoundSource); .3's RefreshDeviceBindingAsync renders the current DeviceBindingStatus.
     private async Task RefreshDeviceBindingStatusAsync()
     {
         var status = await _deviceBinding.GetStatusAsync();
@@ -281,6 +282,8 @@ public partial class FiscalSettingsPage : SettingsSection
             + (matches ? AppResources.FiscalBindingSourceMatchMsg : AppResources.FiscalBindingSourceMismatchMsg);
         DeviceBindingDetailLabel.TextColor = GetColor(matches ? "Tertiary" : "Error", Colors.Gray);
     }
+
+#endif
 
     private void SetEnvironmentPill(string env)
     {

@@ -115,7 +115,7 @@ public partial class FiscalYearArchivesPage : SettingsSection
 
         var eligibleYearsList = new VerticalStackLayout { Spacing = 12 };
         eligibleYearsList.SetBinding(BindableLayout.ItemsSourceProperty, new Binding("EligibleYears"));
-        BindableLayout.SetItemTemplate(eligibleYearsList, new DataTemplate(CreateEligibleYearItemView));
+        BindableLayout.SetItemTemplate(eligibleYearsList, new DataTemplate(CreateArchiveYearCard));
         contentStack.Children.Add(eligibleYearsList);
 
         var existingHeaderLabel = new Label
@@ -138,7 +138,7 @@ public partial class FiscalYearArchivesPage : SettingsSection
 
         var archivesList = new VerticalStackLayout { Spacing = 12 };
         archivesList.SetBinding(BindableLayout.ItemsSourceProperty, new Binding("Archives"));
-        BindableLayout.SetItemTemplate(archivesList, new DataTemplate(CreateArchiveItemView));
+        BindableLayout.SetItemTemplate(archivesList, new DataTemplate(CreateArchiveCard));
         contentStack.Children.Add(archivesList);
 
         scrollView.Content = contentStack;

@@ -256,7 +256,7 @@ public partial class FiscalYearArchivesPage : SettingsSection
         var typed = await AppPromptPage.ShowAsync(HostPage,
             AppResources.ArchivePurgeConfirmTitle, msg,
             AppResources.ArchivePurgeConfirmAccept, AppResources.Cancel,
-            defaultValue: row.Year.ToString(),
+            initialValue: row.Year.ToString(),
             maxLength: 8, keyboard: Microsoft.Maui.Keyboard.Numeric);
         // A null result means the prompt was cancelled, which aborts silently without touching the
         // banner.

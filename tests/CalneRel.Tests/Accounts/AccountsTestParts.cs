@@ -4,6 +4,7 @@ using CalneRel.Services;
 using CalneRel.Services.Identity;
 using CalneRel.Services.Interfaces;
 using CalneRel.Services.Licensing;
+using Microsoft.Maui.Controls;
 
 namespace CalneRel.Tests.Accounts;
 
@@ -22,6 +23,32 @@ internal static class AccountsTestParts
         var auth = new AuthenticationService(db, prefs, sessions, db, new LocalOnlyIdentity(),
             new EnhancedAuditService(db), new LicenseService(prefs));
         return (auth, db, prefs);
+    }
+
+    /// <summary>
+    /// The styles App.xaml merges into the application's resources (AppStyles and
+    /// SettingsStyles.xaml), for pages built outside App. Run on the main thread.
+    /// </summary>
+    public static void UseAppStyles()
+    {
+        var resources = Application.Current!.Resources;
+        if (resources.ContainsKey("BodySm")) return;
+        resources.MergedDictionaries.Add(new CalneRel.Resources.Styles.AppStyles());
+        var settings = new ResourceDictionary { MergedDictionaries = { new CalneRel.Resources.Styles.AppStyles() } };
+        Microsoft.Maui.Controls.Xaml.Extensions.LoadFromXaml(settings, File.ReadAllText(Path.Combine(
+            CalneRel.Tests.Ops.StandInServer.RepoRoot(), "001_CalneRel", "src", "Resources", "Styles", "SettingsStyles.xaml")));
+        resources.MergedDictionaries.Add(settings);
+    }
+
+    /// <summary>Polls until the condition holds (10 s at most).</summary>
+    public static async Task Until(Func<Task<bool>> condition, string what)
+    {
+        for (var i = 0; i < 200; i++)
+        {
+            if (await condition()) return;
+            await Task.Delay(50);
+        }
+        throw new TimeoutException(what);
     }
 
     internal sealed class MemoryPreferences : IPreferencesService

@@ -55,7 +55,7 @@ public sealed class SalesCheckoutTests : IDisposable
                 : throw new NotSupportedException(method.Name);
     }
 
-    private sealed class Licence : ILicenseService
+    internal sealed class Licence : ILicenseService
     {
         public Task<LicenseUiStatus> GetStatusAsync() => throw new NotSupportedException();
         public Task<LicenseImportResult> ImportAsync(string tokenText) => throw new NotSupportedException();
@@ -64,7 +64,7 @@ public sealed class SalesCheckoutTests : IDisposable
             Task.FromResult(new LicenseIssuanceDecision { Block = false, Code = "LICENSE_VALID" });
     }
 
-    private sealed class Clock : ITimeService
+    internal sealed class Clock : ITimeService
     {
         public DateTime NowUtc => DateTime.UtcNow;
         public DateTime NowLocal => DateTime.Now;
@@ -75,7 +75,7 @@ public sealed class SalesCheckoutTests : IDisposable
         public Task StartBackgroundSyncAsync(TimeSpan interval, CancellationToken ct = default) => Task.CompletedTask;
     }
 
-    private sealed class Online : IOfflineStateService
+    internal sealed class Online : IOfflineStateService
     {
         public bool IsOffline => false;
         public DateTime? OfflineSinceUtc => null;
@@ -84,7 +84,7 @@ public sealed class SalesCheckoutTests : IDisposable
         public Task MarkOnlineAsync(int replayedCouponCount) => Task.CompletedTask;
     }
 
-    private sealed class Binding : IFiscalDeviceBindingService
+    internal sealed class Binding : IFiscalDeviceBindingService
     {
         public Task<DeviceBindingEvaluation> EvaluateForIssuanceAsync() => Task.FromResult(new DeviceBindingEvaluation
         {
