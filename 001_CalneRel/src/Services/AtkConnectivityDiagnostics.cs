@@ -38,7 +38,11 @@ public sealed class AtkConnectivityDiagnostics : IAtkConnectivityDiagnostics
         // Any channel name starting with "Prod", in any case, selects production; every other
         // name, including an empty one, targets the test host.
         bool isProd = env.StartsWith("Prod", StringComparison.OrdinalIgnoreCase);
-        var baseUrl = isProd ? ProdBaseUrl : TestBaseUrl;
+        // Outside production a build that honours the ATK endpoint override tests the endpoint it points at.
+        var overrideUrl = isProd ? null : await _preferences.GetAsync(AtkEndpointOverride.PreferenceKey, string.Empty);
+        var baseUrl = AtkEndpointOverride.CompiledIn && !string.IsNullOrWhiteSpace(overrideUrl)
+            ? overrideUrl.Trim().TrimEnd('/')
+            : isProd ? ProdBaseUrl : TestBaseUrl;
         var host = new Uri(baseUrl).Host;
 
         try

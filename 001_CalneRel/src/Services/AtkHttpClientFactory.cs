@@ -57,7 +57,10 @@ public class AtkHttpClientFactory : IAtkHttpClientFactory
 
     public async Task<string?> CaptureCurrentSpkiHashAsync(string? probeUrl = null)
     {
-        probeUrl = string.IsNullOrWhiteSpace(probeUrl) ? AtkEndpoint.ForEnvironment(FiscalArtifactChannel.Current) + "/" : probeUrl;
+        probeUrl = string.IsNullOrWhiteSpace(probeUrl)
+            ? AtkEndpointPolicy.Resolve(FiscalArtifactChannel.Current,
+                ProfilePreferences.Get(AtkEndpointOverride.PreferenceKey, string.Empty), AtkEndpointOverride.CompiledIn) + "/"
+            : probeUrl;
         string? captured = null;
 
         var handler = new SocketsHttpHandler

@@ -72,9 +72,10 @@ public class TimeService : ITimeService
         {
             // A fresh client is created and disposed for each ping.
             using var client = _httpFactory.Create();
-            /// the host comes from the environment selection; the trailing
-            /// slash is kept so the request hits the API endpoint itself.
-            var atkUrl = AtkEndpoint.ForEnvironment(FiscalArtifactChannel.Current) + "/";
+            /// the host comes from the environment selection (or the endpoint override a build
+            /// honours); the trailing slash is kept so the request hits the API endpoint itself.
+            var atkUrl = AtkEndpointPolicy.Resolve(FiscalArtifactChannel.Current,
+                ProfilePreferences.Get(AtkEndpointOverride.PreferenceKey, string.Empty), AtkEndpointOverride.CompiledIn) + "/";
 
             // ATK responds to GET/POST/HEAD on the API endpoint
             // with a Date: header. Body content is irrelevant.
