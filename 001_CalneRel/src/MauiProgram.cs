@@ -27,6 +27,8 @@ public static class MauiProgram
 {
 	public static MauiApp CreateMauiApp()
 	{
+		// The channel picks the profile folder, so it is registered before the language is read from it.
+		Core.FiscalArtifactChannel.Register(ReadAssemblyMetadata(typeof(MauiProgram).Assembly, "TelradorFiscalChannel"));
 		try
 		{
 			var initialLanguage = InitialLanguagePolicy.Resolve(
@@ -107,7 +109,6 @@ public static class MauiProgram
 		// HttpClient factory for ATK calls.
 		builder.Services.AddSingleton<IAtkHttpClientFactory, AtkHttpClientFactory>();
 
-		Core.FiscalArtifactChannel.Register(ReadAssemblyMetadata(typeof(MauiProgram).Assembly, "TelradorFiscalChannel"));
 		AtkApplicationIdentity.Register(ReadAssemblyMetadata(typeof(MauiProgram).Assembly, "TelradorAtkApplicationId"));
 
 		builder.Services.AddSingleton(new AtkInspectorRuntimeOptions
