@@ -8,6 +8,8 @@ using CalneRel.Services.Connector;
 using CalneRel.Services.Interfaces;
 using CalneRel.Services.Licensing;
 
+using CalneRel.Tests.Fiscal;
+
 namespace CalneRel.Tests.Connector;
 
 /// <summary>
@@ -27,35 +29,6 @@ internal sealed class ConnectorTill
     public required ConnectorHttpIntake Intake { get; init; }
     public required ConnectorFileDropService FileDrop { get; init; }
 
-    private sealed class Licence : ILicenseService
-    {
-        public Task<LicenseUiStatus> GetStatusAsync() => throw new NotSupportedException();
-        public Task<LicenseImportResult> ImportAsync(string tokenText) => throw new NotSupportedException();
-        public Task<LicenseUiStatus> RemoveAsync() => throw new NotSupportedException();
-        public Task<LicenseIssuanceDecision> EvaluateForIssuanceAsync(LicenseClockInputs? clock = null) =>
-            Task.FromResult(new LicenseIssuanceDecision { Block = true, Code = "LICENSE_MISSING", Reason = "No MimeNia license is installed." });
-    }
-
-    private sealed class Clock : ITimeService
-    {
-        public DateTime NowUtc => DateTime.UtcNow;
-        public DateTime NowLocal => DateTime.Now;
-        public TimeSpan? LastKnownDrift => TimeSpan.Zero;
-        public DateTime? LastSyncUtc => DateTime.UtcNow;
-        public bool IsAcceptableForFiscalOps => true;
-        public Task<TimeSyncResult> SyncOnceAsync(CancellationToken ct = default) => throw new NotSupportedException();
-        public Task StartBackgroundSyncAsync(TimeSpan interval, CancellationToken ct = default) => Task.CompletedTask;
-    }
-
-    private sealed class Offline : IOfflineStateService
-    {
-        public bool IsOffline => false;
-        public DateTime? OfflineSinceUtc => null;
-        public event EventHandler<bool>? OfflineStateChanged { add { } remove { } }
-        public void MarkOffline(string reason) { }
-        public Task MarkOnlineAsync(int replayedCouponCount) => Task.CompletedTask;
-    }
-
     public static async Task<ConnectorTill> BuildAsync(TestProfile profile)
     {
         var db = profile.Database();
@@ -71,12 +44,12 @@ internal sealed class ConnectorTill
         var inbox = new IntegrationInboxRepository(db);
         var state = new ConnectorOperatingStateRepository(db);
         var device = new DeviceIdentityService(prefs, profile.Keys);
-        var environment = new AppSalesChannelEnvironment(prefs, db, new Licence(), certs, device,
+        var environment = new AppSalesChannelEnvironment(prefs, db, new TillDoubles.Licence(block: true), certs, device,
             new DefaultSalesAgentConsentService());
         var channel = new SalesChannelService(state, inbox, environment);
-        var fiscal = new FiscalService(http, certs, db, prefs, new Clock(), new Offline(),
+        var fiscal = new FiscalService(http, certs, db, prefs, new TillDoubles.Clock(), new TillDoubles.Offline(),
             new FiscalTransmissionLedger(db, profile.Keys), new FiscalDeviceBindingService(device, profile.Keys, db, certs, prefs),
-            new Licence(), channel, () => null, null, new UpdateMaintenanceGate());
+            new TillDoubles.Licence(block: true), channel, () => null, null, new UpdateMaintenanceGate());
         var sales = new ConnectorSaleStore(db);
         var corrections = new ConnectorCorrectionStore(db);
         // Never reached: the fiscal preflight refuses issuance before anything is printed.

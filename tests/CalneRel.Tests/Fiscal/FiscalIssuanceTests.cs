@@ -29,47 +29,6 @@ public sealed class FiscalIssuanceTests : IDisposable
         _profile.Dispose();
     }
 
-    private sealed class Licence(bool block) : ILicenseService
-    {
-        public Task<LicenseUiStatus> GetStatusAsync() => throw new NotSupportedException();
-        public Task<LicenseImportResult> ImportAsync(string tokenText) => throw new NotSupportedException();
-        public Task<LicenseUiStatus> RemoveAsync() => throw new NotSupportedException();
-        public Task<LicenseIssuanceDecision> EvaluateForIssuanceAsync(LicenseClockInputs? clock = null) =>
-            Task.FromResult(block
-                ? new LicenseIssuanceDecision { Block = true, Code = "LICENSE_MISSING", Reason = "No MimeNia license is installed." }
-                : new LicenseIssuanceDecision { Block = false, Code = "LICENSE_VALID" });
-    }
-
-    private sealed class Clock : ITimeService
-    {
-        public DateTime NowUtc => DateTime.UtcNow;
-        public DateTime NowLocal => DateTime.Now;
-        public TimeSpan? LastKnownDrift => TimeSpan.Zero;
-        public DateTime? LastSyncUtc => DateTime.UtcNow;
-        public bool IsAcceptableForFiscalOps => true;
-        public Task<TimeSyncResult> SyncOnceAsync(CancellationToken ct = default) => throw new NotSupportedException();
-        public Task StartBackgroundSyncAsync(TimeSpan interval, CancellationToken ct = default) => Task.CompletedTask;
-    }
-
-    private sealed class Offline : IOfflineStateService
-    {
-        public bool IsOffline { get; private set; }
-        public DateTime? OfflineSinceUtc { get; private set; }
-        public event EventHandler<bool>? OfflineStateChanged;
-        public void MarkOffline(string reason) { IsOffline = true; OfflineSinceUtc = DateTime.UtcNow; OfflineStateChanged?.Invoke(this, true); }
-        public Task MarkOnlineAsync(int replayedCouponCount) { IsOffline = false; OfflineSinceUtc = null; return Task.CompletedTask; }
-    }
-
-    private sealed class Binding : IFiscalDeviceBindingService
-    {
-        public Task<DeviceBindingEvaluation> EvaluateForIssuanceAsync() => Task.FromResult(new DeviceBindingEvaluation
-        {
-            Result = new DeviceBindingResult(DeviceBindingDecision.Allow, "DEVBIND_OK", "")
-        });
-        public Task EstablishForCurrentDeviceAsync(int userId, string reason) => Task.CompletedTask;
-        public Task<DeviceBindingStatus> GetStatusAsync() => throw new NotSupportedException();
-    }
-
     private sealed record Setup(DatabaseService Db, PreferencesService Prefs, FiscalService Fiscal);
 
     /// <summary>The till onboarded with the stand-in, as OnboardingViewModel does it.</summary>
@@ -87,8 +46,8 @@ public sealed class FiscalIssuanceTests : IDisposable
             Environment = FiscalArtifactChannel.Current
         });
         Assert.True(onboarded.Success, onboarded.Error);
-        var fiscal = new FiscalService(http, certs, db, prefs, new Clock(), new Offline(),
-            new FiscalTransmissionLedger(db, _profile.Keys), new Binding(), new Licence(licenceBlocks), null,
+        var fiscal = new FiscalService(http, certs, db, prefs, new TillDoubles.Clock(), new TillDoubles.Offline(),
+            new FiscalTransmissionLedger(db, _profile.Keys), new TillDoubles.Binding(), new TillDoubles.Licence(licenceBlocks), null,
             () => null, null, new CalneRel.Core.Updates.UpdateMaintenanceGate());
         return new Setup(db, prefs, fiscal);
     }
@@ -169,7 +128,7 @@ public sealed class FiscalIssuanceTests : IDisposable
         Assert.Equal(FiscalTransportOutcome.DefinitelyNotSent, offline.TransportOutcome);
 
         await s.Prefs.SetAsync(AtkEndpointOverride.PreferenceKey, _atk.BaseUrl);
-        var sync = new SyncService(s.Db, s.Fiscal, null!, new Offline());
+        var sync = new SyncService(s.Db, s.Fiscal, null!, new TillDoubles.Offline());
         var queued = await sync.GetUnsyncedTransactionsAsync();
         Assert.Contains(queued, t => t.Id == sale.Id);
 
@@ -227,7 +186,7 @@ public sealed class FiscalIssuanceTests : IDisposable
         Assert.False(response.SafeToRetry);
         Assert.Equal("Rejected", (await s.Db.GetTransactionByIdAsync(sale.Id))!.SubmissionState);
         Assert.Empty(other.Coupons);
-        var sync = new SyncService(s.Db, s.Fiscal, null!, new Offline());
+        var sync = new SyncService(s.Db, s.Fiscal, null!, new TillDoubles.Offline());
         Assert.DoesNotContain(await sync.GetUnsyncedTransactionsAsync(), t => t.Id == sale.Id);
     }
     [Fact]

@@ -69,8 +69,8 @@ public sealed class NewTransactionTests : IDisposable
         {
             FiscalizationNo = "0001", BusinessId = 812345678, PosId = 11, BranchId = 5130484, ApplicationId = 42
         })).Success);
-        var fiscal = new FiscalService(http, certs, db, prefs, new SalesCheckoutTests.Clock(), new SalesCheckoutTests.Online(),
-            new FiscalTransmissionLedger(db, _profile.Keys), new SalesCheckoutTests.Binding(), new SalesCheckoutTests.Licence(), null,
+        var fiscal = new FiscalService(http, certs, db, prefs, new TillDoubles.Clock(), new TillDoubles.Offline(),
+            new FiscalTransmissionLedger(db, _profile.Keys), new TillDoubles.Binding(), new TillDoubles.Licence(block: false), null,
             () => null, null, new CalneRel.Core.Updates.UpdateMaintenanceGate());
         var snapshots = new ReceiptSnapshotFactory(prefs, db, fiscal, new CouponAssetStore(ProfilePaths.DataDirectory));
         await db.CreateProductAsync(new Product { Name = "Uje", ProductCode = "UJ-02", Price = 1m, TaxRate = 18m, Unit = "cope", IsActive = true });

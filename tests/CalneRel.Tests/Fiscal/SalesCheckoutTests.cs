@@ -55,45 +55,6 @@ public sealed class SalesCheckoutTests : IDisposable
                 : throw new NotSupportedException(method.Name);
     }
 
-    internal sealed class Licence : ILicenseService
-    {
-        public Task<LicenseUiStatus> GetStatusAsync() => throw new NotSupportedException();
-        public Task<LicenseImportResult> ImportAsync(string tokenText) => throw new NotSupportedException();
-        public Task<LicenseUiStatus> RemoveAsync() => throw new NotSupportedException();
-        public Task<LicenseIssuanceDecision> EvaluateForIssuanceAsync(LicenseClockInputs? clock = null) =>
-            Task.FromResult(new LicenseIssuanceDecision { Block = false, Code = "LICENSE_VALID" });
-    }
-
-    internal sealed class Clock : ITimeService
-    {
-        public DateTime NowUtc => DateTime.UtcNow;
-        public DateTime NowLocal => DateTime.Now;
-        public TimeSpan? LastKnownDrift => TimeSpan.Zero;
-        public DateTime? LastSyncUtc => DateTime.UtcNow;
-        public bool IsAcceptableForFiscalOps => true;
-        public Task<TimeSyncResult> SyncOnceAsync(CancellationToken ct = default) => throw new NotSupportedException();
-        public Task StartBackgroundSyncAsync(TimeSpan interval, CancellationToken ct = default) => Task.CompletedTask;
-    }
-
-    internal sealed class Online : IOfflineStateService
-    {
-        public bool IsOffline => false;
-        public DateTime? OfflineSinceUtc => null;
-        public event EventHandler<bool>? OfflineStateChanged { add { } remove { } }
-        public void MarkOffline(string reason) { }
-        public Task MarkOnlineAsync(int replayedCouponCount) => Task.CompletedTask;
-    }
-
-    internal sealed class Binding : IFiscalDeviceBindingService
-    {
-        public Task<DeviceBindingEvaluation> EvaluateForIssuanceAsync() => Task.FromResult(new DeviceBindingEvaluation
-        {
-            Result = new DeviceBindingResult(DeviceBindingDecision.Allow, "DEVBIND_OK", "")
-        });
-        public Task EstablishForCurrentDeviceAsync(int userId, string reason) => Task.CompletedTask;
-        public Task<DeviceBindingStatus> GetStatusAsync() => throw new NotSupportedException();
-    }
-
     [Fact]
     public async Task Checkout_StoresFiscalisesAndSealsTheSale()
     {
@@ -107,8 +68,8 @@ public sealed class SalesCheckoutTests : IDisposable
         {
             FiscalizationNo = "0001", BusinessId = 812345678, PosId = 11, BranchId = 5130484, ApplicationId = 42
         })).Success);
-        var fiscal = new FiscalService(http, certs, db, prefs, new Clock(), new Online(),
-            new FiscalTransmissionLedger(db, _profile.Keys), new Binding(), new Licence(), null,
+        var fiscal = new FiscalService(http, certs, db, prefs, new TillDoubles.Clock(), new TillDoubles.Offline(),
+            new FiscalTransmissionLedger(db, _profile.Keys), new TillDoubles.Binding(), new TillDoubles.Licence(block: false), null,
             () => null, null, new CalneRel.Core.Updates.UpdateMaintenanceGate());
         var snapshots = new ReceiptSnapshotFactory(prefs, db, fiscal, new CouponAssetStore(ProfilePaths.DataDirectory));
         await db.CreateProductAsync(new Product { Name = "Kafe makiato", ProductCode = "KAF-01", Price = 2.5m, TaxRate = 18m, Unit = "cope", IsActive = true });
