@@ -31,7 +31,24 @@ public sealed class ProgramStartTests : IDisposable
         Assert.True(File.Exists(Path.Combine(_home, "Contoso Ledger", "Contoso TELRADOR", "Test", "sefmanager.db")), output);
     }
 
-    private static async Task<(int Exit, string Output)> RunProbeAsync(string dataHome)
+    [Fact]
+    public async Task A_configured_profile_not_signed_in_starts_on_the_login_page_calling_no_outside_host()
+    {
+        using var atk = CalneRel.Stubs.AtkServer.AtkServer.Start();
+        var (made, madeOutput) = await RunProbeAsync(_home, "first-admin", atk.BaseUrl);
+        Assert.True(made == 0, madeOutput);
+
+        var (exit, output) = await RunProbeAsync(_home);
+
+        Assert.True(exit == 0, output);
+        Assert.Contains("route //LoginPage", output);
+        Assert.Contains("page CalneRel.Views.LoginPage", output);
+        // The background work the ready start sets off reaches only the stand-ins on 127.0.0.1.
+        Assert.All(output.Split('\n').Where(l => l.StartsWith("host ", StringComparison.Ordinal)),
+            l => Assert.Equal("host 127.0.0.1", l.Trim()));
+    }
+
+    private static async Task<(int Exit, string Output)> RunProbeAsync(string dataHome, params string[] args)
     {
         var info = new ProcessStartInfo("dotnet")
         {
@@ -39,7 +56,7 @@ public sealed class ProgramStartTests : IDisposable
             RedirectStandardError = true,
             UseShellExecute = false,
         };
-        foreach (var a in new[] { "run", "--no-build", "--project", Path.Combine(Ops.StandInServer.RepoRoot(), "tests", "StartupProbe") })
+        foreach (var a in new[] { "run", "--no-build", "--project", Path.Combine(Ops.StandInServer.RepoRoot(), "tests", "StartupProbe") }.Concat(args))
             info.ArgumentList.Add(a);
         // A fresh profile: the app's folders and the host's Essentials live under XDG_DATA_HOME.
         info.Environment["XDG_DATA_HOME"] = dataHome;
