@@ -233,10 +233,13 @@ public partial class SettingsView : ContentPage
     }
 
     // Blocks host-level navigations (sidebar, route push, window "back") while a
-    // section is dirty.
+    // section is dirty. The app's dialogs are modal pages that the Shell pushes under a
+    // generated route ("D_FAULT_…") and pops while one is on the modal stack: they
+    // open over the section and keep its edits, so they pass.
     private void OnShellNavigating(object? sender, ShellNavigatingEventArgs e)
     {
-        if (_current is null || !_current.IsDirty || _shellNavAllowed)
+        if (_current is null || !_current.IsDirty || _shellNavAllowed
+            || Navigation.ModalStack.Count > 0 || e.Target.Location.OriginalString.StartsWith("D_FAULT_"))
         {
             return;
         }

@@ -1,6 +1,7 @@
 using CalneRel.Core.Accounts;
 using CalneRel.Core.Audit;
 using CalneRel.Models.Database;
+using CalneRel.Resources.Strings;
 using CalneRel.Services;
 using CalneRel.Services.Archival;
 using CalneRel.Services.Interfaces;
@@ -64,5 +65,67 @@ public sealed class SettingsViewTests : IDisposable
         Assert.Same(first, again);
         Assert.Same(view, first.HostPage);
         Assert.Contains(first.EligibleYears, r => r.Year == 2020);
+    }
+
+    [Fact]
+    public async Task MessageFromASectionWithUnsavedEdits_ShowsAndReturns_ThenTheSectionCanBeLeft()
+    {
+        var (auth, db, prefs) = AccountsTestParts.Build(_profile);
+        Assert.True((await auth.SignUpFirstAdminAsync("owner", "Admin-Pass-2026!", "Shop Owner")).Proceed);
+        var services = new ServiceCollection()
+            .AddSingleton<IAuthenticationService>(auth)
+            .AddSingleton<IDatabaseService>(db)
+            .AddSingleton<IPreferencesService>(prefs)
+            .AddTransient<AccountSecuritySettingsPage>()
+            .BuildServiceProvider();
+        var elsewhere = new ContentPage();
+
+        var view = await _app.OnMainThread(() =>
+        {
+            AccountsTestParts.UseAppStyles();
+            SettingsNavigationIntent.PendingSection = nameof(AccountSecuritySettingsPage);
+            var v = new SettingsView(services);
+            _app.Window.Page = new Shell { Items = { new ShellContent { Content = v }, new ShellContent { Content = elsewhere, Route = "elsewhere" } } };
+            return Task.FromResult(v);
+        });
+        AccountSecuritySettingsPage? section = null;
+        await AccountsTestParts.Until(() => _app.OnMainThread(() => Task.FromResult(
+            (section = view.FindByName<Grid>("SectionRegion").Children.FirstOrDefault() as AccountSecuritySettingsPage)
+                ?.FindByName<Entry>("UsernameEntry").Text == "owner")), "the section never opened");
+
+        // A wrong current password with a new one typed: the section has unsaved edits and says so.
+        await _app.OnMainThread(() =>
+        {
+            section!.FindByName<Entry>("CurrentPasswordEntry").Text = "Wrong-Pass-2026!";
+            section.FindByName<Entry>("NewPasswordEntry").Text = "Other-Pass-2026!";
+            section.FindByName<Entry>("ConfirmPasswordEntry").Text = "Other-Pass-2026!";
+            section.FindByName<Button>("ChangePasswordButton").SendClicked();
+            return Task.FromResult(section.IsDirty);
+        });
+        await PressAsync(AppResources.CurrentPasswordIncorrectMsg, AppResources.OkBtn);
+        await AccountsTestParts.Until(() => _app.OnMainThread(() => Task.FromResult(!section!.IsPageBusy)), "the message never returned");
+        Assert.True(section!.IsDirty);
+
+        // Leaving asks whether to discard the edits, then goes where the user was heading.
+        _ = _app.OnMainThread(async () => { await Shell.Current.GoToAsync("//elsewhere"); return 0; });
+        await PressAsync(AppResources.SettingsUnsavedChangesBody, AppResources.SettingsDiscardChanges);
+        await AccountsTestParts.Until(() => _app.OnMainThread(() => Task.FromResult(Shell.Current.CurrentPage == elsewhere)), "the section was never left");
+    }
+
+    /// <summary>Waits for the app's dialog with this message and presses its button.</summary>
+    private async Task PressAsync(string message, string button)
+    {
+        Page? dialog = null;
+        await AccountsTestParts.Until(() => _app.OnMainThread(() =>
+        {
+            dialog = Shell.Current.Navigation.ModalStack.LastOrDefault(p => p.GetVisualTreeDescendants().OfType<Label>().Any(l => l.Text == message));
+            return Task.FromResult(dialog is not null);
+        }), "no dialog said: " + message);
+        await _app.OnMainThread(() =>
+        {
+            dialog!.GetVisualTreeDescendants().OfType<Button>().Single(b => b.Text == button).SendClicked();
+            return Task.FromResult(0);
+        });
+        await AccountsTestParts.Until(() => _app.OnMainThread(() => Task.FromResult(!Shell.Current.Navigation.ModalStack.Contains(dialog!))), "the dialog stayed open");
     }
 }

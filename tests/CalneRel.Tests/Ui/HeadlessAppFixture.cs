@@ -22,6 +22,9 @@ public sealed class HeadlessAppFixture
         {
             var builder = MauiApp.CreateBuilder();
             builder.UseMauiApp<TestApplication>();
+            // The app's dialogs, as MauiProgram registers them, for pages that ask through them.
+            builder.Services.AddSingleton<CalneRel.Services.Interfaces.IToastService, CalneRel.Services.ToastService>();
+            builder.Services.AddSingleton<CalneRel.Services.Interfaces.IAlertService, CalneRel.Services.AlertService>();
             return builder.Build();
         });
     }
