@@ -220,7 +220,7 @@ public sealed class AuthenticationService : IAuthenticationService
     {
         var name = username?.Trim() ?? "";
         if (name.Length == 0 || string.IsNullOrWhiteSpace(fullName))
-            return (false, Resources.Strings.AppResources.SignUpValidationMsg);
+            return (false, "identity.invalid_request");
 
         var user = new User
         {
@@ -262,7 +262,8 @@ public sealed class AuthenticationService : IAuthenticationService
         DatabaseService.NewSalt,
         DatabaseService.HashPassword,
         _db.GetUserByUsernameAsync,
-        pw => PasswordPolicy.Validate(pw));
+        // The cloud flows' callers read identity error codes, so the policy's refusal is one.
+        pw => PasswordPolicy.Validate(pw).Ok ? (true, "") : (false, "identity.invalid_request"));
 
     private async Task SetCurrentUserAsync(User user)
     {

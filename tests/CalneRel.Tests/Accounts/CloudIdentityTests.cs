@@ -1,6 +1,7 @@
 using System.Text.RegularExpressions;
 using CalneRel.Core.Identity;
 using CalneRel.Models.Database;
+using CalneRel.Resources.Strings;
 using CalneRel.Services;
 using CalneRel.Services.Identity;
 using CalneRel.Services.Legal;
@@ -62,6 +63,20 @@ public sealed class CloudIdentityTests : IDisposable
         await OnMain(() => { vm.Otp = code[..3] + " " + code[3..]; vm.SubmitCodeCommand.Execute(null); });
         await AccountsTestParts.Until(() => Task.FromResult(vm.ShowPasswordStep || (vm.HasStatus && !vm.IsBusy)), "no password step");
         Assert.True(vm.ShowPasswordStep, vm.StatusMessage);
+
+        // A blank full name, then a password the policy refuses: each says to check the fields,
+        // and the password step stays with its grant.
+        foreach (var (fullName, password) in new[] { ("", "Admin-Pass-2026!"), ("Shop Owner", "weakpass") })
+        {
+            await OnMain(() =>
+            {
+                vm.Username = "owner"; vm.FullName = fullName; vm.Password = password; vm.ConfirmPassword = password;
+                vm.SubmitPasswordCommand.Execute(null);
+            });
+            await AccountsTestParts.Until(() => Task.FromResult(!vm.IsBusy), "the refusal never showed");
+            Assert.StartsWith(AppResources.SignUpValidationMsg, vm.StatusMessage);
+            Assert.True(vm.ShowPasswordStep);
+        }
 
         await OnMain(() =>
         {
