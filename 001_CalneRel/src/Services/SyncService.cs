@@ -106,7 +106,7 @@ public partial class SyncService : ISyncService
                     await _notifications.RaiseAsync(
                         NotificationType.SyncRecovered,
                         CouponNotificationKeys.SyncRecovery(DateTime.UtcNow),
-                        new { Count = syncedCount });
+                        new { Transmitted = syncedCount });
                 }
             }
         }

@@ -2,9 +2,11 @@ using CalneRel.Core;
 using CalneRel.Core.Fiscal;
 using CalneRel.Models.Database;
 using CalneRel.Models.Fiscal;
+using CalneRel.Resources.Strings;
 using CalneRel.Services;
 using CalneRel.Services.Interfaces;
 using CalneRel.Services.Licensing;
+using CalneRel.Services.Notifications;
 using CalneRel.Stubs.AtkServer;
 using CalneRel.Tests.Ui;
 
@@ -128,15 +130,20 @@ public sealed class FiscalIssuanceTests : IDisposable
         Assert.Equal(FiscalTransportOutcome.DefinitelyNotSent, offline.TransportOutcome);
 
         await s.Prefs.SetAsync(AtkEndpointOverride.PreferenceKey, _atk.BaseUrl);
-        var sync = new SyncService(s.Db, s.Fiscal, null!, new TillDoubles.Offline());
+        var centre = new NotificationCenter(s.Db.GetConnection, () => DateTime.UtcNow);
+        var sync = new SyncService(s.Db, s.Fiscal, null!, new TillDoubles.Offline(), centre);
         var queued = await sync.GetUnsyncedTransactionsAsync();
         Assert.Contains(queued, t => t.Id == sale.Id);
 
-        Assert.True(await sync.SyncTransactionAsync(sale.Id));
+        Assert.Equal(1, (await sync.SyncAllTransactionsAsync()).SyncedCount);
         var stored = (await s.Db.GetTransactionByIdAsync(sale.Id))!;
         Assert.Equal("Confirmed", stored.SubmissionState);
         Assert.Equal(_atk.Coupons[stored.AtkCouponIdText!].TransactionId, stored.AtkTransactionId);
         Assert.DoesNotContain(await sync.GetUnsyncedTransactionsAsync(), t => t.Id == sale.Id);
+        // The emptied queue raises the recovery notice, which tells how many coupons went.
+        var notice = Assert.Single(await centre.GetRecentEventsAsync(new User { Id = 1, Role = "Admin" }, 10),
+            n => n.Type == nameof(NotificationType.SyncRecovered));
+        Assert.Equal(string.Format(AppResources.NotifSyncRecoveredBody, 1), NotificationTextRenderer.Render(notice).Body);
     }
 
     [Fact]
