@@ -98,4 +98,28 @@ public sealed class FiscalYearArchiveTests : IDisposable
         Assert.Contains(ArchiveBlocker.PendingCorrections, preflight.Blockers);
         Assert.False((await archives.CreateArchiveAsync(ClosedYear)).Created);
     }
+
+    [Fact]
+    public async Task PurgeOfASealedVerifiedYear_RemovesThatYearsRows_AndEveryOtherDeleteStaysRefused()
+    {
+        var (db, archives) = await BuildAsync();
+        await AddCouponAsync(db, "C-1", new DateTime(ClosedYear, 3, 1, 10, 0, 0), "Confirmed");
+        await AddCouponAsync(db, "C-2", new DateTime(ClosedYear + 1, 1, 1, 0, 0, 0), "Confirmed");
+        var archive = (await archives.CreateArchiveAsync(ClosedYear)).Archive!;
+
+        var purge = await archives.PurgeArchiveAsync(archive.Id, "admin");
+
+        Assert.True(purge.Purged, purge.Error);
+        Assert.Equal(1, purge.TransactionsDeleted);
+        Assert.Equal(FiscalYearArchiveState.Purged, purge.Archive!.State);
+        var conn = db.GetDatabaseConnection();
+        var left = Assert.Single(await conn.Table<Transaction>().ToListAsync());
+        Assert.Equal("C-2", left.TransactionNumber);
+        Assert.Equal(left.Id, Assert.Single(await conn.Table<TransactionItem>().ToListAsync()).TransactionId);
+        // The append-only rule holds again once the purge is done.
+        var refused = await Assert.ThrowsAsync<SQLite.SQLiteException>(() =>
+            conn.ExecuteAsync("DELETE FROM TransactionItems WHERE TransactionId = ?", left.Id));
+        Assert.Contains("append-only", refused.Message);
+        await Assert.ThrowsAsync<SQLite.SQLiteException>(() => conn.DeleteAsync(left));
+    }
 }
