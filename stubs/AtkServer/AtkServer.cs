@@ -5,7 +5,8 @@
 //   POST /Splitting   checks the client certificate (issued by its CA), the ECDSA-SHA256 signature of
 //                     the body (X-Signature), the identity headers against the certificate, the coupon
 //                     arithmetic and the reference of a correction, then registers the coupon and
-//                     returns {transactionID}; a refusal is 400 {error}.
+//                     returns {transactionID}, a positive decimal id of its own for each coupon;
+//                     a refusal is 400 {error}.
 //   GET /             a liveness page.
 using System.Collections.Concurrent;
 using System.Net;
@@ -25,6 +26,7 @@ public sealed class AtkServer : IDisposable
     private readonly X509Certificate2 _ca;
     private readonly ConcurrentDictionary<string, RegisteredCoupon> _coupons = new();
     private readonly CancellationTokenSource _stop = new();
+    private long _lastTransactionId;
 
     public string BaseUrl { get; }
 
@@ -171,7 +173,8 @@ public sealed class AtkServer : IDisposable
         if (groups != total)
             return (400, new { error = $"Tax groups {groups} differ from TOTLAMT {total}." });
 
-        var registered = _coupons.GetOrAdd(couponId, id => new RegisteredCoupon(id, nuikf, type, reference, total, Guid.NewGuid().ToString("N")));
+        var registered = _coupons.GetOrAdd(couponId, id => new RegisteredCoupon(id, nuikf, type, reference, total,
+            Interlocked.Increment(ref _lastTransactionId).ToString(System.Globalization.CultureInfo.InvariantCulture)));
         if (registered.Nuikf != nuikf)
             return (409, new { error = $"CouponId {couponId} is already registered for another coupon." });
         return (200, new { transactionID = registered.TransactionId });
