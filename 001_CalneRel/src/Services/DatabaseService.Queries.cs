@@ -182,6 +182,20 @@ public partial class DatabaseService
         return await db.UpdateAsync(transaction).ConfigureAwait(false) > 0;
     }
 
+    /// <summary>
+    /// Writes a line after checking it against the stored one: its issued content must not change and
+    /// its returned quantity only advances, up to the quantity sold (FiscalSnapshotGuard throws).
+    /// </summary>
+    public async Task<bool> UpdateTransactionItemAsync(TransactionItem item)
+    {
+        var db = await GetDbAsync().ConfigureAwait(false);
+        var original = await db.FindAsync<TransactionItem>(item.Id).ConfigureAwait(false);
+        if (original == null)
+            return false;
+        FiscalSnapshotGuard.EnsureFrozenItemContentIsUnchanged(original, item);
+        return await db.UpdateAsync(item).ConfigureAwait(false) > 0;
+    }
+
     public async Task<Transaction?> GetTransactionByIdAsync(int id)
     {
         var db = await GetDbAsync().ConfigureAwait(false);

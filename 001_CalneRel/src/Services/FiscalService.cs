@@ -4,7 +4,9 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using CalneRel.Core;
+using CalneRel.Core.Connector;
 using CalneRel.Core.Fiscal;
+using CalneRel.Core.Fiscal.Document;
 using CalneRel.Core.Updates;
 using CalneRel.Models.Database;
 using CalneRel.Models.Fiscal;
@@ -119,9 +121,19 @@ public class FiscalService : IFiscalService
         SafeToRetry = false
     };
 
-    /// <summary>Licence, configuration and clock gates in front of a coupon that has no NUIKF yet.</summary>
+    /// <summary>Sales channel, licence, configuration and clock gates in front of a coupon that has no NUIKF yet.</summary>
     private async Task<(FiscalResponse? Refused, FiscalIssuanceInstant? Instant)> GateNewIssuanceAsync(string origin)
     {
+        if (_salesChannel is not null)
+        {
+            var channel = await _salesChannel.DecideAsync(origin switch
+            {
+                "CONNECTOR" => SalesChannelOrigin.ConnectorCommand,
+                "CORRECTION" => SalesChannelOrigin.InternalPosReversal,
+                _ => SalesChannelOrigin.InternalPosSale
+            });
+            if (!channel.Allowed) return (Refusal(channel.Code!, channel.Message ?? channel.Code!), null);
+        }
         var license = await EvaluateIssuanceLicenseAsync(origin);
         if (license is not null) return (license, null);
         var config = await EvaluateIssuanceConfigurationAsync(origin);
@@ -138,13 +150,20 @@ public class FiscalService : IFiscalService
 
         if (LicenseEnforcementPolicyFresh(transaction))
         {
-            var (refused, instant) = await GateNewIssuanceAsync("POS");
+            var (refused, instant) = await GateNewIssuanceAsync(transaction.IntegrationInboxId is null ? "POS" : "CONNECTOR");
             if (refused is not null) return refused;
             await AssignIdentityAsync(transaction, FiscalCouponKinds.SaleToken, FiscalCouponKinds.NoReference, instant!);
             if (!await _db.UpdateTransactionAsync(transaction))
                 return Refusal("FISCAL_NOT_STORED", "The coupon identity could not be stored; nothing was sent.");
         }
-        return await TransmitAsync(transaction);
+        var response = await TransmitAsync(transaction);
+        // A connector coupon is sealed here; the till's own callers seal theirs with the cart's prices.
+        if (response.CouponIssued && transaction.IntegrationInboxId is not null && _snapshots() is { } snapshots)
+        {
+            var items = await _db.GetTransactionItemsAsync(transaction.Id);
+            await snapshots.CaptureAsync(transaction, items, items.Select(i => (decimal?)i.UnitPriceGross).ToList(), FiscalDocumentKind.Sale);
+        }
+        return response;
     }
 
     private static bool LicenseEnforcementPolicyFresh(Transaction t) =>
@@ -154,13 +173,15 @@ public class FiscalService : IFiscalService
     private async Task AssignIdentityAsync(Transaction t, string typeToken, string reference, FiscalIssuanceInstant instant)
     {
         var id = await ReadIdentityAsync();
+        // An instant already stored with the coupon (connector, receipt import) is its issuance instant.
+        var issuedAtUtc = FiscalIssuedInstantPolicy.IssuedAtUtc(t) ?? instant.IssuedAtUtc;
         var sequence = (ulong)Math.Max(1, t.Id);
         var couponId = CouponIdentityNumber.Compose((ulong)id.Branch, (ulong)id.Pos, sequence)
             ?? throw new InvalidOperationException("The CouponId does not fit the ATK range.");
         t.AtkCouponIdText = couponId;
         t.AtkCouponId = CouponIdentityNumber.TryParse(couponId, out var u) ? CouponIdentityNumber.ToStoredLong(u) : 0;
         t.FiscalNumber = FiscalMath.BuildNuikf(id.FiscalizationNo, id.Branch.ToString(CultureInfo.InvariantCulture),
-            FiscalInstant.ToUnixSeconds(instant.IssuedAtUtc).ToString(CultureInfo.InvariantCulture), (long)sequence);
+            FiscalInstant.ToUnixSeconds(issuedAtUtc).ToString(CultureInfo.InvariantCulture), (long)sequence);
         if (t.DailyCouponNumber == 0)
         {
             var today = await _db.GetTransactionsByDateRangeAsync(DateTime.Today, DateTime.Today.AddDays(1).AddTicks(-1));
@@ -168,7 +189,7 @@ public class FiscalService : IFiscalService
         }
         t.FiscalCouponTypeAtIssue = typeToken;
         t.ReferenceCouponIdAtIssue = reference;
-        t.FiscalIssuedAtUtc = instant.IssuedAtUtc;
+        t.FiscalIssuedAtUtc = issuedAtUtc;
         t.FiscalBusinessNuiAtIssue = id.Nui.ToString(CultureInfo.InvariantCulture);
         t.FiscalPosIdAtIssue = id.Pos.ToString(CultureInfo.InvariantCulture);
         t.FiscalBranchIdAtIssue = id.Branch.ToString(CultureInfo.InvariantCulture);
@@ -428,6 +449,22 @@ public class FiscalService : IFiscalService
         }
         catch (Exception) { }
 
+        // A coupon ATK refused, or left unconfirmed, is told to whoever may issue coupons.
+        if (_notifications is not null)
+        {
+            try
+            {
+                if (outcome == FiscalTransportOutcome.Rejected)
+                    await _notifications.RaiseAsync(NotificationType.CouponRejectedByAtk,
+                        CouponNotificationKeys.Rejection(t.TransactionNumber, ctx.AttemptNumber),
+                        new { coupon = t.TransactionNumber, reason = t.SyncErrorMessage }, t.TransactionNumber);
+                else if (outcome == FiscalTransportOutcome.PossiblySent)
+                    await _notifications.OpenOrUpdateConditionAsync(NotificationType.CouponUnconfirmedAtAtk,
+                        CouponNotificationKeys.Unconfirmed(t.TransactionNumber, ctx.AttemptNumber), new ConditionObservation(1));
+            }
+            catch (Exception) { }
+        }
+
         if (outcome == FiscalTransportOutcome.Confirmed && _offline.IsOffline)
             await _offline.MarkOnlineAsync(0);
         else if (outcome == FiscalTransportOutcome.DefinitelyNotSent)
@@ -547,8 +584,32 @@ public class FiscalService : IFiscalService
         if (reference.Length == 0 || reference == "0")
             return Refusal("CORRECTION_NO_REFERENCE", "The original coupon has no CouponId; it cannot be corrected.");
 
-        var (refused, instant) = await GateNewIssuanceAsync("CORRECTION");
+        var (refused, instant) = await GateNewIssuanceAsync(correctionInboxId is null ? "CORRECTION" : "CONNECTOR");
         if (refused is not null) return refused;
+
+        // Each original line a correction line names (SourceLineId) advances its returned quantity,
+        // never past what was sold.
+        var sold = await _db.GetTransactionItemsAsync(original.Id);
+        var advanced = new List<TransactionItem>();
+        foreach (var line in lines)
+        {
+            var item = sold.FirstOrDefault(i => i.Id.ToString(CultureInfo.InvariantCulture) == line.SourceLineId);
+            if (item is null || !FiscalRecordMutationPolicy.CanAdvanceReturnedQuantity(item.Quantity, item.ReturnedQuantity,
+                    item.ReturnedQuantity - line.Quantity))
+                return Refusal("CORRECTION_QUANTITY", $"'{line.ProductName}': no more can be returned than was sold.");
+            item.ReturnedQuantity -= line.Quantity;
+            advanced.Add(item);
+        }
+        var kind = typeToken == FiscalCouponKinds.CancelToken ? FiscalDocumentKind.Cancellation : FiscalDocumentKind.Return;
+        Printing.ReturnCapture? returnCapture = null;
+        if (kind == FiscalDocumentKind.Return)
+        {
+            var returned = lines.Select(l => new Printing.ReturnedLineCapture(int.Parse(l.SourceLineId, CultureInfo.InvariantCulture),
+                -l.Quantity, -CouponMath.ToCents(l.TotalAmount + l.TaxAmount))).ToList();
+            returnCapture = new Printing.ReturnCapture(returned, returned.Sum(r => r.AmountCents),
+                ReturnRemainingPolicy.RemainingCents(CouponMath.ToCents(original.TotalAmount), sold.Select(i =>
+                    new ReturnedLineState(i.Quantity, i.ReturnedQuantity, CouponMath.ToCents(i.TotalAmount + i.TaxAmount))).ToList()));
+        }
 
         var net = lines.Sum(l => l.TotalAmount);
         var tax = lines.Sum(l => l.TaxAmount);
@@ -569,7 +630,7 @@ public class FiscalService : IFiscalService
             OperatorNameOverride = operatorDisplayName ?? "",
             OperatorExternalId = operatorExternalId ?? "",
             CorrectsTransactionId = original.Id,
-            ReferenceNo = reference,
+            ReferenceNo = original.TransactionNumber,
             IntegrationInboxId = correctionInboxId,
             IssuanceChannel = original.IssuanceChannel,
             ReceiptSnapshotJson = "",
@@ -581,12 +642,24 @@ public class FiscalService : IFiscalService
             return Refusal("CORRECTION_NOT_STORED", "The correction could not be stored; nothing was sent.");
 
         await AssignIdentityAsync(stored, typeToken, reference, instant!);
-        // The effects on the original (returned quantities) are recorded with the correction row itself.
+        foreach (var item in advanced)
+        {
+            if (!await _db.UpdateTransactionItemAsync(item))
+                return Refusal("CORRECTION_NOT_STORED", "The returned quantities could not be stored; nothing was sent.");
+        }
         stored.CorrectionEffectsAppliedUtc = DateTime.UtcNow;
         if (!await _db.UpdateTransactionAsync(stored))
             return Refusal("CORRECTION_NOT_STORED", "The correction identity could not be stored; nothing was sent.");
 
         var response = await TransmitAsync(stored);
+        if (response.CouponIssued)
+        {
+            // Sealed against the original's sealed snapshot, then given its status as a sale is.
+            if (_snapshots() is { } snapshots)
+                await snapshots.CaptureCorrectionAsync(stored, original, kind, returnCapture);
+            stored.Status = response.Success ? "Fiscalized" : response.IsNetworkFailure ? "Printed" : "Failed";
+            await _db.UpdateTransactionAsync(stored);
+        }
         response.CouponIssued = !response.PreSendAborted;
         response.ResultTransaction ??= stored;
         return response;

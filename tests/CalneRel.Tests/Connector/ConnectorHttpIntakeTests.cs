@@ -3,6 +3,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using CalneRel.Services;
+using CalneRel.Stubs.AtkServer;
 using CalneRel.Tests.Ui;
 
 namespace CalneRel.Tests.Connector;
@@ -16,18 +17,20 @@ public sealed class ConnectorHttpIntakeTests : IDisposable
 {
     private readonly TestProfile _profile = new();
     private HttpServerService? _server;
+    private AtkServer? _atk;
 
     public ConnectorHttpIntakeTests(HeadlessAppFixture app) { }
 
     public void Dispose()
     {
         _server?.StopAsync().GetAwaiter().GetResult();
+        _atk?.Dispose();
         _profile.Dispose();
     }
 
-    private async Task<(ConnectorTill Till, int Port)> StartAsync()
+    private async Task<(ConnectorTill Till, int Port)> StartAsync(AtkServer? atk = null)
     {
-        var till = await ConnectorTill.BuildAsync(_profile);
+        var till = await ConnectorTill.BuildAsync(_profile, atk);
         _server = new HttpServerService(new JsonReceiptParser(), till.Prefs, till.Intake);
         await _server.StartAsync(ConnectorTill.FreePort());
         Assert.True(_server.IsRunning);
@@ -53,23 +56,30 @@ public sealed class ConnectorHttpIntakeTests : IDisposable
     }
 
     [Fact]
-    public async Task Sale_PostedToTheLocalServer_IsStoredInTheInboxAndAnswered()
+    public async Task Sale_PostedToTheLocalServer_IsConfirmedByAtk_AndItsResultCanBeQueried()
     {
-        var (till, port) = await StartAsync();
+        _atk = AtkServer.Start();
+        var (till, port) = await StartAsync(_atk);
         await till.ExternalManagedAsync("HTTP");
         var messageId = Guid.NewGuid().ToString("D");
 
         var (status, body) = await SendAsync(port, Post(ConnectorTill.Sale(messageId, "QUERYABLE")));
 
-        // Accepted into the inbox, then refused by the fiscal preflight of a till not onboarded.
-        Assert.Equal(422, status);
-        Assert.Equal("Rejected", body.GetProperty("Outcome").GetString());
-        Assert.Equal(messageId, body.GetProperty("MessageId").GetString());
-        Assert.Equal("FAILED", body.GetProperty("Result").GetProperty("processingState").GetString());
-        var row = await till.Inbox.GetByMessageIdAsync(messageId);
-        Assert.NotNull(row);
-        Assert.Equal("HTTP", row!.Transport);
-        Assert.Equal("FISCAL_CONFIG_BLOCKED", row.LastErrorCode);
+        Assert.Equal(200, status);
+        Assert.Equal("Accepted", body.GetProperty("Outcome").GetString());
+        var coupon = Assert.Single(_atk.Coupons.Values);
+        var row = (await till.Inbox.GetByMessageIdAsync(messageId))!;
+        Assert.Equal("HTTP", row.Transport);
+        var sale = (await till.Db.GetTransactionByIntegrationInboxIdAsync(row.Id))!;
+        Assert.Equal("Confirmed", sale.SubmissionState);
+        Assert.Equal(coupon.TransactionId, sale.AtkTransactionId);
+        Assert.False(string.IsNullOrEmpty(sale.ReceiptSnapshotJson));
+
+        var (queried, result) = await SendAsync(port,
+            $"GET /v1/result/{messageId} HTTP/1.1\r\nHost: 127.0.0.1\r\nX-TELRADOR-Token: {ConnectorTill.Token}\r\n\r\n");
+        Assert.Equal(200, queried);
+        Assert.Equal("CONFIRMED", result.GetProperty("fiscal").GetProperty("status").GetString());
+        Assert.Equal(coupon.TransactionId, result.GetProperty("fiscal").GetProperty("atkTransactionId").GetString());
     }
 
     [Fact]

@@ -1,21 +1,27 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using CalneRel.Core;
+using CalneRel.Core.Printing;
 using CalneRel.Core.Updates;
 using CalneRel.Models.Database;
+using CalneRel.Models.Fiscal;
 using CalneRel.Services;
 using CalneRel.Services.Connector;
 using CalneRel.Services.Interfaces;
 using CalneRel.Services.Licensing;
-
+using CalneRel.Services.Printing;
+using CalneRel.Stubs.AtkServer;
 using CalneRel.Tests.Fiscal;
 
 namespace CalneRel.Tests.Connector;
 
 /// <summary>
-/// The connector part of MauiProgram's registrations, by hand, on a throw-away profile. The till is
-/// not onboarded, so FiscalService's preflight refuses issuance before any printing; the licence stays
-/// in force (the services get their own refusing ILicenseService double).
+/// The connector part of MauiProgram's registrations, by hand, on a throw-away profile. Without an ATK
+/// stand-in the till is not onboarded, so FiscalService's preflight refuses issuance before any
+/// printing, and the licence double refuses too. With one, the till is onboarded there as
+/// OnboardingViewModel does it, the licence double lets issuance pass (the check itself stays in force)
+/// and coupons are sealed; no printer is attached.
 /// </summary>
 internal sealed class ConnectorTill
 {
@@ -28,8 +34,10 @@ internal sealed class ConnectorTill
     public required SalesChannelService Channel { get; init; }
     public required ConnectorHttpIntake Intake { get; init; }
     public required ConnectorFileDropService FileDrop { get; init; }
+    public required FiscalService Fiscal { get; init; }
+    public required ReceiptSnapshotFactory Snapshots { get; init; }
 
-    public static async Task<ConnectorTill> BuildAsync(TestProfile profile)
+    public static async Task<ConnectorTill> BuildAsync(TestProfile profile, AtkServer? atk = null)
     {
         var db = profile.Database();
         await db.InitializeDatabaseAsync();
@@ -44,16 +52,27 @@ internal sealed class ConnectorTill
         var inbox = new IntegrationInboxRepository(db);
         var state = new ConnectorOperatingStateRepository(db);
         var device = new DeviceIdentityService(prefs, profile.Keys);
-        var environment = new AppSalesChannelEnvironment(prefs, db, new TillDoubles.Licence(block: true), certs, device,
+        var licence = new TillDoubles.Licence(block: atk is null);
+        var environment = new AppSalesChannelEnvironment(prefs, db, licence, certs, device,
             new DefaultSalesAgentConsentService());
         var channel = new SalesChannelService(state, inbox, environment);
+        var binding = new FiscalDeviceBindingService(device, profile.Keys, db, certs, prefs);
+        if (atk is not null)
+        {
+            await prefs.SetAsync(AtkEndpointOverride.PreferenceKey, atk.BaseUrl);
+            Assert.True((await certs.OnboardBusinessAsync(new OnboardingRequest
+            {
+                FiscalizationNo = "0001", BusinessId = 812345678, PosId = 11, BranchId = 5130484, ApplicationId = 42
+            })).Success);
+            await binding.EstablishForCurrentDeviceAsync(1, "onboarding");
+        }
+        ReceiptSnapshotFactory? snapshots = null;
         var fiscal = new FiscalService(http, certs, db, prefs, new TillDoubles.Clock(), new TillDoubles.Offline(),
-            new FiscalTransmissionLedger(db, profile.Keys), new FiscalDeviceBindingService(device, profile.Keys, db, certs, prefs),
-            new TillDoubles.Licence(block: true), channel, () => null, null, new UpdateMaintenanceGate());
+            new FiscalTransmissionLedger(db, profile.Keys), binding, licence, channel, () => snapshots, null, new UpdateMaintenanceGate());
+        snapshots = new ReceiptSnapshotFactory(prefs, db, fiscal, new CouponAssetStore(ProfilePaths.DataDirectory));
         var sales = new ConnectorSaleStore(db);
         var corrections = new ConnectorCorrectionStore(db);
-        // Never reached: the fiscal preflight refuses issuance before anything is printed.
-        var print = new ConnectorPrintGateway(null!);
+        var print = new ConnectorPrintGateway(DispatchProxy.Create<IThermalPrinterService, SalesCheckoutTests.NoPrinter>());
         var processor = new IntegrationProcessor(inbox, new ConnectorCatalogSynchronizer(new DatabaseConnectorCatalogStore(db)),
             sales, new ConnectorFiscalGateway(fiscal), print, channel, new UpdateMaintenanceGate());
         var correction = new CorrectionProcessor(inbox, corrections, new ConnectorCorrectionFiscalGateway(fiscal, db), print,
@@ -69,7 +88,9 @@ internal sealed class ConnectorTill
             Channel = channel,
             Intake = new ConnectorHttpIntake(processor, reference, new ConnectorHttpAuthTokenProvider(prefs), correction,
                 new DurableDownloadsArtifactSink(), results, channel),
-            FileDrop = new ConnectorFileDropService(processor, reference, correction, new DurableDownloadsArtifactSink(), results)
+            FileDrop = new ConnectorFileDropService(processor, reference, correction, new DurableDownloadsArtifactSink(), results),
+            Fiscal = fiscal,
+            Snapshots = snapshots
         };
     }
 

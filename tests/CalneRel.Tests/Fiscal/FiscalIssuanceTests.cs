@@ -1,19 +1,26 @@
 using CalneRel.Core;
 using CalneRel.Core.Fiscal;
+using CalneRel.Core.Fiscal.Document;
+using CalneRel.Core.Printing;
 using CalneRel.Models.Database;
 using CalneRel.Models.Fiscal;
 using CalneRel.Services;
 using CalneRel.Services.Interfaces;
 using CalneRel.Services.Licensing;
+using CalneRel.Services.Notifications;
+using CalneRel.Services.Printing;
 using CalneRel.Stubs.AtkServer;
+using CalneRel.Tests.Print;
 using CalneRel.Tests.Ui;
+using CalneRel.ViewModels;
 
 namespace CalneRel.Tests.Fiscal;
 
 /// <summary>
-/// Selling, returning and the sync queue through FiscalService against the ATK stand-in
-/// (stubs/AtkServer), which the app reaches through the preference atk.base_url_override. The
-/// licence stays in force: each test gives the service its own ILicenseService double.
+/// Selling, returning, cancelling and the sync queue through FiscalService against the ATK stand-in
+/// (stubs/AtkServer), which the app reaches through the preference atk.base_url_override, with the
+/// program's snapshot factory and notification center. The licence stays in force: each test gives
+/// the service its own ILicenseService double.
 /// </summary>
 [Collection("Headless")]
 public sealed class FiscalIssuanceTests : IDisposable
@@ -29,7 +36,7 @@ public sealed class FiscalIssuanceTests : IDisposable
         _profile.Dispose();
     }
 
-    private sealed record Setup(DatabaseService Db, PreferencesService Prefs, FiscalService Fiscal);
+    private sealed record Setup(DatabaseService Db, PreferencesService Prefs, FiscalService Fiscal, ReceiptSnapshotFactory Snapshots);
 
     /// <summary>The till onboarded with the stand-in, as OnboardingViewModel does it.</summary>
     private async Task<Setup> OnboardedAsync(bool licenceBlocks = false)
@@ -46,10 +53,13 @@ public sealed class FiscalIssuanceTests : IDisposable
             Environment = FiscalArtifactChannel.Current
         });
         Assert.True(onboarded.Success, onboarded.Error);
+        ReceiptSnapshotFactory? snapshots = null;
         var fiscal = new FiscalService(http, certs, db, prefs, new TillDoubles.Clock(), new TillDoubles.Offline(),
             new FiscalTransmissionLedger(db, _profile.Keys), new TillDoubles.Binding(), new TillDoubles.Licence(licenceBlocks), null,
-            () => null, null, new CalneRel.Core.Updates.UpdateMaintenanceGate());
-        return new Setup(db, prefs, fiscal);
+            () => snapshots, new NotificationCenter(() => db.GetConnection(), () => DateTime.UtcNow),
+            new CalneRel.Core.Updates.UpdateMaintenanceGate());
+        snapshots = new ReceiptSnapshotFactory(prefs, db, fiscal, new CouponAssetStore(ProfilePaths.DataDirectory));
+        return new Setup(db, prefs, fiscal, snapshots);
     }
 
     private static async Task<Transaction> StoredSaleAsync(DatabaseService db)
@@ -67,6 +77,17 @@ public sealed class FiscalIssuanceTests : IDisposable
             new() { ProductCode = "UJ-02", ProductName = "Uje", Quantity = 5m, UnitPrice = 1m, TaxRate = 0.18m, TaxAmount = 0.9m, TotalAmount = 5m, Unit = "cope" },
         };
         return (await db.CreateTransactionWithItemsAsync(sale, items))!;
+    }
+
+    /// <summary>A sale confirmed by ATK and sealed with its gross prices, as the till's checkout does it.</summary>
+    private static async Task<Transaction> IssuedSaleAsync(Setup s)
+    {
+        var sale = await StoredSaleAsync(s.Db);
+        Assert.True((await s.Fiscal.SubmitTransactionAsync(sale)).Success);
+        var items = await s.Db.GetTransactionItemsAsync(sale.Id);
+        Assert.True(await s.Snapshots.CaptureAsync(sale, items, items.Select(i => (decimal?)(i.UnitPrice * (1 + i.TaxRate))).ToList(),
+            FiscalDocumentKind.Sale));
+        return (await s.Db.GetTransactionByIdAsync(sale.Id))!;
     }
 
     [Fact]
@@ -89,13 +110,11 @@ public sealed class FiscalIssuanceTests : IDisposable
     }
 
     [Fact]
-    public async Task Return_ReferencesTheOriginalCoupon()
+    public async Task Return_ReferencesTheOriginalCoupon_AndNoMoreIsReturnedThanWasSold()
     {
         var s = await OnboardedAsync();
-        var sale = await StoredSaleAsync(s.Db);
-        Assert.True((await s.Fiscal.SubmitTransactionAsync(sale)).Success);
-        var original = (await s.Db.GetTransactionByIdAsync(sale.Id))!;
-        var coffee = (await s.Db.GetTransactionItemsAsync(sale.Id)).Single(i => i.ProductCode == "KAF-01");
+        var original = await IssuedSaleAsync(s);
+        var coffee = (await s.Db.GetTransactionItemsAsync(original.Id)).Single(i => i.ProductCode == "KAF-01");
 
         var response = await s.Fiscal.ReturnTransactionAsync(original,
             new[] { new ReturnItemSelection { TransactionItemId = coffee.Id, Quantity = 1m } }, "broken cup");
@@ -109,6 +128,19 @@ public sealed class FiscalIssuanceTests : IDisposable
         Assert.Equal(3, registered.Type);
         Assert.Equal(original.AtkCouponIdText, registered.ReferenceNo);
         Assert.Equal(295L, registered.TotalCents);
+        Assert.Equal(FiscalDocumentKind.Return, CouponFixtures.DocumentBehindGate(correction).Kind);
+        Assert.Equal(1m, (await s.Db.GetTransactionItemsAsync(original.Id)).Single(i => i.Id == coffee.Id).ReturnedQuantity);
+
+        // One cup of the two is left: returning two more, or cancelling the whole coupon, is refused
+        // before anything is sent.
+        var again = await s.Fiscal.ReturnTransactionAsync(original,
+            new[] { new ReturnItemSelection { TransactionItemId = coffee.Id, Quantity = 2m } }, "two more");
+        Assert.False(again.CouponIssued);
+        Assert.Equal("CORRECTION_QUANTITY", again.DependencyCode);
+        var cancel = await s.Fiscal.CancelTransactionAsync(original, "whole coupon");
+        Assert.False(cancel.CouponIssued);
+        Assert.Equal("CORRECTION_ALREADY_RETURNED", cancel.DependencyCode);
+        Assert.Equal(2, _atk.Coupons.Count);
     }
 
     [Fact]
@@ -154,24 +186,7 @@ public sealed class FiscalIssuanceTests : IDisposable
         Assert.True(string.IsNullOrEmpty((await s.Db.GetTransactionByIdAsync(sale.Id))!.FiscalNumber));
     }
     [Fact]
-    public async Task Return_OfMoreThanWasSold_IsRefusedBeforeAnythingIsSent()
-    {
-        var s = await OnboardedAsync();
-        var sale = await StoredSaleAsync(s.Db);
-        Assert.True((await s.Fiscal.SubmitTransactionAsync(sale)).Success);
-        var original = (await s.Db.GetTransactionByIdAsync(sale.Id))!;
-        var coffee = (await s.Db.GetTransactionItemsAsync(sale.Id)).Single(i => i.ProductCode == "KAF-01");
-
-        var response = await s.Fiscal.ReturnTransactionAsync(original,
-            new[] { new ReturnItemSelection { TransactionItemId = coffee.Id, Quantity = 3m } }, "too many");
-
-        Assert.False(response.CouponIssued);
-        Assert.Equal("CORRECTION_QUANTITY", response.DependencyCode);
-        Assert.Single(_atk.Coupons);
-    }
-
-    [Fact]
-    public async Task CouponRefusedByAtk_IsRejectedAndNotQueuedForResend()
+    public async Task CouponRefusedByAtk_IsRejectedNotQueuedForResend_AndTheBellSaysSo()
     {
         var s = await OnboardedAsync();
         // Another ATK that never issued this till's certificate refuses its coupons.
@@ -188,6 +203,9 @@ public sealed class FiscalIssuanceTests : IDisposable
         Assert.Empty(other.Coupons);
         var sync = new SyncService(s.Db, s.Fiscal, null!, new TillDoubles.Offline());
         Assert.DoesNotContain(await sync.GetUnsyncedTransactionsAsync(), t => t.Id == sale.Id);
+        var notice = await s.Db.GetConnection().Table<AppNotification>().FirstAsync();
+        Assert.Equal(nameof(NotificationType.CouponRejectedByAtk), notice.Type);
+        Assert.Contains(sale.TransactionNumber, NotificationTextRenderer.Render(notice).Body);
     }
     [Fact]
     public async Task Return_FromAnotherPos_IsRefusedByTheOwnershipRule()
@@ -207,12 +225,10 @@ public sealed class FiscalIssuanceTests : IDisposable
         Assert.Single(_atk.Coupons);
     }
     [Fact]
-    public async Task Cancellation_ReversesTheWholeCouponAtAtk()
+    public async Task Cancellation_ReversesTheWholeCouponAtAtk_ShowsTheSaleCancelled_AndRenders()
     {
         var s = await OnboardedAsync();
-        var sale = await StoredSaleAsync(s.Db);
-        Assert.True((await s.Fiscal.SubmitTransactionAsync(sale)).Success);
-        var original = (await s.Db.GetTransactionByIdAsync(sale.Id))!;
+        var original = await IssuedSaleAsync(s);
 
         var response = await s.Fiscal.CancelTransactionAsync(original, "wrong customer");
 
@@ -224,6 +240,15 @@ public sealed class FiscalIssuanceTests : IDisposable
         Assert.Equal(2, registered.Type);
         Assert.Equal(original.AtkCouponIdText, registered.ReferenceNo);
         Assert.Equal(1180L, registered.TotalCents);
+
+        // The transactions list offers "Cancelled", and under it the sale.
+        var list = new TransactionsViewModel(s.Db);
+        await list.RefreshAsync();
+        list.SelectedStatus = list.StatusOptions.Single(o => o.Value == TransactionPresentationPolicy.Raw("Cancelled"));
+        await list.RefreshAsync();
+        Assert.Equal(original.Id, Assert.Single(list.Transactions).Id);
+        // The cancel coupon is sealed against the sale's snapshot and renders behind the emblem gate.
+        Assert.Equal("%PDF", System.Text.Encoding.ASCII.GetString(CouponFixtures.PdfBehindGate(correction), 0, 4));
     }
     [Fact]
     public async Task Onboarding_GivesACertificateNamingTheBusiness()

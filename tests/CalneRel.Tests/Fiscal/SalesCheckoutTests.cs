@@ -46,13 +46,15 @@ public sealed class SalesCheckoutTests : IDisposable
         }
     }
 
-    /// <summary>No printer is attached to this machine.</summary>
+    /// <summary>No printer is attached to this machine, and the emblem gate refuses the coupon PDF.</summary>
     public class NoPrinter : DispatchProxy
     {
-        protected override object? Invoke(MethodInfo? method, object?[]? args) =>
-            method!.Name == nameof(IThermalPrinterService.PrintReceiptAsync)
-                ? Task.FromResult(new PrintAttempt(PrintDelivery.Failed, "no printer"))
-                : throw new NotSupportedException(method.Name);
+        protected override object? Invoke(MethodInfo? method, object?[]? args) => method!.Name switch
+        {
+            nameof(IThermalPrinterService.PrintReceiptAsync) => Task.FromResult(new PrintAttempt(PrintDelivery.Failed, "no printer")),
+            nameof(IThermalPrinterService.RenderCouponPdfAsync) => Task.FromResult<byte[]?>(null),
+            _ => throw new NotSupportedException(method.Name)
+        };
     }
 
     [Fact]

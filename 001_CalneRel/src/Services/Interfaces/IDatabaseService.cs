@@ -61,6 +61,7 @@ public interface IDatabaseService
     Task<Transaction?> CreateTransactionWithItemsAsync(Transaction transaction, List<TransactionItem> items);
     Task<bool> UpdateTransactionAsync(Transaction transaction);
     Task<bool> UpdateTransactionLifecycleAsync(Transaction transaction);
+    Task<bool> UpdateTransactionItemAsync(TransactionItem item);
     Task<Transaction?> GetTransactionByIdAsync(int id);
     Task<Transaction?> GetTransactionByIntegrationInboxIdAsync(int inboxId);
     Task<List<TransactionItem>> GetTransactionItemsAsync(int transactionId);
