@@ -22,6 +22,7 @@ public sealed class SalesViewModel : INotifyPropertyChanged
     private readonly IThermalPrinterService _printer;
     private readonly IReceiptSnapshotFactory _snapshots;
     private readonly IAlertService _alerts;
+    private readonly IAuthenticationService _auth;
 
     private string _searchText = "";
     private string _paymentMethod = "Cash";
@@ -30,13 +31,14 @@ public sealed class SalesViewModel : INotifyPropertyChanged
     private string _statusMessage = "";
 
     public SalesViewModel(IDatabaseService db, IFiscalService fiscal, IThermalPrinterService printer,
-        IReceiptSnapshotFactory snapshots, IAlertService alerts)
+        IReceiptSnapshotFactory snapshots, IAlertService alerts, IAuthenticationService auth)
     {
         _db = db;
         _fiscal = fiscal;
         _printer = printer;
         _snapshots = snapshots;
         _alerts = alerts;
+        _auth = auth;
         SearchCommand = new Command(async () => await SearchAsync());
         AddToCartCommand = new Command<Product>(AddToCart);
         RemoveFromCartCommand = new Command<CartItem>(RemoveFromCart);
@@ -49,7 +51,8 @@ public sealed class SalesViewModel : INotifyPropertyChanged
     public IReadOnlyList<string> PaymentMethods { get; } = new[] { "Cash", "Card", "Voucher", "Cheque" };
 
     public string SearchText { get => _searchText; set => Set(ref _searchText, value); }
-    public string PaymentMethod { get => _paymentMethod; set { if (Set(ref _paymentMethod, value)) Raise(nameof(Change)); } }
+    /// <summary>The page's Picker writes null back when AppShell.AttachToastHost re-parents it; the choice stays.</summary>
+    public string PaymentMethod { get => _paymentMethod; set { if (value is not null && Set(ref _paymentMethod, value)) Raise(nameof(Change)); } }
     public decimal CashGiven { get => _cashGiven; set { if (Set(ref _cashGiven, value)) Raise(nameof(Change)); } }
     public bool IsBusy { get => _isBusy; private set { if (Set(ref _isBusy, value)) ((Command)CheckoutCommand).ChangeCanExecute(); } }
     public string StatusMessage { get => _statusMessage; private set => Set(ref _statusMessage, value); }
@@ -132,6 +135,7 @@ public sealed class SalesViewModel : INotifyPropertyChanged
                 return;
             }
 
+            var cashier = await _auth.GetCurrentUserAsync();
             var now = DateTime.Now;
             var cart = Cart.ToList();
             var items = PosTransactionItemMapper.MapLines(cart, now);
@@ -148,6 +152,7 @@ public sealed class SalesViewModel : INotifyPropertyChanged
                 CashTendered = PaymentMethod == "Cash" && CashGiven > 0m ? CashGiven : total,
                 ChangeReturned = PaymentMethod == "Cash" ? PosPaymentPolicy.Change(CashGiven, total) : 0m,
                 Status = "Pending",
+                UserId = cashier?.Id ?? 0,
                 IssuanceChannel = "POS",
                 ReceiptSnapshotJson = "",
                 ReceiptSnapshotHash = ""
