@@ -45,6 +45,11 @@ public static class HeadlessPlatform
     /// <summary>Raised when work run on the main thread throws (it is also written to stderr).</summary>
     public static event Action<Exception>? UnhandledException;
 
+    /// <summary>Raised when the app calls Application.Quit, where a platform ends the app: its head ends here.</summary>
+    public static event Action? QuitRequested;
+
+    internal static void OnQuit() => QuitRequested?.Invoke();
+
     /// <summary>Install with the name (title, else assembly name) and version of the app's assembly.</summary>
     public static void Install(Assembly appAssembly)
     {

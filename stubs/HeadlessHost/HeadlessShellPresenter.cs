@@ -1,7 +1,8 @@
 // Stand-in for the platform's Shell renderer on a machine with no screen: it draws nothing, but like the
-// renderer it asks the current ShellContent for its page (GetOrCreateContent) whenever the Shell's current
-// location changes, so the page is created (from its DataTemplate / DI), becomes Shell.CurrentPage, gets its
-// Appearing, and Shell.Navigated fires (MAUI holds Navigated back until the page exists).
+// renderer it gives each Shell the window shows a handler carrying the window's MauiContext, and it asks the
+// current ShellContent for its page (GetOrCreateContent) whenever the Shell's current location changes, so
+// the page is created (from its DataTemplate / DI), becomes Shell.CurrentPage, gets its Appearing, and
+// Shell.Navigated fires (MAUI holds Navigated back until the page exists).
 using System.Runtime.CompilerServices;
 using Microsoft.Maui.Controls;
 
@@ -16,15 +17,21 @@ internal static class HeadlessShellPresenter
         window.PropertyChanged += (_, e) =>
         {
             if (e.PropertyName == nameof(Window.Page))
-                Show(window.Page);
+                Show(window, window.Page);
         };
-        Show(window.Page);
+        Show(window, window.Page);
     }
 
-    private static void Show(Page? page)
+    private static void Show(Window window, Page? page)
     {
         if (page is not Shell shell)
             return;
+        if (shell.Handler is null)
+        {
+            var handler = new HeadlessShellHandler();
+            handler.SetMauiContext(window.Handler!.MauiContext!);
+            shell.Handler = handler;
+        }
         if (!Watched.TryGetValue(shell, out _))
         {
             Watched.Add(shell, new object());
