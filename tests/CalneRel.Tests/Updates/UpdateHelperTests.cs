@@ -6,7 +6,8 @@ namespace CalneRel.Tests.Updates;
 
 /// <summary>
 /// The built update helper run as the app runs it: a process with the handoff arguments, in a
-/// folder of its own beside a CalneRel.exe whose version the manifest's is newer than.
+/// folder of its own beside a CalneRel.exe whose version the manifest's is newer than; and started
+/// by the program itself, from its update page, beside the app in the start's output.
 /// </summary>
 public sealed class UpdateHelperTests : IDisposable
 {
@@ -59,17 +60,25 @@ public sealed class UpdateHelperTests : IDisposable
     }
 
     [Fact]
-    public void A_verified_artifact_reaches_the_installer_start_which_fails_here_with_exit_5_recorded()
+    public async Task Install_on_the_update_page_hands_the_verified_release_to_the_helper_beside_the_app_which_ends_with_exit_5_recorded()
     {
-        var signed = "MimeNia setup, as published"u8.ToArray();
-        File.WriteAllBytes(_artifact, signed);
+        var setup = Path.Combine(_dir, "MimeNia-99.0.0-990-windows.exe");
+        File.WriteAllBytes(setup, RandomNumberGenerator.GetBytes(300_000));
+        // The release stand-in at the origin the app and its helper are built with (PlanetReleaseBaseUrl).
+        using var release = await Ops.StandInServer.StartAsync("ReleaseServer", "--artifact", setup, "--port", "48443");
+        using var atk = CalneRel.Stubs.AtkServer.AtkServer.Start();
+        var home = Directory.CreateDirectory(Path.Combine(_dir, "home")).FullName;
+        Assert.Contains("saw admin created", await Startup.ProgramRun.RunAsync(home, "first-admin " + atk.BaseUrl));
 
-        var (code, _) = Run(HandoffArgs(signed));
+        // Signed in, a backup made: check, download, install. The run ends when the helper has.
+        var output = await Startup.ProgramRun.RunAsync(home, "handoff");
 
-        var log = File.ReadAllText(_log);
-        Assert.Equal(5, code);
-        Assert.Contains("starting Setup", log);
-        Assert.Contains("REFUSED: the installer could not be started", log);
+        var log = Path.Combine(home, "Contoso Ledger", "Contoso TELRADOR", "Test", "updates", "update-handoff.log");
+        Assert.True(File.Exists(log), output);
+        var record = File.ReadAllText(log);
+        Assert.Contains("handoff requested", record);
+        Assert.Contains("starting Setup", record);
+        Assert.Contains("REFUSED: the installer could not be started", record);
     }
 
     /// <summary>
