@@ -252,7 +252,14 @@ public partial class DatabaseService
         bool fts = await HasTableAsync(db, TransactionSearchSchema.FtsTableName).ConfigureAwait(false);
         var (sql, args) = TransactionListQuery.BuildPageQuery(
             start, endExclusive, statuses, paymentMethod, search, cursorTicks, cursorId, pageSize, fts);
-        return await db.QueryAsync<Transaction>(sql, args).ConfigureAwait(false);
+        var page = await db.QueryAsync<Transaction>(sql, args).ConfigureAwait(false);
+        if (page.Count == 0) return page;
+        // A sale that a cancel document references shows as Cancelled (TransactionPresentationPolicy.Classify).
+        var cancelled = await db.QueryScalarsAsync<string>(
+            $"SELECT ReferenceNo FROM \"Transaction\" correction WHERE correction.ReferenceNo IN ({string.Join(",", page.Select(_ => "?"))}) AND {TransactionPresentationPolicy.CancelDocumentPredicateSql("correction.")}",
+            page.Select(t => (object)t.TransactionNumber).ToArray()).ConfigureAwait(false);
+        foreach (var t in page) t.HasCommittedCancellation = cancelled.Contains(t.TransactionNumber);
+        return page;
     }
 
     public async Task<int> GetTransactionsCountAsync(DateTime start, DateTime endExclusive, IReadOnlyList<string>? statuses = null,

@@ -37,7 +37,7 @@ public sealed class FiscalIssuanceTests : IDisposable
         _profile.Dispose();
     }
 
-    private sealed record Setup(DatabaseService Db, PreferencesService Prefs, FiscalService Fiscal, ReceiptSnapshotFactory Snapshots);
+    internal sealed record Setup(DatabaseService Db, PreferencesService Prefs, FiscalService Fiscal, ReceiptSnapshotFactory Snapshots);
 
     /// <summary>The till onboarded with the stand-in, as OnboardingViewModel does it.</summary>
     private async Task<Setup> OnboardedAsync(bool licenceBlocks = false)
@@ -63,7 +63,7 @@ public sealed class FiscalIssuanceTests : IDisposable
         return new Setup(db, prefs, fiscal, snapshots);
     }
 
-    private static async Task<Transaction> StoredSaleAsync(DatabaseService db)
+    internal static async Task<Transaction> StoredSaleAsync(DatabaseService db)
     {
         var now = DateTime.Now;
         var sale = new Transaction
@@ -81,7 +81,7 @@ public sealed class FiscalIssuanceTests : IDisposable
     }
 
     /// <summary>A sale confirmed by ATK and sealed with its gross prices, as the till's checkout does it.</summary>
-    private static async Task<Transaction> IssuedSaleAsync(Setup s)
+    internal static async Task<Transaction> IssuedSaleAsync(Setup s)
     {
         var sale = await StoredSaleAsync(s.Db);
         Assert.True((await s.Fiscal.SubmitTransactionAsync(sale)).Success);
@@ -248,7 +248,7 @@ public sealed class FiscalIssuanceTests : IDisposable
         Assert.Equal(1180L, registered.TotalCents);
 
         // The transactions list offers "Cancelled", and under it the sale.
-        var list = new TransactionsViewModel(s.Db);
+        var list = new TransactionsViewModel(s.Db, null!, null!, null!, null!, null!, null!);
         await list.RefreshAsync();
         list.SelectedStatus = list.StatusOptions.Single(o => o.Value == TransactionPresentationPolicy.Raw("Cancelled"));
         await list.RefreshAsync();

@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Text;
 using CalneRel.Core.Email;
 using CalneRel.Core.Fiscal.Document;
+using CalneRel.Core.Printing;
 using CalneRel.Models.Database;
 using CalneRel.Resources.Strings;
 using CalneRel.Services.Email;
@@ -62,25 +63,30 @@ public sealed class CouponEmailTests : IDisposable
     }
 
     /// <summary>CouponDocumentLoader's steps with the stand-in emblem in place of the absent artwork.</summary>
-    private sealed class LoaderBehindGate : ICouponDocumentLoader
+    internal sealed class LoaderBehindGate : ICouponDocumentLoader
     {
         public Task<CouponDocumentLoad> LoadAsync(Transaction transaction, bool isReprintCopy) =>
             Task.FromResult(new CouponDocumentLoad(CouponFixtures.DocumentBehindGate(transaction), Array.Empty<SnapshotProblem>()));
     }
 
-    /// <summary>The printer's coupon PDF, rendered behind the gate; nothing else of the printer is used.</summary>
+    /// <summary>The printer's coupon PDF and preview PNG, rendered behind the gate; nothing else of the printer is used.</summary>
     public class PdfBehindGatePrinter : DispatchProxy
     {
         public static IThermalPrinterService Create() => Create<IThermalPrinterService, PdfBehindGatePrinter>();
 
-        protected override object? Invoke(MethodInfo? targetMethod, object?[]? args) =>
-            targetMethod?.Name == nameof(IThermalPrinterService.RenderCouponPdfAsync)
-                ? Task.FromResult<byte[]?>(CouponFixtures.PdfBehindGate((Transaction)args![0]!))
-                : throw new NotSupportedException(targetMethod?.Name);
+        protected override object? Invoke(MethodInfo? targetMethod, object?[]? args) => targetMethod?.Name switch
+        {
+            nameof(IThermalPrinterService.RenderCouponPdfAsync) => Task.FromResult<byte[]?>(CouponFixtures.PdfBehindGate((Transaction)args![0]!)),
+            nameof(IThermalPrinterService.RenderCouponArtifactPngAsync) => Task.FromResult<(byte[], IReadOnlyList<SnapshotProblem>)>((
+                CouponFixtures.SheetBehindGate(CouponFixtures.DocumentBehindGate((Transaction)args![0]!),
+                    CouponTransportGeometry.ForDigitalArtifact(58, 600f), RasterQuality.HighFidelity).Sheet.Png,
+                Array.Empty<SnapshotProblem>())),
+            _ => throw new NotSupportedException(targetMethod?.Name)
+        };
     }
 
     /// <summary>A minimal SMTP receiver on 127.0.0.1 (no TLS, no auth): it records each message.</summary>
-    private sealed class SmtpSink : IDisposable
+    internal sealed class SmtpSink : IDisposable
     {
         private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
         private readonly System.Threading.Channels.Channel<(List<string> Recipients, string Data)> _mails =

@@ -72,7 +72,7 @@ public sealed class ReportsJobTests : IDisposable
         for (int i = 0; i < TransactionsViewModel.PageSize + 5; i++)
             await SaleAsync(db, $"RCP{i:D4}", start.AddMinutes(i), 1m, 0.18m, i % 5 == 0 ? "Card" : "Cash");
 
-        var vm = new TransactionsViewModel(db);
+        var vm = new TransactionsViewModel(db, null!, null!, null!, null!, null!, null!);
         await vm.RefreshAsync();
         Assert.Equal(TransactionsViewModel.PageSize, vm.Transactions.Count);
         Assert.Equal("RCP0054", vm.Transactions[0].TransactionNumber);

@@ -26,7 +26,7 @@ public sealed class ReportsPagesLoadTests : IDisposable
         var db = _profile.Database();
         var ok = await _app.OnMainThread(async () =>
         {
-            var transactions = new TransactionsPage(new TransactionsViewModel(db));
+            var transactions = new TransactionsPage(new TransactionsViewModel(db, null!, null!, null!, null!, null!, null!));
             // The idiom is not Phone here, so the page picks the desktop row template.
             var list = (CollectionView)((Grid)transactions.Content).Children.OfType<CollectionView>().Single();
             Assert.Same(transactions.Resources["TxnRowDesktop"], list.ItemTemplate);

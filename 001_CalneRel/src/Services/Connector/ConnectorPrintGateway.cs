@@ -28,7 +28,7 @@ public sealed class ConnectorPrintGateway(IThermalPrinterService printer) : ICon
         return new ConnectorPrintResult(false, pdf);
     }
 
-    private static CartItem ToCartItem(TransactionItem item)
+    internal static CartItem ToCartItem(TransactionItem item)
     {
         // Rates below 1 are taken as fractions already, others as percentages, so 18 and 0.18 both
         // give 0.18.
