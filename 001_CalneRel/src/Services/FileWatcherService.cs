@@ -551,7 +551,7 @@ namespace CalneRel.Services
                             sealed_ = await _receiptSnapshotFactory.CaptureAsync(
                                 txn,
                                 transactionResult.TransactionItems,
-                                transactionResult.TransactionItems.Select(i => (decimal?)i.UnitPrice).ToList(),
+                                transactionResult.TransactionItems.Select(i => (decimal?)i.UnitPriceGross).ToList(),
                                 CalneRel.Core.Fiscal.Document.FiscalDocumentKind.Sale);
                         }
                     }

@@ -722,7 +722,7 @@ namespace CalneRel.Services
                         if (factory != null)
                             sealedSnapshot = await factory.CaptureAsync(
                                 txn, transactionResult.TransactionItems,
-                                transactionResult.TransactionItems.Select(i => (decimal?)i.UnitPrice).ToList(),
+                                transactionResult.TransactionItems.Select(i => (decimal?)i.UnitPriceGross).ToList(),
                                 CalneRel.Core.Fiscal.Document.FiscalDocumentKind.Sale);
                     }
                     catch (Exception ex)

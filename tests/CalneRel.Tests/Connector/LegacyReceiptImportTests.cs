@@ -1,26 +1,60 @@
+using System.Reflection;
 using CalneRel.Models.Database;
 using CalneRel.Services;
+using CalneRel.Services.Interfaces;
 using CalneRel.Services.Notifications;
+using CalneRel.Stubs.AtkServer;
+using CalneRel.Tests.Fiscal;
+using CalneRel.Tests.Print;
 using CalneRel.Tests.Ui;
 
 namespace CalneRel.Tests.Connector;
 
 /// <summary>
-/// The legacy receipt folder watched by FileWatcherService: a receipt it cannot read is moved to
-/// "Error Prints" with its error note, and the bell tells the cashier which file and why.
+/// The legacy receipt folder watched by FileWatcherService: a receipt is issued and its coupon
+/// sealed; one it cannot read is moved to "Error Prints" with its error note, and the bell tells
+/// the cashier which file and why.
 /// </summary>
 [Collection("Headless")]
 public sealed class LegacyReceiptImportTests : IDisposable
 {
     private readonly TestProfile _profile = new();
     private FileWatcherService? _watcher;
+    private AtkServer? _atk;
 
     public LegacyReceiptImportTests(HeadlessAppFixture app) { }
 
     public void Dispose()
     {
         _watcher?.StopWatchingAsync().GetAwaiter().GetResult();
+        _atk?.Dispose();
         _profile.Dispose();
+    }
+
+    [Fact]
+    public async Task Receipt_IsIssuedAndSealedWithItsGrossPrices_SoItsCouponRendersBehindTheGate()
+    {
+        _atk = AtkServer.Start();
+        var till = await ConnectorTill.BuildAsync(_profile, _atk);
+        var folder = Path.Combine(_profile.Root, "receipts");
+        Directory.CreateDirectory(folder);
+        // The test receipt the monitoring settings page writes.
+        File.WriteAllText(Path.Combine(folder, "receipt.json"), """
+            { "items": [ { "name": "Test Coffee", "price": 250, "unit": "cope", "quantity": 1, "total": 250, "taxRate": "E", "type": "TT" } ],
+              "payments": [ { "type": 1, "amount": 250, "typeName": "Cash" } ],
+              "total": 250, "totalTax": 38, "totalNoTax": 212, "totalDiscount": 0 }
+            """);
+        _watcher = new FileWatcherService(till.Prefs, null!, new JsonReceiptParser(), new ProductAutoCreateService(till.Db, till.Prefs),
+            new ReceiptTransactionService(till.Db, till.Prefs, till.Fiscal), DispatchProxy.Create<IThermalPrinterService, SalesCheckoutTests.NoPrinter>(),
+            till.Db, till.Fiscal, till.FileDrop, till.Snapshots);
+
+        Assert.True(await _watcher.StartWatchingAsync(folder));
+
+        var sale = await till.Db.GetConnection().Table<Transaction>().FirstAsync();
+        Assert.Equal("Confirmed", sale.SubmissionState);
+        var document = CouponFixtures.DocumentBehindGate(sale);
+        Assert.Equal("Test Coffee", Assert.Single(document.Items).Name);
+        Assert.NotEmpty(CouponFixtures.PdfBehindGate(sale));
     }
 
     [Fact]
