@@ -253,7 +253,7 @@ public partial class DatabaseService : IDatabaseService, CalneRel.Services.Conne
 
     /// <summary>
     /// Idempotent: missing NOT NULL columns are added first, then every registered table is
-    /// created, then the indexes, triggers and full-text tables.
+    /// created, then the indexes, triggers and full-text tables, then the reference codes.
     /// </summary>
     private static async Task ApplySchemaAsync(SQLiteAsyncConnection conn)
     {
@@ -273,6 +273,24 @@ public partial class DatabaseService : IDatabaseService, CalneRel.Services.Conne
             TransactionSearchSchema.SetupStatements, TransactionSearchSchema.RebuildSql).ConfigureAwait(false);
         await EnsureFullTextAsync(conn, ProductSearchSchema.FtsTableName,
             ProductSearchSchema.SetupStatements, ProductSearchSchema.RebuildSql).ConfigureAwait(false);
+        await EnsureReferenceCodesAsync(conn).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// The unit and goods/service category codes the program itself uses, written where missing:
+    /// the connector sample's line, the import's defaults (which the product form offers too), the
+    /// unit ProductAutoCreateService gives a receipt item without one, and a receipt item's defaults.
+    /// </summary>
+    private static async Task EnsureReferenceCodesAsync(SQLiteAsyncConnection conn)
+    {
+        var sample = Connector.ConnectorSampleJson.Sample().Lines[0];
+        var receiptItem = new Models.JsonReceipt.JsonReceiptItem();
+        string[] units = [sample.Unit, Core.Catalog.ProductImportValidate.DefaultUnit, new ProductAutoCreateSettings().DefaultUnit, receiptItem.Unit];
+        string[] categories = [sample.Category, Core.Catalog.ProductImportValidate.DefaultGoodsCategory, receiptItem.Type];
+        foreach (var code in units.Distinct())
+            await conn.ExecuteAsync("INSERT OR IGNORE INTO MeasuringUnits (Code) VALUES (?)", code).ConfigureAwait(false);
+        foreach (var code in categories.Distinct())
+            await conn.ExecuteAsync("INSERT OR IGNORE INTO GoodsServiceCategories (Code) VALUES (?)", code).ConfigureAwait(false);
     }
 
     /// <summary>

@@ -83,7 +83,7 @@ public sealed class ConnectorHttpIntakeTests : IDisposable
     }
 
     [Fact]
-    public async Task MalformedOrConflictingRequests_AreRefusedAsTheFramingAndInboxSay()
+    public async Task MalformedOrConflictingRequests_AreRefusedAsTheFramingReferenceCodesAndInboxSay()
     {
         var (till, port) = await StartAsync();
         await till.ExternalManagedAsync("HTTP");
@@ -95,6 +95,11 @@ public sealed class ConnectorHttpIntakeTests : IDisposable
 
         var chunked = await SendAsync(port, Post(body, "Transfer-Encoding: chunked\r\n"));
         Assert.Equal(501, chunked.Status);
+
+        // A unit the till's reference codes do not hold is refused before the inbox.
+        var unknownUnit = await SendAsync(port, Post(ConnectorTill.Sale(Guid.NewGuid().ToString("D"), "QUERYABLE", unit: "XYZ")));
+        Assert.Equal(422, unknownUnit.Status);
+        Assert.Equal("UNIT_UNKNOWN", unknownUnit.Body.GetProperty("Errors")[0].GetProperty("Code").GetString());
 
         var first = await SendAsync(port, Post(body));
         Assert.Equal(422, first.Status);

@@ -4,7 +4,6 @@ using System.Reflection;
 using CalneRel.Core;
 using CalneRel.Core.Printing;
 using CalneRel.Core.Updates;
-using CalneRel.Models.Database;
 using CalneRel.Models.Fiscal;
 using CalneRel.Services;
 using CalneRel.Services.Connector;
@@ -32,6 +31,7 @@ internal sealed class ConnectorTill
     public required ConnectorOperatingStateRepository State { get; init; }
     public required IntegrationInboxRepository Inbox { get; init; }
     public required SalesChannelService Channel { get; init; }
+    public required IntegrationProcessor Processor { get; init; }
     public required ConnectorHttpIntake Intake { get; init; }
     public required ConnectorFileDropService FileDrop { get; init; }
     public required FiscalService Fiscal { get; init; }
@@ -41,9 +41,6 @@ internal sealed class ConnectorTill
     {
         var db = profile.Database();
         await db.InitializeDatabaseAsync();
-        var conn = db.GetConnection();
-        await conn.InsertAsync(new MeasuringUnit { Code = "EA", Name = "Each" });
-        await conn.InsertAsync(new GoodsServiceCategory { Code = "TT", Name = "Goods" });
         var prefs = new PreferencesService();
         await prefs.SetAsync("pos.api_token", Token);
 
@@ -86,6 +83,7 @@ internal sealed class ConnectorTill
             State = state,
             Inbox = inbox,
             Channel = channel,
+            Processor = processor,
             Intake = new ConnectorHttpIntake(processor, reference, new ConnectorHttpAuthTokenProvider(prefs), correction,
                 new DurableDownloadsArtifactSink(), results, channel),
             FileDrop = new ConnectorFileDropService(processor, reference, correction, new DurableDownloadsArtifactSink(), results),
@@ -108,7 +106,7 @@ internal sealed class ConnectorTill
         Assert.NotNull(updated);
     }
 
-    public static string Sale(string messageId, string resultMode, string price = "0.60")
+    public static string Sale(string messageId, string resultMode, string price = "0.60", string unit = "EA")
     {
         var total = (decimal.Parse(price, System.Globalization.CultureInfo.InvariantCulture) * 2m - 0.20m)
             .ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
@@ -117,7 +115,7 @@ internal sealed class ConnectorTill
             "\"source\":{\"system\":\"ERP\",\"instanceId\":\"ERP-1\",\"documentId\":\"D-100\"}," +
             "\"operator\":{\"id\":\"EMP-42\",\"displayName\":\"Demo\"}," +
             "\"lines\":[{\"lineId\":\"1\",\"externalId\":\"SKU-1\",\"code\":\"C1\",\"name\":\"Kafe\",\"unitPriceGross\":\"" + price + "\"," +
-            "\"quantity\":\"2\",\"discountGross\":\"0.20\",\"lineTotalGross\":\"" + total + "\",\"taxCode\":\"E\",\"unit\":\"EA\",\"category\":\"TT\"}]," +
+            "\"quantity\":\"2\",\"discountGross\":\"0.20\",\"lineTotalGross\":\"" + total + "\",\"taxCode\":\"E\",\"unit\":\"" + unit + "\",\"category\":\"TT\"}]," +
             "\"payments\":[{\"method\":\"CASH\",\"amount\":\"" + total + "\"}],\"totalGross\":\"" + total + "\"," +
             "\"catalogPolicy\":\"CREATE_IF_MISSING\",\"resultMode\":\"" + resultMode + "\"}";
     }

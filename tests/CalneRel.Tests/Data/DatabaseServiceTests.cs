@@ -66,6 +66,23 @@ public sealed class DatabaseServiceTests : IDisposable
     }
 
     [Fact]
+    public async Task ReferenceCodes_AreWrittenAtCreation_AndWhereMissingAtTheNextStart()
+    {
+        var first = _profile.Database();
+        await first.InitializeDatabaseAsync();
+        Assert.Equal(["EA", "cope", "pcs"], (await first.GetMeasuringUnitsAsync()).Select(u => u.Code));
+        // A till created before the codes were written: its units are missing, its category is there.
+        await first.GetDatabaseConnection().ExecuteAsync("DELETE FROM MeasuringUnits");
+        await first.GetDatabaseConnection().CloseAsync();
+
+        var next = _profile.Database();
+        await next.InitializeDatabaseAsync();
+
+        Assert.Equal(["EA", "cope", "pcs"], (await next.GetMeasuringUnitsAsync()).Select(u => u.Code));
+        Assert.Equal(["TT"], (await next.GetGoodsServiceCategoriesAsync()).Select(c => c.Code));
+    }
+
+    [Fact]
     public async Task SettingsAndCompany_RoundTrip()
     {
         var db = _profile.Database();
