@@ -9,15 +9,15 @@ using Microsoft.Maui.Controls;
 namespace CalneRel.Tests.Accounts;
 
 /// <summary>
-/// MauiProgram's AuthenticationService registration, by hand, over a throw-away profile. The
+/// MauiProgram's AuthenticationService registration, by hand, over a throw-away profile's database. The
 /// preferences and the Cloud identity orchestrator are test doubles: Cloud identity is off, as
 /// for the local sign-up path.
 /// </summary>
 internal static class AccountsTestParts
 {
-    public static (AuthenticationService Auth, DatabaseService Db, MemoryPreferences Prefs) Build(TestProfile profile)
+    public static (AuthenticationService Auth, DatabaseService Db, MemoryPreferences Prefs) Build(TestProfile profile, DatabaseService? db = null)
     {
-        var db = profile.Database();
+        db ??= profile.Database();
         var prefs = new MemoryPreferences();
         var sessions = new LocalSessionService(profile.Keys, db, db, prefs);
         var auth = new AuthenticationService(db, prefs, sessions, db, new LocalOnlyIdentity(),

@@ -1,12 +1,13 @@
+using System.Reflection;
 using CalneRel.Core.Accounts;
-using CalneRel.Core.Audit;
-using CalneRel.Models.Database;
 using CalneRel.Resources.Strings;
 using CalneRel.Services;
-using CalneRel.Services.Archival;
+using CalneRel.Services.Connector;
 using CalneRel.Services.Interfaces;
 using CalneRel.Tests.Accounts;
+using CalneRel.Tests.Connector;
 using CalneRel.Tests.Ui;
+using CalneRel.ViewModels;
 using CalneRel.Views;
 
 namespace CalneRel.Tests.Settings;
@@ -30,41 +31,61 @@ public sealed class SettingsViewTests : IDisposable
     }
 
     [Fact]
-    public async Task ChosenSection_IsResolvedHostedAndActivated_ThenKept()
+    public async Task SectionChosenInTheRail_IsResolvedHostedAndActivated_ThenKept()
     {
-        var (auth, db, _) = AccountsTestParts.Build(_profile);
+        var till = await ConnectorTill.BuildAsync(_profile);
+        var (auth, _, _) = AccountsTestParts.Build(_profile, till.Db);
         Assert.True((await auth.SignUpFirstAdminAsync("owner", "Admin-Pass-2026!", "Shop Owner")).Proceed);
-        var ledger = new FiscalTransmissionLedger(db, _profile.Keys, null, new TransmissionLedgerAnchorService(
-            new SecureStoreAuditChainAnchorStore(_profile.Keys, AuditChainKind.TransmissionLedger)));
-        await ledger.StartAsync();
-        var sale = new Transaction
-        {
-            TransactionNumber = "C-1", TransactionDate = new DateTime(2020, 3, 1), TotalAmount = 10m,
-            SubmissionState = "Confirmed", Status = "Completed", IssuanceChannel = "Local",
-        };
-        await db.GetDatabaseConnection().InsertAsync(sale);
+        // ConnectorSettingsPage and what it is built from, as MauiProgram registers them.
         var services = new ServiceCollection()
             .AddSingleton<IAuthenticationService>(auth)
-            .AddSingleton<IFiscalYearArchiveService>(new FiscalYearArchiveService(db, new PreferencesService(), ledger, _profile.Keys))
+            .AddSingleton<IPreferencesService>(till.Prefs)
+            .AddSingleton<IDatabaseService>(till.Db)
+            .AddSingleton<ISqliteConnectionProvider>(till.Db)
+            .AddSingleton<IHttpServerService>(new HttpServerService(new JsonReceiptParser(), till.Prefs, till.Intake))
+            .AddSingleton<IConnectorFileDropService>(till.FileDrop)
+            .AddSingleton<IFileWatcherService>(new FileWatcherService(till.Prefs, null!, new JsonReceiptParser(), null!, null!, null!,
+                till.Db, null!, till.FileDrop))
+            .AddSingleton<IFolderPickerService, FolderPickerService>()
+            .AddSingleton<IConnectorDiagnostics, ConnectorDiagnostics>()
+            .AddSingleton<ISalesAgentConsentService, DefaultSalesAgentConsentService>()
+            .AddSingleton<IIntegrationInboxRepository>(till.Inbox)
+            .AddSingleton<IIntegrationProcessor>(till.Processor)
+            .AddSingleton<ISalesChannelService>(till.Channel)
+            .AddSingleton<IAlertService, AlertService>()
             .AddSingleton<IToastService, ToastService>()
-            .AddTransient<FiscalYearArchivesPage>()
+            .AddTransient<ConnectorActivityViewModel>()
+            .AddTransient<ConnectorProblemsViewModel>()
+            .AddTransient<ConnectorSettingsPage>()
             .BuildServiceProvider();
 
-        var (first, again, view) = await _app.OnMainThread(async () =>
+        var view = await _app.OnMainThread(() =>
         {
             AccountsTestParts.UseAppStyles();
-            var shell = new SettingsView(services);
-            await shell.GoToSectionAsync(nameof(FiscalYearArchivesPage));
-            var shown = shell.FindByName<Grid>("SectionRegion").Children.Single();
+            var v = new SettingsView(services);
+            var item = v.FindByName<SettingsNavigationRail>("Rail").FindByName<Border>("ConnectorButton");
+            // The tap MAUI's platform would send to the rail item.
+            typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.NonPublic | BindingFlags.Instance)!
+                .Invoke(item.GestureRecognizers.OfType<TapGestureRecognizer>().Single(), [item, null]);
+            return Task.FromResult(v);
+        });
+        ConnectorSettingsPage? first = null;
+        // Activated: a till whose sales are entered in the app offers to hand them to an external system.
+        await AccountsTestParts.Until(() => _app.OnMainThread(() => Task.FromResult(
+            (first = view.FindByName<Grid>("SectionRegion").Children.SingleOrDefault() as ConnectorSettingsPage)
+                ?.FindByName<Button>("ChannelActivateBtn").IsVisible == true)), "the connector section never opened");
+
+        var again = await _app.OnMainThread(async () =>
+        {
             // An unknown route leaves the section on screen.
-            await shell.GoToSectionAsync("NoSuchSection");
-            await shell.GoToSectionAsync(nameof(FiscalYearArchivesPage));
-            return ((FiscalYearArchivesPage)shown, shell.FindByName<Grid>("SectionRegion").Children.Single(), shell);
+            await view.GoToSectionAsync("NoSuchSection");
+            await view.GoToSectionAsync(nameof(ConnectorSettingsPage));
+            return view.FindByName<Grid>("SectionRegion").Children.Single();
         });
 
         Assert.Same(first, again);
-        Assert.Same(view, first.HostPage);
-        Assert.Contains(first.EligibleYears, r => r.Year == 2020);
+        Assert.Same(view, first!.HostPage);
+        Assert.Equal(AppResources.ConnectorHttpOffline, await _app.OnMainThread(() => Task.FromResult(first.FindByName<Label>("HttpOnlineLabel").Text)));
     }
 
     [Fact]
