@@ -279,13 +279,15 @@ public partial class DatabaseService : IDatabaseService, CalneRel.Services.Conne
     /// <summary>
     /// The unit and goods/service category codes the program itself uses, written where missing:
     /// the connector sample's line, the import's defaults (which the product form offers too), the
-    /// unit ProductAutoCreateService gives a receipt item without one, and a receipt item's defaults.
+    /// unit ProductAutoCreateService gives a receipt item without one, a receipt item's defaults, and
+    /// the codes the import reader resolves its unit words to (ProductImportUnit.Resolve).
     /// </summary>
     private static async Task EnsureReferenceCodesAsync(SQLiteAsyncConnection conn)
     {
         var sample = Connector.ConnectorSampleJson.Sample().Lines[0];
         var receiptItem = new Models.JsonReceipt.JsonReceiptItem();
-        string[] units = [sample.Unit, Core.Catalog.ProductImportValidate.DefaultUnit, new ProductAutoCreateSettings().DefaultUnit, receiptItem.Unit];
+        string[] units = [sample.Unit, Core.Catalog.ProductImportValidate.DefaultUnit, new ProductAutoCreateSettings().DefaultUnit, receiptItem.Unit,
+            "CP", "KGN", "GRM", "LTR", "LM", "MTS", "MTV", "XBX", "PK", "SET"];
         string[] categories = [sample.Category, Core.Catalog.ProductImportValidate.DefaultGoodsCategory, receiptItem.Type];
         foreach (var code in units.Distinct())
             await conn.ExecuteAsync("INSERT OR IGNORE INTO MeasuringUnits (Code) VALUES (?)", code).ConfigureAwait(false);

@@ -70,7 +70,8 @@ public sealed class DatabaseServiceTests : IDisposable
     {
         var first = _profile.Database();
         await first.InitializeDatabaseAsync();
-        Assert.Equal(["EA", "cope", "pcs"], (await first.GetMeasuringUnitsAsync()).Select(u => u.Code));
+        string[] units = ["CP", "EA", "GRM", "KGN", "LM", "LTR", "MTS", "MTV", "PK", "SET", "XBX", "cope", "pcs"];
+        Assert.Equal(units, (await first.GetMeasuringUnitsAsync()).Select(u => u.Code));
         // A till created before the codes were written: its units are missing, its category is there.
         await first.GetDatabaseConnection().ExecuteAsync("DELETE FROM MeasuringUnits");
         await first.GetDatabaseConnection().CloseAsync();
@@ -78,7 +79,7 @@ public sealed class DatabaseServiceTests : IDisposable
         var next = _profile.Database();
         await next.InitializeDatabaseAsync();
 
-        Assert.Equal(["EA", "cope", "pcs"], (await next.GetMeasuringUnitsAsync()).Select(u => u.Code));
+        Assert.Equal(units, (await next.GetMeasuringUnitsAsync()).Select(u => u.Code));
         Assert.Equal(["TT"], (await next.GetGoodsServiceCategoriesAsync()).Select(c => c.Code));
     }
 
