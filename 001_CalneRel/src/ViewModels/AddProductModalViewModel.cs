@@ -50,10 +50,11 @@ public sealed class AddProductModalViewModel : INotifyPropertyChanged
     public string ProductCode { get => _productCode; set => Set(ref _productCode, value ?? ""); }
     public string Name { get => _name; set => Set(ref _name, value ?? ""); }
     public string Price { get => _price; set => Set(ref _price, value ?? ""); }
-    public string TaxCode { get => _taxCode; set => Set(ref _taxCode, value ?? ""); }
-    public string Unit { get => _unit; set => Set(ref _unit, value ?? ""); }
+    // The pickers write null while their content is re-parented (the shell's toast wrap): the pick is kept.
+    public string TaxCode { get => _taxCode; set { if (value is not null) Set(ref _taxCode, value); } }
+    public string Unit { get => _unit; set { if (value is not null) Set(ref _unit, value); } }
     public string Category { get => _category; set => Set(ref _category, value ?? ""); }
-    public string GoodsCategory { get => _goodsCategory; set => Set(ref _goodsCategory, value ?? ""); }
+    public string GoodsCategory { get => _goodsCategory; set { if (value is not null) Set(ref _goodsCategory, value); } }
     public string Description { get => _description; set => Set(ref _description, value ?? ""); }
     public bool IsActive { get => _isActive; set => Set(ref _isActive, value); }
 
@@ -75,6 +76,7 @@ public sealed class AddProductModalViewModel : INotifyPropertyChanged
             Name = product.Name ?? "";
             Price = product.PriceWithVat.ToString("0.00", CultureInfo.CurrentCulture);
             TaxCode = string.IsNullOrWhiteSpace(product.TaxRateCode) ? "E" : product.TaxRateCode;
+            Category = product.Category ?? "";
             Description = product.Description ?? "";
             IsActive = product.IsActive;
         }
