@@ -324,6 +324,7 @@ public sealed class ProductImportViewModel : INotifyPropertyChanged
         _fileName = picked.FileName;
         FileLabel = picked.FileName;
         OnPropertyChanged(nameof(HasFile));
+        RaiseCanExecute();
         HasPreview = false;
         IsMappingExpanded = true;
         _all = Array.Empty<ProductImportValidatedRow>();
@@ -415,9 +416,12 @@ public sealed class ProductImportViewModel : INotifyPropertyChanged
                 using var headerStream = OpenBytes();
                 _detected = _import.Detect(headerStream, _fileName);
                 var sourceHeader = _detected.Header;
+                // The column pickers drop their picks while the options refill, so the mapping is kept
+                // across it. Only a file's first preview may carry another file's mapping; later ones
+                // carry the user's own, even half made.
+                var current = CurrentMapping();
                 RebuildColumns(sourceHeader);
-                if (!MappingFitsHeader(CurrentMapping(), sourceHeader.Count))
-                    ApplyMapping(ProductImportMap.AutoMap(sourceHeader));
+                ApplyMapping(!firstPreview || MappingFitsHeader(current, sourceHeader.Count) ? current : ProductImportMap.AutoMap(sourceHeader));
             }
             finally
             {
@@ -766,7 +770,10 @@ public sealed class ProductImportViewModel : INotifyPropertyChanged
         if (!Set(ref field, value, name))
             return;
         OnPropertyChanged(nameof(MappingSummary));
-        RequestRevalidate();
+        // The preview refills the column pickers' options, so it waits until the picker has set this
+        // column: refilled inside its own set, the picker and the mapping overwrite each other forever.
+        if (!_ignoreRevalidate)
+            Application.Current?.Dispatcher.Dispatch(RequestRevalidate);
     }
 
     private bool _ignoreRevalidate;

@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using CalneRel.Resources.Strings;
 using CalneRel.HeadlessHost;
 using CalneRel.Services;
@@ -5,12 +6,15 @@ using CalneRel.Services.Catalog;
 using CalneRel.Services.Connector;
 using CalneRel.Tests.Ui;
 using CalneRel.ViewModels;
+using CalneRel.Views;
+using Microsoft.Maui.Controls;
 
 namespace CalneRel.Tests.Products;
 
 /// <summary>
 /// A CSV picked on the import screen is previewed and validated (the bad row shown with its
-/// reason), and applying it writes the accepted rows to the catalogue.
+/// reason), and applying it writes the accepted rows to the catalogue. On the page, a workbook's
+/// chosen sheet is previewed with the Preview button and a mapping made by hand reaches the preview.
 /// </summary>
 [Collection("Headless")]
 public sealed class ProductImportJobTests : IDisposable
@@ -55,5 +59,74 @@ public sealed class ProductImportJobTests : IDisposable
         Assert.Equal(1.50m, decimal.Round(kafe!.PriceWithVat, 2));
         Assert.Null(await db.GetProductByCodeAsync("BR01"));
         Assert.Empty(alerts.Errors);
+    }
+
+    [Fact]
+    public async Task ChosenSheetWithUnknownHeaders_MappedByHandOnThePage_IsPreviewedAndApplied()
+    {
+        var db = _profile.Database();
+        await db.InitializeDatabaseAsync();
+        var file = Path.Combine(_profile.Root, "artikujt.xlsx");
+        WriteWorkbook(file,
+            ("Artikujt", [["Shifra", "Malli", "Vlera", "Grupi", "Seksioni"], ["KF01", "Kafe", "1.5", "E", "Pije"], ["UJ01", "Ujë", "0.8", "E", "Pije"], ["LN01", "Lëng", "1.2", "E", "Pije"]]),
+            ("Shënime", [["Data", "Arka", "Shënim"]]));
+        var alerts = new RecordingAlerts();
+        var import = new ProductImportService(new ProductImportStore(db.GetConnection, () => DateTime.UtcNow), new PreferencesService(), new ConnectorReferenceDataProvider(db));
+        var vm = new ProductImportViewModel(import, alerts, SignedInUser.As("Admin"));
+        var page = await _app.OnMainThread(async () =>
+        {
+            var shell = new Shell { Items = { new ShellContent { Content = new ContentPage() } } };
+            _app.Window.Page = shell;
+            var p = new ProductImportPage(vm);
+            await shell.Navigation.PushAsync(p);
+            return p;
+        });
+        Task Ui(Action act) => _app.OnMainThread(() => { act(); return Task.FromResult(0); });
+        Task<string> Previewed() => Eventually.WaitAsync(() => _app.OnMainThread(() => Task.FromResult(!vm.IsBusy ? vm.SummaryText : null)), "No preview.");
+        var pickers = page.GetVisualTreeDescendants().OfType<Picker>().ToList();
+        var preview = page.GetVisualTreeDescendants().OfType<Button>().Single(b => b.Command == vm.PreviewCommand);
+
+        HeadlessPlatform.FilePicker.NextFile = file;
+        await Ui(() => vm.PickFileCommand.Execute(null));
+        await Eventually.WaitAsync(() => _app.OnMainThread(() => Task.FromResult(vm.ShowSheetPicker && preview.IsEnabled ? "" : null)), "The workbook was never read.");
+        Assert.False(vm.HasPreview);
+
+        // The user picks the sheet and asks for its preview; its headers map nothing.
+        await Ui(() => pickers.Single(p => p.ItemsSource == vm.SheetNames).SelectedItem = "Artikujt");
+        await Ui(preview.SendClicked);
+        Assert.Equal(string.Format(AppResources.ImpPreviewEmpty, 4, 0), await Previewed());
+
+        // Code, name, price, tax letter and category mapped by hand, one picker at a time (0 = unmapped, n = column n).
+        var columns = pickers.Where(p => p.ItemsSource == vm.ColumnOptions).ToList();
+        foreach (var (field, column) in new[] { (0, 1), (1, 2), (2, 3), (4, 4), (6, 5) })
+        {
+            await Ui(() => columns[field].SelectedIndex = column);
+            await Previewed();
+        }
+        await Ui(preview.SendClicked);
+        await Previewed();
+        Assert.Equal(string.Format(AppResources.ImpChipNew, 3), vm.NewChipText);
+
+        await Ui(() => vm.ApplyCommand.Execute(null));
+        await Eventually.WaitAsync(() => Task.FromResult(alerts.Successes.Count > 0 ? "" : null), "The import was never applied.");
+        Assert.Equal(string.Format(AppResources.ImpAppliedFormat, 3, 0), alerts.Successes.Single());
+        Assert.Equal("Lëng", (await db.GetProductByCodeAsync("LN01"))!.Name);
+    }
+
+    /// <summary>An .xlsx package with inline-string cells, one worksheet per (name, rows).</summary>
+    private static void WriteWorkbook(string path, params (string Name, string[][] Rows)[] sheets)
+    {
+        const string main = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
+        using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
+        void Put(string name, string xml) { using var w = new StreamWriter(zip.CreateEntry(name).Open()); w.Write(xml); }
+        Put("xl/workbook.xml", $"<workbook xmlns=\"{main}\" xmlns:r=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships\"><sheets>"
+            + string.Concat(sheets.Select((s, i) => $"<sheet name=\"{s.Name}\" sheetId=\"{i + 1}\" r:id=\"rId{i + 1}\"/>")) + "</sheets></workbook>");
+        Put("xl/_rels/workbook.xml.rels", "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\">"
+            + string.Concat(sheets.Select((_, i) => $"<Relationship Id=\"rId{i + 1}\" Target=\"worksheets/sheet{i + 1}.xml\"/>")) + "</Relationships>");
+        for (var i = 0; i < sheets.Length; i++)
+            Put($"xl/worksheets/sheet{i + 1}.xml", $"<worksheet xmlns=\"{main}\"><sheetData>"
+                + string.Concat(sheets[i].Rows.Select((row, r) => $"<row r=\"{r + 1}\">"
+                    + string.Concat(row.Select((v, c) => $"<c r=\"{(char)('A' + c)}{r + 1}\" t=\"inlineStr\"><is><t>{v}</t></is></c>")) + "</row>"))
+                + "</sheetData></worksheet>");
     }
 }
