@@ -213,6 +213,17 @@ public partial class DatabaseService
             transactionIds.Cast<object>().ToArray()).ConfigureAwait(false);
     }
 
+    public async Task<List<Transaction>> GetTransactionsByNumbersAsync(IReadOnlyCollection<string> transactionNumbers)
+    {
+        if (transactionNumbers.Count == 0)
+            return new List<Transaction>();
+        var db = await GetDbAsync().ConfigureAwait(false);
+        var placeholders = string.Join(",", transactionNumbers.Select(_ => "?"));
+        return await db.QueryAsync<Transaction>(
+            $"SELECT * FROM \"Transaction\" WHERE TransactionNumber IN ({placeholders})",
+            transactionNumbers.Cast<object>().ToArray()).ConfigureAwait(false);
+    }
+
     /// <summary>Both bounds inclusive (ZReportService passes the day's last tick as end).</summary>
     public async Task<List<Transaction>> GetTransactionsByDateRangeAsync(DateTime start, DateTime end)
     {

@@ -2,8 +2,10 @@ using CalneRel.Core.Audit;
 using CalneRel.Core.Navigation;
 using CalneRel.Models.Database;
 using CalneRel.Services;
+using CalneRel.Services.Export;
 using CalneRel.Services.Interfaces;
 using CalneRel.Services.Reports;
+using CalneRel.Tests.Products;
 using CalneRel.ViewModels;
 
 namespace CalneRel.Tests.Reports;
@@ -119,7 +121,7 @@ public sealed class ReportsJobTests : IDisposable
         }
 
         var intent = new FiscalLedgerNavigationIntent();
-        var vm = new FiscalLedgerViewModel(ledger, db, new RecordingAlerts());
+        var vm = new FiscalLedgerViewModel(ledger, db, new RecordingAlerts(), new UntransmittedAtkExportService(db, new PreferencesService()), SignedInUser.As("Admin"));
 
         // As FiscalLedgerPage.OnAppearing: consume the intent, then load.
         vm.FilterNuikf = intent.ConsumePendingNuikf();

@@ -66,6 +66,7 @@ public interface IDatabaseService
     Task<List<TransactionItem>> GetTransactionItemsAsync(int transactionId);
     Task<List<TransactionItem>> GetTransactionItemsByTransactionIdsAsync(IReadOnlyCollection<int> transactionIds);
     Task<List<Transaction>> GetTransactionsByDateRangeAsync(DateTime start, DateTime end);
+    Task<List<Transaction>> GetTransactionsByNumbersAsync(IReadOnlyCollection<string> transactionNumbers);
     Task<List<Transaction>> GetTodaysTransactionsAsync();
     Task<List<Transaction>> GetTransactionsPageAsync(DateTime start, DateTime endExclusive, IReadOnlyList<string>? statuses,
         string? paymentMethod, string? search, long? cursorTicks = null, int? cursorId = null, int pageSize = 50);
