@@ -73,7 +73,9 @@ public sealed class TransactionRowActionsTests : IDisposable
     public async Task Return_OpensReturnItemsPageForTheSale()
     {
         var list = await ListAsync();
-        // AppShell's route, its page made as the program's container makes it.
+        // AppShell's route (which another test's AppShell may have registered), its page made as the
+        // program's container makes it.
+        Routing.UnRegisterRoute("ReturnItemsPage");
         Routing.RegisterRoute("ReturnItemsPage", new PageRoute(() => new ReturnItemsPage(new ReturnItemsViewModel(list.Till.Fiscal,
             list.Till.Db, list.Printer, new NavigationService(null!), list.Alerts, SignedInUser.As("Admin")))));
         try
