@@ -414,7 +414,7 @@ public sealed class ProductImportViewModel : INotifyPropertyChanged
             try
             {
                 using var headerStream = OpenBytes();
-                _detected = _import.Detect(headerStream, _fileName);
+                _detected = _import.Detect(headerStream, _fileName, string.IsNullOrWhiteSpace(SelectedSheet) ? null : SelectedSheet);
                 var sourceHeader = _detected.Header;
                 // The column pickers drop their picks while the options refill, so the mapping is kept
                 // across it. Only a file's first preview may carry another file's mapping; later ones

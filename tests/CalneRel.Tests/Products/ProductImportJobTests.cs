@@ -67,9 +67,10 @@ public sealed class ProductImportJobTests : IDisposable
         var db = _profile.Database();
         await db.InitializeDatabaseAsync();
         var file = Path.Combine(_profile.Root, "artikujt.xlsx");
+        // The chosen sheet is not the first: its own header is the one mapped.
         WriteWorkbook(file,
-            ("Artikujt", [["Shifra", "Malli", "Vlera", "Grupi", "Seksioni"], ["KF01", "Kafe", "1.5", "E", "Pije"], ["UJ01", "Ujë", "0.8", "E", "Pije"], ["LN01", "Lëng", "1.2", "E", "Pije"]]),
-            ("Shënime", [["Data", "Arka", "Shënim"]]));
+            ("Shënime", [["Data", "Arka", "Shënim"]]),
+            ("Artikujt", [["Shifra", "Malli", "Vlera", "Grupi", "Seksioni"], ["KF01", "Kafe", "1.5", "E", "Pije"], ["UJ01", "Ujë", "0.8", "E", "Pije"], ["LN01", "Lëng", "1.2", "E", "Pije"]]));
         var alerts = new RecordingAlerts();
         var import = new ProductImportService(new ProductImportStore(db.GetConnection, () => DateTime.UtcNow), new PreferencesService(), new ConnectorReferenceDataProvider(db));
         var vm = new ProductImportViewModel(import, alerts, SignedInUser.As("Admin"));

@@ -29,10 +29,10 @@ public static class ProductImportReader
     }
 
     /// <summary>
-    /// Dispatch-time detection — the first sheet's table (spreadsheet) OR the
+    /// Dispatch-time detection — the chosen (else the first) sheet's table (spreadsheet) OR the
     /// sniffed CSV defaults (plain text), so the preview screen can pre-select them.
     /// </summary>
-    public static ProductImportDetection Detect(Stream bytes, string fileName)
+    public static ProductImportDetection Detect(Stream bytes, string fileName, string? sheetName = null)
     {
         if (bytes is null) throw new ArgumentNullException(nameof(bytes));
         var ext = Path.GetExtension(fileName ?? "").Trim().ToLowerInvariant();
@@ -42,7 +42,7 @@ public static class ProductImportReader
             // passes a null sheet name.
             var sheets = XlsxWorkbookReader.ListSheets(bytes, fileName);
             return ProductImportDetect.FromSpreadsheet(
-                XlsxWorkbookReader.Read(bytes, sheets.Count == 0 ? null : sheets[0], fileName));
+                XlsxWorkbookReader.Read(bytes, sheetName ?? (sheets.Count == 0 ? null : sheets[0]), fileName));
         }
 
         // Text detection always assumes UTF-8 and sees only the first DetectSampleBytes bytes.

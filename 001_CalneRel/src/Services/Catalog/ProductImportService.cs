@@ -40,7 +40,7 @@ public sealed class ProductImportService
         return Task.FromResult<IReadOnlyList<string>>(Array.Empty<string>());
     }
 
-    public ProductImportDetection Detect(Stream bytes, string fileName) => ProductImportReader.Detect(bytes, fileName);
+    public ProductImportDetection Detect(Stream bytes, string fileName, string? sheetName = null) => ProductImportReader.Detect(bytes, fileName, sheetName);
 
     public async Task<ProductImportPreview> PreviewAsync(Stream bytes, string fileName, string? sheetName, ProductImportMapping mapping, bool pricesAreGross, bool hasHeader, char decimalSeparator, char? csvDelimiter = null, CancellationToken cancellationToken = default)
     {
