@@ -9,7 +9,7 @@ using CalneRel.Services;
 using CalneRel.Services.Support;
 using CalneRel.Services.Updates;
 
-var crashLogPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CalneRel_crash.log");
+var crashLogPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "CalneRel_crash.log");
 void LogCrash(string source, Exception? ex)
 {
     string? build = null;

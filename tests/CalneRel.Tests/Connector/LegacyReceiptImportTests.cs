@@ -1,8 +1,10 @@
 using System.Reflection;
+using CalneRel.Core.Printing;
 using CalneRel.Models.Database;
 using CalneRel.Services;
 using CalneRel.Services.Interfaces;
 using CalneRel.Services.Notifications;
+using CalneRel.Services.Printing;
 using CalneRel.Stubs.AtkServer;
 using CalneRel.Tests.Fiscal;
 using CalneRel.Tests.Print;
@@ -52,6 +54,9 @@ public sealed class LegacyReceiptImportTests : IDisposable
 
         var sale = await till.Db.GetConnection().Table<Transaction>().FirstAsync();
         Assert.Equal("Confirmed", sale.SubmissionState);
+        // The program's own loader matches the row to its sealed snapshot and stops only at the emblem gate.
+        var load = await new CouponDocumentLoader(new CouponAssetStore(ProfilePaths.DataDirectory)).LoadAsync(sale, false);
+        Assert.Equal("FiscalEmblem", Assert.Single(load.Problems).Field);
         var document = CouponFixtures.DocumentBehindGate(sale);
         Assert.Equal("Test Coffee", Assert.Single(document.Items).Name);
         Assert.NotEmpty(CouponFixtures.PdfBehindGate(sale));
