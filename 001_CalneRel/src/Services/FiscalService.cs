@@ -459,8 +459,9 @@ public class FiscalService : IFiscalService
                         CouponNotificationKeys.Rejection(t.TransactionNumber, ctx.AttemptNumber),
                         new { coupon = t.TransactionNumber, reason = t.SyncErrorMessage }, t.TransactionNumber);
                 else if (outcome == FiscalTransportOutcome.PossiblySent)
-                    await _notifications.OpenOrUpdateConditionAsync(NotificationType.CouponUnconfirmedAtAtk,
-                        CouponNotificationKeys.Unconfirmed(t.TransactionNumber, ctx.AttemptNumber), new ConditionObservation(1));
+                    await _notifications.RaiseAsync(NotificationType.CouponUnconfirmedAtAtk,
+                        CouponNotificationKeys.Unconfirmed(t.TransactionNumber, ctx.AttemptNumber),
+                        new { coupon = t.TransactionNumber }, t.TransactionNumber);
             }
             catch (Exception) { }
         }
@@ -529,12 +530,17 @@ public class FiscalService : IFiscalService
             operatorDisplayName, operatorExternalId, null, legacyOverride);
     }
 
-    /// <summary>A negative copy of <paramref name="qty"/> units of an original line.</summary>
+    /// <summary>
+    /// A negative copy of <paramref name="qty"/> units of an original line: the whole line keeps its
+    /// own amounts; a part refunds its proportional gross, split into net and VAT.
+    /// </summary>
     private static TransactionItem ScaleLine(TransactionItem item, decimal qty)
     {
-        var share = item.Quantity == 0m ? 0m : qty / item.Quantity;
-        var net = FiscalMath.RoundCents(item.TotalAmount * share);
-        var tax = FiscalMath.RoundCents(item.TaxAmount * share);
+        var whole = qty == item.Quantity;
+        var gross = whole ? item.TotalAmount + item.TaxAmount
+            : FiscalMath.ProportionalRefundGross(item.TotalAmount + item.TaxAmount, item.Quantity, item.ReturnedQuantity, qty);
+        var net = whole ? item.TotalAmount : FiscalMath.NetOfGross(gross, RateOf(TaxCode(item)));
+        var tax = gross - net;
         return new TransactionItem
         {
             ProductId = item.ProductId,
@@ -642,16 +648,22 @@ public class FiscalService : IFiscalService
             return Refusal("CORRECTION_NOT_STORED", "The correction could not be stored; nothing was sent.");
 
         await AssignIdentityAsync(stored, typeToken, reference, instant!);
-        foreach (var item in advanced)
-        {
-            if (!await _db.UpdateTransactionItemAsync(item))
-                return Refusal("CORRECTION_NOT_STORED", "The returned quantities could not be stored; nothing was sent.");
-        }
-        stored.CorrectionEffectsAppliedUtc = DateTime.UtcNow;
         if (!await _db.UpdateTransactionAsync(stored))
             return Refusal("CORRECTION_NOT_STORED", "The correction identity could not be stored; nothing was sent.");
 
         var response = await TransmitAsync(stored);
+        // The returned quantities are stored once the correction is issued (sent or queued), not
+        // when its issuance was aborted before anything left.
+        if (!response.PreSendAborted)
+        {
+            foreach (var item in advanced)
+            {
+                if (!await _db.UpdateTransactionItemAsync(item))
+                    return Refusal("CORRECTION_NOT_STORED", "The returned quantities could not be stored.");
+            }
+            stored.CorrectionEffectsAppliedUtc = DateTime.UtcNow;
+            await _db.UpdateTransactionAsync(stored);
+        }
         if (response.CouponIssued)
         {
             // Sealed against the original's sealed snapshot, then given its status as a sale is.

@@ -2,9 +2,11 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Windows.Input;
+using CalneRel.Core.Connector;
 using CalneRel.Models.Database;
 using CalneRel.Resources.Strings;
 using CalneRel.Services.Interfaces;
+using CalneRel.Services.Connector;
 using CalneRel.Services.Printing;
 using CalneRel.Services.Sales;
 
@@ -23,6 +25,7 @@ public sealed class SalesViewModel : INotifyPropertyChanged
     private readonly IReceiptSnapshotFactory _snapshots;
     private readonly IAlertService _alerts;
     private readonly IAuthenticationService _auth;
+    private readonly ISalesChannelService _salesChannel;
 
     private string _searchText = "";
     private string _paymentMethod = "Cash";
@@ -31,7 +34,7 @@ public sealed class SalesViewModel : INotifyPropertyChanged
     private string _statusMessage = "";
 
     public SalesViewModel(IDatabaseService db, IFiscalService fiscal, IThermalPrinterService printer,
-        IReceiptSnapshotFactory snapshots, IAlertService alerts, IAuthenticationService auth)
+        IReceiptSnapshotFactory snapshots, IAlertService alerts, IAuthenticationService auth, ISalesChannelService salesChannel)
     {
         _db = db;
         _fiscal = fiscal;
@@ -39,6 +42,7 @@ public sealed class SalesViewModel : INotifyPropertyChanged
         _snapshots = snapshots;
         _alerts = alerts;
         _auth = auth;
+        _salesChannel = salesChannel;
         SearchCommand = new Command(async () => await SearchAsync());
         AddToCartCommand = new Command<Product>(AddToCart);
         RemoveFromCartCommand = new Command<CartItem>(RemoveFromCart);
@@ -122,7 +126,14 @@ public sealed class SalesViewModel : INotifyPropertyChanged
         IsBusy = true;
         try
         {
-            // New issuance needs a licence and a completed onboarding; nothing is stored otherwise.
+            // New issuance needs the sales channel, a licence and a completed onboarding; nothing is
+            // stored otherwise.
+            var channel = await _salesChannel.DecideAsync(SalesChannelOrigin.InternalPosSale);
+            if (!channel.Allowed)
+            {
+                await _alerts.ShowErrorAsync(channel.Message ?? channel.Code!);
+                return;
+            }
             var licence = await _fiscal.EvaluateIssuanceLicenseAsync("POS");
             if (licence is not null)
             {

@@ -63,30 +63,31 @@ public sealed class FiscalIssuanceTests : IDisposable
         return new Setup(db, prefs, fiscal, snapshots);
     }
 
-    internal static async Task<Transaction> StoredSaleAsync(DatabaseService db)
+    internal static async Task<Transaction> StoredSaleAsync(DatabaseService db, params TransactionItem[] lines)
     {
         var now = DateTime.Now;
-        var sale = new Transaction
-        {
-            TransactionNumber = "RCP" + now.ToString("yyyyMMddHHmmssfff"), TransactionDate = now, CreatedDate = now,
-            SubTotal = 10m, TaxAmount = 1.8m, TotalAmount = 11.8m, PaymentMethod = "Cash", Status = "Pending",
-            IssuanceChannel = "POS", ReceiptSnapshotJson = "", ReceiptSnapshotHash = ""
-        };
-        var items = new List<TransactionItem>
+        var items = lines.Length > 0 ? lines.ToList() : new List<TransactionItem>
         {
             new() { ProductCode = "KAF-01", ProductName = "Kafe", Quantity = 2m, UnitPrice = 2.5m, TaxRate = 0.18m, TaxAmount = 0.9m, TotalAmount = 5m, Unit = "cope" },
             new() { ProductCode = "UJ-02", ProductName = "Uje", Quantity = 5m, UnitPrice = 1m, TaxRate = 0.18m, TaxAmount = 0.9m, TotalAmount = 5m, Unit = "cope" },
+        };
+        var sale = new Transaction
+        {
+            TransactionNumber = "RCP" + now.ToString("yyyyMMddHHmmssfff"), TransactionDate = now, CreatedDate = now,
+            SubTotal = items.Sum(i => i.TotalAmount), TaxAmount = items.Sum(i => i.TaxAmount),
+            TotalAmount = items.Sum(i => i.TotalAmount + i.TaxAmount), PaymentMethod = "Cash", Status = "Pending",
+            IssuanceChannel = "POS", ReceiptSnapshotJson = "", ReceiptSnapshotHash = ""
         };
         return (await db.CreateTransactionWithItemsAsync(sale, items))!;
     }
 
     /// <summary>A sale confirmed by ATK and sealed with its gross prices, as the till's checkout does it.</summary>
-    internal static async Task<Transaction> IssuedSaleAsync(Setup s)
+    internal static async Task<Transaction> IssuedSaleAsync(Setup s, params TransactionItem[] lines)
     {
-        var sale = await StoredSaleAsync(s.Db);
+        var sale = await StoredSaleAsync(s.Db, lines);
         Assert.True((await s.Fiscal.SubmitTransactionAsync(sale)).Success);
         var items = await s.Db.GetTransactionItemsAsync(sale.Id);
-        Assert.True(await s.Snapshots.CaptureAsync(sale, items, items.Select(i => (decimal?)(i.UnitPrice * (1 + i.TaxRate))).ToList(),
+        Assert.True(await s.Snapshots.CaptureAsync(sale, items, items.Select(i => (decimal?)FiscalMath.NormalizeUnitPrice(i.UnitPrice * (1 + i.TaxRate))).ToList(),
             FiscalDocumentKind.Sale));
         return (await s.Db.GetTransactionByIdAsync(sale.Id))!;
     }
@@ -114,11 +115,14 @@ public sealed class FiscalIssuanceTests : IDisposable
     public async Task Return_ReferencesTheOriginalCoupon_AndNoMoreIsReturnedThanWasSold()
     {
         var s = await OnboardedAsync();
-        var original = await IssuedSaleAsync(s);
-        var coffee = (await s.Db.GetTransactionItemsAsync(original.Id)).Single(i => i.ProductCode == "KAF-01");
+        // 2 x 1.20 gross at 18%: the line's net 2.03 and VAT 0.37 do not halve into a 1.20 share.
+        var original = await IssuedSaleAsync(s, new TransactionItem { ProductCode = "KAF-01", ProductName = "Kafe", Quantity = 2m,
+            UnitPrice = FiscalMath.GrossToNetUnitPrice(1.2m, 0.18m), TaxRate = 0.18m, TaxAmount = 0.37m, TotalAmount = 2.03m, Unit = "cope" });
+        var coffee = Assert.Single(await s.Db.GetTransactionItemsAsync(original.Id));
 
+        // The returns page refunds the line's proportional share, 1.20.
         var response = await s.Fiscal.ReturnTransactionAsync(original,
-            new[] { new ReturnItemSelection { TransactionItemId = coffee.Id, Quantity = 1m } }, "broken cup");
+            new[] { new ReturnItemSelection { TransactionItemId = coffee.Id, Quantity = 1m } }, "broken cup", refundLines: new[] { ("Cash", 1.2m) });
 
         Assert.True(response.Success, response.Error);
         Assert.True(response.CouponIssued);
@@ -128,7 +132,7 @@ public sealed class FiscalIssuanceTests : IDisposable
         var registered = _atk.Coupons[correction.AtkCouponIdText!];
         Assert.Equal(3, registered.Type);
         Assert.Equal(original.AtkCouponIdText, registered.ReferenceNo);
-        Assert.Equal(295L, registered.TotalCents);
+        Assert.Equal(120L, registered.TotalCents);
         Assert.Equal(FiscalDocumentKind.Return, CouponFixtures.DocumentBehindGate(correction).Kind);
         Assert.Equal(1m, (await s.Db.GetTransactionItemsAsync(original.Id)).Single(i => i.Id == coffee.Id).ReturnedQuantity);
 
@@ -212,6 +216,27 @@ public sealed class FiscalIssuanceTests : IDisposable
         var notice = await s.Db.GetConnection().Table<AppNotification>().FirstAsync();
         Assert.Equal(nameof(NotificationType.CouponRejectedByAtk), notice.Type);
         Assert.Contains(sale.TransactionNumber, NotificationTextRenderer.Render(notice).Body);
+    }
+    [Fact]
+    public async Task CouponTakenButNotConfirmedByAtk_TheBellNamesIt()
+    {
+        var s = await OnboardedAsync();
+        // An ATK that takes the coupon and answers without a transaction id.
+        using var silent = new System.Net.HttpListener();
+        var url = $"http://127.0.0.1:{CalneRel.Tests.Connector.ConnectorTill.FreePort()}";
+        silent.Prefixes.Add(url + "/");
+        silent.Start();
+        _ = Task.Run(async () => { var c = await silent.GetContextAsync(); c.Response.StatusCode = 200; c.Response.Close("{}"u8.ToArray(), false); });
+        await s.Prefs.SetAsync(AtkEndpointOverride.PreferenceKey, url);
+        var sale = await StoredSaleAsync(s.Db);
+
+        var response = await s.Fiscal.SubmitTransactionAsync(sale);
+
+        Assert.Equal(FiscalTransportOutcome.PossiblySent, response.TransportOutcome);
+        var notice = Assert.Single(await s.Db.GetConnection().Table<AppNotification>().ToListAsync());
+        Assert.Equal(nameof(NotificationType.CouponUnconfirmedAtAtk), notice.Type);
+        Assert.Equal(string.Format(AppResources.NotifCouponUnconfirmedAtAtkBody, sale.TransactionNumber),
+            NotificationTextRenderer.Render(notice).Body);
     }
     [Fact]
     public async Task Return_FromAnotherPos_IsRefusedByTheOwnershipRule()

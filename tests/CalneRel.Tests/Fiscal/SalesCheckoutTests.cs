@@ -69,7 +69,7 @@ public sealed class SalesCheckoutTests : IDisposable
         await till.Db.CreateProductAsync(new Product { Name = "Kafe makiato", ProductCode = "KAF-01", Price = 2.5m, TaxRate = 18m, Unit = "cope", IsActive = true });
         var alerts = DispatchProxy.Create<IAlertService, RecordingAlerts>();
         var vm = new SalesViewModel(till.Db, till.Fiscal, DispatchProxy.Create<IThermalPrinterService, NoPrinter>(), till.Snapshots,
-            alerts, SignedInUser.As("Cashier"));
+            alerts, SignedInUser.As("Cashier"), till.Channel);
         vm.SearchText = "Kafe";
         await vm.SearchAsync();
         vm.AddToCart(vm.SearchResults.Single());
@@ -114,11 +114,12 @@ public sealed class SalesCheckoutTests : IDisposable
     [Fact]
     public async Task Checkout_WhileTheConnectorOwnsSales_IsRefused()
     {
-        var (_, vm, alerts) = await TillAsync(connectorOwnsSales: true);
+        var (till, vm, alerts) = await TillAsync(connectorOwnsSales: true);
 
         await vm.CheckoutAsync();
 
         Assert.Empty(_atk.Coupons);
+        Assert.Empty(await till.Db.GetTransactionsByDateRangeAsync(DateTime.Now.AddHours(-1), DateTime.Now.AddHours(1)));
         var refusal = SalesChannelPolicy.Decide(SalesChannelMode.ExternalManaged, SalesChannelOrigin.InternalPosSale);
         Assert.Equal("CONNECTOR_INTERNAL_POS_BLOCKED", refusal.Code);
         Assert.Contains(alerts.Shown, shown => shown.Contains(refusal.Message!));

@@ -17,8 +17,7 @@ public static class CouponNotificationKeys
     public static string ErpRejection(string filePath, string reason)
         => "erp:" + ShortHash(filePath + "|" + reason);
 
-    /// <summary>A permanent condition (Condition): one open row per transaction,
-    /// closed by resolution, not by styling.</summary>
+    /// <summary>One unconfirmed upload = one occurrence (Event), naming its coupon.</summary>
     public static string Unconfirmed(string transactionNumber, int attempt)
         => "unconfirmed:" + transactionNumber + ":"
            + attempt.ToString(System.Globalization.CultureInfo.InvariantCulture);

@@ -23,7 +23,7 @@ public static class NotificationCatalog
     public static NotificationDefinition For(NotificationType type) => type switch
     {
         NotificationType.CouponsAwaitingReconciliation => Coupons(NotificationKind.Condition, NotificationSeverity.Warning, NotificationTarget.FiscalConfirmation),
-        NotificationType.CouponUnconfirmedAtAtk => Coupons(NotificationKind.Condition, NotificationSeverity.Warning, NotificationTarget.FiscalConfirmation),
+        NotificationType.CouponUnconfirmedAtAtk => Coupons(NotificationKind.Event, NotificationSeverity.Warning, NotificationTarget.FiscalConfirmation),
         NotificationType.CouponRejectedByAtk => Coupons(NotificationKind.Event, NotificationSeverity.Critical, NotificationTarget.FiscalConfirmation),
         NotificationType.OfflineQueuePending => Coupons(NotificationKind.Condition, NotificationSeverity.Warning, NotificationTarget.FiscalConfirmation),
         NotificationType.CorrectionBlockedByParent => Coupons(NotificationKind.Condition, NotificationSeverity.Warning, NotificationTarget.FiscalConfirmation),
