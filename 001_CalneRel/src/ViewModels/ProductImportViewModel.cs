@@ -202,7 +202,9 @@ public sealed class ProductImportViewModel : INotifyPropertyChanged
         {
             if (!Set(ref _selectedSheet, value ?? ""))
                 return;
-            RequestRevalidate();
+            // A sheet the user chooses is read as a file's only sheet is: detected, mapped afresh, previewed.
+            if (!_ignoreRevalidate && _selectedSheet.Length > 0)
+                _ = MapSheetAsync();
         }
     }
 
@@ -341,16 +343,11 @@ public sealed class ProductImportViewModel : INotifyPropertyChanged
                 SheetNames.Add(n);
             ShowSheetPicker = sheets.Count > 1;
 
-            // Suppress per-field revalidation while we bulk-update mapping state.
+            // The file's own sheet is mapped below, where a format error is caught.
             _ignoreRevalidate = true;
             try
             {
                 SelectedSheet = sheets.Count == 1 ? sheets[0] : "";
-                if (sheets.Count <= 1)
-                {
-                    DetectAndMapAsync();
-                    ApplySelectedProfile();
-                }
             }
             finally
             {
@@ -359,7 +356,7 @@ public sealed class ProductImportViewModel : INotifyPropertyChanged
 
             // Skip the auto-preview when the user has to pick a sheet first.
             if (sheets.Count <= 1)
-                await PreviewAsync();
+                await MapSheetAsync();
         }
         catch (SpreadsheetFormatException ex)
         {
@@ -368,13 +365,30 @@ public sealed class ProductImportViewModel : INotifyPropertyChanged
         }
     }
 
+    private async Task MapSheetAsync()
+    {
+        HasPreview = false;
+        // Suppress per-field revalidation while we bulk-update mapping state.
+        _ignoreRevalidate = true;
+        try
+        {
+            DetectAndMapAsync();
+            ApplySelectedProfile();
+        }
+        finally
+        {
+            _ignoreRevalidate = false;
+        }
+        await PreviewAsync();
+    }
+
     /// <summary>
     /// Parse the header from already-loaded file bytes (no extra read).
     /// </summary>
     private void DetectAndMapAsync()
     {
         using var s = OpenBytes();
-        var detection = _import.Detect(s, _fileName);
+        var detection = _import.Detect(s, _fileName, string.IsNullOrWhiteSpace(SelectedSheet) ? null : SelectedSheet);
         HasHeader = detection.HasHeader;
         RebuildColumns(detection.Header);
         var auto = ProductImportMap.AutoMap(detection.Header);

@@ -207,8 +207,8 @@ public partial class UsersSettingsPage : SettingsSection
                        || !string.IsNullOrEmpty(NewPasswordEntry.Text)
                        || !string.IsNullOrEmpty(ConfirmPasswordEntry.Text);
         // Only re-validate when a field holds input, so an empty form after a successful create
-        // stays without an error message.
-        if (hasInput) ValidateCreateForm();
+        // stays without an error message; a duplicate-name refusal stays until the form is edited.
+        if (hasInput && CreateValidationLabel.Text != CalneRel.Resources.Strings.AppResources.UsernameExistsMsg) ValidateCreateForm();
     }
 
     private async void OnCreateClicked(object sender, EventArgs e)

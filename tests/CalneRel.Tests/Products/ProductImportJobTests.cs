@@ -14,7 +14,8 @@ namespace CalneRel.Tests.Products;
 /// <summary>
 /// A CSV picked on the import screen is previewed and validated (the bad row shown with its
 /// reason), and applying it writes the accepted rows to the catalogue. On the page, a workbook's
-/// chosen sheet is previewed with the Preview button and a mapping made by hand reaches the preview.
+/// chosen sheet is previewed with the Preview button and a mapping made by hand reaches the preview;
+/// a sheet chosen after another is mapped afresh, its price header's net hint included.
 /// </summary>
 [Collection("Headless")]
 public sealed class ProductImportJobTests : IDisposable
@@ -112,6 +113,37 @@ public sealed class ProductImportJobTests : IDisposable
         await Eventually.WaitAsync(() => Task.FromResult(alerts.Successes.Count > 0 ? "" : null), "The import was never applied.");
         Assert.Equal(string.Format(AppResources.ImpAppliedFormat, 3, 0), alerts.Successes.Single());
         Assert.Equal("Lëng", (await db.GetProductByCodeAsync("LN01"))!.Name);
+    }
+
+    [Fact]
+    public async Task NetPricedSheet_ChosenAfterTheNotesSheet_IsMappedAfresh_AndStoresItsPricesAsNet()
+    {
+        var db = _profile.Database();
+        await db.InitializeDatabaseAsync();
+        var file = Path.Combine(_profile.Root, "cmimet.xlsx");
+        WriteWorkbook(file,
+            ("Shënime", [["Data", "Arka", "Shënim"], ["01.02", "1", "Inventar"]]),
+            ("Artikujt", [["Kodi", "Emri", "Çmimi neto", "TVSH", "Kategoria"], ["KF01", "Kafe", "2.10", "18", "Pije"]]));
+        var alerts = new RecordingAlerts();
+        var import = new ProductImportService(new ProductImportStore(db.GetConnection, () => DateTime.UtcNow), new PreferencesService(), new ConnectorReferenceDataProvider(db));
+        var vm = new ProductImportViewModel(import, alerts, SignedInUser.As("Admin"));
+        async Task Ui(Action act)
+        {
+            await _app.OnMainThread(() => { act(); return Task.FromResult(0); });
+            await Eventually.WaitAsync(() => _app.OnMainThread(() => Task.FromResult(!vm.IsBusy ? "" : null)), "Still busy.");
+        }
+
+        HeadlessPlatform.FilePicker.NextFile = file;
+        await Ui(() => vm.PickFileCommand.Execute(null));
+        await Eventually.WaitAsync(() => _app.OnMainThread(() => Task.FromResult(vm.ShowSheetPicker && !vm.IsBusy ? "" : null)), "The workbook was never read.");
+        await Ui(() => vm.SelectedSheet = "Shënime");
+        await Ui(() => vm.PreviewCommand.Execute(null));
+        await Ui(() => vm.SelectedSheet = "Artikujt");
+        await Ui(() => vm.PreviewCommand.Execute(null));
+
+        await Ui(() => vm.ApplyCommand.Execute(null));
+        await Eventually.WaitAsync(() => Task.FromResult(alerts.Successes.Count > 0 ? "" : null), "The import was never applied.");
+        Assert.Equal(2.10m, (await db.GetProductByCodeAsync("KF01"))!.Price);
     }
 
     /// <summary>An .xlsx package with inline-string cells, one worksheet per (name, rows).</summary>
