@@ -207,3 +207,41 @@ internal static class PickedFile
         return type.CreateType().GetConstructor(new[] { typeof(string) })!;
     }
 }
+
+/// <summary>
+/// FilePickerFileType's platform file types (Images, Png, Jpeg, Videos, Pdf). MAUI fills them from private
+/// static methods that only its platform builds implement (on plain net10.0 they throw, and the first read of
+/// any of them fails the whole type), so <see cref="Install"/> patches those methods, as a platform supplies them.
+/// </summary>
+internal static class HeadlessFileTypes
+{
+    private static readonly Dictionary<string, string[]> Extensions = new()
+    {
+        ["PlatformImageFileType"] = new[] { ".png", ".jpg", ".jpeg", ".gif", ".bmp", ".webp" },
+        ["PlatformPngFileType"] = new[] { ".png" },
+        ["PlatformJpegFileType"] = new[] { ".jpg", ".jpeg" },
+        ["PlatformVideoFileType"] = new[] { ".mp4", ".mov", ".avi", ".wmv", ".mkv", ".webm" },
+        ["PlatformPdfFileType"] = new[] { ".pdf" },
+    };
+
+    public static void Install()
+    {
+        var harmony = new HarmonyLib.Harmony("CalneRel.HeadlessHost.FileTypes");
+        var prefix = new HarmonyLib.HarmonyMethod(typeof(HeadlessFileTypes).GetMethod(nameof(Supply), BindingFlags.Static | BindingFlags.NonPublic));
+        foreach (var name in Extensions.Keys)
+        {
+            var method = typeof(FilePickerFileType).GetMethod(name, BindingFlags.Static | BindingFlags.NonPublic)
+                ?? throw new MissingMethodException(typeof(FilePickerFileType).FullName, name);
+            harmony.Patch(method, prefix);
+        }
+    }
+
+    private static bool Supply(MethodBase __originalMethod, ref FilePickerFileType __result)
+    {
+        __result = new FilePickerFileType(new Dictionary<DevicePlatform, IEnumerable<string>>
+        {
+            [DeviceInfo.Current.Platform] = Extensions[__originalMethod.Name],
+        });
+        return false;
+    }
+}

@@ -62,8 +62,8 @@ public static class HeadlessPlatform
 
     /// <summary>
     /// Installs the dispatcher (DispatcherProvider, MainThread) and the Essentials (Preferences, SecureStorage,
-    /// FileSystem, Connectivity, AppInfo, Clipboard, Share, Launcher, FilePicker, Email). Call it before the
-    /// MauiApp is built. Only the first call acts; later calls return at once.
+    /// FileSystem, Connectivity, AppInfo, Clipboard, Share, Launcher, FilePicker and its file types, Email).
+    /// Call it before the MauiApp is built. Only the first call acts; later calls return at once.
     /// </summary>
     public static void Install(string appName, Version version)
     {
@@ -98,6 +98,7 @@ public static class HeadlessPlatform
             CallInternal(typeof(Microsoft.Maui.ApplicationModel.Launcher), "SetDefault", Launcher);
             CallInternal(typeof(Microsoft.Maui.Storage.FilePicker), "SetDefault", FilePicker);
             CallInternal(typeof(Microsoft.Maui.ApplicationModel.Communication.Email), "SetDefault", Email);
+            HeadlessFileTypes.Install();
 
             DataDirectory = root;
             _dispatcher = dispatcher;
