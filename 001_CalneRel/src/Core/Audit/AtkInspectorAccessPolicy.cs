@@ -60,11 +60,17 @@ public static class AtkInspectorAccessPolicy
 
         // Shell routes may carry leading slashes and query noise; compare on the path head.
         var head = route.Trim().TrimStart('/');
+        var queryAt = head.IndexOf('?');
+        if (queryAt >= 0)
+        {
+            head = head.Substring(0, queryAt);
+        }
+
         foreach (var allowed in AllowedRoutes)
         {
-            // A prefix match, so any route whose head begins with an allowed name passes as well,
-            // such as "LoginPageExtra" or "AuditorDashboard?x=1".
-            if (head.StartsWith(allowed, StringComparison.OrdinalIgnoreCase))
+            // The path head, without its query, must equal an allowed name exactly, so
+            // "AuditorDashboard?x=1" passes while "LoginPageExtra" or nested routes do not.
+            if (string.Equals(head, allowed, StringComparison.OrdinalIgnoreCase))
             {
                 return true;
             }
