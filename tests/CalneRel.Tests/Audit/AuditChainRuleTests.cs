@@ -95,7 +95,7 @@ public sealed class AuditChainRuleTests
     }
 
     [Theory]
-    [InlineData(false, AuditChainActivationState.RecoveryRequired, AuditIntegrityOutcome.Verified, AuditChainVerdictCase.NotActivated)]
+    [InlineData(false, AuditChainActivationState.RecoveryRequired, AuditIntegrityOutcome.Verified, AuditChainVerdictCase.InRecovery)]
     [InlineData(true, AuditChainActivationState.RecoveryRequired, AuditIntegrityOutcome.Verified, AuditChainVerdictCase.InRecovery)]
     [InlineData(true, AuditChainActivationState.ActivationPending, AuditIntegrityOutcome.Verified, AuditChainVerdictCase.NotChecked)]
     [InlineData(true, AuditChainActivationState.Active, AuditIntegrityOutcome.VerifiedWithIncident, AuditChainVerdictCase.Incident)]

@@ -15,7 +15,7 @@ public static class AuditChainVerdictPresentation
     {
         // Genuinely-unactivated only — RecoveryRequired
         // must never be relabelled NotActivated.
-        if (!activated || state == AuditChainActivationState.Legacy) return AuditChainVerdictCase.NotActivated;
+        if ((!activated && state != AuditChainActivationState.RecoveryRequired) || state == AuditChainActivationState.Legacy) return AuditChainVerdictCase.NotActivated;
 
         // RecoveryRequired short-circuits before the outcome is looked at,
         // so suspect data can never render as reassuring.
