@@ -146,6 +146,39 @@ public sealed class ProductImportJobTests : IDisposable
         Assert.Equal(2.10m, (await db.GetProductByCodeAsync("KF01"))!.Price);
     }
 
+    [Fact]
+    public async Task ExcelSavedSheet_WithCellStylesAndARedNegativePriceFormat_KeepsThePriceANumber()
+    {
+        var db = _profile.Database();
+        await db.InitializeDatabaseAsync();
+        var file = Path.Combine(_profile.Root, "excel.xlsx");
+        WriteWorkbook(file, ("Artikujt", []));
+        // As Excel saves it: a cell style list before the cell formats (a date one among them), and the
+        // price cell in the accounting format that shows negatives in red.
+        const string main = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
+        using (var zip = ZipFile.Open(file, ZipArchiveMode.Update))
+        {
+            void Put(string name, string xml) { zip.GetEntry(name)?.Delete(); using var w = new StreamWriter(zip.CreateEntry(name).Open()); w.Write(xml); }
+            Put("xl/styles.xml", $"<styleSheet xmlns=\"{main}\"><numFmts count=\"1\"><numFmt numFmtId=\"164\" formatCode=\"#,##0.00;[Red]\\-#,##0.00\"/></numFmts>"
+                + "<cellStyleXfs count=\"1\"><xf numFmtId=\"0\"/></cellStyleXfs><cellXfs count=\"3\"><xf numFmtId=\"0\" xfId=\"0\"/><xf numFmtId=\"14\" xfId=\"0\"/><xf numFmtId=\"164\" xfId=\"0\"/></cellXfs></styleSheet>");
+            Put("xl/worksheets/sheet1.xml", $"<worksheet xmlns=\"{main}\"><sheetData><row r=\"1\">"
+                + string.Concat(new[] { "Kodi", "Emri", "Çmimi", "TVSH", "Kategoria" }.Select((v, c) => $"<c r=\"{(char)('A' + c)}1\" t=\"inlineStr\"><is><t>{v}</t></is></c>"))
+                + "</row><row r=\"2\"><c r=\"A2\" t=\"inlineStr\"><is><t>KF01</t></is></c><c r=\"B2\" t=\"inlineStr\"><is><t>Kafe</t></is></c>"
+                + "<c r=\"C2\" s=\"2\"><v>2.1</v></c><c r=\"D2\"><v>18</v></c><c r=\"E2\" t=\"inlineStr\"><is><t>Pije</t></is></c></row></sheetData></worksheet>");
+        }
+        var alerts = new RecordingAlerts();
+        var import = new ProductImportService(new ProductImportStore(db.GetConnection, () => DateTime.UtcNow), new PreferencesService(), new ConnectorReferenceDataProvider(db));
+        var vm = new ProductImportViewModel(import, alerts, SignedInUser.As("Admin"));
+
+        HeadlessPlatform.FilePicker.NextFile = file;
+        await _app.OnMainThread(() => { vm.PickFileCommand.Execute(null); return Task.FromResult(0); });
+        await Eventually.WaitAsync(() => _app.OnMainThread(() => Task.FromResult(vm.HasPreview && !vm.IsBusy ? "" : null)), "No preview.");
+        await _app.OnMainThread(() => { vm.ApplyCommand.Execute(null); return Task.FromResult(0); });
+        await Eventually.WaitAsync(() => Task.FromResult(alerts.Successes.Count > 0 ? "" : null), "The import was never applied.");
+
+        Assert.Equal(2.10m, decimal.Round((await db.GetProductByCodeAsync("KF01"))!.PriceWithVat, 2));
+    }
+
     /// <summary>An .xlsx package with inline-string cells, one worksheet per (name, rows).</summary>
     private static void WriteWorkbook(string path, params (string Name, string[][] Rows)[] sheets)
     {

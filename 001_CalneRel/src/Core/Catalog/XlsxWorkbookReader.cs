@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.IO.Compression;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Xml;
 
 namespace CalneRel.Core.Catalog;
@@ -179,18 +180,20 @@ public static class XlsxWorkbookReader
 
         var customFormats = new Dictionary<int, string>();
         var cellXfs = new List<int>();
+        var section = "";
         using (var source = SpreadsheetFormat.OpenCapped(entry))
         using (var reader = XmlReader.Create(source, SpreadsheetFormat.SafeXml))
         {
             while (reader.Read())
             {
                 if (reader.NodeType != XmlNodeType.Element) continue;
+                if (reader.Depth == 1) section = reader.LocalName;
                 if (reader.LocalName == "numFmt")
                 {
                     if (int.TryParse(reader.GetAttribute("numFmtId"), NumberStyles.Integer, CultureInfo.InvariantCulture, out var id))
                         customFormats[id] = reader.GetAttribute("formatCode") ?? "";
                 }
-                else if (reader.LocalName == "xf" && reader.Depth > 1)
+                else if (reader.LocalName == "xf" && reader.Depth > 1 && section == "cellXfs")
                 {
                     var idText = reader.GetAttribute("numFmtId");
                     // An xf without a usable numFmtId counts as format 0, keeping later indices in
@@ -214,7 +217,9 @@ public static class XlsxWorkbookReader
 
     private static bool LooksLikeDate(string formatCode)
     {
-        var code = formatCode.ToLowerInvariant();
+        // Bracketed colours, locales and conditions and quoted text are dropped first; the elapsed
+        // [h], [mm] and [ss] stay.
+        var code = Regex.Replace(formatCode, "\\[(?![hmsHMS]+\\])[^\\]]*\\]|\"[^\"]*\"", "").ToLowerInvariant();
         // A bare "m" is ambiguous between month and minute, so it counts as a date only alongside
         // h, d or y; "mm:ss" stays numeric while "d", "y" or "mm-dd" mark a date.
         return code.Contains('d') || code.Contains('y') || (code.Contains('m') && (code.Contains('h') || code.Contains('d') || code.Contains('y')));
