@@ -42,6 +42,9 @@ public static class ForegroundDatabaseOpenGuard
         // the data being overwritten.
         if (databaseExists && generatedNewKey)
             return Decision.ExistingDatabaseKeyUnavailable;
+        // An established profile without its file is refused whether or not the key was just created.
+        if (!databaseExists && establishedProfile)
+            return Decision.EstablishedProfileDatabaseMissing;
         // A known key with no file means the database disappeared; only a pending bootstrap on a
         // profile that is not established may carry on and create it.
         if (!databaseExists && !generatedNewKey)
