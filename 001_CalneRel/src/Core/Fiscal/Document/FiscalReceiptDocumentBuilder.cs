@@ -148,7 +148,7 @@ public static class FiscalReceiptDocumentBuilder
             GrandTotal = Money(snapshot.GrandTotalCents),
             Payments = MapPayments(snapshot.Payments),
             Change = Money(snapshot.ChangeReturnedCents),
-            VatLines = MapVat(snapshot.VatGroups),
+            VatLines = MapVat(snapshot.VatGroups ?? Array.Empty<SnapshotVatGroup>()),
             TotalWithoutVat = Money(snapshot.TotalWithoutVatCents),
             Return = MapReturn(snapshot.Return),
             ItemCount = snapshot.Items.Count,
