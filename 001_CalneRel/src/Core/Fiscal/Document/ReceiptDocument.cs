@@ -525,6 +525,18 @@ public static class ReceiptSnapshotAssembler
             ? null
             : MapLines(input.ReturnedLines, nameof(ReceiptSnapshotInput.ReturnedLines), problems);
 
+        if (returnedItems is not null && input.ReturnTotalReturnedCents is null)
+        {
+            problems.Add(new SnapshotProblem(nameof(ReceiptSnapshotInput.ReturnTotalReturnedCents),
+                "A return coupon must be frozen with the total returned."));
+        }
+
+        if (returnedItems is not null && input.ReturnTotalRemainingCents is null)
+        {
+            problems.Add(new SnapshotProblem(nameof(ReceiptSnapshotInput.ReturnTotalRemainingCents),
+                "A return coupon must be frozen with the total remaining."));
+        }
+
         // No snapshot is built once any problem exists, so a partial or guessed coupon is never
         // frozen.
         if (problems.Count > 0)
