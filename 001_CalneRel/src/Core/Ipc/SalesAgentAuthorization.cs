@@ -34,7 +34,7 @@ public static class SalesAgentAuthorization
     public static SalesAgentAuthorizationResult Decide(
         SalesAgentConsent consent,
         System.Collections.Generic.IReadOnlyList<string>? callerPackages) =>
-        Decide(consent, callerPackages, consent?.ApprovedPackage);
+        Decide(consent, callerPackages, DefaultApprovedPackage);
 
     /// <summary>
     /// Decide admission against an explicit configured package. Precedence: disabled → no package
