@@ -55,7 +55,7 @@ public sealed record PrinterOutputProfile
     {
         PrintTransport.WindowsSpooler when
             PrintableWidthHundredths is { } hundredths && Dpi is { } dpi && dpi > 0
-            => (int)Math.Floor(hundredths / 100f * dpi),
+            => (int)Math.Floor(hundredths / 100f / 25.4f * dpi),
         PrintTransport.AndroidBluetoothEscPos or PrintTransport.AndroidUsbEscPos => DotsPerLine ?? 0,
         _ => 0,
     };
