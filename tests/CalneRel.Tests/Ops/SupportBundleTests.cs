@@ -82,4 +82,18 @@ public sealed class SupportBundleTests : IDisposable
             foreach (var line in secret.Split('\n').Where(l => l.Trim().Length >= 40))
                 Assert.DoesNotContain(line.Trim(), everything);
     }
+
+    [Fact]
+    public void Diagnostics_ReportIssuanceBlocked_WhileARestoredProfileAwaitsActivation()
+    {
+        var inputs = new SupportDiagnosticInputs();
+        inputs.License.Status = "Active";
+        inputs.Certificate.CertificatePresent = true;
+        inputs.Certificate.PrivateKeyPresent = "true";
+        inputs.DeviceBinding.BindingStatus = "pendingActivation";
+
+        var diag = SupportDiagnosticEvaluator.Evaluate(inputs, "2026-01-01T00:00:00Z");
+
+        Assert.Equal("false", diag.Summary.SafeToIssueNewCoupons);
+    }
 }

@@ -24,6 +24,7 @@ public static class SupportDiagnosticEvaluator
         "CERT_EXPIRED",
         "CERT_PRIVATE_KEY_MISSING",
         "DEVICE_BINDING_MISMATCH",
+        "DEVICE_ACTIVATION_REQUIRED",
         "ENV_PROD_WITH_QA_BUILD",
     };
 
@@ -321,9 +322,9 @@ public static class SupportDiagnosticEvaluator
                     });
                 break;
             case "pendingActivation":
-                AddCheck(checks, "DEVICE_BINDING", "warning", "Device binding",
+                AddCheck(checks, "DEVICE_BINDING", "critical", "Device binding",
                     "A restored profile requires device activation.");
-                AddFinding(findings, "warning", "DEVICE_ACTIVATION_REQUIRED",
+                AddFinding(findings, "critical", "DEVICE_ACTIVATION_REQUIRED",
                     "ATK registration required",
                     "History was restored on this device; fiscal issuance remains blocked.",
                     "Complete fresh ATK onboarding for this device.",
