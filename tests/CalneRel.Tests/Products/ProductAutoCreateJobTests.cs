@@ -38,4 +38,19 @@ public sealed class ProductAutoCreateJobTests : IDisposable
         Assert.Empty(second.CreatedProducts);
         Assert.Equal(stored.Id, Assert.Single(second.ExistingProducts).Id);
     }
+
+    [Fact]
+    public async Task ReceiptItem_WithASpacedReducedLetter_CreatesItsProductAtTheReducedRate()
+    {
+        var db = _profile.Database();
+        await db.InitializeDatabaseAsync();
+        var service = new ProductAutoCreateService(db, new PreferencesService());
+        var item = new JsonReceiptItem { Code = "ml01", Name = "qumesht", Price = 1.08m, Quantity = 1, Total = 1.08m, TaxRate = "D ", Unit = "cope" };
+
+        var result = await service.EnsureProductsExistAsync(new List<JsonReceiptItem> { item });
+
+        Assert.True(result.IsSuccess, string.Join("; ", result.Errors));
+        var stored = await db.GetProductByCodeAsync("ML01");
+        Assert.Equal(("D", 0.08m, 1.00m), (stored!.TaxRateCode, stored.TaxRate, stored.Price));
+    }
 }

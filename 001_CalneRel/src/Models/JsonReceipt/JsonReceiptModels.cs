@@ -146,7 +146,7 @@ namespace CalneRel.Models.JsonReceipt
         private decimal GetTaxRatePercentage()
         {
             // A and C carry no tax. Any other or missing letter is taxed at 18.
-            return TaxRate?.ToUpper() switch
+            return TaxRate?.Trim().ToUpperInvariant() switch
             {
                 "A" => 0.0m,
                 "C" => 0.0m,  // Tax exemption
