@@ -4,6 +4,7 @@ using CalneRel.Core.Export;
 using CalneRel.Models.Database;
 using CalneRel.Services.Interfaces;
 using SQLite;
+using System.Globalization;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
@@ -174,6 +175,7 @@ public class FiscalYearArchiveService : IFiscalYearArchiveService
         // after readback verification passes, so a crash or failed verify never leaves a
         // half-built file under the archive name.
         var tempPath = finalPath + ".tmp-" + Guid.NewGuid().ToString("N");
+        var promoted = false;
         try
         {
             // 1) export the year into the archive file (atomic internally).
@@ -234,6 +236,7 @@ public class FiscalYearArchiveService : IFiscalYearArchiveService
             var fileSize = new FileInfo(tempPath).Length;
             // Promote
             File.Move(tempPath, finalPath);
+            promoted = true;
 
             // The manifest used for verification had no file hash yet; a new copy is made here
             // with hash and size filled in, and only that copy is written to disk.
@@ -275,8 +278,8 @@ public class FiscalYearArchiveService : IFiscalYearArchiveService
                 CreatedBy = createdBy,
             };
             // The registry row is inserted only after the file and manifest are in place. If this
-            // insert throws, the catch deletes only the temp path, which no longer exists, so the
-            // promoted file and manifest stay on disk without a row.
+            // insert throws, the catch removes the promoted file and manifest, so no file stays
+            // on disk without a row.
             await Db.InsertAsync(row);
             if (_notifications is not null)
             {
@@ -290,9 +293,14 @@ public class FiscalYearArchiveService : IFiscalYearArchiveService
         catch (Exception ex)
         {
             // Covers failures anywhere in the copy, verify, move, manifest write and insert steps.
-            // The temp file is removed if it is still there, and the message is returned rather
-            // than thrown.
+            // The temp file is removed if it is still there, as are a promoted file and its
+            // manifest, and the message is returned rather than thrown.
             TryDelete(tempPath);
+            if (promoted)
+            {
+                TryDelete(finalPath + ".manifest.json");
+                TryDelete(finalPath);
+            }
             return new FiscalYearArchiveResult { Created = false, Preflight = preflight, Error = ex.Message };
         }
     }
@@ -343,11 +351,10 @@ public class FiscalYearArchiveService : IFiscalYearArchiveService
         {
             foreach (var t in arch.Query<Transaction>("SELECT * FROM \"Transaction\" ORDER BY Id"))
             {
-                // TotalAmount is appended with the current culture's number format, so a culture
-                // that uses a comma as the decimal separator puts an extra unquoted comma into the
-                // row.
+                // TotalAmount is appended with the invariant number format, so the decimal
+                // separator is always a dot and never adds an extra comma to the row.
                 b.Append(Csv(t.TransactionNumber)).Append(',').Append(t.TransactionDate.ToString("yyyy-MM-dd HH:mm:ss"))
-                    .Append(',').Append(t.TotalAmount).Append(',').Append(Csv(t.SubmissionState))
+                    .Append(',').Append(Convert.ToString(t.TotalAmount, CultureInfo.InvariantCulture)).Append(',').Append(Csv(t.SubmissionState))
                     .Append(',').Append(Csv(t.Status)).Append(',').Append(Csv(t.ReferenceNo)).Append('\n');
             }
         }
