@@ -160,7 +160,7 @@ public sealed class AuditChainService : IAuditChainWriter
         // checked; FloorSeq 0 falls back to the legacy seal, or an empty string.
         var baseFloorHash = baseFloorSeq != 0
             ? committed!.FloorHash
-            : (state.LegacySeal ?? "");
+            : (committed?.LegacySeal ?? "");
         // Only a committed anchor carrying a manifest hash, with a verifier configured, is
         // checked; without a verifier the manifest is not checked.
         if (!string.IsNullOrEmpty(committed?.ManifestHash) && _archiveVerifier != null
