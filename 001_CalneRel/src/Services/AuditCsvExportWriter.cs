@@ -1,3 +1,4 @@
+using System.Globalization;
 using CalneRel.Models.Database;
 
 namespace CalneRel.Services;
@@ -27,11 +28,11 @@ public static class AuditCsvExportWriter
     public static void WriteColumnHeader(TextWriter w) => w.WriteLine(ColumnHeader);
 
     /// <summary>
-    /// Timestamp uses a fixed format, while Amount and Success use the current culture, so a
-    /// decimal comma would split the amount across two columns.
+    /// Timestamp uses a fixed format and Amount uses the invariant culture, so the amount
+    /// always stays within a single column.
     /// </summary>
     public static void WriteRow(TextWriter w, FiscalAuditLog log) =>
-        w.WriteLine($"{log.Id},{Escape(log.LogType)},{log.Timestamp:yyyy-MM-dd HH:mm:ss},{Escape(log.Username)},{Escape(log.TransactionNumber)},{log.Amount},{Escape(log.FiscalNumber)},{Escape(log.ErrorCode)},{Escape(log.Details)},{Escape(log.IpAddress)},{Escape(log.DeviceId)},{log.Success}");
+        w.WriteLine($"{log.Id},{Escape(log.LogType)},{log.Timestamp:yyyy-MM-dd HH:mm:ss},{Escape(log.Username)},{Escape(log.TransactionNumber)},{Convert.ToString(log.Amount, CultureInfo.InvariantCulture)},{Escape(log.FiscalNumber)},{Escape(log.ErrorCode)},{Escape(log.Details)},{Escape(log.IpAddress)},{Escape(log.DeviceId)},{log.Success}");
 
     private static string Escape(string value)
     {
