@@ -232,9 +232,21 @@ public sealed class ConnectorFileDropService : IConnectorFileDropService, IDispo
         // on failure, so a later scan can retry the file.
         if (!_queuedOrRunning.TryAdd(fullPath, 0))
             return;
+        // An inbox file is moved into processing under the same name, so that path is claimed too.
+        string processingKey = Path.GetFullPath(Path.Combine(ProcessingPath, Path.GetFileName(fullPath)));
+        bool extraClaim = !string.Equals(processingKey, fullPath, StringComparison.OrdinalIgnoreCase);
+        if (extraClaim && !_queuedOrRunning.TryAdd(processingKey, 0))
+        {
+            _queuedOrRunning.TryRemove(fullPath, out _);
+            return;
+        }
 
         try { await ProcessPathCoreAsync(fullPath, durableArtifactCopy, ct); }
-        finally { _queuedOrRunning.TryRemove(fullPath, out _); }
+        finally
+        {
+            _queuedOrRunning.TryRemove(fullPath, out _);
+            if (extraClaim) _queuedOrRunning.TryRemove(processingKey, out _);
+        }
     }
 
     private async Task ProcessPathCoreAsync(string filePath, bool durableArtifactCopy, CancellationToken ct)
