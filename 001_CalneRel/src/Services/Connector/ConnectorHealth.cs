@@ -22,7 +22,9 @@ public static class ConnectorHealth
             "SentUnconfirmed" => ConnectorHealthState.ManualReview,
             "NotSent" => ConnectorHealthState.Offline,
             "Rejected" => ConnectorHealthState.Rejected,
-            _ => ConnectorHealthState.Completed
+            // No joined sale: its fiscal year was purged, which needs no NotSent/SentUnconfirmed left.
+            null => ConnectorHealthState.Completed,
+            _ => ConnectorHealthState.Unknown
         },
         _ => ConnectorHealthState.Unknown
     };
