@@ -146,8 +146,16 @@ public sealed class ConnectorResultService : IConnectorResultService
 
         // One semaphore per normalized id, so concurrent publishers of the same id run one at a
         // time while different ids proceed in parallel.
-        var gate = PublishGates.GetOrAdd(id, _ => new SemaphoreSlim(1, 1));
-        await gate.WaitAsync(ct);
+        // The holder drops the entry on exit; a waiter that wakes on a dropped gate retries.
+        SemaphoreSlim gate;
+        while (true)
+        {
+            gate = PublishGates.GetOrAdd(id, _ => new SemaphoreSlim(1, 1));
+            await gate.WaitAsync(ct);
+            if (PublishGates.TryGetValue(id, out var current) && ReferenceEquals(current, gate))
+                break;
+            gate.Release();
+        }
         try
         {
             // A PublishedRevision may only advance after the final file is visible.
@@ -177,6 +185,7 @@ public sealed class ConnectorResultService : IConnectorResultService
         }
         finally
         {
+            PublishGates.TryRemove(new System.Collections.Generic.KeyValuePair<string, SemaphoreSlim>(id, gate));
             gate.Release();
         }
     }
