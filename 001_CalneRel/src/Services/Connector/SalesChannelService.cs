@@ -321,7 +321,7 @@ public sealed class SalesChannelService : ISalesChannelService, ISalesChannelInt
         // audit.
         var unacknowledged = await _stateRepository.CountEmergencyOriginTransactionsAsync(ct);
         var errors = SalesChannelPolicy.ValidateEmergencyResolution(actor.IsAdmin, returnToExternal,
-            unacknowledged, false);
+            unacknowledged, supportOverride);
         if (errors.Count > 0) return new SalesChannelTransitionResult(false, errors, state);
         var now = DateTime.UtcNow;
         var updated = await _stateRepository.TryUpdateAsync(state.StateVersion, s =>
