@@ -77,14 +77,15 @@ public static class OriginalSaleResolver
 
             // Remaining is what the line still holds after earlier returns, e.g. Quantity 5 with
             // ReturnedQuantity 2 allows at most 3 more.
-            decimal remaining = match.Quantity - match.ReturnedQuantity;
+            decimal remaining = match.Quantity - match.ReturnedQuantity
+                - selections.Where(s => s.TransactionItemId == match.Id).Sum(s => s.Quantity);
             // An unparsable or empty quantity parses to zero and passes both checks below, giving
             // a zero-quantity selection rather than a rejection.
             decimal requested = ParseQuantity(line.ReturnedQuantity);
             if (requested < 0m)
                 return ReturnResolution.Reject("RETURN_QUANTITY_INVALID", $"Return of {requested} for line '{line.OriginalLineId}' is not a valid quantity.");
-            // Each line is checked only against its own remaining quantity, so two request lines
-            // naming the same original line are each allowed up to the full remainder.
+            // Each line is checked against the remainder left after earlier request lines naming
+            // the same original line, so together they never exceed what the line still holds.
             if (requested > remaining)
                 return ReturnResolution.Reject("RETURN_QUANTITY_EXCEEDS_REMAINING", $"Return of {requested} for line '{line.OriginalLineId}' exceeds the remaining {remaining}.");
 
