@@ -1376,10 +1376,10 @@ namespace CalneRel.Services
             
             foreach (var log in logs)
             {
-                // Amount and Success use default formatting, so a null prints as an empty field
-                // and a decimal follows the current culture. A comma decimal separator would split
+                // A null Amount or Success prints as an empty field. Amount is written in the
+                // invariant culture, so its decimal separator is always a period and never splits
                 // the column.
-                csv.AppendLine($"{log.Id},{EscapeCsv(log.LogType)},{log.Timestamp:yyyy-MM-dd HH:mm:ss},{EscapeCsv(log.Username)},{EscapeCsv(log.TransactionNumber)},{log.Amount},{EscapeCsv(log.FiscalNumber)},{EscapeCsv(log.ErrorCode)},{EscapeCsv(log.Details)},{EscapeCsv(log.IpAddress)},{EscapeCsv(log.DeviceId)},{log.Success}");
+                csv.AppendLine($"{log.Id},{EscapeCsv(log.LogType)},{log.Timestamp:yyyy-MM-dd HH:mm:ss},{EscapeCsv(log.Username)},{EscapeCsv(log.TransactionNumber)},{log.Amount?.ToString(System.Globalization.CultureInfo.InvariantCulture)},{EscapeCsv(log.FiscalNumber)},{EscapeCsv(log.ErrorCode)},{EscapeCsv(log.Details)},{EscapeCsv(log.IpAddress)},{EscapeCsv(log.DeviceId)},{log.Success}");
             }
             
             return Encoding.UTF8.GetBytes(csv.ToString());
