@@ -214,7 +214,7 @@ namespace CalneRel.Services
         public async Task ProcessFileAsync(string filePath)
         {
             // Acquire semaphore to ensure sequential processing
-            if (!await _processingSemaphore.WaitAsync(TimeSpan.FromSeconds(1)))
+            if (!await _processingSemaphore.WaitAsync(Timeout.Infinite))
             {
                 System.Diagnostics.Debug.WriteLine($"Skipping {filePath}: Another file is currently being processed");
                 return;
@@ -376,7 +376,7 @@ namespace CalneRel.Services
                 string fileName = Path.GetFileName(filePath);
 
                 // Skip files in subfolders
-                if (Path.GetDirectoryName(filePath) != _watchedFolderPath) return;
+                if (Path.GetDirectoryName(filePath) != Path.TrimEndingDirectorySeparator(_watchedFolderPath)) return;
 
                 FileDetected?.Invoke(this, new FileDetectedEventArgs
                 {
@@ -715,6 +715,7 @@ namespace CalneRel.Services
             catch (Exception ex)
             {
                 System.Diagnostics.Debug.WriteLine($"Error moving file to successful folder: {ex.Message}");
+                throw;
             }
 
             await Task.CompletedTask;

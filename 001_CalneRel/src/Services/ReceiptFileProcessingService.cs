@@ -161,8 +161,8 @@ public class ReceiptFileProcessingService : IReceiptFileProcessingService
             }
     
             await HandleSuccessfulFileAsync(filePath, result);
-            // HandleSuccessfulFileAsync swallows its own errors, so success is reported even if
-            // the move failed and the file stays in the incoming folder.
+            // A failed move throws out of HandleSuccessfulFileAsync, so success is reported only
+            // once the file has left the incoming folder.
             result.IsSuccess = true;
         }
         catch (Exception ex)
@@ -269,13 +269,13 @@ public class ReceiptFileProcessingService : IReceiptFileProcessingService
                 counter++;
             }
     
-            // If the move fails, the exception is swallowed and the file stays in the incoming
-            // folder.
+            // If the move fails, the exception goes to the caller, which reports the failure.
             File.Move(originalFilePath, destinationPath);
             await Task.CompletedTask;
         }
         catch (Exception)
         {
+            throw;
         }
     }
     

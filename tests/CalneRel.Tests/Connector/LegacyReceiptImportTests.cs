@@ -62,6 +62,63 @@ public sealed class LegacyReceiptImportTests : IDisposable
         Assert.NotEmpty(CouponFixtures.PdfBehindGate(sale));
     }
 
+    private const string Receipt = """
+        { "items": [ { "name": "Test Coffee", "price": 250, "unit": "cope", "quantity": 1, "total": 250, "taxRate": "E", "type": "TT" } ],
+          "payments": [ { "type": 1, "amount": 250, "typeName": "Cash" } ],
+          "total": 250, "totalTax": 38, "totalNoTax": 212, "totalDiscount": 0 }
+        """;
+
+    private async Task<string> WatchAsync(string folderArgument)
+    {
+        _atk = AtkServer.Start();
+        var till = await ConnectorTill.BuildAsync(_profile, _atk);
+        var folder = Path.Combine(_profile.Root, "receipts");
+        Directory.CreateDirectory(folder);
+        _watcher = new FileWatcherService(till.Prefs, null!, new JsonReceiptParser(), new ProductAutoCreateService(till.Db, till.Prefs),
+            new ReceiptTransactionService(till.Db, till.Prefs, till.Fiscal), DispatchProxy.Create<IThermalPrinterService, SalesCheckoutTests.NoPrinter>(),
+            till.Db, till.Fiscal, till.FileDrop, till.Snapshots);
+        Assert.True(await _watcher.StartWatchingAsync(folderArgument == "" ? folder : folder + folderArgument));
+        return folder;
+    }
+
+    /// <summary>The ERP's drop: a receipt written elsewhere and moved into the watched folder.</summary>
+    private void Drop(string folder, string name)
+    {
+        var temp = Path.Combine(_profile.Root, name);
+        File.WriteAllText(temp, Receipt);
+        File.Move(temp, Path.Combine(folder, name));
+    }
+
+    private static async Task WaitArchivedAsync(string folder, params string[] names)
+    {
+        var paths = names.Select(n => Path.Combine(folder, "Successful Prints", n)).ToList();
+        for (var i = 0; i < 300 && !paths.All(File.Exists); i++)
+            await Task.Delay(100);
+        Assert.All(paths, p => Assert.True(File.Exists(p), p + " was not archived."));
+    }
+
+    [Fact]
+    public async Task ReceiptDroppedAfterStart_InAFolderGivenWithATrailingSeparator_IsIssuedAndArchived()
+    {
+        var folder = await WatchAsync(Path.DirectorySeparatorChar.ToString());
+
+        Drop(folder, "receipt.json");
+
+        await WaitArchivedAsync(folder, "receipt.json");
+    }
+
+    [Fact]
+    public async Task ReceiptsDroppedTogether_AreEachIssuedAndArchived()
+    {
+        var folder = await WatchAsync("");
+        var names = Enumerable.Range(1, 4).Select(i => $"receipt{i}.json").ToArray();
+
+        foreach (var name in names)
+            Drop(folder, name);
+
+        await WaitArchivedAsync(folder, names);
+    }
+
     [Fact]
     public async Task UnreadableReceipt_GoesToErrorPrints_AndTheBellNamesTheFileAndReason()
     {
