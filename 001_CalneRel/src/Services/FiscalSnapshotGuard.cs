@@ -329,9 +329,10 @@ public static class FiscalSnapshotGuard
 
         proposed.TransactionNumber = original.TransactionNumber;
         proposed.TransactionDate = original.TransactionDate;
-        // FiscalIssuedAtUtc is copied unconditionally, unlike the identifiers below. A null
-        // original therefore clears the proposed value.
-        proposed.FiscalIssuedAtUtc = original.FiscalIssuedAtUtc;
+        // FiscalIssuedAtUtc is copied only when the original holds one, like the identifiers
+        // below. A null original therefore keeps the proposed value.
+        if (original.FiscalIssuedAtUtc.HasValue)
+            proposed.FiscalIssuedAtUtc = original.FiscalIssuedAtUtc;
         proposed.CustomerName = original.CustomerName;
         proposed.CustomerTaxId = original.CustomerTaxId;
         proposed.CustomerAddress = original.CustomerAddress;
