@@ -38,6 +38,13 @@ namespace CalneRel.Services
         /// </summary>
         public async System.Threading.Tasks.Task<(bool Intact, long BrokenAtSeq, int RowsChecked)> VerifyChainAsync()
         {
+            await _chainLock.WaitAsync();
+            try { return await VerifyChainWithAlertAsync(); }
+            finally { _chainLock.Release(); }
+        }
+
+        private async System.Threading.Tasks.Task<(bool Intact, long BrokenAtSeq, int RowsChecked)> VerifyChainWithAlertAsync()
+        {
             var result = await VerifyChainCoreAsync();
             if (_notifications is not null)
             {
@@ -281,7 +288,7 @@ namespace CalneRel.Services
                     anchoredBeforeArchive.FloorSeq);
                 // Archiving only proceeds from a chain that verifies end to end; this also raises
                 // or clears the broken-chain alert as a side effect.
-                if (!(await VerifyChainAsync()).Intact) return null;
+                if (!(await VerifyChainWithAlertAsync()).Intact) return null;
 
                 long cutoffTicks = cutoffUtc.Ticks;
                 // Seq is the chain order, so the archived prefix runs up to the highest Seq older
