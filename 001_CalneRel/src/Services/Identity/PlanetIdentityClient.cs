@@ -241,7 +241,7 @@ public sealed class PlanetIdentityClient : IPlanetIdentityClient
             // so it is reported apart from being offline.
             return Fail<T>(ReachedSomethingThatSaidNo(e) ? "identity.not_reached" : "identity.offline");
         }
-        catch (Exception)
+        catch (Exception e) when (e is not OperationCanceledException || !ct.IsCancellationRequested)
         {
             // Deserialisation / unexpected shape: surface a generic outage, not a
             // leaked exception type.
@@ -288,7 +288,7 @@ public sealed class PlanetIdentityClient : IPlanetIdentityClient
                 body = await resp.Content.ReadFromJsonAsync<IdentityErrorDto>(JsonOpts, ct).ConfigureAwait(false);
             }
         }
-        catch
+        catch (Exception e) when (e is not OperationCanceledException || !ct.IsCancellationRequested)
         {
             body = null;
         }
