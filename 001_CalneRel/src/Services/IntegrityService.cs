@@ -64,7 +64,8 @@ public class IntegrityService : IIntegrityService
                     .Where(t => t.TransactionDate >= day && t.TransactionDate <= dayEnd)
                     .OrderBy(t => t.Id)
                     .ToListAsync();
-                if (txns.Count == 0) continue;
+                if (txns.Count == 0 && string.IsNullOrEmpty(
+                        await _db.GetSettingAsync(SettingDayTipPrefix + day.ToString("yyyy-MM-dd")))) continue;
 
                 using var sha = SHA256.Create();
                 // The chain starts from 32 zero bytes, and each step hashes the previous tip

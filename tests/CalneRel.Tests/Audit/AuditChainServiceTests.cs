@@ -76,6 +76,27 @@ public sealed class AuditChainServiceTests : IDisposable
             c => c.Method == nameof(IAuditService.LogErrorAsync) && Equals(c.Args[0], "INTEGRITY_TAMPER_DETECTED"));
     }
 
+    [Fact]
+    public async Task IntegritySweep_ReportsAPinnedDayThatLostItsOnlySale()
+    {
+        var (db, _) = Build();
+        var audit = DispatchProxy.Create<IAuditService, RecordingAudit>();
+        var sweep = new IntegrityService(db, audit, new TimeService(new AtkHttpClientFactory(db)));
+        var yesterday = DateTime.Today.AddDays(-1);
+        var sale = await db.CreateTransactionAsync(new Transaction
+        {
+            TransactionNumber = "RCP-1", TransactionDate = yesterday.AddHours(10), CreatedDate = yesterday.AddHours(10),
+            SubTotal = 10m, TaxAmount = 1.8m, TotalAmount = 11.8m, PaymentMethod = "Cash", Status = "Fiscalized",
+        });
+        Assert.True((await sweep.SweepOnceAsync()).Ok);
+
+        await db.GetDatabaseConnection().ExecuteAsync("UPDATE \"Transaction\" SET TransactionDate = ? WHERE Id = ?", DateTime.Today.AddHours(10), sale!.Id);
+
+        var changed = await sweep.SweepOnceAsync();
+        Assert.False(changed.Ok);
+        Assert.StartsWith($"Day {yesterday:yyyy-MM-dd} tip changed", changed.MismatchDetail);
+    }
+
     /// <summary>Records the alarms the sweep raises.</summary>
     public class RecordingAudit : DispatchProxy
     {
