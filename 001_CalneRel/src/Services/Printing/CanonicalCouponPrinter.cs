@@ -353,7 +353,7 @@ public sealed class CanonicalCouponPrinter : ICanonicalCouponPrinter
             if (paperChangedProblem is not null)
             {
                 // The second call can add a PaperForm problem to the list. If it does, the job is
-                // refused after printing through the problems check, even when the retry fits.
+                // refused before Print is called, even when the retry fits.
                 SelectPaperForm(printDocument, nominalMm, problems, preferTallest: true);
                 paperChangedProblem = PaperLengthRefusal(printDocument, document, nominalMm);
             }
@@ -361,6 +361,11 @@ public sealed class CanonicalCouponPrinter : ICanonicalCouponPrinter
             if (paperChangedProblem is not null)
             {
                 return CanonicalPrintOutcome.Fail("PaperLength", paperChangedProblem);
+            }
+
+            if (problems.Count > 0)
+            {
+                return CanonicalPrintOutcome.Fail(problems);
             }
 
             // Print runs the PrintPage handler synchronously, so problems and printed are set by
@@ -373,7 +378,7 @@ public sealed class CanonicalCouponPrinter : ICanonicalCouponPrinter
         }
 
         // Problems recorded inside the handler take priority over printed. A page that was drawn
-        // after the paper form failed still counts as a failure.
+        // after the handler recorded a problem still counts as a failure.
         if (problems.Count > 0)
         {
             return CanonicalPrintOutcome.Fail(problems);
@@ -522,8 +527,8 @@ public sealed class CanonicalCouponPrinter : ICanonicalCouponPrinter
 
             var selection = CalneRel.Core.Printing.PrintJobPlan.SelectPaperForm(
                 nominalMm, forms, preferTallest);
-            // The problem is only recorded and does not stop the caller. RunPrintJob goes on and
-            // fails once Print returns, because problems is not empty.
+            // The problem is only recorded and does not stop this method. RunPrintJob refuses the
+            // job before Print, because problems is not empty.
             if (selection is null)
             {
                 problems.Add(new SnapshotProblem(
