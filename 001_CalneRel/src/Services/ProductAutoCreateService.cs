@@ -308,7 +308,7 @@ public class ProductAutoCreateService : IProductAutoCreateService
             }
 
             // Validate total calculation
-            if (receiptItem.Total != receiptItem.Price * receiptItem.Quantity)
+            if (!TotalMatchesPriceTimesQuantity(receiptItem))
             {
                 errors.Add("Total amount doesn't match price × quantity");
             }
@@ -406,7 +406,9 @@ public class ProductAutoCreateService : IProductAutoCreateService
                 Price = g.First().Price,
                 Unit = g.First().Unit,
                 Quantity = g.Sum(i => i.Quantity),
-                Total = g.Sum(i => i.Total),
+                Total = g.All(TotalMatchesPriceTimesQuantity)
+                    ? g.Sum(i => i.Price * i.Quantity)
+                    : g.Sum(i => i.Total),
                 TaxRate = g.First().TaxRate,
                 Type = g.First().Type
             })
@@ -473,6 +475,13 @@ public class ProductAutoCreateService : IProductAutoCreateService
     private static string CleanProductName(string name)
     {
         return ProductIdentityPolicy.NormalizeName(name);
+    }
+
+    // Receipt totals are rounded to cents, so they may differ from price × quantity by up to one cent,
+    // the same tolerance JsonReceiptParser allows.
+    private static bool TotalMatchesPriceTimesQuantity(JsonReceiptItem item)
+    {
+        return Math.Abs(item.Total - item.Price * item.Quantity) <= 0.01m;
     }
 
     private async Task<Product?> FindProductByNameAsync(string name)

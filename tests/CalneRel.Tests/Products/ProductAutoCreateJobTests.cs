@@ -53,4 +53,19 @@ public sealed class ProductAutoCreateJobTests : IDisposable
         var stored = await db.GetProductByCodeAsync("ML01");
         Assert.Equal(("D", 0.08m, 1.00m), (stored!.TaxRateCode, stored.TaxRate, stored.Price));
     }
+
+    [Fact]
+    public async Task ReceiptItem_WhoseTotalIsRoundedToCents_CreatesItsProduct()
+    {
+        var db = _profile.Database();
+        await db.InitializeDatabaseAsync();
+        var service = new ProductAutoCreateService(db, new PreferencesService());
+        var item = new JsonReceiptItem { Code = "dj01", Name = "djathe", Price = 3.33m, Quantity = 3, Total = 10.00m, TaxRate = "E", Unit = "cope" };
+
+        var result = await service.EnsureProductsExistAsync(new List<JsonReceiptItem> { item });
+
+        Assert.True(result.IsSuccess, string.Join("; ", result.Errors));
+        Assert.Single(result.CreatedProducts);
+        Assert.NotNull(await db.GetProductByCodeAsync("DJ01"));
+    }
 }
