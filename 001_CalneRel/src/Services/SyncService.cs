@@ -444,6 +444,16 @@ public partial class SyncService : ISyncService
             IsSuccess = false
         };
 
+        // Shares the main sync's semaphore so a retry pass never submits the same rows as a
+        // running full sync.
+        if (!await _syncSemaphore.WaitAsync(TimeSpan.FromSeconds(1)))
+        {
+            result.Errors.Add("Sync is already in progress");
+            result.Message = "Another sync operation is already running";
+            result.SyncEndTime = DateTime.Now;
+            return result;
+        }
+
         try
         {
             // Takes only rows with at least one recorded attempt and fewer than three retries,
@@ -464,7 +474,7 @@ public partial class SyncService : ISyncService
             // Process failed transactions with backoff to avoid overwhelming the server
             foreach (var transaction in failedTransactions)
             {
-                // Unlike the main sync, this pass does not hold the sync semaphore or check
+                // Like the main sync, this pass holds the sync semaphore, but it does not check
                 // connectivity first.
                 var success = await SyncTransactionAsync(transaction.Id);
 
@@ -495,6 +505,7 @@ public partial class SyncService : ISyncService
         finally
         {
             result.SyncEndTime = DateTime.Now;
+            _syncSemaphore.Release();
             RaiseSyncStateChanged();
         }
 

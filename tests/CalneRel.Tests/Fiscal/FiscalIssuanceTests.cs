@@ -182,6 +182,54 @@ public sealed class FiscalIssuanceTests : IDisposable
     }
 
     [Fact]
+    public async Task SyncQueue_ARetryPassDuringAFullSync_SendsTheQueuedCouponOnce()
+    {
+        var db = _profile.Database();
+        await db.InitializeDatabaseAsync();
+        // An issued coupon whose first send failed: still NotSent, with one recorded attempt.
+        var sale = await StoredSaleAsync(db);
+        sale.FiscalNumber = "0001-5130484-1";
+        sale.Status = "Printed";
+        sale.LastSyncAttempt = DateTime.Now.AddMinutes(-5);
+        sale.SyncRetryCount = 1;
+        Assert.True(await db.UpdateTransactionAsync(sale));
+        var atk = new SlowAtk(db);
+        var sync = new SyncService(db, atk, null!, new TillDoubles.Offline());
+
+        await Task.WhenAll(sync.SyncAllTransactionsAsync(), sync.RetryFailedSyncsAsync());
+
+        Assert.Equal(1, atk.Sent);
+        Assert.Equal("Confirmed", (await db.GetTransactionByIdAsync(sale.Id))!.SubmissionState);
+    }
+
+    /// <summary>An ATK that confirms each coupon half a second after it was sent, counting the sends.</summary>
+    private sealed class SlowAtk(DatabaseService db) : IFiscalService
+    {
+        public int Sent;
+        public Task<bool> IsConfiguredAsync() => Task.FromResult(true);
+        public async Task<FiscalResponse> SubmitTransactionAsync(Transaction transaction)
+        {
+            Interlocked.Increment(ref Sent);
+            await Task.Delay(500);
+            transaction.SubmissionState = "Confirmed";
+            transaction.IsSynced = true;
+            Assert.True(await db.UpdateTransactionAsync(transaction));
+            return new FiscalResponse { Success = true, CouponIssued = true };
+        }
+        public Task<FiscalResponse?> EvaluateIssuanceConfigurationAsync(string origin) => throw new NotSupportedException();
+        public Task<FiscalResponse?> EvaluateIssuanceLicenseAsync(string origin) => throw new NotSupportedException();
+        public Task<FiscalIssuanceDecision> ResolveIssuanceInstantAsync() => throw new NotSupportedException();
+        public Task<FiscalResponse> ReturnTransactionAsync(Transaction original, IReadOnlyList<ReturnItemSelection> selections,
+            string reason, int? correctionInboxId = null, string? operatorDisplayName = null, string? operatorExternalId = null,
+            IReadOnlyList<(string Method, decimal Amount)>? refundLines = null, CorrectionLegacyOverride? legacyOverride = null) =>
+            throw new NotSupportedException();
+        public Task<FiscalResponse> CancelTransactionAsync(Transaction original, string reason, int? correctionInboxId = null,
+            string? operatorDisplayName = null, string? operatorExternalId = null, CorrectionLegacyOverride? legacyOverride = null) =>
+            throw new NotSupportedException();
+        public Task<string?> GenerateReceiptQrCodeAsync(Transaction transaction) => throw new NotSupportedException();
+    }
+
+    [Fact]
     public async Task WithoutLicence_NoNewCouponIsIssued()
     {
         var s = await OnboardedAsync(licenceBlocks: true);
