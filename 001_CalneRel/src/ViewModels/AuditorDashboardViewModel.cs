@@ -958,6 +958,9 @@ namespace CalneRel.ViewModels
 
             // Always ends with the clean exit status.
             await _inspectorGate.EndAsync("Completed");
+            foreach (var name in new[] { nameof(AccessContext), nameof(IsOfficialAtkSession), nameof(ShowOfficialAtkBanner), nameof(CanRunWritingCommands), nameof(ShowEndAtkSession), nameof(CanCloseChainIncident) })
+                OnPropertyChanged(name);
+            IsGateOpen = true;
         }
 
         /// <summary>
