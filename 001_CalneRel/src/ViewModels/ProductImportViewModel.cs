@@ -584,7 +584,7 @@ public sealed class ProductImportViewModel : INotifyPropertyChanged
     private async Task ExportRejectedAsync()
     {
         var csv = ProductImportService.ExportRejectedCsv(_rejected);
-        var bytes = new UTF8Encoding(encoderShouldEmitUTF8Identifier: true).GetBytes(csv);
+        var bytes = new UTF8Encoding(encoderShouldEmitUTF8Identifier: true).GetBytes("\uFEFF" + csv);
         var exported = await ExportShareService.SaveAsync(
             bytes,
             "produkte-refuzuar.csv",
@@ -599,7 +599,7 @@ public sealed class ProductImportViewModel : INotifyPropertyChanged
     private async Task ExportCatalogAsync()
     {
         var csv = await _import.ExportCatalogCsvAsync();
-        var bytes = new UTF8Encoding(encoderShouldEmitUTF8Identifier: true).GetBytes(csv);
+        var bytes = new UTF8Encoding(encoderShouldEmitUTF8Identifier: true).GetBytes("\uFEFF" + csv);
         var exported = await ExportShareService.SaveAsync(
             bytes,
             "katalog-produkte.csv",

@@ -259,8 +259,9 @@ namespace CalneRel.ViewModels
             {
                 var csv = await _productImport.ExportCatalogCsvAsync();
                 // The UTF8Encoding(true) instance is created with the BOM option set, but GetBytes
-                // returns only the encoded text and never writes the BOM.
-                var bytes = new System.Text.UTF8Encoding(true).GetBytes(csv);
+                // returns only the encoded text, so the preamble is prepended to it.
+                var utf8 = new System.Text.UTF8Encoding(true);
+                var bytes = utf8.GetPreamble().Concat(utf8.GetBytes(csv)).ToArray();
                 var exported = await ExportShareService.SaveAsync(bytes,
                     "katalog-produkte.csv", Core.Export.ExportCategory.Catalog,
                     AppResources.ImpExportCatalog);
