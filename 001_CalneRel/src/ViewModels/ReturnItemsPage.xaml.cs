@@ -362,7 +362,8 @@ public class ReturnItemsViewModel : INotifyPropertyChanged
 
     private async Task ConfirmAsync()
     {
-        if (_original is null) return;
+        if (_original is null || IsBusy) return;
+        IsBusy = true;
 
         // Block accounts without return permission up front.
         User? reviewUser;
@@ -370,6 +371,7 @@ public class ReturnItemsViewModel : INotifyPropertyChanged
         try { reviewUser = await _authService.GetCurrentUserAsync(); } catch (Exception) { reviewUser = null; }
         if (!RolePolicy.CanReturnCoupons(reviewUser))
         {
+            IsBusy = false;
             await _alertService.ShowWarningAsync(AppResources.NoPermissionMsg);
             return;
         }
@@ -383,6 +385,7 @@ public class ReturnItemsViewModel : INotifyPropertyChanged
 
         if (selections.Count == 0)
         {
+            IsBusy = false;
             await _alertService.ShowWarningAsync(AppResources.NoItemsSelectedMsg);
             return;
         }

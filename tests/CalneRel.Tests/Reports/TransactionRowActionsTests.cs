@@ -1,3 +1,4 @@
+using System.Reflection;
 using CalneRel.Core.Email;
 using CalneRel.Models.Database;
 using CalneRel.Resources.Strings;
@@ -91,6 +92,43 @@ public sealed class TransactionRowActionsTests : IDisposable
         {
             Routing.UnRegisterRoute("ReturnItemsPage");
         }
+    }
+
+    [Fact]
+    public async Task Return_ConfirmedTwiceWhileTheUserIsLookedUp_IssuesOneReturnCoupon()
+    {
+        var list = await ListAsync();
+        var alerts = new RecordingAlerts();
+        var auth = DispatchProxy.Create<IAuthenticationService, HeldFirstLookup>();
+        var returns = new ReturnItemsViewModel(list.Till.Fiscal, list.Till.Db, list.Printer, new NavigationService(null!), alerts, auth);
+        await returns.LoadAsync(list.Sale.Id);
+        returns.Lines[0].ReturnQuantity = 1m;
+
+        // A double tap: the second press comes while the first press's user lookup is still out,
+        // and that lookup answers a second later.
+        await _app.OnMainThread(() => { returns.ConfirmCommand.Execute(null); returns.ConfirmCommand.Execute(null); return Task.FromResult(0); });
+        await Task.Delay(1500);
+        var before = alerts.Shown.Count;
+        ((HeldFirstLookup)(object)auth).Answer();
+
+        await Eventually.WaitAsync(() => Task.FromResult(alerts.Shown.Count > before ? "" : null), "the first return never finished");
+        var sale = list.Sale.Id;
+        Assert.Equal(1, await list.Till.Db.GetDatabaseConnection().Table<Transaction>().Where(t => t.CorrectsTransactionId == sale).CountAsync());
+        Assert.Equal(2, _atk.Coupons.Count);
+    }
+
+    /// <summary>An administrator's lookup whose first answer waits for <see cref="Answer"/>; later ones answer at once.</summary>
+    public class HeldFirstLookup : DispatchProxy
+    {
+        private readonly TaskCompletionSource<User?> _first = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        private int _calls;
+
+        public void Answer() => _first.TrySetResult(new User { Id = 1, Username = "manager", Role = "Admin" });
+
+        protected override object? Invoke(MethodInfo? targetMethod, object?[]? args) =>
+            targetMethod?.Name == nameof(IAuthenticationService.GetCurrentUserAsync)
+                ? Interlocked.Increment(ref _calls) == 1 ? _first.Task : Task.FromResult<User?>(new User { Id = 1, Username = "manager", Role = "Admin" })
+                : throw new NotSupportedException(targetMethod?.Name);
     }
 
     [Fact]
