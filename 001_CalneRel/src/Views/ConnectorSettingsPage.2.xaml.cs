@@ -545,7 +545,7 @@ public partial class ConnectorSettingsPage : SettingsSection
             }
             else if (OperatingSystem.IsMacCatalyst())
             {
-                System.Diagnostics.Process.Start("open", target);
+                System.Diagnostics.Process.Start("open", new[] { target });
             }
             else
             {
