@@ -161,7 +161,7 @@ public partial class ConnectorSettingsPage : SettingsSection
         if (!string.IsNullOrWhiteSpace(config.SenderHost))
         {
             HostEntry.Text = config.SenderHost;
-            PortEntry.Text = config.SenderPort == 587 ? "465" : config.SenderPort.ToString();
+            PortEntry.Text = config.SenderPort.ToString();
         }
     }
 
@@ -222,7 +222,14 @@ public partial class ConnectorSettingsPage : SettingsSection
 
     private async void OnSaveConfigClicked(object? sender, EventArgs e)
     {
-        await SaveConfigAsync();
+        try
+        {
+            await SaveConfigAsync();
+        }
+        catch (Exception ex)
+        {
+            StatusLabel.Text = $"Settings could not be saved: {ex.Message}";
+        }
     }
 
     private void OnProcessSelected(object? sender, EventArgs e)
