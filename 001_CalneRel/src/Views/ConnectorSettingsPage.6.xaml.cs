@@ -89,8 +89,18 @@ public partial class ConnectorSettingsPage : SettingsSection
 	}
 	async void OnSaveBaseUrlAndRestartClicked(object? sender, EventArgs e)
 	{
-		await _connectorService.SaveCloudBaseUrlAndReconnectAsync(Entry_BaseUrl.Text);
-		LoadData();
+		try
+		{
+			await _connectorService.SaveCloudBaseUrlAndReconnectAsync(Entry_BaseUrl.Text);
+			LoadData();
+		}
+		catch (Exception ex)
+		{
+			await Shell.Current.DisplayAlert(
+				"Error",
+				$"Failed to save base URL: {ex.Message}",
+				"OK");
+		}
 	}
 
 	void OnRefreshWsClientsClicked(object? sender, EventArgs e)
