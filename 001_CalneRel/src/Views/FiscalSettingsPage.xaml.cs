@@ -309,6 +309,8 @@ public partial class FiscalSettingsPage : SettingsSection
     private void OnFieldChanged(object? sender, TextChangedEventArgs e)
     {
         if (_initializing) return;
+        // The read-only unit number mirrors the branch id, so keep it in step with edits.
+        if (sender == BranchIdEntry) UnitNumberEntry.Text = BranchIdEntry.Text;
         MarkDirty();
         Validate();
         UpdateSaveState();

@@ -24,9 +24,10 @@ public sealed class FiscalSettingsPageTests : IDisposable
         _profile.Dispose();
     }
 
-    private async Task<(FiscalSettingsPage Page, AccountsTestParts.MemoryPreferences Prefs, DatabaseService Db)> OpenAsync()
+    private async Task<(FiscalSettingsPage Page, AccountsTestParts.MemoryPreferences Prefs, DatabaseService Db)> OpenAsync(string? storedBranch = null)
     {
         var (auth, db, prefs) = AccountsTestParts.Build(_profile);
+        if (storedBranch is not null) await prefs.SetAsync("fiscal_branch_id", storedBranch);
         Assert.True((await auth.SignUpFirstAdminAsync("owner", "Admin-Pass-2026!", "Shop Owner")).Proceed);
         var http = new AtkHttpClientFactory(db);
         var certs = new FiscalCertificateService(prefs, http, _profile.Keys);
@@ -106,5 +107,25 @@ public sealed class FiscalSettingsPageTests : IDisposable
         // typed, so the missing Pastil leaves no TELRADOR code.
         Assert.Equal("1", await prefs.GetAsync("fiscal_pos_id", ""));
         Assert.Equal("", await prefs.GetAsync("telrador.code", "x"));
+    }
+
+    [Fact]
+    public async Task EditedBranch_ComposesTheSavedTelradorCode()
+    {
+        var (page, prefs, _) = await OpenAsync(storedBranch: "5");
+
+        await _app.OnMainThread(() =>
+        {
+            page.FindByName<Entry>("BusinessIdEntry").Text = "810123456";
+            page.FindByName<Entry>("BranchIdEntry").Text = "12";
+            page.FindByName<Entry>("PosIdEntry").Text = "3";
+            page.FindByName<Button>("SaveButton").SendClicked();
+            return Task.FromResult(true);
+        });
+
+        await UntilAsync(() => !page.IsDirty && !page.IsPageBusy);
+        // The unit shown beside the branch follows the edit, so the code uses the branch just saved.
+        Assert.Equal("12", await prefs.GetAsync("fiscal_branch_id", ""));
+        Assert.Equal("12-810123456-3", await prefs.GetAsync("telrador.code", ""));
     }
 }
