@@ -36,8 +36,16 @@ public partial class PreferencesDataSettingsPage : SettingsSection
         byte[] bytes;
         // The stream is disposed before the passphrase prompt, so the whole backup is kept only as
         // bytes for both preflight and staging.
-        using (var src = await file.OpenReadAsync())
-            bytes = await BackupCryptoEnvelope.ReadBoundedAsync(src);
+        try
+        {
+            using (var src = await file.OpenReadAsync())
+                bytes = await BackupCryptoEnvelope.ReadBoundedAsync(src);
+        }
+        catch (Exception ex)
+        {
+            await DisplayAlertAsync(AppResources.ErrorWord, ex.Message, AppResources.OkBtn);
+            return;
+        }
         if (!BackupCryptoEnvelope.LooksLikeBackup(bytes))
         {
             await DisplayAlertAsync(AppResources.ErrorWord,
