@@ -545,12 +545,20 @@ public partial class PreferencesDataSettingsPage : SettingsSection
             return;
 
         byte[] bytes;
-        using (var stream = await file.OpenReadAsync())
+        try
         {
-            // Reads the file through a bounded helper instead of reading the whole stream, which
-            // limits memory for large picked files. The passphrase is only requested after the
-            // cheap format check below.
-            bytes = await BackupCryptoEnvelope.ReadBoundedAsync(stream);
+            using (var stream = await file.OpenReadAsync())
+            {
+                // Reads the file through a bounded helper instead of reading the whole stream, which
+                // limits memory for large picked files. The passphrase is only requested after the
+                // cheap format check below.
+                bytes = await BackupCryptoEnvelope.ReadBoundedAsync(stream);
+            }
+        }
+        catch (Exception ex)
+        {
+            await DisplayAlertAsync(AppResources.ErrorWord, ex.Message, AppResources.OkBtn);
+            return;
         }
         if (!BackupCryptoEnvelope.LooksLikeBackup(bytes))
         {
