@@ -14,7 +14,14 @@ public partial class ProductsPage : ContentPage
     {
         base.OnAppearing();
 
-        await LoadProducts();
+        try
+        {
+            await LoadProducts();
+        }
+        catch (Exception)
+        {
+            // The empty page has already been shown by LoadProducts.
+        }
     }
 
     private async Task LoadProducts()
