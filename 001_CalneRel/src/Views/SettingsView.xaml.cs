@@ -40,6 +40,7 @@ public partial class SettingsView : ContentPage
     private string? _currentRoute;
     private bool _shellNavAllowed;
     private bool _switching;
+    private bool _deactivated;
 
     // #336 Phase 3: a master→detail rail/pane on phone only, decided at runtime
     // from the device idiom.
@@ -66,6 +67,13 @@ public partial class SettingsView : ContentPage
 
         // Re-evaluate the rail's role-dependent visible items on every appearance.
         Rail.RefreshRoleVisibilityAsync();
+
+        // A section deactivated when Settings was left is activated again on return.
+        if (_deactivated)
+        {
+            _deactivated = false;
+            _ = _current?.OnActivatedAsync();
+        }
 
         // One-shot deep link: a pending section overrides the default one.
         if (!string.IsNullOrEmpty(SettingsNavigationIntent.PendingSection))
@@ -146,8 +154,17 @@ public partial class SettingsView : ContentPage
             Shell.Current.Navigating -= OnShellNavigating;
         }
 
-        _current?.OnDeactivated();
         base.OnDisappearing();
+    }
+
+    protected override void OnNavigatedFrom(NavigatedFromEventArgs args)
+    {
+        base.OnNavigatedFrom(args);
+        // A dialog opened over the section keeps it active; only leaving Settings deactivates it.
+        if (_current is null || Navigation.ModalStack.Contains(args.DestinationPage))
+            return;
+        _current.OnDeactivated();
+        _deactivated = true;
     }
 
     private async void OnRailSectionSelected(object? sender, string route) =>

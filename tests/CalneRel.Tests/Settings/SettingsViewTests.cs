@@ -133,6 +133,64 @@ public sealed class SettingsViewTests : IDisposable
         await AccountsTestParts.Until(() => _app.OnMainThread(() => Task.FromResult(Shell.Current.CurrentPage == elsewhere)), "the section was never left");
     }
 
+    [Fact]
+    public async Task SectionLeftWithSettings_IsActivatedAgainOnReturn()
+    {
+        var till = await ConnectorTill.BuildAsync(_profile);
+        var (auth, _, _) = AccountsTestParts.Build(_profile, till.Db);
+        Assert.True((await auth.SignUpFirstAdminAsync("owner", "Admin-Pass-2026!", "Shop Owner")).Proceed);
+        var http = new HttpServerService(new JsonReceiptParser(), till.Prefs, till.Intake);
+        var services = new ServiceCollection()
+            .AddSingleton<IAuthenticationService>(auth)
+            .AddSingleton<IPreferencesService>(till.Prefs)
+            .AddSingleton<IDatabaseService>(till.Db)
+            .AddSingleton<ISqliteConnectionProvider>(till.Db)
+            .AddSingleton<IHttpServerService>(http)
+            .AddSingleton<IConnectorFileDropService>(till.FileDrop)
+            .AddSingleton<IFileWatcherService>(new FileWatcherService(till.Prefs, null!, new JsonReceiptParser(), null!, null!, null!,
+                till.Db, null!, till.FileDrop))
+            .AddSingleton<IFolderPickerService, FolderPickerService>()
+            .AddSingleton<IConnectorDiagnostics, ConnectorDiagnostics>()
+            .AddSingleton<ISalesAgentConsentService, DefaultSalesAgentConsentService>()
+            .AddSingleton<IIntegrationInboxRepository>(till.Inbox)
+            .AddSingleton<IIntegrationProcessor>(till.Processor)
+            .AddSingleton<ISalesChannelService>(till.Channel)
+            .AddSingleton<IAlertService, AlertService>()
+            .AddSingleton<IToastService, ToastService>()
+            .AddTransient<ConnectorActivityViewModel>()
+            .AddTransient<ConnectorProblemsViewModel>()
+            .AddTransient<ConnectorSettingsPage>()
+            .BuildServiceProvider();
+        var elsewhere = new ContentPage();
+
+        var view = await _app.OnMainThread(() =>
+        {
+            AccountsTestParts.UseAppStyles();
+            SettingsNavigationIntent.PendingSection = nameof(ConnectorSettingsPage);
+            var v = new SettingsView(services);
+            _app.Window.Page = new Shell { Items = { new ShellContent { Content = v, Route = "settings" }, new ShellContent { Content = elsewhere, Route = "elsewhere" } } };
+            return Task.FromResult(v);
+        });
+        Label? online = null;
+        await AccountsTestParts.Until(() => _app.OnMainThread(() => Task.FromResult(
+            (online = (view.FindByName<Grid>("SectionRegion").Children.FirstOrDefault() as ConnectorSettingsPage)?.FindByName<Label>("HttpOnlineLabel"))
+                ?.Text == AppResources.ConnectorHttpOffline)), "the connector section never opened");
+
+        // The local server starts while the user is elsewhere; back in Settings the section shows it.
+        await _app.OnMainThread(async () => { await Shell.Current.GoToAsync("//elsewhere"); return 0; });
+        await http.StartAsync(ConnectorTill.FreePort());
+        try
+        {
+            await _app.OnMainThread(async () => { await Shell.Current.GoToAsync("//settings"); return 0; });
+            await AccountsTestParts.Until(() => _app.OnMainThread(() => Task.FromResult(online!.Text == AppResources.ConnectorHttpOnline)),
+                "the section was not activated again");
+        }
+        finally
+        {
+            await http.StopAsync();
+        }
+    }
+
     /// <summary>Waits for the app's dialog with this message and presses its button.</summary>
     private async Task PressAsync(string message, string button)
     {
