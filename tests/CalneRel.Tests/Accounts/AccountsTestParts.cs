@@ -36,7 +36,7 @@ internal static class AccountsTestParts
         resources.MergedDictionaries.Add(new CalneRel.Resources.Styles.AppStyles());
         var settings = new ResourceDictionary { MergedDictionaries = { new CalneRel.Resources.Styles.AppStyles() } };
         Microsoft.Maui.Controls.Xaml.Extensions.LoadFromXaml(settings, File.ReadAllText(Path.Combine(
-            CalneRel.Tests.Ops.StandInServer.RepoRoot(), "001_CalneRel", "src", "Resources", "Styles", "SettingsStyles.xaml")));
+            CalneRel.Tests.Ops.StandInServer.RepoRoot(), "src", "CalneRel", "Resources", "Styles", "SettingsStyles.xaml")));
         resources.MergedDictionaries.Add(settings);
     }
 
