@@ -255,7 +255,7 @@ public partial class FiscalSettingsPage : SettingsSection
         text.TextColor = color;
     }
 
-#if false // An older device-binding card on a status model that no longer exists (IsBound, HasSetting, Matches, DescribeBoundSource); .3's RefreshDeviceBindingAsync renders the current DeviceBindingStatus.
+#if false // An older device-binding card on a status model that no longer exists (IsBound, HasSetting, Matches, DescribeBoundSource); FiscalSettingsPage.DeviceBinding.cs's RefreshDeviceBindingAsync renders the current DeviceBindingStatus.
     private async Task RefreshDeviceBindingStatusAsync()
     {
         var status = await _deviceBinding.GetStatusAsync();

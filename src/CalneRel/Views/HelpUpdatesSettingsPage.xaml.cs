@@ -377,7 +377,7 @@ public partial class HelpUpdatesSettingsPage : SettingsSection
         OnInstallUpdateClicked(sender, e);
     }
 
-#if false // Same member as .2's RecordUpdateTelemetryBestEffortAsync, which is kept: it writes the telemetry.update setting the support bundle reads.
+#if false // Same member as HelpUpdatesSettingsPage.UpdateInstall.cs's RecordUpdateTelemetryBestEffortAsync, which is kept: it writes the telemetry.update setting the support bundle reads.
     /// <summary>
     /// Persists an update telemetry record through the database service.
     /// The write is explicitly best-effort: a telemetry failure, timeout, lock or

@@ -1,15 +1,32 @@
 using CalneRel.Core.Connector;
-using CalneRel.Core.Fiscal;
 using CalneRel.Models.Database;
 
 namespace CalneRel.Services.Connector;
 
-public sealed record ConnectorTransactionWithItems(Transaction Transaction, IReadOnlyList<TransactionItem> Items);
-
 /// <summary>
-/// Correction is null when no correction record was produced.
+/// SentUnconfirmed is kept apart from NotSent and Confirmed, so a sent but unanswered sale is never
+/// counted as either.
 /// </summary>
-public sealed record ConnectorCorrectionFiscalResult(
-    ConnectorFiscalDisposition Disposition,
-    string Message,
-    Transaction? Correction);
+public enum ConnectorFiscalDisposition
+{
+    Confirmed,
+    NotSent,
+    SentUnconfirmed,
+    Rejected
+}
+
+public interface IConnectorSaleStore
+{
+    Task<Transaction?> GetByInboxIdAsync(int inboxId, CancellationToken ct = default);
+    /// <summary>
+    /// The transaction is keyed by inboxId, and the line-id map supplies product ids for the
+    /// command's lines.
+    /// </summary>
+    Task<Transaction> CreateAsync(
+        int inboxId,
+        SaleCommandV1 command,
+        IReadOnlyDictionary<string, int> productIdsByLineId,
+        DateTime issuedAtUtc,
+        CancellationToken ct = default);
+    Task UpdateAsync(Transaction transaction, CancellationToken ct = default);
+}

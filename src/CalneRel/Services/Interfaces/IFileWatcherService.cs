@@ -1,57 +1,61 @@
-using System;
-using System.Collections.Generic;
+using CalneRel.Services;
 
-namespace CalneRel.Services.Interfaces
+namespace CalneRel.Services.Interfaces;
+
+/// <summary>
+/// Interface for file watching service to monitor folders for receipt files
+/// </summary>
+public interface IFileWatcherService
 {
-    // ==================== EVENT ARGS CLASSES ====================
+    /// <summary>
+    /// Start watching a folder for JSON receipt files
+    /// </summary>
+    /// <param name="folderPath">Path to the folder to watch</param>
+    /// <returns>True if started successfully, false otherwise</returns>
+    Task<bool> StartWatchingAsync(string folderPath);
 
     /// <summary>
-    /// Event arguments for file detected events
+    /// Stop watching the folder
     /// </summary>
-    public class FileDetectedEventArgs : EventArgs
-    {
-        public string? FilePath { get; set; }
-        public string? FileName { get; set; }
-        public DateTime DetectedAt { get; set; }
-    }
+    Task StopWatchingAsync();
 
     /// <summary>
-    /// Event arguments for file processing status events
+    /// Check if currently watching
     /// </summary>
-    public class FileProcessingStatusEventArgs : EventArgs
-    {
-        public string? FilePath { get; set; }
-        public string? FileName { get; set; }
-        public bool IsSuccess { get; set; }
-        public string? Message { get; set; }
-        public DateTime ProcessedAt { get; set; }
-        public Exception? Exception { get; set; }
-    }
+    bool IsWatching { get; }
 
     /// <summary>
-    /// File processing statistics
+    /// Get the currently watched folder path
     /// </summary>
-    public class FileProcessingStats
-    {
-        public int SuccessfulCount { get; set; }
-        public int ErrorCount { get; set; }
-        public int TotalProcessed { get; set; }
-        public DateTime? LastProcessedTime { get; set; }
-        public List<FileProcessingActivity> RecentActivity { get; set; } = new();
-    }
+    string? WatchedFolderPath { get; }
 
     /// <summary>
-    /// Recent file processing activity
+    /// Event raised when a JSON file is detected
     /// </summary>
-    public class FileProcessingActivity
-    {
-        public string? FileName { get; set; }
-        public bool IsSuccess { get; set; }
-        public string? Message { get; set; }
-        public DateTime ProcessedAt { get; set; }
+    event EventHandler<FileDetectedEventArgs> FileDetected;
 
-        // Helper properties for UI
-        public string StatusIcon => IsSuccess ? "✅" : "❌";
-        public string Time => ProcessedAt.ToString("HH:mm:ss");
-    }
+    /// <summary>
+    /// Event raised when file processing status changes
+    /// </summary>
+    event EventHandler<FileProcessingStatusEventArgs> ProcessingStatusChanged;
+
+    /// <summary>
+    /// Process a specific JSON file
+    /// </summary>
+    /// <param name="filePath">Path to the JSON file</param>
+    /// <returns>Task</returns>
+    Task ProcessFileAsync(string filePath);
+
+    /// <summary>
+    /// Get file processing statistics
+    /// </summary>
+    /// <returns>Processing statistics</returns>
+    Task<FileProcessingStats> GetProcessingStatsAsync();
+
+    /// <summary>
+    /// Ensure required subfolders exist
+    /// </summary>
+    /// <param name="basePath">Base folder path</param>
+    /// <returns>Task</returns>
+    Task EnsureSubfoldersExistAsync(string basePath);
 }

@@ -152,7 +152,7 @@ public partial class FiscalYearArchivesPage : SettingsSection
         grid.Children.Add(button);
     }
 
-#if false // The same FindStyle as .3's, which is kept.
+#if false // The same FindStyle as FiscalYearArchivesPage.EligibleYearCard.cs's, which is kept.
     /// <summary>
     /// Looks in the page's resources first, then the application's. Returns null when the key is
     /// missing or holds a non-Style value, which leaves the control with its default style.

@@ -1,5 +1,0 @@
-namespace CalneRel.Views;
-
-public partial class DevicesSettingsPage : SettingsSection
-{
-}
