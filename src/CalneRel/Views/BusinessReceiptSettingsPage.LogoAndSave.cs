@@ -54,11 +54,10 @@ public partial class BusinessReceiptSettingsPage : SettingsSection
         // The printed size depends on the current paper width, so a change of paper width needs
         // this method to run again to keep the label correct.
         int paper = _paperWidthMm;
-        (float ReceiptPaddingMm, float ScaledImageWidthMm, float ScaledImageHeightMm) geometry =
-            CouponTransportGeometry.ForEscPos(paper);
+        var geometry = CouponTransportGeometry.ForEscPos(paper);
 
-        float printedWidth = prepared.PrintedWidthMm(geometry.ScaledImageWidthMm, geometry.ScaledImageHeightMm);
-        float printedHeight = prepared.PrintedHeightMm(geometry.ScaledImageWidthMm, geometry.ScaledImageHeightMm);
+        float printedWidth = prepared.PrintedWidthMm(geometry.printableMm, geometry.dpi);
+        float printedHeight = prepared.PrintedHeightMm(geometry.printableMm, geometry.dpi);
 
         LogoPrintLabel.Text = string.Format(
             AppResources.BusinessLogoPrintedSizeFormat,

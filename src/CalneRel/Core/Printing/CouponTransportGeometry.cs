@@ -51,7 +51,7 @@ public static class CouponTransportGeometry
     /// What a digital artifact (SVG/PDF/PNG) measures: nominal paper size, dpi
     /// only lifted if it would otherwise drop below the 300 dpi floor.
     /// </summary>
-    public static (float widthMm, float heightMm, float dpi) ForDigitalArtifact(
+    public static (float nominalMm, float printableMm, float dpi) ForDigitalArtifact(
         float nominalWidthMm, float? dpi = null)
     {
         var mm = Math.Clamp(nominalWidthMm, 58f, 100f);
@@ -60,11 +60,10 @@ public static class CouponTransportGeometry
     }
 
     /// <summary>What an ESC/POS raster render measures: the printer's own head geometry.</summary>
-    public static (float widthMm, float heightMm, float dpi) ForEscPos(float nominalWidthMm)
+    public static (float nominalMm, float printableMm, float dpi) ForEscPos(float nominalWidthMm)
     {
         var mm = Math.Clamp(nominalWidthMm, 58f, 100f);
-        // The height slot carries the printable width derived from head dots, not the nominal
-        // width.
+        // The printable slot carries the width derived from head dots, not the nominal width.
         return (mm, EscPosPrintableWidthMm(mm), ThermalDpi);
     }
 }

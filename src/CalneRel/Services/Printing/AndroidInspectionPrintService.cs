@@ -99,7 +99,7 @@ public sealed class AndroidInspectionPrintService : IAndroidInspectionPrintServi
         // nothing else discriminates a paginator defect from a paper
         // feed defect in what comes out. Forced for this sheet only.
         RasterSheet sheet = InspectionSheet.Paint(
-            paginated.Blocks, headDots, geo.Item3,
+            paginated.Blocks, headDots, geo.dpi,
             InspectionFixture.BannerLines);
 
         // Each band is a separate send unit. The count reported to the user is the number of

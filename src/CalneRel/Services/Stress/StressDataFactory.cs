@@ -96,9 +96,9 @@ public static class StressDataFactory
             var product = CreateProduct(productIndex);
             var qty = 1 + r.Next(5);
 
-            var unitGross = product.Price;
-            var netUnit = FiscalMath.NetToGrossUnitPrice(unitGross, product.TaxRate);
-            var lineTotal = FiscalMath.RoundCents(netUnit * qty);
+            var unitNet = product.Price;
+            var unitGross = FiscalMath.NetToGrossUnitPrice(unitNet, product.TaxRate);
+            var lineTotal = FiscalMath.RoundCents(unitGross * qty);
             var lineTax = FiscalMath.VatOfGross(lineTotal, product.TaxRate);
 
             grossTotal += lineTotal;
@@ -111,8 +111,8 @@ public static class StressDataFactory
                 ProductCode = product.ProductCode,
                 ProductName = product.Name,
                 Quantity = qty,
-                UnitPrice = unitGross,
-                UnitPriceGross = netUnit,
+                UnitPrice = unitNet,
+                UnitPriceGross = unitGross,
                 DiscountGross = 0m,
                 LineTotalGross = lineTotal,
                 Unit = product.Unit,

@@ -8,9 +8,9 @@ namespace CalneRel.Services.Updates;
 public static class UpdateFiscalReadinessQuery
 {
     /// <summary>
-    /// The exact fiscal-coupon population FR-005 protects. A returned correction
-    /// stays visible as an audit fact, but once its effect has been applied it is
-    /// represented by the original/current pair and is not counted a second time.
+    /// The exact fiscal-coupon population FR-005 protects. A cancel or return correction
+    /// counts once its effect has been applied; one whose effect was never applied is left
+    /// out, as in every other count of issued corrections.
     /// </summary>
     public const string IssuedCouponWhere
         = "FiscalNumber IS NOT NULL AND TRIM(FiscalNumber) <> '' "
