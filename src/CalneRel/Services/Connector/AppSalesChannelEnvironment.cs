@@ -66,17 +66,17 @@ public sealed class AppSalesChannelEnvironment : ISalesChannelEnvironment
         ct.ThrowIfCancellationRequested();
         if (!await _certificate.IsOnboardedAsync())
         {
-            return (CertificateReady: false, CertificateUsable: false);
+            return (Valid: false, Identified: false);
         }
         // The fallbacks "0", "1", "1" apply only to the certificate match. GetLocalScopeAsync
         // reads the same keys with empty fallbacks, so the two methods can disagree when a key is
         // unset.
-        string boraw = await _preferences.GetAsync("fiscal_business_id", "0");
-        string poraw = await _preferences.GetAsync("fiscal_pos_id", "1");
-        string braw = await _preferences.GetAsync("fiscal_branch_id", "1");
-        var id = FiscalConfigIdentity.FromRaw(boraw, poraw, braw);
-        var board = await _certificate.EvaluateConfiguredIdentityAsync(id);
-        return (CertificateReady: true, CertificateUsable: board.IsMatch);
+        string businessId = await _preferences.GetAsync("fiscal_business_id", "0");
+        string posId = await _preferences.GetAsync("fiscal_pos_id", "1");
+        string branchId = await _preferences.GetAsync("fiscal_branch_id", "1");
+        var id = FiscalConfigIdentity.FromRaw(businessId, posId, branchId);
+        var check = await _certificate.EvaluateConfiguredIdentityAsync(id);
+        return (Valid: true, Identified: check.IsMatch);
     }
 
     public async Task<(string Nui, string BranchId, string PosId, string Environment)> GetLocalScopeAsync(CancellationToken ct = default)
