@@ -33,11 +33,11 @@ public sealed class ConnectorCatalogSynchronizer : IConnectorCatalogSynchronizer
     // Connector audit rows are written as the system user.
     private const int SystemUserId = 1;
 
-    private readonly IConnectorCatalogStore uow;
+    private readonly IConnectorCatalogStore _store;
 
     public ConnectorCatalogSynchronizer(IConnectorCatalogStore store)
     {
-        uow = store;
+        _store = store;
     }
 
     public async Task<ConnectorCatalogSyncResult> SynchronizeAsync(
@@ -49,7 +49,7 @@ public sealed class ConnectorCatalogSynchronizer : IConnectorCatalogSynchronizer
 
         // The envelope's requested policy is bounded by the org admin cap. A downgrade is
         // audited before any line is processed.
-        string capToken = await uow.GetSettingAsync(MaxPolicySettingKey);
+        string capToken = await _store.GetSettingAsync(MaxPolicySettingKey);
         // The cap can only lower the requested policy, never raise it. The downgrade flag drives
         // both the action entry and the audit row below, so the effective token is computed once
         // for the whole command.
@@ -96,7 +96,7 @@ public sealed class ConnectorCatalogSynchronizer : IConnectorCatalogSynchronizer
             string unit = UpperOf(line.Unit);
             string category = UpperOf(line.Category);
 
-            Product? product = await uow.GetProductByCodeAsync(code);
+            Product? product = await _store.GetProductByCodeAsync(code);
 
             // Under any other policy a missing product stays unresolved, and its line gets no
             // entry in the returned key map.
@@ -127,13 +127,13 @@ public sealed class ConnectorCatalogSynchronizer : IConnectorCatalogSynchronizer
                 // code can win the insert between them.
                 try
                 {
-                    product = await uow.CreateProductAsync(created);
+                    product = await _store.CreateProductAsync(created);
                 }
                 catch (Exception)
                 {
                     // The original exception is rethrown only when the code still cannot be found.
                     // A found row is treated as the winner and is not audited as a creation.
-                    product = await uow.GetProductByCodeAsync(code);
+                    product = await _store.GetProductByCodeAsync(code);
                     if (product is null)
                         throw;
                     raced = true;
@@ -164,7 +164,7 @@ public sealed class ConnectorCatalogSynchronizer : IConnectorCatalogSynchronizer
                 product.ModifiedDate = DateTime.Now;
                 // Only ERP-managed products reach this branch, so operator edits are never
                 // overwritten.
-                await uow.UpdateProductAsync(product);
+                await _store.UpdateProductAsync(product);
 
                 actions.Add(new ConnectorCatalogAction(
                     ConnectorCatalogActionKind.Synced, lineId, code, product.Name));
@@ -213,7 +213,7 @@ public sealed class ConnectorCatalogSynchronizer : IConnectorCatalogSynchronizer
         try
         {
             // The previous-values argument is always null for connector audits.
-            await uow.LogActionAsync("Connector", action, recordId, null, newValues, SystemUserId);
+            await _store.LogActionAsync("Connector", action, recordId, null, newValues, SystemUserId);
         }
         catch (Exception)
         {

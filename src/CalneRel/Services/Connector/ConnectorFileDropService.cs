@@ -24,7 +24,7 @@ public sealed class ConnectorFileDropService : IConnectorFileDropService, IDispo
     private static readonly TimeSpan ScanInterval = TimeSpan.FromSeconds(15);
     private static readonly TimeSpan ProcessingRetryAge = TimeSpan.FromSeconds(30);
 
-    private IConnectorReferenceDataProvider usr;
+    private IConnectorReferenceDataProvider _referenceData;
     private readonly ConnectorCommandRouter _router;
     private readonly IConnectorResultService? _results;
     private readonly ISupportEventLog? _supportEvents;
@@ -51,7 +51,7 @@ public sealed class ConnectorFileDropService : IConnectorFileDropService, IDispo
         IConnectorResultService? resultService = null,
         ISupportEventLog? supportEvents = null)
     {
-        usr = referenceDataProvider;
+        _referenceData = referenceDataProvider;
         _router = new ConnectorCommandRouter(processor, correctionProcessor);
         _results = resultService;
         _supportEvents = supportEvents;
@@ -343,7 +343,7 @@ public sealed class ConnectorFileDropService : IConnectorFileDropService, IDispo
 
         // The snapshot is taken just before acceptance, so validation uses the reference data
         // current at processing time, not at drop time.
-        ReferenceDataSnapshot snapshot = await usr.GetSnapshotAsync(ct);
+        ReferenceDataSnapshot snapshot = await _referenceData.GetSnapshotAsync(ct);
         ConnectorAcceptResult accepted;
         try { accepted = await _router.AcceptAsync(body, snapshot, DateTime.UtcNow, Transport, ct); }
         catch (JsonException ex)

@@ -83,13 +83,13 @@ public sealed class FileInstallationMintLock : IInstallationMintLock
         /// Disposing the handle closes the stream, which releases the lock; double dispose is
         /// harmless.
         /// </summary>
-        private FileStream? tsv;
+        private FileStream? _stream;
 
-        public Handle(FileStream stream) => tsv = stream;
+        public Handle(FileStream stream) => _stream = stream;
 
         public void Dispose()
         {
-            try { tsv?.Dispose(); } catch { /* ignore */ }
+            try { _stream?.Dispose(); } catch { /* ignore */ }
         }
     }
 }
