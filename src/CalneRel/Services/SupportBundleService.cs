@@ -318,21 +318,21 @@ public sealed class SupportBundleService : ISupportBundleService
     {
         try
         {
-            var cs = await _certificate.GetCertificateStatusAsync().ConfigureAwait(true);
+            var status = await _certificate.GetCertificateStatusAsync().ConfigureAwait(true);
             // PrivateKeyPresent is derived from the onboarding result, not from reading key
             // material.
-            var uncertain = await _certificate.IsOnboardedAsync().ConfigureAwait(true);
+            var onboarded = await _certificate.IsOnboardedAsync().ConfigureAwait(true);
             return new CertificateSummaryModel
             {
-                CertificatePresent = cs.HasCertificate,
-                PrivateKeyPresent = SupportTri.Of(uncertain),
-                Subject = cs.Subject,
+                CertificatePresent = status.HasCertificate,
+                PrivateKeyPresent = SupportTri.Of(onboarded),
+                Subject = status.Subject,
                 Nui = NullIfEmpty(businessNui),
-                ExpiresAtUtc = cs.NotAfter?.ToUniversalTime().ToString("O"),
-                DaysRemaining = cs.DaysUntilExpiry,
-                IsExpired = cs.IsExpired,
-                ExpiringSoon = cs.ExpiresWithin30Days,
-                PublicFingerprint = cs.FingerprintSha256,
+                ExpiresAtUtc = status.NotAfter?.ToUniversalTime().ToString("O"),
+                DaysRemaining = status.DaysUntilExpiry,
+                IsExpired = status.IsExpired,
+                ExpiringSoon = status.ExpiresWithin30Days,
+                PublicFingerprint = status.FingerprintSha256,
                 Environment = envLabel,
                 FiscalizationNumberConfigured = !string.IsNullOrWhiteSpace(fiscalizationNumber),
             };
