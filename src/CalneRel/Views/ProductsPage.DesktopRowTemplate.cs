@@ -8,7 +8,7 @@ namespace CalneRel.Views;
 
 public partial class ProductsPage : ContentPage
 {
-    private sealed partial class tm
+    private sealed partial class ProductRowTemplate
     {
         internal ProductsPage root = null!;
 

@@ -44,7 +44,7 @@ public partial class ProductsPage : ContentPage
         // idioms a compact row. DataTemplates are assigned in code because
         // CollectionView.ItemTemplate doesn't accept a dynamic resource.
         Resources["ProductCardPhone"] = new DataTemplate(LoadProductTemplate);
-        Resources["ProductRowDesktop"] = new DataTemplate(() => new tm { root = this }.LoadDataTemplate());
+        Resources["ProductRowDesktop"] = new DataTemplate(() => new ProductRowTemplate { root = this }.LoadDataTemplate());
         string templateKey = DeviceInfo.Idiom == DeviceIdiom.Phone
             ? "ProductCardPhone"
             : "ProductRowDesktop";
