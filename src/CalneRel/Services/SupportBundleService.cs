@@ -690,7 +690,7 @@ public sealed class SupportBundleService : ISupportBundleService
                 var p = Path.Combine(root, sub);
                 // A missing or unreadable folder yields null here. CountConnectorFolders uses -1
                 // for the same case, so each file keeps its own convention.
-                return Directory.Exists(p) ? Directory.GetFiles(p).Length : (int?)null;
+                return Directory.Exists(p) ? Directory.GetFiles(p).Length : null;
             }
             catch { return null; }
         }

@@ -21,7 +21,7 @@ public partial class ProductsPage : ContentPage
         {
             // The named page element serves as the binding source for page-level commands and
             // permissions. It resolves only if the element exists in the page's name scope.
-            object pageRoot = ((Element)root).FindByName<object>("ProductsPageRoot");
+            object pageRoot = root.FindByName<object>("ProductsPageRoot");
 
             var grid = new Grid
             {
