@@ -13,10 +13,10 @@ using System.Text.Json;
 namespace CalneRel.Services.Archival;
 
 /// <summary>
-/// Creates, verifies, lists, and exports sealed per-fiscal-year archives
-/// (Faza 6, commit 6.3). The archive file holds the year slice in the same
+/// Creates, verifies, lists, and exports sealed per-fiscal-year archives.
+/// The archive file holds the year slice in the same
 /// storage-integrity posture as the live DB and carries its own transmission
-/// ledger checkpoint (§3c Sloj 4), so chain, backup and restore cover it
+/// ledger checkpoint, so chain, backup and restore cover it
 /// intact. Sealing is irreversible and only ever adds to the manifest.
 /// </summary>
 public class FiscalYearArchiveService : IFiscalYearArchiveService
@@ -69,7 +69,7 @@ public class FiscalYearArchiveService : IFiscalYearArchiveService
     }
 
     /// <summary>Installation-level archive key (SQLCipher), independent of
-    /// profile DataProtection rotation (§3f). Created on demand from the
+    /// profile DataProtection rotation. Created on demand from the
     /// existing secure store; null when unavailable (archives stay plain).</summary>
     private async Task<string?> GetOrCreateArchiveKeyAsync()
     {
