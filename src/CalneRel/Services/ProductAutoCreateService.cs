@@ -505,13 +505,13 @@ public class ProductAutoCreateService : IProductAutoCreateService
         {
             // Only the first 100 search results are compared.
             var searchResults = await _databaseService.SearchProductsDropdownAsync(name, 100);
-            var similarProducts = searchResults
+            var bestMatch = searchResults
                 .Select(p => new { Product = p, Similarity = CalculateSimilarity(name, p.Name) })
                 .Where(x => x.Similarity >= 0.8) // 80% similarity threshold
                 .OrderByDescending(x => x.Similarity)
                 .FirstOrDefault();
 
-            var product = similarProducts?.Product;
+            var product = bestMatch?.Product;
             return product;
         }
         catch

@@ -522,9 +522,9 @@ namespace CalneRel.Services
             var words2 = name2.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             
             var commonWords = words1.Intersect(words2).Count();
-            var totalWords = Math.Max(words1.Length, words2.Length);
+            var longerWordCount = Math.Max(words1.Length, words2.Length);
             
-            return totalWords > 0 ? (double)commonWords / totalWords : 0;
+            return longerWordCount > 0 ? (double)commonWords / longerWordCount : 0;
         }
 
         #endregion

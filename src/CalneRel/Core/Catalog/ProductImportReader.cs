@@ -72,11 +72,11 @@ public static class ProductImportReader
         bytes.Position = 0;
         // leaveOpen keeps the caller's stream usable after this reader is disposed; a byte-order
         // mark overrides the UTF-8 default.
-        using var text = new StreamReader(bytes, Encoding.UTF8, detectEncodingFromByteOrderMarks: true,
+        using var reader = new StreamReader(bytes, Encoding.UTF8, detectEncodingFromByteOrderMarks: true,
             bufferSize: 4096, leaveOpen: true);
         var rows = new List<SpreadsheetRow>();
         int sourceRow = 0;
-        foreach (var fields in CsvTableReader.Read(text, effective))
+        foreach (var fields in CsvTableReader.Read(reader, effective))
         {
             // 1-based record count, including any header record, so a first data row under a
             // header is row 2.

@@ -64,8 +64,8 @@ public class FiscalYearArchiveService : IFiscalYearArchiveService
     {
         var nui = await _preferences.GetAsync("fiscal_business_id", "0");
         var pos = await _preferences.GetAsync("fiscal_pos_id", "1");
-        var b = await _preferences.GetAsync("fiscal_branch_id", "1");
-        return FiscalConfigIdentity.FromRaw(nui, pos, b);
+        var branch = await _preferences.GetAsync("fiscal_branch_id", "1");
+        return FiscalConfigIdentity.FromRaw(nui, pos, branch);
     }
 
     /// <summary>Installation-level archive key (SQLCipher), independent of
@@ -140,8 +140,8 @@ public class FiscalYearArchiveService : IFiscalYearArchiveService
         var now = DateTime.Now;
         // Eligible years start from the year of the earliest transaction. A table with no rows
         // gives 0 from COALESCE and returns an empty list above.
-        var latestEligible = Policy.FiscalYearOf(new DateTime(minDate));
-        foreach (var fy in Policy.ArchiveEligibleYears(latestEligible, now))
+        var earliestDataYear = Policy.FiscalYearOf(new DateTime(minDate));
+        foreach (var fy in Policy.ArchiveEligibleYears(earliestDataYear, now))
         {
             var (start, end) = Policy.FiscalYearRange(fy);
             var counts = FiscalYearArchiveInspector.Gather(src, start.Ticks, end.Ticks,

@@ -83,9 +83,9 @@ public static class ReceiptFonts
             if (_regular is not null) return;
             // The Medium face is loaded as the emphasis typeface that Bold returns, and the body
             // face becomes Regular.
-            var regular = LoadEmbedded(EmphasisResourceName);
+            var emphasis = LoadEmbedded(EmphasisResourceName);
             var body = LoadEmbedded(ResourceName);
-            _bold = regular;
+            _bold = emphasis;
             // _regular is assigned last because it is the flag the unlocked check reads, so no
             // caller can see it set while _bold is still null.
             _regular = body;
