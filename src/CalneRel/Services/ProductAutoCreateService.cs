@@ -326,8 +326,7 @@ public class ProductAutoCreateService : IProductAutoCreateService
         try
         {
             // Any failure yields an empty stats object rather than an exception.
-            var dbStats = await _databaseService.GetProductAutoCreateStatsAsync();
-            return dbStats;
+            return await _databaseService.GetProductAutoCreateStatsAsync();
         }
         catch (Exception)
         {
@@ -511,8 +510,7 @@ public class ProductAutoCreateService : IProductAutoCreateService
                 .OrderByDescending(x => x.Similarity)
                 .FirstOrDefault();
 
-            var product = bestMatch?.Product;
-            return product;
+            return bestMatch?.Product;
         }
         catch
         {
