@@ -8,7 +8,7 @@ namespace CalneRel.Views
 {
     public partial class ConnectorSettingsPage : SettingsSection
     {
-        private sealed partial class mb
+        private sealed partial class DiagRowTemplate
         {
             internal object LoadDataTemplate()
             {
