@@ -51,7 +51,6 @@ public static class ReceiptRasterRenderer
 
         var regular = ReceiptFonts.Regular;
         var bold = ReceiptFonts.Bold;
-        var italic = ReceiptFonts.Bold;
 
         var bodySize = ReceiptTypography.PixelsFor(8.5f, dpi);
         var boldBodySize = ReceiptTypography.PixelsFor(8.5f, dpi);
@@ -70,7 +69,7 @@ public static class ReceiptRasterRenderer
         using var title = Font(quality, bold, titleSize, embolden: true);
         using var grand = Font(quality, bold, grandSize);
         using var grandLabel = Font(quality, bold, ReceiptTypography.PixelsFor(14f, dpi));
-        using var bannerFont = Font(quality, italic, bodySize * 0.95f, embolden: true);
+        using var bannerFont = Font(quality, bold, bodySize * 0.95f, embolden: true);
         using var qtyFont = Font(quality, regular,
             ReceiptTypography.PixelsFor(7.5f, dpi));
         using var itemFont = Font(quality, regular, bodySize, embolden: true);
