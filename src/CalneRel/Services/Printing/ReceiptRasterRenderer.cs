@@ -423,9 +423,9 @@ public static class ReceiptRasterRenderer
                               content, referenceLine + dateLine, quality: quality) : null)
                     {
                         // When neither attempt fits, the default bold label and body value are
-                        // used. Two then stacks the date under the reference.
+                        // used. TwoColumn then stacks the date under the reference.
                         var fit = joined ?? stacked;
-                        top += metrics.LineHeight * Two(canvas, referenceLine, dateLine,
+                        top += metrics.LineHeight * TwoColumn(canvas, referenceLine, dateLine,
                             fit ?? boldBody, fit ?? body, ink, margin, content, top, metrics.LineHeight,
                             bounds, kind: "OriginalReference", gapText: joined is null ? "" : " ");
                         break;
@@ -487,7 +487,7 @@ public static class ReceiptRasterRenderer
                     }
 
                 case ReceiptBlock.FooterIdentifier footerIdentifier:
-                    top += metrics.LineHeight * Two(canvas, footerIdentifier.Label, footerIdentifier.Value,
+                    top += metrics.LineHeight * TwoColumn(canvas, footerIdentifier.Label, footerIdentifier.Value,
                         footerIdentifierFont, footerIdentifierFont, ink, margin, content, top,
                         metrics.LineHeight, bounds, kind: "FooterIdentifier");
                     break;
@@ -519,7 +519,7 @@ public static class ReceiptRasterRenderer
                 case ReceiptBlock.DiscountRow discount:
                     // The reduction is an ordinary line, indented under its
                     // item, ending at the amount column.
-                    top += metrics.LineHeight * Two(canvas,
+                    top += metrics.LineHeight * TwoColumn(canvas,
                         (discount.Indented ? "  " : "") + discount.Label, discount.Amount,
                         italicFont, italicFont, ink, margin, table.NumericAmountRight - margin,
                         top, metrics.LineHeight, bounds,
@@ -550,7 +550,7 @@ public static class ReceiptRasterRenderer
                     var rowLineHeight = grandTotal
                         ? (splitTotal is null ? metrics.GrandLineHeight : splitTotal.Value.Value.Size * 1.14f)
                         : metrics.LineHeight;
-                    top += rowLineHeight * Two(canvas, two.Label, two.Value,
+                    top += rowLineHeight * TwoColumn(canvas, two.Label, two.Value,
                         labelFont, valueFont, ink, margin,
                         two.AlignToAmountColumn ? table.NumericAmountRight - margin : content, top, rowLineHeight, bounds,
                         kind: grandTotal ? "GrandTotal" : two.AlignToAmountColumn ? "Subtotal" : "TwoColumn", gapText: "  ");
@@ -707,7 +707,7 @@ public static class ReceiptRasterRenderer
         return 1 + Math.Max(1, valueLines.Count);
     }
 
-    private static int Two(SKCanvas? canvas, string left, string right,
+    private static int TwoColumn(SKCanvas? canvas, string left, string right,
         SKFont leftFont, SKFont rightFont, SKPaint? ink, float margin, float content,
         float y, float lineHeight, List<DrawnBlockBounds> bounds, string kind,
         string gapText = "  ")
