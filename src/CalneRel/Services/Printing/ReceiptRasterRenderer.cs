@@ -52,10 +52,10 @@ public static class ReceiptRasterRenderer
         var regular = ReceiptFonts.Regular;
         var bold = ReceiptFonts.Bold;
 
-        var bodySize = ReceiptTypography.PixelsFor(8.5f, dpi);
-        var boldBodySize = ReceiptTypography.PixelsFor(8.5f, dpi);
-        var titleSize = ReceiptTypography.PixelsFor(16f, dpi);
-        var grandSize = ReceiptTypography.PixelsFor(14f, dpi);
+        var bodySize = ReceiptTypography.PixelsFor(ReceiptTypography.BodyPt, dpi);
+        var boldBodySize = ReceiptTypography.PixelsFor(ReceiptTypography.BodyPt, dpi);
+        var titleSize = ReceiptTypography.PixelsFor(ReceiptTypography.TitlePt, dpi);
+        var grandSize = ReceiptTypography.PixelsFor(ReceiptTypography.GrandTotalPt, dpi);
 
         // Every font is created once and shared by both passes. This keeps measuring and drawing
         // on identical metrics, so the height found by measuring matches what is drawn.
@@ -63,20 +63,20 @@ public static class ReceiptRasterRenderer
         using var boldBody = Font(quality, bold, boldBodySize, embolden: true);
         using var italicFont = Font(quality, regular, bodySize, skew: true);
         using var operatorFont = Font(quality, regular,
-            ReceiptTypography.PixelsFor(7.5f, dpi));
+            ReceiptTypography.PixelsFor(ReceiptTypography.OperatorPt, dpi));
         using var footerIdentifierFont = Font(quality, bold,
-            ReceiptTypography.PixelsFor(7f, dpi));
+            ReceiptTypography.PixelsFor(ReceiptTypography.FooterIdentifierPt, dpi));
         using var title = Font(quality, bold, titleSize, embolden: true);
         using var grand = Font(quality, bold, grandSize);
-        using var grandLabel = Font(quality, bold, ReceiptTypography.PixelsFor(14f, dpi));
+        using var grandLabel = Font(quality, bold, ReceiptTypography.PixelsFor(ReceiptTypography.GrandTotalLabelPt, dpi));
         using var bannerFont = Font(quality, bold, bodySize * 0.95f, embolden: true);
         using var qtyFont = Font(quality, regular,
-            ReceiptTypography.PixelsFor(7.5f, dpi));
+            ReceiptTypography.PixelsFor(ReceiptTypography.QtyPricePt, dpi));
         using var itemFont = Font(quality, regular, bodySize, embolden: true);
         using var sectionFont = Font(quality, bold,
-            ReceiptTypography.PixelsFor(10.5f, dpi), embolden: true);
+            ReceiptTypography.PixelsFor(ReceiptTypography.SectionHeaderPt, dpi), embolden: true);
         using var stampFont = Font(quality, bold,
-            ReceiptTypography.PixelsFor(11f, dpi), embolden: true);
+            ReceiptTypography.PixelsFor(ReceiptTypography.StampPt, dpi), embolden: true);
 
         // The leadings are the font sizes in pixels times a factor. For example, a body size of 24
         // px gives a line height of 24 × 1.32 = 31.68 px, and a grand size of 40 px gives 40 ×
@@ -84,8 +84,8 @@ public static class ReceiptRasterRenderer
         var metrics = new Metrics(
             LineHeight: bodySize * 1.32f,
             TitleLineHeight: titleSize * 1.32f,
-            GrandLineHeight: grandSize * 1.14f,
-            DailyFiscalNumberLineHeight: bodySize * 1.05f,
+            GrandLineHeight: grandSize * ReceiptTypography.GrandTotalLineHeightMultiplier,
+            DailyFiscalNumberLineHeight: bodySize * ReceiptTypography.DailyFiscalNumberLineHeightMultiplier,
             GrandTotalSpaceBelow: ReceiptTypography.PixelsForMillimetres(0.8f, dpi),
             TitleSpaceAbove: ReceiptTypography.PixelsForMillimetres(3.2f, dpi),
             TitleSpaceBelow: ReceiptTypography.PixelsForMillimetres(1.4f, dpi),
@@ -181,13 +181,13 @@ public static class ReceiptRasterRenderer
     {
         // All value sizes are tried with the label at full size before the label is shrunk. A
         // smaller label is used only when no same-size pair fits.
-        foreach (var ratio in new[] { 1f, 0.75f })
+        foreach (var ratio in new[] { 1f, ReceiptTypography.ReducedLabelRatio })
         {
-            for (var pt = 14f; pt >= 8.499f; pt -= 0.5f)
+            for (var pt = ReceiptTypography.GrandTotalPt; pt >= 8.499f; pt -= 0.5f)
             {
                 // The label is held at 7 pt or more. For example, at a value size of 8.5 pt the
                 // three-quarter label would be 6.375 pt, and it is raised to 7 pt.
-                var labelPt = MathF.Max(7f, pt * ratio);
+                var labelPt = MathF.Max(ReceiptTypography.MinimumLegiblePt, pt * ratio);
                 var label = Font(quality, typeface,
                     ReceiptTypography.PixelsFor(labelPt, dpi));
                 var value = Font(quality, typeface,
@@ -243,7 +243,7 @@ public static class ReceiptRasterRenderer
         // An empty or whitespace tax code reserves no slot.
         var taxReserve = widestTaxCode <= 0
             ? 0f
-            : ReceiptTypography.PixelsForMillimetres(0.9f, dpi) + widestTaxCode;
+            : ReceiptTypography.PixelsForMillimetres(ReceiptTypography.TaxCodeGapMm, dpi) + widestTaxCode;
 
         // The gutter and the minimum name width are fixed in millimetres, so they scale with dpi.
         var gutter = ReceiptGeometry.ColumnGutterPixels(dpi);
@@ -390,7 +390,7 @@ public static class ReceiptRasterRenderer
                     // A title wider than the line is shrunk onto one line
                     // rather than wrapped; the leading follows the fitted size.
                     using (var fitted = title.MeasureText(heading.Text ?? "") <= content ? null
-                        : FitOneLine(title.Typeface, 16f, 9.5f, metrics.Dpi, content, heading.Text ?? "",
+                        : FitOneLine(title.Typeface, ReceiptTypography.TitlePt, ReceiptTypography.MinimumTitlePt, metrics.Dpi, content, heading.Text ?? "",
                             embolden: true, quality))
                     {
                         var face = fitted ?? title;
@@ -404,7 +404,7 @@ public static class ReceiptRasterRenderer
                         // A title directly followed by a stamp keeps only 35% of the usual space
                         // below it, which draws the two together.
                         top += next is ReceiptBlock.Stamp
-                            ? metrics.TitleSpaceBelow * 0.35f
+                            ? metrics.TitleSpaceBelow * ReceiptTypography.StampTitleGapFraction
                             : metrics.TitleSpaceBelow;
                         break;
                     }
@@ -417,9 +417,9 @@ public static class ReceiptRasterRenderer
                     // between them. If that does not fit, the same text without the space is
                     // tried, so the measured width matches the call below, which uses an empty gap
                     // in that case.
-                    using (var joined = FitOneLine(body.Typeface, 8.5f, 7f, metrics.Dpi,
+                    using (var joined = FitOneLine(body.Typeface, ReceiptTypography.OriginalReferencePt, ReceiptTypography.MinimumLegiblePt, metrics.Dpi,
                               content, referenceLine + " " + dateLine, quality: quality))
-                    using (var stacked = joined is null ? FitOneLine(body.Typeface, 8.5f, 7f, metrics.Dpi,
+                    using (var stacked = joined is null ? FitOneLine(body.Typeface, ReceiptTypography.OriginalReferencePt, ReceiptTypography.MinimumLegiblePt, metrics.Dpi,
                               content, referenceLine + dateLine, quality: quality) : null)
                     {
                         // When neither attempt fits, the default bold label and body value are
@@ -474,13 +474,13 @@ public static class ReceiptRasterRenderer
                     // Shrunk onto one line when it does not fit at the body
                     // size; the leading follows whatever size was measured.
                     using (var fittedNumber = body.MeasureText(dailyFiscalNumber.Text ?? "") <= content ? null
-                        : FitOneLine(body.Typeface, 8.5f, 7f, metrics.Dpi, content,
+                        : FitOneLine(body.Typeface, ReceiptTypography.BodyPt, ReceiptTypography.MinimumLegiblePt, metrics.Dpi, content,
                             dailyFiscalNumber.Text ?? "", quality: quality))
                     {
                         var numberFace = fittedNumber ?? body;
                         var numberLine = fittedNumber is null
                             ? metrics.DailyFiscalNumberLineHeight
-                            : fittedNumber.Size * 1.05f;
+                            : fittedNumber.Size * ReceiptTypography.DailyFiscalNumberLineHeightMultiplier;
                         top += numberLine * Centre(canvas, dailyFiscalNumber.Text,
                             numberFace, ink, margin, content, top, numberLine);
                         break;
@@ -548,7 +548,7 @@ public static class ReceiptRasterRenderer
                         ?? (grandTotal ? grandLabel : valueFont);
                     // A grand total keeps a leading of 1.14 times whichever value size was chosen.
                     var rowLineHeight = grandTotal
-                        ? (splitTotal is null ? metrics.GrandLineHeight : splitTotal.Value.Value.Size * 1.14f)
+                        ? (splitTotal is null ? metrics.GrandLineHeight : splitTotal.Value.Value.Size * ReceiptTypography.GrandTotalLineHeightMultiplier)
                         : metrics.LineHeight;
                     top += rowLineHeight * TwoColumn(canvas, two.Label, two.Value,
                         labelFont, valueFont, ink, margin,

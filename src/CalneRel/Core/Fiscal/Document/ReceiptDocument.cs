@@ -250,7 +250,7 @@ public static class ReceiptLayout
         }
 
         // The gap between the rule and the row below it.
-        blocks.Add(new ReceiptBlock.Spacer(0.3f));
+        blocks.Add(new ReceiptBlock.Spacer(ReceiptTypography.GrandTotalSpaceAboveMm));
 
         // With a return section the grand total drops to Emphasis weight, because the GrandTotal
         // weight moves to TOTAL REMAINING in that section.
@@ -351,7 +351,7 @@ public static class ReceiptLayout
             blocks.Add(new ReceiptBlock.Rule(ReceiptRuleStyle.Hairline, ReceiptRuleRole.AboveTotalReturned));
             blocks.Add(new ReceiptBlock.TwoColumn(T("TotalReturned"), Currency(refund.TotalReturned.Text), ReceiptAmountKind.Currency, ReceiptRowWeight.Emphasis));
             blocks.Add(new ReceiptBlock.Rule(ReceiptRuleStyle.Hairline, ReceiptRuleRole.BelowTotalReturned));
-            blocks.Add(new ReceiptBlock.Spacer(0.3f));
+            blocks.Add(new ReceiptBlock.Spacer(ReceiptTypography.GrandTotalSpaceAboveMm));
             blocks.Add(new ReceiptBlock.TwoColumn(T("TotalRemaining"), Currency(refund.TotalRemaining.Text), ReceiptAmountKind.Currency, ReceiptRowWeight.GrandTotal));
             // The same BelowGrandTotal role is used here as under the plain total, so the rule
             // under TOTAL REMAINING looks like the one under an ordinary grand total.
@@ -378,7 +378,7 @@ public static class ReceiptLayout
         blocks.Add(new ReceiptBlock.FooterIdentifier(T("TelradorIdentifier"), document.TelradorId.Value ?? ""));
 
         blocks.Add(new ReceiptBlock.LabelledLeft(T("Nuikf") + ":", document.Nuikf, LabelEmphasis: true));
-        blocks.Add(new ReceiptBlock.Spacer(1.2f));
+        blocks.Add(new ReceiptBlock.Spacer(ReceiptTypography.DailyFiscalNumberSpaceAboveMm));
 
         // The 1.2 spacer above keeps the daily fiscal number apart from the NUIKF line.
         blocks.Add(new ReceiptBlock.DailyFiscalNumber(T("DailyCouponNumber") + " " + document.DailyCouponNumberText));
