@@ -40,10 +40,10 @@ public static class PdfReportRenderer
                 // The page is begun before any line check, so an empty report still gets one page
                 // carrying the title.
                 var canvas = doc.BeginPage(PageW, PageH);
-                var y = Margin + 14f;
+                var y = Margin + TitleSize;
                 canvas.DrawText(title ?? "Report", Margin, y, titleFont, paint);
                 y += 26f;
-                for (; offset < lines.Count && y < PageH - 40f; y += LineHeight, offset++)
+                for (; offset < lines.Count && y < PageH - Margin; y += LineHeight, offset++)
                     canvas.DrawText(lines[offset] ?? string.Empty, Margin, y, body, paint);
                 doc.EndPage();
                 if (offset >= lines.Count) break;
@@ -80,11 +80,11 @@ public static class PdfReportRenderer
             while (true)
             {
                 var canvas = doc.BeginPage(PageW, PageH);
-                var y = Margin + 14f;
+                var y = Margin + TitleSize;
                 canvas.DrawText(title ?? "Report", Margin, y, titleFont, paint);
                 y += 26f;
 
-                while (hasMore && y < PageH - 40f)
+                while (hasMore && y < PageH - Margin)
                 {
                     canvas.DrawText(enumerator.Current ?? string.Empty, Margin, y, body, paint);
                     y += LineHeight;
