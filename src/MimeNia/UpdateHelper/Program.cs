@@ -229,7 +229,7 @@ internal static class Program
             if (!manifestInfo.Exists) return "the manifest is no longer on disk";
             // The 65536-byte cap is checked before reading, so an oversized file is never loaded
             // into memory. The file can still grow between this check and the read.
-            if (manifestInfo.Length > 65536)
+            if (manifestInfo.Length > ReleaseManifestVerifier.MaxEnvelopeBytes)
                 return "the manifest is larger than a manifest can be";
             manifestBytes = File.ReadAllBytes(options.ManifestPath);
         }
