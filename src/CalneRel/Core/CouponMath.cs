@@ -155,7 +155,7 @@ public static class CouponMath
         // what was sold.
         var effectiveReturn = Math.Min(returnQuantity, soldQuantity - soldBefore);
         var gross = ToCents(FiscalMath.ProportionalRefundGross(
-            (decimal)paidSaleLine.Gross / 100m,
+            paidSaleLine.Gross / 100m,
             soldQuantity,
             soldBefore,
             effectiveReturn));

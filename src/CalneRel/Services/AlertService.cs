@@ -85,7 +85,7 @@ public class AlertService : Interfaces.IAlertService
         {
             var page = CurrentPage;
             // No page means no prompt, which is reported as null just like a cancelled prompt.
-            if (page == null) return (string?)null;
+            if (page == null) return null;
 
             try
             {

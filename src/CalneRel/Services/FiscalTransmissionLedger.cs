@@ -469,7 +469,7 @@ namespace CalneRel.Services
                 RangeFromUtc = fromUtc.ToString("O", System.Globalization.CultureInfo.InvariantCulture),
                 RangeToUtc = toUtc.ToString("O", System.Globalization.CultureInfo.InvariantCulture),
                 ChainIntact = intact,
-                BrokenAtSeq = intact ? (long?)null : (brokenAt > 0 ? brokenAt : (long?)null),
+                BrokenAtSeq = intact ? null : (brokenAt > 0 ? brokenAt : (long?)null),
                 ChainBreakReason = intact ? null : (brokenAt > 0 ? "row-or-sequence-mismatch" : "external-head-or-archive-boundary-mismatch"),
                 RowsChecked = rowsChecked,
                 RowsInRange = rows.Count,
@@ -558,7 +558,7 @@ namespace CalneRel.Services
         {
             foreach (string line in LedgerPdfLayout.Header(
                 fromUtc, toUtc, chain.Intact,
-                (!chain.Intact && chain.BrokenAtSeq > 0) ? chain.BrokenAtSeq : (long?)null,
+                (!chain.Intact && chain.BrokenAtSeq > 0) ? chain.BrokenAtSeq : null,
                 chain.RowsChecked, rowsInRange, generatedAtUtc))
                 yield return line;
 

@@ -318,7 +318,7 @@ public class ReturnItemsViewModel : INotifyPropertyChanged
             // order of items.
             foreach (var (item, index) in items.Select((item, index) => (item, index)))
             {
-                var paidLine = (decimal)alloc.Lines[index].Gross / 100m;
+                var paidLine = alloc.Lines[index].Gross / 100m;
                 // Unit price is shown to 4 decimals; a zero quantity falls back to the whole paid
                 // line. Refunds use PaidLineGross, not this rounded value.
                 var unit = item.Quantity > 0m ? Math.Round(paidLine / item.Quantity, 4, MidpointRounding.AwayFromZero) : paidLine;

@@ -566,7 +566,7 @@ namespace CalneRel.Core.Catalog
             }
 
             var hasRate = !string.IsNullOrWhiteSpace(rateRaw);
-            var declaredPercent = hasRate ? TryParsePercent(rateRaw!) : (decimal?)null;
+            var declaredPercent = hasRate ? TryParsePercent(rateRaw!) : null;
             if (hasRate && declaredPercent is null)
             {
                 return ProductTaxParse.Fail(ErrorRateUnknown);

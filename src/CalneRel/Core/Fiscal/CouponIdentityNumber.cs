@@ -46,8 +46,8 @@ public static class CouponIdentityNumber
     /// Each scale is tied to its digit width. If a width constant changes and this literal does
     /// not, the scale becomes zero.
     /// </summary>
-    private const ulong PastilScale = (ulong)(PastilDigits == 3 ? 1_000 : 0);          // guard
-    private const ulong SequenceScale = (ulong)(SequenceDigits == 9 ? 1_000_000_000 : 0);
+    private const ulong PastilScale = PastilDigits == 3 ? 1_000 : 0;          // guard
+    private const ulong SequenceScale = SequenceDigits == 9 ? 1_000_000_000 : 0;
 
     /// <summary>
     /// Compose `unit * 10^(3+9) + pastil * 10^9 + sequence` — i.e. the

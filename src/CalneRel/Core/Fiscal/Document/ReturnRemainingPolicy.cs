@@ -41,7 +41,7 @@ public static class ReturnRemainingPolicy
             // quantity out of the proportional division.
             if (line.Quantity <= 0 || line.ReturnedQuantity <= 0)
                 continue;
-            decimal paidGross = (decimal)line.PaidLineGrossCents / 100m;
+            decimal paidGross = line.PaidLineGrossCents / 100m;
             // Returns beyond the paid quantity are capped so a line never refunds more than its
             // paid gross.
             decimal coveringReturned = Math.Min(
