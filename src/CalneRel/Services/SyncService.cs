@@ -572,8 +572,7 @@ public partial class SyncService : ISyncService
             transaction.SyncDate = DateTime.Now;
             transaction.SyncErrorMessage = "";
 
-            var ok = await _databaseService.UpdateTransactionAsync(transaction);
-            return ok;
+            return await _databaseService.UpdateTransactionAsync(transaction);
         }
         catch (Exception ex)
         {
