@@ -4,19 +4,19 @@ using CalneRel.Resources.Strings;
 namespace CalneRel.Views;
 
 /// <summary>
-/// Ring 2 shell for desktop Settings (issue #336 Phase 2): navigation rail + a
+/// Shell for desktop Settings: navigation rail + a
 /// region that swaps one cached, long-lived full-page section per selection.
 /// Sections come *only* from the container so their constructor-injected
 /// services are resolved from the single registered instances.
 ///
-/// Dirty guard (#325 alignment): host-level navigations (sidebar, route change,
+/// Dirty guard: host-level navigations (sidebar, route change,
 /// app back) are blocked via Shell.Navigating while the section is dirty;
 /// section switches and back navigation ask `_current.CanLeaveAsync()` first.
 /// </summary>
 public partial class SettingsView : ContentPage
 {
     // Route (the rail's SectionRoute) → the page to build. Order mirrors the old
-    // nav.xml desktop tabs so the Phase-0 density survey still lines up.
+    // nav.xml desktop tabs so the density survey still lines up.
     private static readonly Dictionary<string, Type> RouteTypes = new()
     {
         [nameof(SettingsLandingSection)] = typeof(SettingsLandingSection),
@@ -42,7 +42,7 @@ public partial class SettingsView : ContentPage
     private bool _switching;
     private bool _deactivated;
 
-    // #336 Phase 3: a master→detail rail/pane on phone only, decided at runtime
+    // A master→detail rail/pane on phone only, decided at runtime
     // from the device idiom.
     private static bool IsPhone => DeviceInfo.Current.Idiom == DeviceIdiom.Phone;
 
@@ -265,7 +265,7 @@ public partial class SettingsView : ContentPage
         e.Cancel();
 
         // Cancel first (handler is synchronous), then ask — leaving needs the
-        // #325 two-button Cancel/Leave prompt.
+        // two-button Cancel/Leave prompt.
         Dispatcher.Dispatch(async () =>
         {
             // Runs after the handler has returned, so the target is captured as a string and the
