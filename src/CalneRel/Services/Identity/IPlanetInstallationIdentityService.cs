@@ -13,7 +13,7 @@ public interface IPlanetInstallationIdentityService
     /// </summary>
     Task<Models.Database.PlanetInstallationRegistration> EnsureLocalInstallationAsync(CancellationToken ct = default);
 
-    /// <summary>Sign installation nonce proof with this device's ECDSA P-256 key (purpose after TELRADOR-600 proof contract freeze).</summary>
+    /// <summary>Sign installation nonce proof with this device's ECDSA P-256 key (purpose after the proof contract freeze).</summary>
     Task<string> SignInstallationProofAsync(string challengeNonce, string purpose, DateTime signedAtUtc, CancellationToken ct = default);
 
     /// <summary>

@@ -40,7 +40,7 @@ public interface IAuditService
     /// <summary>
     /// Log a proposal that must NEVER be written as "modification executed" — the old
     /// LogSystemModificationAsync shape cannot say that. recordId LIKE 'modification_required_'
-    /// keywords that the generic audit search never returns these rows. TELRADOR-567/A5.
+    /// keywords that the generic audit search never returns these rows.
     /// </summary>
     Task LogSystemModificationRequiredAsync(string modificationType, string details, string userId, DateTime timestamp);
 
@@ -113,11 +113,11 @@ public interface IAuditService
     /// which is the exact insider this is built against. Two tampered records inside one day
     /// can cancel each other's ChainHash contribution to the day's hash; this is the only
     /// check that cannot be fooled that way. Plain English, because the reader of the refusal
-    /// is the operator and not the support engineer. TELRADOR-567/D5.
+    /// is the operator and not the support engineer.
     /// </summary>
     Task<AuditChainVerification> VerifyAuditChainAsync();
 
-    /// <summary>The plain-English reason for a chain refusal, or null if it is sound. TELRADOR-567/D5.</summary>
+    /// <summary>The plain-English reason for a chain refusal, or null if it is sound.</summary>
     Task<string?> DescribeAuditChainRefusalAsync();
 
     /// <summary>
@@ -125,7 +125,7 @@ public interface IAuditService
     /// walks into first and last day. The package manifest has to count that span and nothing
     /// else: a record filter would answer "how many matched", the hash walk would have been over
     /// "how many exist" (they differ on a transaction-only pack), and a consumer running the
-    /// self-verify command would read a location-erasure that never happened. TELRADOR-713.
+    /// self-verify command would read a location-erasure that never happened.
     /// </summary>
     Task<int> CountAuditLogsInRangeAsync(DateTime startDate, DateTime endDate, string? logType = null);
 
