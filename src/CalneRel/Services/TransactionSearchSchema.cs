@@ -3,7 +3,7 @@ namespace CalneRel.Services;
 using System.Collections.Generic;
 
 /// <summary>
-/// QID-1737: searchable transaction index — an FTS5 virtual table with
+/// Searchable transaction index — an FTS5 virtual table with
 /// external content over the existing <c>Transaction</c> table, kept in
 /// sync by triggers.
 /// </summary>

@@ -4,7 +4,7 @@ using CalneRel.Core.Connector;
 namespace CalneRel.Services.Connector;
 
 /// <summary>
-/// Handshake caller-identification record (Story 09.08, BR-01).
+/// Handshake caller-identification record.
 /// </summary>
 public sealed record ConnectorCapabilityHandshake(
     string SourceSystem,
@@ -12,7 +12,7 @@ public sealed record ConnectorCapabilityHandshake(
     string ResultCapability);
 
 /// <summary>
-/// Outcome of observing a connector capability handshake (Story 09.08, BR-05).
+/// Outcome of observing a connector capability handshake.
 /// </summary>
 public sealed record ConnectorCapabilityObservationResult(
     bool Success,

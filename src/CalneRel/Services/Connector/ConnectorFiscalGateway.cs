@@ -1,7 +1,7 @@
 namespace CalneRel.Services.Connector;
 
 /// <summary>
-/// CTR-16 fiscal adapter: wraps <see cref="Interfaces.IFiscalService"/> behind the connector port.
+/// Fiscal adapter: wraps <see cref="Interfaces.IFiscalService"/> behind the connector port.
 /// </summary>
 public sealed class ConnectorFiscalGateway : IConnectorFiscalGateway
 {
@@ -41,7 +41,7 @@ public sealed class ConnectorFiscalGateway : IConnectorFiscalGateway
                 : licenseBlocked.Error);
     }
 
-    /// <summary>ISC-08a: single authoritative instant for VI import → send.</summary>
+    /// <summary>Single authoritative instant for VI import → send.</summary>
     public async System.Threading.Tasks.Task<Core.Fiscal.FiscalIssuanceDecision>
         ResolveIssuanceInstantAsync(System.Threading.CancellationToken ct = default)
     {

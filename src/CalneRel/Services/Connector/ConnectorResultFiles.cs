@@ -1,7 +1,7 @@
 namespace CalneRel.Services.Connector;
 
 /// <summary>
-/// CTR-18 (A): <c>results/{MessageId}.result.json</c> writer under the published inbox folder.
+/// <c>results/{MessageId}.result.json</c> writer under the published inbox folder.
 /// </summary>
 public static class ConnectorResultFiles
 {

@@ -13,7 +13,7 @@ public sealed record ConnectorResultRecorded(
     bool Terminal);
 
 /// <summary>
-/// CTR-18: single coordinated seam for durable operation results.
+/// Single coordinated seam for durable operation results.
 /// </summary>
 public sealed class ConnectorResultService : IConnectorResultService
 {
@@ -290,7 +290,7 @@ public sealed class ConnectorResultService : IConnectorResultService
         var row = await outbox.GetByMessageIdAsync(id, ct);
         if (row is null)
         {
-            // Inbox row with no projection yet (pre-CTR-18 history or missing outbox).
+            // Inbox row with no projection yet (older history or missing outbox).
             var inboxRow = await inbox.GetByMessageIdAsync(id, ct);
             if (inboxRow is null)
                 return null;

@@ -1,7 +1,7 @@
 namespace CalneRel.Services.Connector;
 
 /// <summary>
-/// CTR-16: maps catalog persistence onto IDatabaseService.
+/// Maps catalog persistence onto IDatabaseService.
 /// </summary>
 public sealed class DatabaseConnectorCatalogStore : IConnectorCatalogStore
 {

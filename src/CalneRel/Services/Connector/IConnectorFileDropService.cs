@@ -4,7 +4,7 @@ namespace CalneRel.Services.Connector;
 
 /// <summary>
 /// Orchestrates. Processing delegates to <see cref="IConnectorIntake"/> one
-/// envelope at a time; a failure of one envelope never fails the scan (FR-013).
+/// envelope at a time; a failure of one envelope never fails the scan.
 /// </summary>
 public interface IConnectorFileDropService
 {
