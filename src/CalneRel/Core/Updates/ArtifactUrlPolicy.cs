@@ -4,7 +4,7 @@ namespace CalneRel.Core.Updates;
 
 /// <summary>
 /// The CONCRETE host-origin policy implementing the update module's abstract
-/// <see cref="IArtifactUrlPolicy"/> seam (spec §4.4.5).
+/// <see cref="IArtifactUrlPolicy"/> seam.
 ///
 /// The origin is FIXED from the configured, non-secret update origin — never derived from the envelope
 /// or the manifest. Combined with the ECDSA signature check this defeats URL injection: a URL pointing

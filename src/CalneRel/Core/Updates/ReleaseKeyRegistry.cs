@@ -5,7 +5,7 @@ using System.Security.Cryptography;
 namespace CalneRel.Core.Updates;
 
 /// <summary>
-/// The pinned release-key registry (spec §4.4.2). Detached ECDSA P-256 / SHA-256 signatures are verified
+/// The pinned release-key registry. Detached ECDSA P-256 / SHA-256 signatures are verified
 /// against the DER SubjectPublicKeyInfo of a key selected by `key_id`. The set is FIXED at compile time:
 /// at most two keys, whose `key_id` and SPKI-DER come from the build's assembly metadata via
 /// <see cref="ReleaseKeyLoader"/>. There is NO remote key fetch and NO mutable key store. This class
@@ -44,7 +44,7 @@ public sealed class ReleaseKeyRegistry : IReleaseKeyRegistry
     /// <summary>
     /// Returns the SubjectPublicKeyInfo DER for exactly <paramref name="keyId"/>. Closed set, exact match,
     /// no default, no "latest", no wildcard — selecting an unknown id returns <c>null</c>, which the
-    /// verifier turns into a fail-closed Untrusted (spec §4.4.2).
+    /// verifier turns into a fail-closed Untrusted.
     /// </summary>
     public byte[]? Find(string keyId)
     {

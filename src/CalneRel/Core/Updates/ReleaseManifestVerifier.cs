@@ -5,7 +5,7 @@ using System.Text.Json;
 namespace CalneRel.Core.Updates;
 
 /// <summary>
-/// Pure parser/verifier for the signed release-manifest envelope and payload (spec §4.2 / §4.4.2).
+/// Pure parser/verifier for the signed release-manifest envelope and payload.
 ///
 /// Source authentication resides entirely in <see cref="ReleaseManifestVerifier"/>, run
 /// BEFORE any file move or helper invocation. The envelope is canonical JSON over exactly three keys:
@@ -15,13 +15,13 @@ namespace CalneRel.Core.Updates;
 /// </summary>
 public static class ReleaseManifestVerifier
 {
-    /// <summary>Envelope OUTER size ceiling, checked pre-parse (spec §4.2.2).</summary>
+    /// <summary>Envelope OUTER size ceiling, checked pre-parse.</summary>
     public const int MaxEnvelopeBytes = 64 * 1024;
 
-    /// <summary>Decoded <c>payload_b64</c> ceiling (spec §4.2.2).</summary>
+    /// <summary>Decoded <c>payload_b64</c> ceiling.</summary>
     public const int MaxPayloadBytes = 32 * 1024;
 
-    /// <summary>DER ECDSA P-256 signature length bounds (spec §4.4.6).</summary>
+    /// <summary>DER ECDSA P-256 signature length bounds.</summary>
     public const int MinSignatureBytes = 64;
     /// <summary>
     /// A DER signature is two INTEGERs in a SEQUENCE; for P-256 that runs about 70–72 bytes, so
@@ -29,7 +29,7 @@ public static class ReleaseManifestVerifier
     /// </summary>
     public const int MaxSignatureBytes = 80;
 
-    /// <summary>The only payload schema this build accepts (spec §4.4.3 step 5).</summary>
+    /// <summary>The only payload schema this build accepts.</summary>
     public const int SupportedSchema = 2;
 
     /// <summary>
@@ -51,7 +51,7 @@ public static class ReleaseManifestVerifier
 
     /// <summary>
     /// Verifies the envelope end-to-end and parses the signed payload, fail-CLOSED on anything
-    /// uncertain (spec §4.4.3 steps 2–6). No file movement and no helper involvement occurs here.
+    /// uncertain. No file movement and no helper involvement occurs here.
     /// </summary>
     /// <param name="envelopeUtf8">Raw UTF-8 bytes of the whole signed envelope (pre-parse, no BOM).</param>
     /// <param name="keys">Compile-time pinned release-key registry.</param>
@@ -344,7 +344,7 @@ public static class ReleaseManifestVerifier
         {
             if (Array.IndexOf(expected, property.Name) < 0)
             {
-                return false; // unknown key — fail closed (spec §4.2.1)
+                return false; // unknown key — fail closed
             }
 
             seen++;
@@ -410,7 +410,7 @@ public static class ReleaseManifestVerifier
 
         if (el.ValueKind == JsonValueKind.Null)
         {
-            return true; // explicit null notes are accepted as empty (spec §4.4.3)
+            return true; // explicit null notes are accepted as empty
         }
 
         if (el.ValueKind != JsonValueKind.String)

@@ -5,7 +5,7 @@ namespace CalneRel.Services.Updates;
 /// <summary>
 /// Starts an installer and restarts into it — the last act of Prepare, once the prepared state exists.
 /// Execution is the ONLY package use in the product: nothing ever installs a .msix package or an
-/// .apk (docs/ADR-0013-guarded-update-preparation.md).
+/// .apk.
 /// </summary>
 public interface IUpdateInstaller
 {
@@ -18,7 +18,7 @@ public interface IUpdateInstaller
     /// Launches the installer and then restarts the application into it. The prepared archive and the stock
     /// the throughput backlog produced during preparation are carried across as file bits, then verified at
     /// restart. Ordinary updates keep <see cref="UpdateInstallApproval.NotApproved"/>; a higher-severity
-    /// release may carry proven approval. ADR-0013
+    /// release may carry proven approval.
     /// </summary>
     Task<UpdateHandoffResult> HandOffAsync(
         ReleaseManifestPayload payload,

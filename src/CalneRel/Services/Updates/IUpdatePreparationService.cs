@@ -3,8 +3,7 @@ using CalneRel.Core.Updates;
 namespace CalneRel.Services.Updates;
 
 /// <summary>
-/// Ordinary update installation, preserving every guarantee a forced one has
-/// (docs/ADR-0020-ordinary-update-preparation.md):
+/// Ordinary update installation, preserving every guarantee a forced one has:
 ///
 ///   Every fiscal operation already outstanding runs to its own outcome, and nothing writes the
 ///   audit log while this works — so no record is left open and the next restart's reconciliation

@@ -5,9 +5,9 @@ using CalneRel.Core.Updates;
 namespace CalneRel.Services.Updates;
 
 /// <summary>
-/// FR-003: gates the check on settings; a disabled or unconfigured environment
+/// Gates the check on settings; a disabled or unconfigured environment
 /// determines nothing and contacts nothing. Every outcome is data — no helper
-/// downloads, verifies or installs (the deliverer does; DEC-001).
+/// downloads, verifies or installs (the deliverer does).
 /// </summary>
 public sealed class UpdateCheckService : IUpdateCheckService
 {
@@ -52,7 +52,7 @@ public sealed class UpdateCheckService : IUpdateCheckService
 
         if (!fetched.Ok || fetched.Bytes == null)
         {
-            // Transport failures stay classified (ADR-010): unreachable is an
+            // Transport failures stay classified: unreachable is an
             // outage, an oversized response is the artifact-size rejection.
             var transportCode = fetched.Code ?? "update.server_outage";
             // Oversized and redirected responses count as unverified artifacts rather than
@@ -63,7 +63,7 @@ public sealed class UpdateCheckService : IUpdateCheckService
             return UpdateDecision.Simple(outcome, transportCode, installed);
         }
 
-        // Verifier and policy on the checking thread (ADR-011): one onward read
+        // Verifier and policy on the checking thread: one onward read
         // model, one verification verdict.
         ct.ThrowIfCancellationRequested();
         // Verification always runs on the exact fetched bytes; those same bytes are later handed

@@ -1,14 +1,14 @@
 namespace CalneRel.Services.Updates;
 
 /// <summary>
-/// Counting is small, but FR-005 needs one definition shared by the preparation
+/// Counting is small, but it needs one definition shared by the preparation
 /// flow and its tests. Keep it outside MAUI UI: data access remains independent
 /// of a modal view.
 /// </summary>
 public static class UpdateFiscalReadinessQuery
 {
     /// <summary>
-    /// The exact fiscal-coupon population FR-005 protects. A cancel or return correction
+    /// The exact fiscal-coupon population the preparation protects. A cancel or return correction
     /// counts once its effect has been applied; one whose effect was never applied is left
     /// out, as in every other count of issued corrections.
     /// </summary>

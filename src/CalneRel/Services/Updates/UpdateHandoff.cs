@@ -228,7 +228,7 @@ public sealed class UpdateInstaller : IUpdateInstaller
 }
 
 /// <summary>
-/// Small value model for the optional unattended FR-005 preparation step.
+/// Small value model for the optional unattended preparation step.
 /// </summary>
 public sealed class UpdatePreparation
 {

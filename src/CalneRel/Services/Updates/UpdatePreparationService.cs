@@ -4,7 +4,7 @@ using CalneRel.Services.Interfaces;
 namespace CalneRel.Services.Updates;
 
 /// <summary>
-/// End-to-end prepare for the replacement. Steps (§10.2):
+/// End-to-end prepare for the replacement. Steps:
 /// 1. <see cref="UpdateMaintenanceGate.TryEnterMaintenance"/> closes the door;
 ///    a second caller is refused (idempotent).
 /// 2. Record the intake that was actually running — the shop may run the
