@@ -1,7 +1,7 @@
 namespace CalneRel.Core;
 
 /// <summary>
-/// Final-cut device-binding decision for Tax Office activation/bootstrap (plan §4.4, §5.3).
+/// Final-cut device-binding decision for Tax Office activation/bootstrap.
 ///
 /// Policy: in Production, automatic bootstrap is only permitted on an UNactivated machine. Once a
 /// machine is activated (<see cref="DeviceActivationSettings.ActivationRequired"/> = true) the

@@ -19,7 +19,7 @@ public sealed class DeviceBindingFields
 }
 
 /// <summary>
-/// Pure integrity-tag helpers of <c>Docs/batches/batch-3-plan.md</c> §4-B. A local device token is
+/// Pure integrity-tag helpers. A local device token is
 /// the HMAC key for the binding record so a database copied to another machine cannot reproduce a
 /// valid record without the local token. No platform/maui references — pure C#.
 ///
@@ -35,7 +35,7 @@ public static class DeviceBindingCrypto
     /// </summary>
     private const char Sep = '\u001F';
 
-    /// <summary>Canonical interpretation of one binding record, fields ordered per the plan.</summary>
+    /// <summary>Canonical interpretation of one binding record, fields in fixed order.</summary>
     public static string Canonical(DeviceBindingFields fields)
     {
         if (fields is null) throw new ArgumentNullException(nameof(fields));

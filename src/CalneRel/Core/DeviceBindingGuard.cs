@@ -1,11 +1,11 @@
 namespace CalneRel.Core;
 
 /// <summary>
-/// Pure decision point of <c>Docs/plans/device-binding-plan.md</c> §5.5 — single place where binding
+/// Pure decision point — single place where binding
 /// enforcement is decided, so the on/off switch, the test-vs-Production modes and the tamper path cannot
 /// coexist as parallel paths.
 ///
-/// No persistence, no #7 call, no UI: the caller resolves the environment and the binding record and
+/// No persistence, no UI: the caller resolves the environment and the binding record and
 /// hands the decision in here. With enforcement on, in Production mode and with no binding yet, the
 /// decision is BindOnFirstUse.
 /// </summary>
@@ -28,8 +28,8 @@ public static class DeviceBindingGuard
 
         if (!input.IsProduction)
         {
-            // Test environment (plan §4.7 / §5.5): binding is informational. A committing file is
-            // still routed to TEST by #7 independently of this decision.
+            // Test environment: binding is informational. A committing file is
+            // still routed to TEST independently of this decision.
             if (input.HasStoredBinding && input.IntegrityValid && input.SerialAvailable && !input.SerialMatches)
                 return new DeviceBindingResult(DeviceBindingDecision.WarnAllow, "DEVBIND_TEST_MISMATCH",
                     "Test: this fiscal profile is bound to a different device (would block in Production).");
@@ -37,7 +37,7 @@ public static class DeviceBindingGuard
             return Allow("DEVBIND_TEST_OK", "Test environment — device binding is not enforced.");
         }
 
-        // Production mode (plan §5.5). A binding carries three independent checks: the integrity tag,
+        // Production mode. A binding carries three independent checks: the integrity tag,
         // the local corroboration (this device's token) and the device serial. A missing or mismatched
         // integrity tag or corroboration blocks; the serial is compared only when it can be read.
 

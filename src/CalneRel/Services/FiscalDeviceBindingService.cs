@@ -7,21 +7,20 @@ using CalneRel.Services.Interfaces;
 namespace CalneRel.Services;
 
 /// <summary>
-/// DEC-039: device binding for the PRODUCTION fiscal path. The binding is the
+/// Device binding for the PRODUCTION fiscal path. The binding is the
 /// certificate's "assigned POS machine": the authority approved and assigned a
 /// laptop (device fingerprint), and a certificate is allowed to fiscalize ONLY
 /// on that laptop. Copying the certificate to another machine fails at fiscal
 /// time. Explicit rebind only (admin, new thumbprint row); never auto-reset.
 ///
-/// TEST/UAT keeps its consumer posture: there is NO identity lock (DEC-035) and
+/// TEST/UAT keeps its consumer posture: there is NO identity lock and
 /// no enforcement — any machine may present the test certificate and TEST rows
-/// keep device proof empty (DEC-010). This service reports Allow/Unknown for
+/// keep device proof empty. This service reports Allow/Unknown for
 /// those contours; only REAL production enforces.
 ///
 /// Identity change / replacement cert: caller goes to a new thumbprint, which
 /// has no binding → Blocked(NoBindingProduction) until an admin binds that
-/// (thumbprint, device) — which is what replaces the old one in practice
-/// (MTO_CERTIFICATE_LIFECYCLE.md).
+/// (thumbprint, device) — which is what replaces the old one in practice.
 ///
 /// Stress-drain override: StressProfile.OverrideDataDir is set ONLY by the
 /// dev-only stress launcher (real production runs never set it) → enforcement

@@ -115,7 +115,7 @@ public static class StartupFailureClassifier
 
     /// <summary>
     /// A stable code for support, so a screenshot identifies the condition without quoting a full
-    /// platform exception message that embeds local paths and user names (plan §13.2).
+    /// platform exception message that embeds local paths and user names.
     /// </summary>
     public static string ReasonCode(StartupFailureKind kind) => kind switch
     {
