@@ -8,8 +8,7 @@ namespace CalneRel.Services;
 /// Composition shell owning the canonical fiscal audit chain's database
 /// identity: serialises access to one connection and hands the atomic work
 /// to <see cref="AuditChainAppender"/>. Success means the audit row has
-/// committed — the chain service never writes the row itself
-/// (Services rule #7).
+/// committed — the chain service never writes the row itself.
 /// </summary>
 public sealed class AuditChainService : IAuditChainWriter
 {
@@ -38,7 +37,7 @@ public sealed class AuditChainService : IAuditChainWriter
     }
 
     /// <summary>
-    /// Self-owning-connection factory (Services rule #6). The service opens
+    /// Self-owning-connection factory. The service opens
     /// the connection, closes it in a finally, and handles the close
     /// command's own exception; the factory must return a fresh connection
     /// per run (pure, non-null).
@@ -263,7 +262,7 @@ public sealed class AuditChainService : IAuditChainWriter
             connection = _connection();
             try
             {
-                // Synchronous SQLite — never block the dispatcher (rule #5).
+                // Synchronous SQLite — never block the dispatcher.
                 return await Task.Run(() => work(connection));
             }
             finally

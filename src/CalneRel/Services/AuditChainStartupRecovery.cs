@@ -5,8 +5,8 @@ using SQLite;
 namespace CalneRel.Services;
 
 /// <summary>
-/// Boot-time Anchored Startup Recovery (Core <see cref="AuditChainStartupPolicy"/>,
-/// ADR-012): run once at app start under the audit-chain gate. Pending wins;
+/// Boot-time Anchored Startup Recovery (Core <see cref="AuditChainStartupPolicy"/>):
+/// run once at app start under the audit-chain gate. Pending wins;
 /// pending promotes to committed ONLY inside its own pre-commit callback;
 /// partial local states are settled only when Policy proves the candidate is
 /// the sole crash residue; tampered/incomplete states block and are never
@@ -51,7 +51,7 @@ public sealed class AuditChainStartupRecovery
             var (headSeq, headHash) = AuditChainHead.Resolve(
                 head?.Seq, head?.HashValue,
                 committed?.FloorSeq ?? 0, committed?.FloorHash, seal);
-            // Interrupted recovery closure (review docs 21 §6): a normal
+            // Interrupted recovery closure: a normal
             // write boundary fails closed with RecoveryRequired while
             // retained recovery exists. Once an explicit operator closure
             // transaction committed, the exact retained head/hash and
@@ -189,7 +189,7 @@ public sealed class AuditChainStartupRecovery
     {
         if (pending == null)
             return PendingRowObservation.Missing;
-        // Review C1: compare the head hash CONTENT (bit-exact against the
+        // Compare the head hash CONTENT (bit-exact against the
         // pending principal), not whether any canonical audit row exists —
         // an unrelated row must not cause a real candidate to be discarded,
         // and a prior failed activation's row must not masquerade as this

@@ -33,7 +33,7 @@ public interface IThermalPrinterService
 
     /// <summary>
     /// Fiscal QR as PNG bytes, or null on failure. Digests exactly the canonical fiscal JSON of
-    /// the STORED frozen snapshot (I4, ADR-0014 DI-01) — never a live rebuild and never a value
+    /// the STORED frozen snapshot — never a live rebuild and never a value
     /// greater than the 512-byte rules limit.
     /// </summary>
     Task<byte[]> BuildCouponQrPngAsync(CalneRel.Models.Database.Transaction transaction);

@@ -2,7 +2,7 @@ using SQLite;
 
 namespace CalneRel.Services.Notifications;
 
-/// <summary>DDL for the notification model (plan AR-1). Separate from the table
+/// <summary>DDL for the notification model. Separate from the table
 /// definition on purpose: this is partial-index DDL that stays out of design-time
 /// schema tooling. Indexed-upsert writes serialize in SQLite and retry busy up to
 /// <c>SQLiteSettings.BusyTimeoutSeconds</c> — sub-millisecond collision; scan

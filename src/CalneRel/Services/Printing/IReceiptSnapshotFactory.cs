@@ -4,8 +4,8 @@ using CalneRel.Models.Database;
 namespace CalneRel.Services.Printing;
 
 /// <summary>
-/// Freezes the persisted commercial+print artifact inside the fiscal save transaction
-/// (I2, ADR-0018 D3) — the form a receipt IS once committed, so it is never rebuilt from live
+/// Freezes the persisted commercial+print artifact inside the fiscal save transaction —
+/// the form a receipt IS once committed, so it is never rebuilt from live
 /// tables or live product links. <c>grossUnitPrices</c> index-aligns with the items.
 /// </summary>
 public interface IReceiptSnapshotFactory

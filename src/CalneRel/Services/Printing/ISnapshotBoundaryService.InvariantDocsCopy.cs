@@ -3,11 +3,11 @@ using CalneRel.Core.Fiscal.Document;
 namespace CalneRel.Services.Printing;
 
 /// <summary>
-/// Owns the immutability boundary (I1) and never mutates it afterwards: saved boundary
-/// snapshots are immutable (I3), so reconfiguring the seller — new VAT ID, renamed shop —
+/// Owns the immutability boundary and never mutates it afterwards: saved boundary
+/// snapshots are immutable, so reconfiguring the seller — new VAT ID, renamed shop —
 /// must NEVER rewrite <c>FiscalSnapshotBoundary</c>, because a committed receipt compares its
 /// seller to that value and every later print would stop proving. Real reconfiguration is a
-/// new boundary via re-baseline (I8). The episode rule already excludes episode &lt;= 2, so a
+/// new boundary via re-baseline. The episode rule already excludes episode &lt;= 2, so a
 /// boundary persists intact through any pre-first-accepted-print edit.
 /// </summary>
 public interface ISnapshotBoundaryService

@@ -16,7 +16,7 @@ public sealed record PrinterPreflightReport(
 
 /// <summary>Reads the print queue the job is actually going to: its driver (by queue
 /// name) drives the IPP eligibility of the upload; its hardware margins give the real
-/// printable width. Pure two-call spooler contract — no display APIs (AR-10).</summary>
+/// printable width. Pure two-call spooler contract — no display APIs.</summary>
 public static class WindowsPrinterPreflight
 {
     /// <summary>

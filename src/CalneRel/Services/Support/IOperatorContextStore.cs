@@ -2,8 +2,8 @@ namespace CalneRel.Services.Support;
 
 /// <summary>
 /// The "Podešavanja → Puštanje u rad" form's input, persisted well enough that a support bundle
-/// built FROM the WORKING ATK rather than the cashier's one is truthful (ADR-0014 DI-06, ADR-0011
-/// CONF-GATE-02). It only ever holds note-5 vocabulary, so declining is always possible and never
+/// built FROM the WORKING ATK rather than the cashier's one is truthful.
+/// It only ever holds note-5 vocabulary, so declining is always possible and never
 /// loses fiscal data.
 /// </summary>
 public interface IOperatorContextStore
