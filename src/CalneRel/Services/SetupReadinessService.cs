@@ -12,17 +12,17 @@ using CalneRel.Services.Printing;
 namespace CalneRel.Services;
 
 /// <summary>
-/// Single pipeline (decision D2). The only code that builds
+/// Single pipeline. The only code that builds
 /// <see cref="SetupReadinessInputs"/>, calls the policy, and persists
 /// the summary. Every sensor is wrapped in Safe: the sync mechanism
 /// itself touches services that may be down, and a dependency that
-/// threw mid-gather must not kill the refresh (architecture §4).
+/// threw mid-gather must not kill the refresh.
 /// No voids: when a read fails, the fallback is the
 /// honest value ("can't see"), never a fake green.
 /// </summary>
 public sealed class SetupReadinessService : ISetupReadinessService
 {
-    // Stored-outcome records (architecture §2.1, §5) – explicit keys.
+    // Stored-outcome records – explicit keys.
     public const string VatDecisionKey = "setup.readiness.vat_decision";
     public const string PrinterTestedKey = "setup.readiness.printer_tested";
     public const string SpecimenTriedKey = "setup.readiness.specimen_tried";
@@ -92,7 +92,7 @@ public sealed class SetupReadinessService : ISetupReadinessService
             catch (Exception)
             {
                 // persist failure must not break a refresh that already
-                // produced truthful steps – §4.
+                // produced truthful steps.
             }
 
             // Raised only after a successful evaluation, even if saving failed. Listeners should
@@ -161,14 +161,14 @@ public sealed class SetupReadinessService : ISetupReadinessService
 
     /// <summary>
     /// Builds the observed-fact bundle from the real services. Reads
-    /// only (architecture §1.1). Each read has exactly one fallback,
-    /// chosen to read as "can't see" – never deceptive (decision D6/D7).
+    /// only. Each read has exactly one fallback,
+    /// chosen to read as "can't see" – never deceptive.
     /// </summary>
     private async Task<SetupReadinessInputs> GatherAsync()
     {
         var now = _time.NowUtc;
 
-        // D7: VAT/business_id from both real stores. A blank atomic key
+        // VAT/business_id from both real stores. A blank atomic key
         // with a seeded VAT is the SQL seed-only state: present, unless
         // the cashier explicitly chose "not registered".
         var company = await Safe<Company?>(() => _db.GetCompanyAsync(), null);
@@ -281,7 +281,7 @@ public sealed class SetupReadinessService : ISetupReadinessService
             PrinterSelected = printerSelected,
             PrinterHasPrinted = printerTested,
             UserCount = userCount,
-            HasLogo = CouponBranding.HasBusinessLogo, // §2.5 ONE rule
+            HasLogo = CouponBranding.HasBusinessLogo,
             HasFreeText = !string.IsNullOrWhiteSpace(freeText),
             HasSuccessfulBackup = hasBackup,
             SpecimenTried = specimenTried,
@@ -354,7 +354,7 @@ public sealed class SetupReadinessService : ISetupReadinessService
 
     /// <summary>
     /// Honest printer evidence: the printer telemetry record with
-    /// result "success". No any-print-fallback (decision D7).
+    /// result "success". No any-print-fallback.
     /// </summary>
     private async Task<bool> PrinterTelemetrySucceededAsync()
     {

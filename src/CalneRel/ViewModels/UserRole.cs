@@ -3,7 +3,7 @@ namespace CalneRel.ViewModels;
 /// <summary>
 /// Single authority on the (IsAdmin, Role) UI projection. Constructors, template/flyout adapters
 /// and authorization must never infer "Developer" from a bare IsAdmin flag; that inference is
-/// the silent downgrade handoff-platform-admission-hardening-v12.md requires to end.
+/// a silent downgrade.
 /// </summary>
 public enum UserRole
 {

@@ -24,7 +24,7 @@ public class NotificationCenter : INotificationCenter
 
     public event EventHandler? Changed;
 
-    // Raised from any thread by design (§6.7) — the inbox refreshes via its own
+    // Raised from any thread by design — the inbox refreshes via its own
     // main-thread guard. A faulting handler must not propagate: these calls sit
     // in the UX path.
     private void RaiseChanged()
@@ -329,7 +329,7 @@ public class NotificationCenter : INotificationCenter
             await Gate.WaitAsync(ct);
             try
             {
-                // §6.6: retention ages closed conditions and events; open conditions
+                // Retention ages closed conditions and events; open conditions
                 // are NEVER deleted.
                 var expired = await conn.QueryScalarsAsync<int>(
                     "SELECT Id FROM AppNotification WHERE NOT (Kind = 'Condition' AND ClosedUtc IS NULL) "

@@ -12,7 +12,7 @@ public readonly record struct ConditionRefreshOutcome(bool HadUnknown, int Probe
 
 /// <summary>
 /// The unified sweep's per-condition driver: for every registered probe, either
-/// the condition is present (open/update the §5.1 row — re-opening a closed
+/// the condition is present (open/update the row — re-opening a closed
 /// subject starts a FRESH episode) or absent (close it, no event) — or UNKNOWN,
 /// which leaves the row's state entirely untouched: no close, no first-seen
 /// refresh. Presence is never inferred from an unknown result; a probe that

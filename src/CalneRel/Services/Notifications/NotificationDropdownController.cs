@@ -1,7 +1,7 @@
 namespace CalneRel.Services.Notifications;
 
 /// <summary>
-/// Open/closed state of the title-bar notification dropdown (§7.5).
+/// Open/closed state of the title-bar notification dropdown.
 /// Pure logic — the host page shows/hides its dim/panel/tap-catcher by
 /// subscribing to <see cref="OpenChanged"/>, which keeps the lifecycle testable.
 /// </summary>

@@ -34,7 +34,7 @@ public sealed class NotificationNavigationService
         // When Settings is already the current page we select the section
         // directly; from anywhere else we arm the section (the page picks it up
         // at first appearance) and navigate to the Settings root, withdrawing
-        // the arm if that navigation fails (§7.3).
+        // the arm if that navigation fails.
         if (shell.CurrentPage is Views.SettingsView settingsPage)
         {
             // Relies on a route-less check of the current page only. If the modal was dismissed

@@ -3,9 +3,9 @@ using CalneRel.Resources.Strings;
 namespace CalneRel.Services.Notifications;
 
 /// <summary>
-/// The presentation map for a notification <em>type</em>, kept apart from the mechanism
-/// (§4.2): the Fluent glyph the row renders, the target's action label (§7.7), and the
-/// local time line under <c>DD/MM/YYYY, HH:mm</c> (§7.6).
+/// The presentation map for a notification <em>type</em>, kept apart from the mechanism:
+/// the Fluent glyph the row renders, the target's action label, and the
+/// local time line under <c>DD/MM/YYYY, HH:mm</c>.
 /// </summary>
 public static class NotificationPresentation
 {
@@ -33,7 +33,7 @@ public static class NotificationPresentation
     /// <summary>
     /// The action control's label (same resx reuse as
     /// <see cref="NotificationTargetRouter"/>). <see cref="NotificationTarget.None"/>
-    /// is <em>no</em> control at all — the empty-string sentinel the view binds on (§7.7).
+    /// is <em>no</em> control at all — the empty-string sentinel the view binds on.
     /// </summary>
     public static string ActionLabel(NotificationTarget target) => target switch
     {
@@ -49,7 +49,7 @@ public static class NotificationPresentation
     /// <summary>
     /// The muted time line: the local day heading (today / yesterday / the date)
     /// followed by the local <c>HH:mm</c>. <paramref name="storedUtc"/> is stored
-    /// as UTC and shown in local time (§7.6).
+    /// as UTC and shown in local time.
     /// </summary>
     public static string Stamp(DateTime storedUtc, DateTime nowLocal)
     {

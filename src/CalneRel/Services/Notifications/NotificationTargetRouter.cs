@@ -15,7 +15,7 @@ public readonly record struct NotificationDestination(string RootRoute, string? 
 }
 
 /// <summary>
-/// Pure NotificationTarget → navigation-destination map for the §7.7 action
+/// Pure NotificationTarget → navigation-destination map for the action
 /// controls. Kept apart from <see cref="NotificationPresentation"/> (which renders
 /// the control) so the map is unit-testable without UI.
 /// </summary>
@@ -41,7 +41,7 @@ public static class NotificationTargetRouter
     public const string PrinterSettingsSection = "DevicesSettingsPage";
 
     /// <summary>
-    /// The full attribution map (§7.7): six LOCAL destinations;
+    /// The full attribution map: six LOCAL destinations;
     /// <see cref="NotificationTarget.None"/> and unknown values never open one.
     /// </summary>
     public static NotificationDestination DestinationFor(NotificationTarget target) => target switch

@@ -5,11 +5,11 @@ namespace CalneRel.Services.Printing;
 
 /// <summary>
 /// The canonical print outcome for a fiscal receipt — the value every print lands in, so the three
-/// paths (the only Print button §4.19, Kupiec Z/X/Slip §4.18–§4.20, raports §4.21–§4.22) report a
+/// paths (the only Print button, Kupiec Z/X/Slip, raports) report a
 /// block or an acknowledged print the <b>same way</b> instead of each dialling its own message.
 ///
-/// It wraps the protocol-free <see cref="PrintDelivery"/> with the SDD problem list (§3.8.1): empty
-/// when the receipt printed; otherwise why not — the SDD's single category vocabulary (Printer239,
+/// It wraps the protocol-free <see cref="PrintDelivery"/> with the problem list: empty
+/// when the receipt printed; otherwise why not — a single category vocabulary (Printer239,
 /// SdcDisplayMessage, EmptyCoupon, PrinterUnavailable, ReceiptTooLarge). It is dumb data: no Windows
 /// print API, no MAUI. The yes-dialog keys off <see cref="Printed"/> and the blocked message off
 /// <see cref="Cause"/>.
@@ -18,13 +18,13 @@ public sealed record CanonicalPrintOutcome(
     PrintDelivery Delivery,
     IReadOnlyList<SnapshotProblem> Problems)
 {
-    /// <summary>True only when the receipt genuinely left — <see cref="Delivery"/> is the one confirmation value (§3.4.1).</summary>
+    /// <summary>True only when the receipt genuinely left — <see cref="Delivery"/> is the one confirmation value.</summary>
     public bool Printed => PrintDeliveryPolicy.IsSuccess(Delivery);
 
-    /// <summary>True when the machine taxed, but the paper never left it — the electronic-archive duty (§4.19) stays (decree §1.4).</summary>
+    /// <summary>True when the machine taxed, but the paper never left it — the electronic-archive duty stays (decree §1.4).</summary>
     public bool RequiresElectronicCopy => PrintDeliveryPolicy.RequiresElectronicCopy(Delivery);
 
-    /// <summary>The user-facing line for this outcome (§3.8.1) — one centralized mapping, never reason-spelling UI logic.</summary>
+    /// <summary>The user-facing line for this outcome — one centralized mapping, never reason-spelling UI logic.</summary>
     public string MessageKey => PrintDeliveryPolicy.MessageKey(Delivery);
 
     /// <summary>
@@ -37,7 +37,7 @@ public sealed record CanonicalPrintOutcome(
         : PrintBlockCauses.Dominant(Problems.Select(p => p.Field));
 
     /// <summary>
-    /// The outcome a print workflow records as a fiscal event (§3.9.3, <see cref="PrintAttempt"/>) —
+    /// The outcome a print workflow records as a fiscal event (<see cref="PrintAttempt"/>) —
     /// the delivery, the joined reasons and the cause.
     /// </summary>
     public PrintAttempt AsAttempt() => new(Delivery, Explain(), Cause);
