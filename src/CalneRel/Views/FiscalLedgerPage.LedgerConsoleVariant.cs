@@ -5,7 +5,7 @@ using Font = Microsoft.Maui.Font;
 namespace CalneRel.Views;
 
 /// <summary>
-/// Fiscal ledger console (task #113). Master-detail where the master side is a
+/// Fiscal ledger console. Master-detail where the master side is a
 /// fixed-column grid (Seq / Phase / TIN / Verdict / HTTP / Latency / Tamper /
 /// MRC / Time) bound to <see cref="FiscalLedgerViewModel.Ledger"/>. Selecting
 /// a row swaps the detail panel to a <see cref="FiscalLedgerDetailViewModel"/>.
@@ -48,7 +48,7 @@ public partial class FiscalLedgerPage : ContentPage
             // twice. The repeat is what picks up edits made while the page was away.
             ApplyAppSettings();
 
-            // Task #117 C4 — load the multi-office roster so the OfficeFilterPicker
+            // Load the multi-office roster so the OfficeFilterPicker
             // shows live options. Best-effort, fires-and-forgets so the first paint
             // isn't blocked by an unreachable Hub on a fresh install.
             try { _ = _vm.HubManager.RefreshAll(); } catch { }
@@ -84,8 +84,7 @@ public partial class FiscalLedgerPage : ContentPage
     /// <summary>
     /// Build the fixed-column row DataTemplate. Every cell is a <see cref="Label"/>
     /// with a fixed WidthRequest matching the header label so the header reads
-    /// as a sticky column header (the operator's column-locked requirement
-    /// from §6 #113).
+    /// as a sticky column header (the operator's column-locked requirement).
     /// </summary>
     private void BuildRowTemplate()
     {
