@@ -3,7 +3,7 @@ using System.Text;
 
 namespace CalneRel.Services.Notifications;
 
-/// <summary>Per-conflict notification keys (Phase B). The occurrence / subject index
+/// <summary>Per-conflict notification keys. The occurrence / subject index
 /// makes these idempotent: re-running sync re-raises nothing, and a conflict that
 /// resolves, recurs with a new attempt number raises a NEW notification instead of
 /// reviving a closed one.</summary>
