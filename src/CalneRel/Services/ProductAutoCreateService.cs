@@ -487,9 +487,7 @@ public class ProductAutoCreateService : IProductAutoCreateService
     {
         try
         {
-            var product = await _databaseService.GetProductByNameAsync(name);
-
-            return product;
+            return await _databaseService.GetProductByNameAsync(name);
         }
         catch
         {
