@@ -185,7 +185,7 @@ public sealed class ConnectorResultService : IConnectorResultService
         }
         finally
         {
-            PublishGates.TryRemove(new System.Collections.Generic.KeyValuePair<string, SemaphoreSlim>(id, gate));
+            PublishGates.TryRemove(new KeyValuePair<string, SemaphoreSlim>(id, gate));
             gate.Release();
         }
     }
