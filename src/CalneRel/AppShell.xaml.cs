@@ -46,9 +46,6 @@ namespace CalneRel
             LogoutCommand = new Command(async () =>
             {
                 CloseUserMenu();
-                // Logout clears the password-change block before the confirmation, so it stays
-                // cleared even if the user cancels logout.
-                CalneRel.Core.Accounts.PasswordChangeGate.Satisfied();
                 await LogoutAsync();
             });
             // The inspector gate is optional; without it no session-end handler is attached.

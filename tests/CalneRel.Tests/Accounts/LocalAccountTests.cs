@@ -129,7 +129,7 @@ public sealed class LocalAccountTests : IDisposable
     };
 
     /// <summary>A business that is onboarded, so sign-in goes on to the dashboard.</summary>
-    private sealed class OnboardedCertificates : IFiscalCertificateService
+    internal sealed class OnboardedCertificates : IFiscalCertificateService
     {
         public Task<bool> IsOnboardedAsync() => Task.FromResult(true);
         public Task<CertificateStatus> GetCertificateStatusAsync() => throw new NotSupportedException();
