@@ -69,4 +69,22 @@ public sealed class UpdateCheckTests : IDisposable
         Assert.Null(decision.Manifest);
         Assert.Equal("update.bad_signature", decision.Code);
     }
+
+    [Fact]
+    public void An_authenticode_pinned_install_needs_the_verified_manifest_and_artifact_besides_the_signer()
+    {
+        // As UpdateInstaller.HandOffAsync builds it: a configured publisher whose signature the OS accepted.
+        var signed = new UpdateInstallContext
+        {
+            Mode = UpdateInstallTrust.AuthenticodePinned,
+            PublisherThumbprint = new string('A', 40),
+            AuthenticodeRefusal = null,
+            ArtifactDigestVerified = true,
+        };
+
+        Assert.Equal("update.install_trust_manifest_unverified", UpdateInstallTrustPolicy.Evaluate(signed));
+        Assert.Equal("update.install_trust_artifact_unverified",
+            UpdateInstallTrustPolicy.Evaluate(signed with { ManifestSignatureVerified = true, ArtifactDigestVerified = false }));
+        Assert.Null(UpdateInstallTrustPolicy.Evaluate(signed with { ManifestSignatureVerified = true }));
+    }
 }

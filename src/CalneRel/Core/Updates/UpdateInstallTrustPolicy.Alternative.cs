@@ -78,8 +78,19 @@ public static class UpdateInstallTrustPolicy
             return "update.installer_publisher_not_configured";
         }
 
-        // With a thumbprint configured, the outcome is whatever refusal was already computed; null
-        // there allows the install.
+        // The signer alone is not enough: the manifest and the bytes it pins must be verified too.
+        if (!ctx.ManifestSignatureVerified)
+        {
+            return "update.install_trust_manifest_unverified";
+        }
+
+        if (!ctx.ArtifactDigestVerified)
+        {
+            return "update.install_trust_artifact_unverified";
+        }
+
+        // With a thumbprint configured and both verified, the outcome is whatever refusal was
+        // already computed; null there allows the install.
         return ctx.AuthenticodeRefusal;
     }
 

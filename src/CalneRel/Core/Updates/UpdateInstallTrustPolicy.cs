@@ -131,6 +131,12 @@ public static class UpdateInstallTrustPolicy
         if (string.IsNullOrWhiteSpace(ctx.PublisherThumbprint))
             return "update.installer_publisher_not_configured";
 
+        // The signer alone is not enough: the manifest and the bytes it pins must be verified too.
+        if (!ctx.ManifestSignatureVerified)
+            return "update.install_trust_manifest_unverified";
+        if (!ctx.ArtifactDigestVerified)
+            return "update.install_trust_artifact_unverified";
+
         // Any non-null refusal text, including an empty string, blocks the install as it stands.
         return ctx.AuthenticodeRefusal; // null = publisher and valid chain agree
     }
