@@ -31,6 +31,7 @@ public class ProductImportChange
     public string? PreviousCategory { get; set; }
     public string? PreviousCategoryCode { get; set; }
     public bool PreviousIsActive { get; set; }
+    public DateTime? PreviousModifiedDate { get; set; }
     /// <summary>
     /// Modified date the import wrote, kept with the previous values.
     /// </summary>

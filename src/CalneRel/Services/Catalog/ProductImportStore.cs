@@ -234,7 +234,9 @@ public sealed class ProductImportStore
                             p.Category = ch.PreviousCategory;
                             p.CategoryCode = ch.PreviousCategoryCode;
                             p.IsActive = ch.PreviousIsActive;
-                            p.ModifiedDate = DateTime.SpecifyKind(_nowUtc(), DateTimeKind.Utc);
+                            // The product's own date comes back too, so an older batch's undo still
+                            // finds the stamp its apply wrote.
+                            p.ModifiedDate = ch.PreviousModifiedDate;
                             tran.Update(p);
                             restored++;
                         }
@@ -325,6 +327,7 @@ public sealed class ProductImportStore
             PreviousCategory = p.Category,
             PreviousCategoryCode = p.CategoryCode,
             PreviousIsActive = p.IsActive,
+            PreviousModifiedDate = p.ModifiedDate,
             AppliedModifiedDate = now,
         });
 
