@@ -251,12 +251,11 @@ public partial class FiscalYearArchivesPage : SettingsSection
         // Operator-typed year confirmation — a tap alone never deletes. The prompt shows
         // the counts and hash too so the operator can confirm the right archive.
         var msg = string.Format(AppResources.ArchivePurgeConfirmFormat, row.Year, row.CountsText, row.Sha);
-        // The prompt is pre-filled with the year, so confirming still takes an explicit accept
-        // tap; maxLength 8 and the numeric keyboard only limit what can be typed.
+        // The prompt starts empty, so the year must be typed before the accept tap; maxLength 8
+        // and the numeric keyboard only limit what can be typed.
         var typed = await AppPromptPage.ShowAsync(HostPage,
             AppResources.ArchivePurgeConfirmTitle, msg,
             AppResources.ArchivePurgeConfirmAccept, AppResources.Cancel,
-            initialValue: row.Year.ToString(),
             maxLength: 8, keyboard: Microsoft.Maui.Keyboard.Numeric);
         // A null result means the prompt was cancelled, which aborts silently without touching the
         // banner.

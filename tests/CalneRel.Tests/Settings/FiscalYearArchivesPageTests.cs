@@ -3,7 +3,9 @@ using CalneRel.Core.Audit;
 using CalneRel.Models.Database;
 using CalneRel.Services;
 using CalneRel.Services.Archival;
+using CalneRel.Resources.Strings;
 using CalneRel.Tests.Accounts;
+using CalneRel.Tests.Products;
 using CalneRel.Tests.Ui;
 using CalneRel.Views;
 
@@ -28,7 +30,7 @@ public sealed class FiscalYearArchivesPageTests : IDisposable
     }
 
     [Fact]
-    public async Task ClosedYear_IsListedAsEligible_AndArchivedFromThePage()
+    public async Task ClosedYear_IsListedAsEligible_ArchivedFromThePage_AndPurgedOnlyForATypedYear()
     {
         var (auth, db, _) = AccountsTestParts.Build(_profile);
         Assert.True((await auth.SignUpFirstAdminAsync("owner", "Admin-Pass-2026!", "Shop Owner")).Proceed);
@@ -74,6 +76,27 @@ public sealed class FiscalYearArchivesPageTests : IDisposable
         Assert.True(sealedRow.CanPurge);
         Assert.Equal(FiscalYearArchiveState.Sealed, sealedRow.State);
         Assert.DoesNotContain(page.EligibleYears, r => r.Year == 2020 && r.IsAllowed);
+
+        // Purge asks for the year to be typed: accepting its prompt as it opens purges nothing.
+        var host = await _app.OnMainThread(() =>
+        {
+            var h = new ContentPage { Content = page };
+            _app.Window.Page = h;
+            page.HostPage = h;
+            var card = (Border)FindCards(page, page.Archives).Single();
+            ((VerticalStackLayout)card.Content!).Children.OfType<Button>().Single(b => b.Text == AppResources.ArchivePurgeButton).SendClicked();
+            return Task.FromResult(h);
+        });
+        var prompt = await Eventually.WaitAsync(() => _app.OnMainThread(() => Task.FromResult(host.Navigation.ModalStack.LastOrDefault())),
+            "The purge prompt never opened.");
+        await _app.OnMainThread(() =>
+        {
+            prompt.GetVisualTreeDescendants().OfType<Button>().Single(b => b.Text == AppResources.ArchivePurgeConfirmAccept).SendClicked();
+            return Task.FromResult(0);
+        });
+        await Eventually.WaitAsync(() => Task.FromResult(page.HasStatusBanner ? "" : null), "No banner after the untyped purge prompt.");
+        Assert.Equal(AppResources.ArchivePurgeMismatch, page.StatusBanner);
+        Assert.Equal(FiscalYearArchiveState.Sealed, Assert.Single(page.Archives).State);
     }
 
     private static IEnumerable<View> FindCards(FiscalYearArchivesPage page, System.Collections.IEnumerable source) =>
