@@ -275,7 +275,7 @@ public static class XlsxWorkbookReader
                 formulas.Add(col);
                 continue;
             }
-            // ⟨v⟩ in a date-styled cell is a serial number; convert it to an ISO date.
+            // ⟨v⟩ in a date-styled cell is a serial number; convert it to an ISO date or time.
             if (styleAttr is not null && int.TryParse(styleAttr, NumberStyles.Integer, CultureInfo.InvariantCulture, out var style)
                 && dateStyles.Contains(style) && double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var serial))
                 value = DateFromSerial(serial);
@@ -357,7 +357,10 @@ public static class XlsxWorkbookReader
         return builder.ToString();
     }
 
-    /// <summary>Serial day (1900 system with the Lotus leap-year bug that Excel keeps) → yyyy-MM-dd.</summary>
+    /// <summary>
+    /// Serial day (1900 system with the Lotus leap-year bug that Excel keeps) → yyyy-MM-dd, with
+    /// HH:mm:ss after it when the serial holds a time of day, or HH:mm:ss alone from 0 to below day 1.
+    /// </summary>
     private static string DateFromSerial(double serial)
     {
         try
@@ -365,7 +368,8 @@ public static class XlsxWorkbookReader
             // FromOADate throws for serials outside its supported range; the catch then returns
             // the number as invariant text, so a bad serial never aborts the import.
             var date = DateTime.FromOADate(serial);
-            return date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+            var format = serial is >= 0 and < 1 ? "HH:mm:ss" : date.TimeOfDay == TimeSpan.Zero ? "yyyy-MM-dd" : "yyyy-MM-dd HH:mm:ss";
+            return date.ToString(format, CultureInfo.InvariantCulture);
         }
         catch
         {
