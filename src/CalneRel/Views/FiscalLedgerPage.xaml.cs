@@ -6,10 +6,12 @@ namespace CalneRel.Views;
 public partial class FiscalLedgerPage : ContentPage
 {
     /// <summary>
-    /// Bindings resolve only after a caller assigns BindingContext; not set here.
+    /// Made without arguments, the page takes its view model and navigation intent from the app's
+    /// services, as the two-argument constructor receives them.
     /// </summary>
     public FiscalLedgerPage()
+        : this(Application.Current!.Handler!.MauiContext!.Services.GetRequiredService<FiscalLedgerViewModel>(),
+            Application.Current.Handler.MauiContext.Services.GetRequiredService<CalneRel.Core.Navigation.IFiscalLedgerNavigationIntent>())
     {
-        InitializeComponent();
     }
 }
