@@ -7,6 +7,7 @@ using CalneRel.Services.Connector;
 using CalneRel.Tests.Ui;
 using CalneRel.ViewModels;
 using CalneRel.Views;
+using System.Windows.Input;
 using Microsoft.Maui.Controls;
 
 namespace CalneRel.Tests.Products;
@@ -160,11 +161,14 @@ public sealed class ProductImportJobTests : IDisposable
         {
             void Put(string name, string xml) { zip.GetEntry(name)?.Delete(); using var w = new StreamWriter(zip.CreateEntry(name).Open()); w.Write(xml); }
             Put("xl/styles.xml", $"<styleSheet xmlns=\"{main}\"><numFmts count=\"1\"><numFmt numFmtId=\"164\" formatCode=\"#,##0.00;[Red]\\-#,##0.00\"/></numFmts>"
-                + "<cellStyleXfs count=\"1\"><xf numFmtId=\"0\"/></cellStyleXfs><cellXfs count=\"3\"><xf numFmtId=\"0\" xfId=\"0\"/><xf numFmtId=\"14\" xfId=\"0\"/><xf numFmtId=\"164\" xfId=\"0\"/></cellXfs></styleSheet>");
+                + "<cellStyleXfs count=\"1\"><xf numFmtId=\"0\"/></cellStyleXfs><cellXfs count=\"4\"><xf numFmtId=\"0\" xfId=\"0\"/><xf numFmtId=\"14\" xfId=\"0\"/><xf numFmtId=\"164\" xfId=\"0\"/><xf numFmtId=\"20\" xfId=\"0\"/></cellXfs></styleSheet>");
             Put("xl/worksheets/sheet1.xml", $"<worksheet xmlns=\"{main}\"><sheetData><row r=\"1\">"
                 + string.Concat(new[] { "Kodi", "Emri", "Çmimi", "TVSH", "Kategoria" }.Select((v, c) => $"<c r=\"{(char)('A' + c)}1\" t=\"inlineStr\"><is><t>{v}</t></is></c>"))
                 + "</row><row r=\"2\"><c r=\"A2\" t=\"inlineStr\"><is><t>KF01</t></is></c><c r=\"B2\" t=\"inlineStr\"><is><t>Kafe</t></is></c>"
-                + "<c r=\"C2\" s=\"2\"><v>2.1</v></c><c r=\"D2\"><v>18</v></c><c r=\"E2\" t=\"inlineStr\"><is><t>Pije</t></is></c></row></sheetData></worksheet>");
+                + "<c r=\"C2\" s=\"2\"><v>2.1</v></c><c r=\"D2\"><v>18</v></c><c r=\"E2\" t=\"inlineStr\"><is><t>Pije</t></is></c></row>"
+                // A name typed as 8:30, which Excel keeps as a time of day.
+                + "<row r=\"3\"><c r=\"A3\" t=\"inlineStr\"><is><t>KF02</t></is></c><c r=\"B3\" s=\"3\"><v>0.3541666666666667</v></c>"
+                + "<c r=\"C3\"><v>1</v></c><c r=\"D3\"><v>18</v></c><c r=\"E3\" t=\"inlineStr\"><is><t>Pije</t></is></c></row></sheetData></worksheet>");
         }
         var alerts = new RecordingAlerts();
         var import = new ProductImportService(new ProductImportStore(db.GetConnection, () => DateTime.UtcNow), new PreferencesService(), new ConnectorReferenceDataProvider(db));
@@ -177,6 +181,39 @@ public sealed class ProductImportJobTests : IDisposable
         await Eventually.WaitAsync(() => Task.FromResult(alerts.Successes.Count > 0 ? "" : null), "The import was never applied.");
 
         Assert.Equal(2.10m, decimal.Round((await db.GetProductByCodeAsync("KF01"))!.PriceWithVat, 2));
+        Assert.Equal("08:30:00", (await db.GetProductByCodeAsync("KF02"))!.Name);
+    }
+
+    [Fact]
+    public async Task TwoImportsOfOneProduct_AreUndoneNewestFirst_BackToItsOwnPrice()
+    {
+        var db = _profile.Database();
+        await db.InitializeDatabaseAsync();
+        await db.CreateProductAsync(new CalneRel.Models.Database.Product { ProductCode = "KF01", Name = "Kafe", Price = 1m, TaxRate = 0.18m, TaxRateCode = "E", Category = "Pije", CreatedDate = DateTime.Now });
+        var alerts = new RecordingAlerts();
+        var import = new ProductImportService(new ProductImportStore(db.GetConnection, () => DateTime.UtcNow), new PreferencesService(), new ConnectorReferenceDataProvider(db));
+        var vm = new ProductImportViewModel(import, alerts, SignedInUser.As("Admin"));
+        async Task RunAsync(ICommand command, int successes)
+        {
+            await _app.OnMainThread(() => { command.Execute(null); return Task.FromResult(0); });
+            await Eventually.WaitAsync(() => Task.FromResult(alerts.Successes.Count + alerts.Errors.Count >= successes ? "" : null), "The step never ended.");
+            Assert.Empty(alerts.Errors);
+        }
+
+        foreach (var (price, step) in new[] { ("1,50", 1), ("2,00", 2) })
+        {
+            var file = Path.Combine(_profile.Root, $"cmimet-{step}.csv");
+            await File.WriteAllTextAsync(file, "Kodi;Emri;Cmimi;TVSH;Kategoria\n" + $"KF01;Kafe;{price};18;Pije\n");
+            HeadlessPlatform.FilePicker.NextFile = file;
+            await _app.OnMainThread(() => { vm.PickFileCommand.Execute(null); return Task.FromResult(0); });
+            await Eventually.WaitAsync(() => _app.OnMainThread(() => Task.FromResult(vm.HasPreview && !vm.IsBusy ? "" : null)), "No preview.");
+            await RunAsync(vm.ApplyCommand, step);
+        }
+        await RunAsync(vm.UndoCommand, 3);
+        await RunAsync(vm.UndoCommand, 4);
+
+        Assert.Equal(AppResources.ImpUndoDone, alerts.Successes.Last());
+        Assert.Equal(1.00m, (await db.GetProductByCodeAsync("KF01"))!.Price);
     }
 
     /// <summary>An .xlsx package with inline-string cells, one worksheet per (name, rows).</summary>
