@@ -45,18 +45,15 @@ public sealed class ForcedPasswordChangeShellTests : IDisposable
 
         var alerts = new Reports.RecordingAlerts { Confirm = false };
         var badges = new NotificationBadgeService(new NotificationCenter(db.GetConnection, () => DateTime.UtcNow), auth.GetCurrentUserAsync);
-        var shell = await _app.OnMainThread(() =>
+        // The user menu's Log out, its confirmation answered No.
+        await _app.OnMainThread(() =>
         {
-            var s = new AppShell(auth, alerts, new ToastService(), badges, new ServiceCollection().BuildServiceProvider());
-            _app.Window.Page = s;
-            return Task.FromResult(s);
+            var shell = new AppShell(auth, alerts, new ToastService(), badges, new ServiceCollection().BuildServiceProvider());
+            _app.Window.Page = shell;
+            shell.LogoutCommand.Execute(null);
+            return Task.FromResult(0);
         });
-        // The menu's Log out, twice: the confirmation is asked from the second time on, and cancelled.
-        for (var i = 0; i < 2; i++)
-        {
-            await _app.OnMainThread(() => { shell.LogoutCommand.Execute(null); return Task.FromResult(0); });
-            await Task.Delay(200);
-        }
+        await Task.Delay(200);
 
         Assert.True(await auth.IsAuthenticatedAsync());
         Assert.True(PasswordChangeGate.IsBlocked);
