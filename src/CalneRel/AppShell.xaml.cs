@@ -46,7 +46,13 @@ namespace CalneRel
             LogoutCommand = new Command(async () =>
             {
                 CloseUserMenu();
-                await LogoutAsync();
+                // Logout clears the password-change block before the confirmation, whose dialog opens
+                // through shell navigation that the block would cancel; a user who stays signed in is
+                // held to the change again.
+                var mustChangePassword = CalneRel.Core.Accounts.PasswordChangeGate.IsBlocked;
+                CalneRel.Core.Accounts.PasswordChangeGate.Satisfied();
+                if (!await LogoutAsync() && mustChangePassword)
+                    CalneRel.Core.Accounts.PasswordChangeGate.Require();
             });
             // The inspector gate is optional; without it no session-end handler is attached.
             try
@@ -582,11 +588,13 @@ namespace CalneRel
             }
         }
 
-        private async Task LogoutAsync()
+        /// <summary>True when the user confirmed the logout.</summary>
+        private async Task<bool> LogoutAsync()
         {
+            bool confirmed = false;
             try
             {
-                bool confirmed = await _alertService.ShowConfirmationAsync(
+                confirmed = await _alertService.ShowConfirmationAsync(
                     AppResources.Logout,
                     AppResources.LogoutConfirmMsg,
                     AppResources.YesBtn,
@@ -603,6 +611,7 @@ namespace CalneRel
             {
                 await _alertService.ShowErrorAsync(string.Format(AppResources.LogoutFailedFormat, ex.Message), null);
             }
+            return confirmed;
         }
 
         private void OnUserMenuAnchorClicked(object? sender, EventArgs e)

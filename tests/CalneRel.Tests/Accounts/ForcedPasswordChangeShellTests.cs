@@ -1,7 +1,9 @@
 using CalneRel.Core.Accounts;
 using CalneRel.Models.Database;
+using CalneRel.Resources.Strings;
 using CalneRel.Services;
 using CalneRel.Services.Notifications;
+using CalneRel.Tests.Products;
 using CalneRel.Tests.Ui;
 using CalneRel.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
@@ -10,7 +12,8 @@ namespace CalneRel.Tests.Accounts;
 
 /// <summary>
 /// The shell's user menu for a user who must change an admin-assigned password: logging out and then
-/// cancelling the confirmation leaves the user signed in and still held to Settings.
+/// cancelling the confirmation leaves the user signed in and still held to Settings; confirming it
+/// lifts the hold.
 /// </summary>
 [Collection("Headless")]
 public sealed class ForcedPasswordChangeShellTests : IDisposable
@@ -43,20 +46,35 @@ public sealed class ForcedPasswordChangeShellTests : IDisposable
         Assert.Equal("//Settings", route);
         Assert.True(PasswordChangeGate.IsBlocked);
 
-        var alerts = new Reports.RecordingAlerts { Confirm = false };
         var badges = new NotificationBadgeService(new NotificationCenter(db.GetConnection, () => DateTime.UtcNow), auth.GetCurrentUserAsync);
-        // The user menu's Log out, its confirmation answered No.
-        await _app.OnMainThread(() =>
+        var shell = await _app.OnMainThread(() =>
         {
-            var shell = new AppShell(auth, alerts, new ToastService(), badges, new ServiceCollection().BuildServiceProvider());
-            _app.Window.Page = shell;
-            shell.LogoutCommand.Execute(null);
-            return Task.FromResult(0);
+            var s = new AppShell(auth, new AlertService(new ToastService()), new ToastService(), badges, new ServiceCollection().BuildServiceProvider());
+            _app.Window.Page = s;
+            return Task.FromResult(s);
         });
-        await Task.Delay(200);
+        // The user menu's Log out, its confirmation dialog answered with the given button.
+        async Task LogOutAsync(string answer)
+        {
+            await _app.OnMainThread(() => { shell.LogoutCommand.Execute(null); return Task.FromResult(0); });
+            var dialog = await Eventually.WaitAsync(() => _app.OnMainThread(() => Task.FromResult(shell.Navigation.ModalStack.LastOrDefault())),
+                "The logout confirmation never opened.");
+            await _app.OnMainThread(() =>
+            {
+                dialog.GetVisualTreeDescendants().OfType<Button>().Single(b => b.Text == answer).SendClicked();
+                return Task.FromResult(0);
+            });
+            await Eventually.WaitAsync(() => _app.OnMainThread(() => Task.FromResult(shell.Navigation.ModalStack.Count == 0 ? "" : null)),
+                "The logout confirmation never closed.");
+            await Task.Delay(100);
+        }
 
+        await LogOutAsync(AppResources.NoBtn);
         Assert.True(await auth.IsAuthenticatedAsync());
         Assert.True(PasswordChangeGate.IsBlocked);
         Assert.False(PasswordChangeGate.MayNavigateTo("//DashboardPage", PasswordChangeGate.IsBlocked));
+
+        await LogOutAsync(AppResources.YesBtn);
+        Assert.False(PasswordChangeGate.IsBlocked);
     }
 }
