@@ -1,4 +1,5 @@
 using System.IO.Compression;
+using System.Windows.Input;
 using CalneRel.Resources.Strings;
 using CalneRel.HeadlessHost;
 using CalneRel.Services;
@@ -7,7 +8,6 @@ using CalneRel.Services.Connector;
 using CalneRel.Tests.Ui;
 using CalneRel.ViewModels;
 using CalneRel.Views;
-using System.Windows.Input;
 using Microsoft.Maui.Controls;
 
 namespace CalneRel.Tests.Products;
@@ -16,7 +16,8 @@ namespace CalneRel.Tests.Products;
 /// A CSV picked on the import screen is previewed and validated (the bad row shown with its
 /// reason), and applying it writes the accepted rows to the catalogue. On the page, a workbook's
 /// chosen sheet is previewed with the Preview button and a mapping made by hand reaches the preview;
-/// a sheet chosen after another is mapped afresh, its price header's net hint included.
+/// a sheet chosen after another is mapped afresh, its price header's net hint included. Two imports
+/// of one product are undone newest first, back to its own price.
 /// </summary>
 [Collection("Headless")]
 public sealed class ProductImportJobTests : IDisposable
@@ -193,10 +194,10 @@ public sealed class ProductImportJobTests : IDisposable
         var alerts = new RecordingAlerts();
         var import = new ProductImportService(new ProductImportStore(db.GetConnection, () => DateTime.UtcNow), new PreferencesService(), new ConnectorReferenceDataProvider(db));
         var vm = new ProductImportViewModel(import, alerts, SignedInUser.As("Admin"));
-        async Task RunAsync(ICommand command, int successes)
+        async Task RunAsync(ICommand command, int messages)
         {
             await _app.OnMainThread(() => { command.Execute(null); return Task.FromResult(0); });
-            await Eventually.WaitAsync(() => Task.FromResult(alerts.Successes.Count + alerts.Errors.Count >= successes ? "" : null), "The step never ended.");
+            await Eventually.WaitAsync(() => Task.FromResult(alerts.Successes.Count + alerts.Errors.Count >= messages ? "" : null), "The step never ended.");
             Assert.Empty(alerts.Errors);
         }
 
